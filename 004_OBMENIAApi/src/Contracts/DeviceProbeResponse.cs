@@ -1,0 +1,12 @@
+using System.ComponentModel.DataAnnotations;
+using OBMENIA.AirPlay.Models;
+using OBMENIA.Audio.Models;
+
+namespace OBMENIA.Api.Contracts;
+
+/// <summary>
+/// Probe result: capture time in UTC plus the output devices found.
+/// </summary>
+public sealed record DeviceProbeResponse(
+    DateTime CapturedAtUtc,
+    List<OutputDeviceProbeDto> Devices);

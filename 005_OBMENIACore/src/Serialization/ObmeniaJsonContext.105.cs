@@ -1,0 +1,183 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using OBMENIA.Core.Abstractions;
+using OBMENIA.Core.Domain.Entities;
+using OBMENIA.Core.Domain.Enums;
+using OBMENIA.Core.Domain.ValueObjects;
+using OBMENIA.Core.Events;
+
+namespace OBMENIA.Core.Serialization;
+
+/// <summary>
+/// Source-generated System.Text.Json context for every type routed through
+/// <see cref="JsonSerializer"/>.
+///
+/// Reflection-based serialization is avoided so that serialization keeps
+/// working when run-time IL emission is unavailable. Adding a new payload
+/// type? Add a <see cref="JsonSerializableAttribute"/> for it here too.
+/// </summary>
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+// Entities.
+[JsonSerializable(typeof(Device))]
+[JsonSerializable(typeof(InputDevice))]
+[JsonSerializable(typeof(Zone))]
+[JsonSerializable(typeof(OBMENIA.Core.Domain.Entities.ZoneDefinition))]
+[JsonSerializable(typeof(Player))]
+[JsonSerializable(typeof(Playlist))]
+[JsonSerializable(typeof(Track))]
+[JsonSerializable(typeof(ScheduledTask))]
+[JsonSerializable(typeof(Workspace))]
+[JsonSerializable(typeof(WindowState))]
+[JsonSerializable(typeof(UiState))]
+
+// Persisted routing serialization shapes.
+[JsonSerializable(typeof(Dictionary<Guid, string>))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+
+// AppSettings root entity.
+[JsonSerializable(typeof(AppSettings))]
+[JsonSerializable(typeof(List<string>))]
+
+// Value objects.
+[JsonSerializable(typeof(AudioFormat))]
+[JsonSerializable(typeof(Duration))]
+[JsonSerializable(typeof(Level))]
+[JsonSerializable(typeof(Frequency))]
+[JsonSerializable(typeof(EqualizerSettings))]
+[JsonSerializable(typeof(CompressorSettings))]
+[JsonSerializable(typeof(AgcSettings))]
+[JsonSerializable(typeof(StreamZoneSettings))]
+
+// Enums that ride along inside DTO payloads.
+[JsonSerializable(typeof(PlaybackState))]
+[JsonSerializable(typeof(StopReason))]
+[JsonSerializable(typeof(PlaybackMode))]
+[JsonSerializable(typeof(SourceType))]
+[JsonSerializable(typeof(ProcessAttachmentState))]
+[JsonSerializable(typeof(ProcessAttachmentState?))]
+[JsonSerializable(typeof(AirPlaySessionState))]
+[JsonSerializable(typeof(AirPlaySessionState?))]
+[JsonSerializable(typeof(TriggerType))]
+[JsonSerializable(typeof(ActionType))]
+[JsonSerializable(typeof(UserRole))]
+[JsonSerializable(typeof(VolumeScale))]
+[JsonSerializable(typeof(ZoneKind))]
+[JsonSerializable(typeof(StreamCodec))]
+[JsonSerializable(typeof(StreamState))]
+[JsonSerializable(typeof(Prayer))]
+[JsonSerializable(typeof(PrayerCalculationMethod))]
+[JsonSerializable(typeof(AsrMethod))]
+[JsonSerializable(typeof(HighLatitudeRule))]
+[JsonSerializable(typeof(AirAlertBecomes))]
+[JsonSerializable(typeof(AirAlertTriggerConfig))]
+
+// Domain events (pure notification DTOs).
+[JsonSerializable(typeof(DomainEvent))]
+[JsonSerializable(typeof(PlayerStateChangedEvent))]
+[JsonSerializable(typeof(PlayerFailoverChangedEvent))]
+[JsonSerializable(typeof(ProcessAttachmentChangedEvent))]
+[JsonSerializable(typeof(AirPlaySessionChangedEvent))]
+[JsonSerializable(typeof(SoundMachineSessionChangedEvent))]
+[JsonSerializable(typeof(SoundMachineSessionState))]
+[JsonSerializable(typeof(SoundMachineSourceKind))]
+[JsonSerializable(typeof(PlayerVolumeChangedEvent))]
+[JsonSerializable(typeof(ZoneVolumeChangedEvent))]
+[JsonSerializable(typeof(RoutingChangedEvent))]
+[JsonSerializable(typeof(DuckingChangedEvent))]
+[JsonSerializable(typeof(LevelUpdateEvent))]
+[JsonSerializable(typeof(AudioLevel))]
+[JsonSerializable(typeof(AgcReading))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, AgcReading>))]
+[JsonSerializable(typeof(Dictionary<string, AudioLevel>))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, AudioLevel>))]
+
+// IPC list/dictionary shapes required for AOT source generation.
+[JsonSerializable(typeof(List<Device>))]
+[JsonSerializable(typeof(List<InputDevice>))]
+[JsonSerializable(typeof(List<Zone>))]
+[JsonSerializable(typeof(OBMENIA.Core.Domain.Entities.ZoneDefinition[]))]
+[JsonSerializable(typeof(List<OBMENIA.Core.Domain.Entities.ZoneDefinition>))]
+[JsonSerializable(typeof(List<Player>))]
+[JsonSerializable(typeof(List<Playlist>))]
+[JsonSerializable(typeof(List<Track>))]
+[JsonSerializable(typeof(List<ScheduledTask>))]
+[JsonSerializable(typeof(Dictionary<Guid, HashSet<Guid>>))]
+[JsonSerializable(typeof(Dictionary<Guid, (float Left, float Right)>))]
+[JsonSerializable(typeof(HashSet<Guid>))]
+
+// Workspace discovery DTOs (Phase 8d).
+[JsonSerializable(typeof(WorkspaceInfo))]
+[JsonSerializable(typeof(RestoreMismatchInfo))]
+[JsonSerializable(typeof(MissingZoneInfo))]
+[JsonSerializable(typeof(List<MissingZoneInfo>))]
+[JsonSerializable(typeof(MissingInputDeviceInfo))]
+[JsonSerializable(typeof(List<MissingInputDeviceInfo>))]
+
+// Jingle entity + lists
+[JsonSerializable(typeof(Jingle))]
+[JsonSerializable(typeof(List<Jingle>))]
+[JsonSerializable(typeof(JingleTargetType))]
+
+// Jingle domain events
+[JsonSerializable(typeof(JingleStateChangedEvent))]
+
+// TTS
+[JsonSerializable(typeof(TtsProviderType))]
+[JsonSerializable(typeof(TtsVoice))]
+[JsonSerializable(typeof(TtsVoice[]))]
+[JsonSerializable(typeof(List<TtsVoice>))]
+[JsonSerializable(typeof(TtsSynthesisRequest))]
+[JsonSerializable(typeof(TtsSynthesisResult))]
+
+// DSP presets
+[JsonSerializable(typeof(EqPreset))]
+[JsonSerializable(typeof(List<EqPreset>))]
+[JsonSerializable(typeof(CompressorPreset))]
+[JsonSerializable(typeof(List<CompressorPreset>))]
+[JsonSerializable(typeof(PresetStore))]
+
+// Users & workspace assignments (Phase 8b)
+[JsonSerializable(typeof(User))]
+[JsonSerializable(typeof(List<User>))]
+[JsonSerializable(typeof(WorkspaceAssignment))]
+[JsonSerializable(typeof(List<WorkspaceAssignment>))]
+
+// Auth session
+[JsonSerializable(typeof(AuthSession))]
+
+// Scheduler / task executions (Phase 8c)
+[JsonSerializable(typeof(TaskExecutedEvent))]
+[JsonSerializable(typeof(TaskStateChangedEvent))]
+[JsonSerializable(typeof(LibraryUpdatedEvent))]
+[JsonSerializable(typeof(LibraryScanProgressEvent))]
+[JsonSerializable(typeof(LibraryScanCompletedEvent))]
+[JsonSerializable(typeof(PlaylistChangedEvent))]
+[JsonSerializable(typeof(WorkspaceChangedEvent))]
+[JsonSerializable(typeof(SettingsChangedEvent))]
+[JsonSerializable(typeof(StreamZoneStatusChangedEvent))]
+[JsonSerializable(typeof(InternetStatusChangedEvent))]
+[JsonSerializable(typeof(LicenseStatusChangedEvent))]
+[JsonSerializable(typeof(UkraineAlarmStatusChangedEvent))]
+[JsonSerializable(typeof(AudioDeviceAlertEvent))]
+[JsonSerializable(typeof(PlayerAlertEvent))]
+[JsonSerializable(typeof(TaskExecutionLog))]
+[JsonSerializable(typeof(List<TaskExecutionLog>))]
+[JsonSerializable(typeof(SchedulerStatus))]
+
+// Library scan / read APIs (Phase 8c — database-backed library + grid).
+[JsonSerializable(typeof(MediaFile))]
+[JsonSerializable(typeof(List<MediaFile>))]
+[JsonSerializable(typeof(LibraryFolder))]
+[JsonSerializable(typeof(List<LibraryFolder>))]
+[JsonSerializable(typeof(LibrarySearchFilter))]
+[JsonSerializable(typeof(LibrarySortColumn))]
+[JsonSerializable(typeof(List<Guid>))]
+[JsonSerializable(typeof(DateTimeOffset))]
+[JsonSerializable(typeof(DateTimeOffset?))]
+public partial class ObmeniaJsonContext : JsonSerializerContext
+{
+    // Source gen auto-generates the strongly-typed accessors; nothing custom needed.
+}

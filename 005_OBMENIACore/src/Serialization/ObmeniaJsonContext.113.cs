@@ -1,0 +1,159 @@
+using OBMENIA.Core.Abstractions;
+using OBMENIA.Core.Domain.Entities;
+using OBMENIA.Core.Domain.Enums;
+using OBMENIA.Core.Domain.ValueObjects;
+using OBMENIA.Core.Events;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace OBMENIA.Core.Serialization;
+
+/// <summary>
+/// Source-generated <see cref="JsonSerializerContext"/> for OBMENIA's own settings, entities, port-contract
+/// types and domain events.
+/// <para>
+/// Why source-generated:
+/// <list type="bullet">
+///   <item>Source gen emits metadata at compile time, so trimmed builds don't lose the properties
+///         that reflection-based serialization would need. Any new type that has to be serialized
+///         only needs a new <c>[JsonSerializable]</c> entry here.</item>
+/// </list>
+/// </para>
+/// <para>
+/// Property naming is camelCase, output is indented and null values are omitted when writing.
+/// </para>
+/// </summary>
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(Device))]
+[JsonSerializable(typeof(InputDevice))]
+[JsonSerializable(typeof(Zone))]
+[JsonSerializable(typeof(ZoneDefinition))]
+[JsonSerializable(typeof(Player))]
+[JsonSerializable(typeof(Playlist))]
+[JsonSerializable(typeof(Track))]
+[JsonSerializable(typeof(ScheduledTask))]
+[JsonSerializable(typeof(Workspace))]
+[JsonSerializable(typeof(WindowState))]
+[JsonSerializable(typeof(UiState))]
+[JsonSerializable(typeof(Dictionary<Guid, string>))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+[JsonSerializable(typeof(AppSettings))]
+[JsonSerializable(typeof(List<string>))]
+[JsonSerializable(typeof(AudioFormat))]
+[JsonSerializable(typeof(Duration))]
+[JsonSerializable(typeof(Level))]
+[JsonSerializable(typeof(Frequency))]
+[JsonSerializable(typeof(EqualizerSettings))]
+[JsonSerializable(typeof(CompressorSettings))]
+[JsonSerializable(typeof(AgcSettings))]
+[JsonSerializable(typeof(StreamZoneSettings))]
+[JsonSerializable(typeof(PlaybackState))]
+[JsonSerializable(typeof(StopReason))]
+[JsonSerializable(typeof(PlaybackMode))]
+[JsonSerializable(typeof(SourceType))]
+[JsonSerializable(typeof(ProcessAttachmentState))]
+[JsonSerializable(typeof(ProcessAttachmentState?))]
+[JsonSerializable(typeof(AirPlaySessionState))]
+[JsonSerializable(typeof(AirPlaySessionState?))]
+[JsonSerializable(typeof(TriggerType))]
+[JsonSerializable(typeof(ActionType))]
+[JsonSerializable(typeof(UserRole))]
+[JsonSerializable(typeof(VolumeScale))]
+[JsonSerializable(typeof(ZoneKind))]
+[JsonSerializable(typeof(StreamCodec))]
+[JsonSerializable(typeof(StreamState))]
+[JsonSerializable(typeof(Prayer))]
+[JsonSerializable(typeof(PrayerCalculationMethod))]
+[JsonSerializable(typeof(AsrMethod))]
+[JsonSerializable(typeof(HighLatitudeRule))]
+[JsonSerializable(typeof(AirAlertBecomes))]
+[JsonSerializable(typeof(AirAlertTriggerConfig))]
+// Domain events and the audio-level update payloads.
+[JsonSerializable(typeof(DomainEvent))]
+[JsonSerializable(typeof(PlayerStateChangedEvent))]
+[JsonSerializable(typeof(PlayerFailoverChangedEvent))]
+[JsonSerializable(typeof(ProcessAttachmentChangedEvent))]
+[JsonSerializable(typeof(AirPlaySessionChangedEvent))]
+[JsonSerializable(typeof(SoundMachineSessionChangedEvent))]
+[JsonSerializable(typeof(SoundMachineSessionState))]
+[JsonSerializable(typeof(SoundMachineSourceKind))]
+[JsonSerializable(typeof(PlayerVolumeChangedEvent))]
+[JsonSerializable(typeof(ZoneVolumeChangedEvent))]
+[JsonSerializable(typeof(RoutingChangedEvent))]
+[JsonSerializable(typeof(DuckingChangedEvent))]
+[JsonSerializable(typeof(LevelUpdateEvent))]
+[JsonSerializable(typeof(AudioLevel))]
+[JsonSerializable(typeof(AgcReading))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, AgcReading>))]
+[JsonSerializable(typeof(Dictionary<string, AudioLevel>))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, AudioLevel>))]
+// Generic containers, dictionaries, and tuples.
+[JsonSerializable(typeof(List<Device>))]
+[JsonSerializable(typeof(List<InputDevice>))]
+[JsonSerializable(typeof(List<Zone>))]
+[JsonSerializable(typeof(ZoneDefinition[]))]
+[JsonSerializable(typeof(List<ZoneDefinition>))]
+[JsonSerializable(typeof(List<Player>))]
+[JsonSerializable(typeof(List<Playlist>))]
+[JsonSerializable(typeof(List<Track>))]
+[JsonSerializable(typeof(List<ScheduledTask>))]
+[JsonSerializable(typeof(Dictionary<Guid, HashSet<Guid>>))]
+[JsonSerializable(typeof(Dictionary<Guid, (float Left, float Right)>))]
+[JsonSerializable(typeof(HashSet<Guid>))]
+[JsonSerializable(typeof(WorkspaceInfo))]
+[JsonSerializable(typeof(RestoreMismatchInfo))]
+[JsonSerializable(typeof(MissingZoneInfo))]
+[JsonSerializable(typeof(List<MissingZoneInfo>))]
+[JsonSerializable(typeof(MissingInputDeviceInfo))]
+[JsonSerializable(typeof(List<MissingInputDeviceInfo>))]
+[JsonSerializable(typeof(Jingle))]
+[JsonSerializable(typeof(List<Jingle>))]
+[JsonSerializable(typeof(JingleTargetType))]
+[JsonSerializable(typeof(JingleStateChangedEvent))]
+[JsonSerializable(typeof(TtsProviderType))]
+[JsonSerializable(typeof(TtsVoice))]
+[JsonSerializable(typeof(TtsVoice[]))]
+[JsonSerializable(typeof(List<TtsVoice>))]
+[JsonSerializable(typeof(TtsSynthesisRequest))]
+[JsonSerializable(typeof(TtsSynthesisResult))]
+[JsonSerializable(typeof(EqPreset))]
+[JsonSerializable(typeof(List<EqPreset>))]
+[JsonSerializable(typeof(CompressorPreset))]
+[JsonSerializable(typeof(List<CompressorPreset>))]
+[JsonSerializable(typeof(PresetStore))]
+[JsonSerializable(typeof(User))]
+[JsonSerializable(typeof(List<User>))]
+[JsonSerializable(typeof(WorkspaceAssignment))]
+[JsonSerializable(typeof(List<WorkspaceAssignment>))]
+[JsonSerializable(typeof(AuthSession))]
+// Explicit per-subclass DomainEvent registrations.
+[JsonSerializable(typeof(TaskExecutedEvent))]
+[JsonSerializable(typeof(TaskStateChangedEvent))]
+[JsonSerializable(typeof(LibraryUpdatedEvent))]
+[JsonSerializable(typeof(LibraryScanProgressEvent))]
+[JsonSerializable(typeof(LibraryScanCompletedEvent))]
+[JsonSerializable(typeof(PlaylistChangedEvent))]
+[JsonSerializable(typeof(WorkspaceChangedEvent))]
+[JsonSerializable(typeof(SettingsChangedEvent))]
+[JsonSerializable(typeof(StreamZoneStatusChangedEvent))]
+[JsonSerializable(typeof(InternetStatusChangedEvent))]
+[JsonSerializable(typeof(LicenseStatusChangedEvent))]
+[JsonSerializable(typeof(UkraineAlarmStatusChangedEvent))]
+[JsonSerializable(typeof(AudioDeviceAlertEvent))]
+[JsonSerializable(typeof(PlayerAlertEvent))]
+[JsonSerializable(typeof(TaskExecutionLog))]
+[JsonSerializable(typeof(List<TaskExecutionLog>))]
+[JsonSerializable(typeof(SchedulerStatus))]
+[JsonSerializable(typeof(MediaFile))]
+[JsonSerializable(typeof(List<MediaFile>))]
+[JsonSerializable(typeof(LibraryFolder))]
+[JsonSerializable(typeof(List<LibraryFolder>))]
+[JsonSerializable(typeof(LibrarySearchFilter))]
+[JsonSerializable(typeof(LibrarySortColumn))]
+[JsonSerializable(typeof(List<Guid>))]
+[JsonSerializable(typeof(DateTimeOffset))]
+[JsonSerializable(typeof(DateTimeOffset?))]
+public partial class ObmeniaJsonContext : JsonSerializerContext;

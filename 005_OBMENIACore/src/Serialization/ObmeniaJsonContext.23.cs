@@ -1,0 +1,172 @@
+using System.Text.Json.Serialization;
+using OBMENIA.Core.Abstractions;
+using OBMENIA.Core.Domain.Entities;
+using OBMENIA.Core.Domain.Enums;
+using OBMENIA.Core.Domain.ValueObjects;
+using OBMENIA.Core.Events;
+
+namespace OBMENIA.Core.Serialization;
+
+/// <summary>
+/// Unified source-generated JSON context for all OBMENIA domain types.
+/// Configuration, settings, and workspace JSON must use this context
+/// rather than reflection-based defaults.
+///
+/// Polymorphic types (DomainEvent and all concrete subtypes) are listed explicitly.
+/// </summary>
+[JsonSourceGenerationOptions(
+    WriteIndented          = true,
+    PropertyNamingPolicy   = JsonKnownNamingPolicy.CamelCase,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+
+// ── Entities ──────────────────────────────────
+[JsonSerializable(typeof(Device))]
+[JsonSerializable(typeof(InputDevice))]
+[JsonSerializable(typeof(Zone))]
+[JsonSerializable(typeof(ZoneDefinition))]
+[JsonSerializable(typeof(Player))]
+[JsonSerializable(typeof(Playlist))]
+[JsonSerializable(typeof(Track))]
+[JsonSerializable(typeof(ScheduledTask))]
+[JsonSerializable(typeof(Workspace))]
+[JsonSerializable(typeof(WindowState))]
+[JsonSerializable(typeof(UiState))]
+[JsonSerializable(typeof(Dictionary<Guid, string>))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+[JsonSerializable(typeof(AppSettings))]
+[JsonSerializable(typeof(List<string>))]
+
+// ── Value objects ─────────────────────────────
+[JsonSerializable(typeof(AudioFormat))]
+[JsonSerializable(typeof(Duration))]
+[JsonSerializable(typeof(Level))]
+[JsonSerializable(typeof(Frequency))]
+[JsonSerializable(typeof(EqualizerSettings))]
+[JsonSerializable(typeof(CompressorSettings))]
+[JsonSerializable(typeof(AgcSettings))]
+[JsonSerializable(typeof(StreamZoneSettings))]
+
+// ── Enums ─────────────────────────────────────
+[JsonSerializable(typeof(PlaybackState))]
+[JsonSerializable(typeof(StopReason))]
+[JsonSerializable(typeof(PlaybackMode))]
+[JsonSerializable(typeof(SourceType))]
+[JsonSerializable(typeof(ProcessAttachmentState))]
+[JsonSerializable(typeof(ProcessAttachmentState?))]
+[JsonSerializable(typeof(AirPlaySessionState))]
+[JsonSerializable(typeof(AirPlaySessionState?))]
+[JsonSerializable(typeof(TriggerType))]
+[JsonSerializable(typeof(ActionType))]
+[JsonSerializable(typeof(UserRole))]
+[JsonSerializable(typeof(VolumeScale))]
+[JsonSerializable(typeof(ZoneKind))]
+[JsonSerializable(typeof(StreamCodec))]
+[JsonSerializable(typeof(StreamState))]
+[JsonSerializable(typeof(Prayer))]
+[JsonSerializable(typeof(PrayerCalculationMethod))]
+[JsonSerializable(typeof(AsrMethod))]
+[JsonSerializable(typeof(HighLatitudeRule))]
+[JsonSerializable(typeof(AirAlertBecomes))]
+[JsonSerializable(typeof(AirAlertTriggerConfig))]
+
+// ── Domain events (all concrete subtypes) ─────
+[JsonSerializable(typeof(DomainEvent))]
+[JsonSerializable(typeof(PlayerStateChangedEvent))]
+[JsonSerializable(typeof(PlayerFailoverChangedEvent))]
+[JsonSerializable(typeof(ProcessAttachmentChangedEvent))]
+[JsonSerializable(typeof(AirPlaySessionChangedEvent))]
+[JsonSerializable(typeof(SoundMachineSessionChangedEvent))]
+[JsonSerializable(typeof(SoundMachineSessionState))]
+[JsonSerializable(typeof(SoundMachineSourceKind))]
+[JsonSerializable(typeof(PlayerVolumeChangedEvent))]
+[JsonSerializable(typeof(ZoneVolumeChangedEvent))]
+[JsonSerializable(typeof(RoutingChangedEvent))]
+[JsonSerializable(typeof(DuckingChangedEvent))]
+[JsonSerializable(typeof(LevelUpdateEvent))]
+[JsonSerializable(typeof(AudioLevel))]
+[JsonSerializable(typeof(AgcReading))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, AgcReading>))]
+[JsonSerializable(typeof(Dictionary<string, AudioLevel>))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, AudioLevel>))]
+
+// ── Workspace / state ─────────────────────────
+[JsonSerializable(typeof(List<Device>))]
+[JsonSerializable(typeof(List<InputDevice>))]
+[JsonSerializable(typeof(List<Zone>))]
+[JsonSerializable(typeof(ZoneDefinition[]))]
+[JsonSerializable(typeof(List<ZoneDefinition>))]
+[JsonSerializable(typeof(List<Player>))]
+[JsonSerializable(typeof(List<Playlist>))]
+[JsonSerializable(typeof(List<Track>))]
+[JsonSerializable(typeof(List<ScheduledTask>))]
+
+// ── Phase A new ───────────────────────────────
+[JsonSerializable(typeof(Dictionary<Guid, HashSet<Guid>>))]
+[JsonSerializable(typeof(Dictionary<Guid, (float Volume, float Post)>))]
+[JsonSerializable(typeof(HashSet<Guid>))]
+
+// ── Phase C2: Multi-workspace cross-device orchestration ──────
+[JsonSerializable(typeof(WorkspaceInfo))]
+[JsonSerializable(typeof(RestoreMismatchInfo))]
+[JsonSerializable(typeof(MissingZoneInfo))]
+[JsonSerializable(typeof(List<MissingZoneInfo>))]
+[JsonSerializable(typeof(MissingInputDeviceInfo))]
+[JsonSerializable(typeof(List<MissingInputDeviceInfo>))]
+
+// ── Phase C2: Jingle entity & live UI event ───
+[JsonSerializable(typeof(Jingle))]
+[JsonSerializable(typeof(List<Jingle>))]
+[JsonSerializable(typeof(JingleTargetType))]
+[JsonSerializable(typeof(JingleStateChangedEvent))]
+
+// ── Phase E: Native TTS ──────────────────────
+[JsonSerializable(typeof(TtsProviderType))]
+[JsonSerializable(typeof(TtsVoice))]
+[JsonSerializable(typeof(TtsVoice[]))]
+[JsonSerializable(typeof(List<TtsVoice>))]
+[JsonSerializable(typeof(TtsSynthesisRequest))]
+[JsonSerializable(typeof(TtsSynthesisResult))]
+
+// ── Phase F: EQ and compressor presets ───────
+[JsonSerializable(typeof(EqPreset))]
+[JsonSerializable(typeof(List<EqPreset>))]
+[JsonSerializable(typeof(CompressorPreset))]
+[JsonSerializable(typeof(List<CompressorPreset>))]
+[JsonSerializable(typeof(PresetStore))]
+
+// ── Phase G: User & Auth model ────────────────────────────────
+[JsonSerializable(typeof(User))]
+[JsonSerializable(typeof(List<User>))]
+[JsonSerializable(typeof(WorkspaceAssignment))]
+[JsonSerializable(typeof(List<WorkspaceAssignment>))]
+[JsonSerializable(typeof(AuthSession))]
+
+// ── Scheduler / library events ───────────────
+[JsonSerializable(typeof(TaskExecutedEvent))]
+[JsonSerializable(typeof(TaskStateChangedEvent))]
+[JsonSerializable(typeof(LibraryUpdatedEvent))]
+[JsonSerializable(typeof(LibraryScanProgressEvent))]
+[JsonSerializable(typeof(LibraryScanCompletedEvent))]
+[JsonSerializable(typeof(PlaylistChangedEvent))]
+[JsonSerializable(typeof(WorkspaceChangedEvent))]
+[JsonSerializable(typeof(SettingsChangedEvent))]
+[JsonSerializable(typeof(StreamZoneStatusChangedEvent))]
+[JsonSerializable(typeof(InternetStatusChangedEvent))]
+[JsonSerializable(typeof(LicenseStatusChangedEvent))]
+[JsonSerializable(typeof(UkraineAlarmStatusChangedEvent))]
+[JsonSerializable(typeof(AudioDeviceAlertEvent))]
+[JsonSerializable(typeof(PlayerAlertEvent))]
+// ── Dashboard / library / scheduler DTOs ────
+[JsonSerializable(typeof(TaskExecutionLog))]
+[JsonSerializable(typeof(List<TaskExecutionLog>))]
+[JsonSerializable(typeof(SchedulerStatus))]
+[JsonSerializable(typeof(MediaFile))]
+[JsonSerializable(typeof(List<MediaFile>))]
+[JsonSerializable(typeof(LibraryFolder))]
+[JsonSerializable(typeof(List<LibraryFolder>))]
+[JsonSerializable(typeof(LibrarySearchFilter))]
+[JsonSerializable(typeof(LibrarySortColumn))]
+[JsonSerializable(typeof(List<Guid>))]
+[JsonSerializable(typeof(DateTimeOffset))]
+[JsonSerializable(typeof(DateTimeOffset?))]
+public partial class ObmeniaJsonContext : JsonSerializerContext;

@@ -1,0 +1,162 @@
+using System.Text.Json.Serialization;
+using OBMENIA.Core.Abstractions;
+using OBMENIA.Core.Domain.Entities;
+using OBMENIA.Core.Domain.Enums;
+using OBMENIA.Core.Domain.ValueObjects;
+using OBMENIA.Core.Events;
+
+namespace OBMENIA.Core.Serialization;
+
+/// <summary>
+/// Source-generation JSON context for all OBMENIA Core serialisation needs.
+/// </summary>
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+// ── Entities ─────────────────────────────────────────────────────────────────
+[JsonSerializable(typeof(Device))]
+[JsonSerializable(typeof(InputDevice))]
+[JsonSerializable(typeof(Zone))]
+[JsonSerializable(typeof(ZoneDefinition))]
+[JsonSerializable(typeof(Player))]
+[JsonSerializable(typeof(Playlist))]
+[JsonSerializable(typeof(Track))]
+[JsonSerializable(typeof(ScheduledTask))]
+[JsonSerializable(typeof(Workspace))]
+[JsonSerializable(typeof(WindowState))]
+[JsonSerializable(typeof(UiState))]
+[JsonSerializable(typeof(Dictionary<Guid, string>))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+// ── AppSettings + dependent value objects ────────────────────────────────────
+[JsonSerializable(typeof(AppSettings))]
+[JsonSerializable(typeof(List<string>))]
+[JsonSerializable(typeof(AudioFormat))]
+[JsonSerializable(typeof(Duration))]
+[JsonSerializable(typeof(Level))]
+[JsonSerializable(typeof(Frequency))]
+[JsonSerializable(typeof(EqualizerSettings))]
+[JsonSerializable(typeof(CompressorSettings))]
+[JsonSerializable(typeof(AgcSettings))]
+[JsonSerializable(typeof(StreamZoneSettings))]
+// ── Enums ────────────────────────────────────────────────────────────────────
+[JsonSerializable(typeof(PlaybackState))]
+[JsonSerializable(typeof(StopReason))]
+[JsonSerializable(typeof(PlaybackMode))]
+[JsonSerializable(typeof(SourceType))]
+[JsonSerializable(typeof(ProcessAttachmentState))]
+[JsonSerializable(typeof(ProcessAttachmentState?))]
+[JsonSerializable(typeof(AirPlaySessionState))]
+[JsonSerializable(typeof(AirPlaySessionState?))]
+[JsonSerializable(typeof(TriggerType))]
+[JsonSerializable(typeof(ActionType))]
+[JsonSerializable(typeof(UserRole))]
+[JsonSerializable(typeof(VolumeScale))]
+[JsonSerializable(typeof(ZoneKind))]
+[JsonSerializable(typeof(StreamCodec))]
+[JsonSerializable(typeof(StreamState))]
+[JsonSerializable(typeof(Prayer))]
+[JsonSerializable(typeof(PrayerCalculationMethod))]
+[JsonSerializable(typeof(AsrMethod))]
+[JsonSerializable(typeof(HighLatitudeRule))]
+[JsonSerializable(typeof(AirAlertBecomes))]
+[JsonSerializable(typeof(AirAlertTriggerConfig))]
+// ── Domain events (event bus) ────────────────────────────────────────────────
+[JsonSerializable(typeof(DomainEvent))]
+[JsonSerializable(typeof(PlayerStateChangedEvent))]
+[JsonSerializable(typeof(PlayerFailoverChangedEvent))]
+[JsonSerializable(typeof(ProcessAttachmentChangedEvent))]
+[JsonSerializable(typeof(AirPlaySessionChangedEvent))]
+[JsonSerializable(typeof(SoundMachineSessionChangedEvent))]
+[JsonSerializable(typeof(SoundMachineSessionState))]
+[JsonSerializable(typeof(SoundMachineSourceKind))]
+[JsonSerializable(typeof(PlayerVolumeChangedEvent))]
+[JsonSerializable(typeof(ZoneVolumeChangedEvent))]
+[JsonSerializable(typeof(RoutingChangedEvent))]
+[JsonSerializable(typeof(DuckingChangedEvent))]
+[JsonSerializable(typeof(LevelUpdateEvent))]
+[JsonSerializable(typeof(AudioLevel))]
+[JsonSerializable(typeof(AgcReading))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, AgcReading>))]
+[JsonSerializable(typeof(Dictionary<string, AudioLevel>))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, AudioLevel>))]
+// ── Collections (seeding) ────────────────────────────────────────────────────
+[JsonSerializable(typeof(List<Device>))]
+[JsonSerializable(typeof(List<InputDevice>))]
+[JsonSerializable(typeof(List<Zone>))]
+[JsonSerializable(typeof(ZoneDefinition[]))]
+[JsonSerializable(typeof(List<ZoneDefinition>))]
+[JsonSerializable(typeof(List<Player>))]
+[JsonSerializable(typeof(List<Playlist>))]
+[JsonSerializable(typeof(List<Track>))]
+[JsonSerializable(typeof(List<ScheduledTask>))]
+[JsonSerializable(typeof(Dictionary<Guid, HashSet<Guid>>))]
+[JsonSerializable(typeof(Dictionary<Guid, (float, float)>))]
+[JsonSerializable(typeof(HashSet<Guid>))]
+[JsonSerializable(typeof(WorkspaceInfo))]
+[JsonSerializable(typeof(RestoreMismatchInfo))]
+[JsonSerializable(typeof(MissingZoneInfo))]
+[JsonSerializable(typeof(List<MissingZoneInfo>))]
+[JsonSerializable(typeof(MissingInputDeviceInfo))]
+[JsonSerializable(typeof(List<MissingInputDeviceInfo>))]
+[JsonSerializable(typeof(Jingle))]
+[JsonSerializable(typeof(List<Jingle>))]
+[JsonSerializable(typeof(JingleTargetType))]
+[JsonSerializable(typeof(JingleStateChangedEvent))]
+// ── TTS ──────────────────────────────────────────────────────────────────────
+[JsonSerializable(typeof(TtsProviderType))]
+[JsonSerializable(typeof(TtsVoice))]
+[JsonSerializable(typeof(TtsVoice[]))]
+[JsonSerializable(typeof(List<TtsVoice>))]
+[JsonSerializable(typeof(TtsSynthesisRequest))]
+[JsonSerializable(typeof(TtsSynthesisResult))]
+// ── Presets ──────────────────────────────────────────────────────────────────
+[JsonSerializable(typeof(EqPreset))]
+[JsonSerializable(typeof(List<EqPreset>))]
+[JsonSerializable(typeof(CompressorPreset))]
+[JsonSerializable(typeof(List<CompressorPreset>))]
+[JsonSerializable(typeof(PresetStore))]
+// ── Multi-user ───────────────────────────────────────────────────────────────
+[JsonSerializable(typeof(User))]
+[JsonSerializable(typeof(List<User>))]
+[JsonSerializable(typeof(WorkspaceAssignment))]
+[JsonSerializable(typeof(List<WorkspaceAssignment>))]
+[JsonSerializable(typeof(AuthSession))]
+// ── Task scheduler events ────────────────────────────────────────────────────
+[JsonSerializable(typeof(TaskExecutedEvent))]
+[JsonSerializable(typeof(TaskStateChangedEvent))]
+// ── Media library events ──────────────────────────────────────────────────────
+[JsonSerializable(typeof(LibraryUpdatedEvent))]
+[JsonSerializable(typeof(LibraryScanProgressEvent))]
+[JsonSerializable(typeof(LibraryScanCompletedEvent))]
+// ── Playlist events ───────────────────────────────────────────────────────────
+[JsonSerializable(typeof(PlaylistChangedEvent))]
+// ── Workspace + Settings events ───────────────────────────────────────────────
+[JsonSerializable(typeof(WorkspaceChangedEvent))]
+[JsonSerializable(typeof(SettingsChangedEvent))]
+// ── Stream zone events ───────────────────────────────────────────────────────
+[JsonSerializable(typeof(StreamZoneStatusChangedEvent))]
+// ── Internet status events ───────────────────────────────────────────────────
+[JsonSerializable(typeof(InternetStatusChangedEvent))]
+// ── License + Ukraine Alarm status events ────────────────────────────────────
+[JsonSerializable(typeof(LicenseStatusChangedEvent))]
+[JsonSerializable(typeof(UkraineAlarmStatusChangedEvent))]
+// ── Audio device alert + player alert events ──────────────────────────────────
+[JsonSerializable(typeof(AudioDeviceAlertEvent))]
+[JsonSerializable(typeof(PlayerAlertEvent))]
+// ── Task execution log ────────────────────────────────────────────────────────
+[JsonSerializable(typeof(TaskExecutionLog))]
+[JsonSerializable(typeof(List<TaskExecutionLog>))]
+// ── Scheduler status ──────────────────────────────────────────────────────────
+[JsonSerializable(typeof(SchedulerStatus))]
+// ── Media library ─────────────────────────────────────────────────────────────
+[JsonSerializable(typeof(MediaFile))]
+[JsonSerializable(typeof(List<MediaFile>))]
+[JsonSerializable(typeof(LibraryFolder))]
+[JsonSerializable(typeof(List<LibraryFolder>))]
+[JsonSerializable(typeof(LibrarySearchFilter))]
+[JsonSerializable(typeof(LibrarySortColumn))]
+[JsonSerializable(typeof(List<Guid>))]
+[JsonSerializable(typeof(DateTimeOffset))]
+[JsonSerializable(typeof(DateTimeOffset?))]
+public partial class ObmeniaJsonContext : JsonSerializerContext;

@@ -1,0 +1,168 @@
+using OBMENIA.Core.Domain.Entities;
+using OBMENIA.Core.Domain.Enums;
+using OBMENIA.Core.Domain.ValueObjects;
+using OBMENIA.Core.Events;
+using System.Text.Json.Serialization;
+
+namespace OBMENIA.Core.Serialization;
+
+/// <summary>
+/// Source-generated <see cref="JsonSerializerContext"/> for every type that crosses the
+/// UI ↔ server API boundary.
+/// <para>
+/// Because every type has a matching context entry here, .NET emits serialization code
+/// at build time instead of using reflection. This keeps server startup & DTO round-trips
+/// fast and lets the WASM linker trim unused JSON code paths.
+/// </para>
+/// </summary>
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+
+// Entities
+[JsonSerializable(typeof(Device))]
+[JsonSerializable(typeof(InputDevice))]
+[JsonSerializable(typeof(Zone))]
+[JsonSerializable(typeof(ZoneDefinition))]
+[JsonSerializable(typeof(Player))]
+[JsonSerializable(typeof(Playlist))]
+[JsonSerializable(typeof(Track))]
+[JsonSerializable(typeof(ScheduledTask))]
+[JsonSerializable(typeof(Workspace))]
+[JsonSerializable(typeof(WindowState))]
+[JsonSerializable(typeof(UiState))]
+// Dictionary / HashSet types referenced as property types (avoid trimmer warning IL2020).
+[JsonSerializable(typeof(Dictionary<Guid, string>))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+[JsonSerializable(typeof(AppSettings))]
+[JsonSerializable(typeof(List<string>))]
+
+// Value objects
+[JsonSerializable(typeof(AudioFormat))]
+[JsonSerializable(typeof(Duration))]
+[JsonSerializable(typeof(Level))]
+[JsonSerializable(typeof(Frequency))]
+[JsonSerializable(typeof(EqualizerSettings))]
+[JsonSerializable(typeof(CompressorSettings))]
+[JsonSerializable(typeof(AgcSettings))]
+[JsonSerializable(typeof(StreamZoneSettings))]
+
+// Enums
+[JsonSerializable(typeof(PlaybackState))]
+[JsonSerializable(typeof(StopReason))]
+[JsonSerializable(typeof(PlaybackMode))]
+[JsonSerializable(typeof(SourceType))]
+[JsonSerializable(typeof(ProcessAttachmentState))]
+[JsonSerializable(typeof(ProcessAttachmentState?))]
+[JsonSerializable(typeof(AirPlaySessionState))]
+[JsonSerializable(typeof(AirPlaySessionState?))]
+[JsonSerializable(typeof(TriggerType))]
+[JsonSerializable(typeof(ActionType))]
+[JsonSerializable(typeof(UserRole))]
+[JsonSerializable(typeof(VolumeScale))]
+[JsonSerializable(typeof(ZoneKind))]
+[JsonSerializable(typeof(StreamCodec))]
+[JsonSerializable(typeof(StreamState))]
+[JsonSerializable(typeof(Prayer))]
+[JsonSerializable(typeof(PrayerCalculationMethod))]
+[JsonSerializable(typeof(AsrMethod))]
+[JsonSerializable(typeof(HighLatitudeRule))]
+[JsonSerializable(typeof(AirAlertBecomes))]
+[JsonSerializable(typeof(AirAlertTriggerConfig))]
+
+// Domain events (DomainEvent is polymorphic; STJ needs each subtype registered).
+[JsonSerializable(typeof(DomainEvent))]
+[JsonSerializable(typeof(PlayerStateChangedEvent))]
+[JsonSerializable(typeof(PlayerFailoverChangedEvent))]
+[JsonSerializable(typeof(ProcessAttachmentChangedEvent))]
+[JsonSerializable(typeof(AirPlaySessionChangedEvent))]
+[JsonSerializable(typeof(SoundMachineSessionChangedEvent))]
+[JsonSerializable(typeof(SoundMachineSessionState))]
+[JsonSerializable(typeof(SoundMachineSourceKind))]
+[JsonSerializable(typeof(PlayerVolumeChangedEvent))]
+[JsonSerializable(typeof(ZoneVolumeChangedEvent))]
+[JsonSerializable(typeof(RoutingChangedEvent))]
+[JsonSerializable(typeof(DuckingChangedEvent))]
+[JsonSerializable(typeof(LevelUpdateEvent))]
+[JsonSerializable(typeof(AudioLevel))]
+[JsonSerializable(typeof(AgcReading))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, AgcReading>))]
+[JsonSerializable(typeof(Dictionary<string, AudioLevel>))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, AudioLevel>))]
+[JsonSerializable(typeof(List<Device>))]
+[JsonSerializable(typeof(List<InputDevice>))]
+[JsonSerializable(typeof(List<Zone>))]
+[JsonSerializable(typeof(ZoneDefinition[]))]
+[JsonSerializable(typeof(List<ZoneDefinition>))]
+[JsonSerializable(typeof(List<Player>))]
+[JsonSerializable(typeof(List<Playlist>))]
+[JsonSerializable(typeof(List<Track>))]
+[JsonSerializable(typeof(List<ScheduledTask>))]
+[JsonSerializable(typeof(Dictionary<Guid, HashSet<Guid>>))]
+[JsonSerializable(typeof(Dictionary<Guid, (float, float)>))]
+[JsonSerializable(typeof(HashSet<Guid>))]
+[JsonSerializable(typeof(global::OBMENIA.Core.Abstractions.WorkspaceInfo))]
+[JsonSerializable(typeof(global::OBMENIA.Core.Abstractions.RestoreMismatchInfo))]
+[JsonSerializable(typeof(global::OBMENIA.Core.Abstractions.MissingZoneInfo))]
+[JsonSerializable(typeof(List<global::OBMENIA.Core.Abstractions.MissingZoneInfo>))]
+[JsonSerializable(typeof(global::OBMENIA.Core.Abstractions.MissingInputDeviceInfo))]
+[JsonSerializable(typeof(List<global::OBMENIA.Core.Abstractions.MissingInputDeviceInfo>))]
+[JsonSerializable(typeof(Jingle))]
+[JsonSerializable(typeof(List<Jingle>))]
+[JsonSerializable(typeof(JingleTargetType))]
+[JsonSerializable(typeof(JingleStateChangedEvent))]
+
+// TTS (Phase 40.1 substrate).
+[JsonSerializable(typeof(TtsProviderType))]
+[JsonSerializable(typeof(TtsVoice))]
+[JsonSerializable(typeof(TtsVoice[]))]
+[JsonSerializable(typeof(List<TtsVoice>))]
+[JsonSerializable(typeof(TtsSynthesisRequest))]
+[JsonSerializable(typeof(TtsSynthesisResult))]
+
+// EQ presets (Phase 37).
+[JsonSerializable(typeof(EqPreset))]
+[JsonSerializable(typeof(List<EqPreset>))]
+
+// Compressor presets (Phase 38).
+[JsonSerializable(typeof(CompressorPreset))]
+[JsonSerializable(typeof(List<CompressorPreset>))]
+
+[JsonSerializable(typeof(PresetStore))]
+
+// Accounts.
+[JsonSerializable(typeof(User))]
+[JsonSerializable(typeof(List<User>))]
+[JsonSerializable(typeof(global::OBMENIA.Core.Domain.Entities.WorkspaceAssignment))]
+[JsonSerializable(typeof(List<global::OBMENIA.Core.Domain.Entities.WorkspaceAssignment>))]
+[JsonSerializable(typeof(global::OBMENIA.Core.Domain.Entities.AuthSession))]
+[JsonSerializable(typeof(TaskExecutedEvent))]
+[JsonSerializable(typeof(TaskStateChangedEvent))]
+
+// Media library.
+[JsonSerializable(typeof(LibraryUpdatedEvent))]
+[JsonSerializable(typeof(LibraryScanProgressEvent))]
+[JsonSerializable(typeof(LibraryScanCompletedEvent))]
+[JsonSerializable(typeof(PlaylistChangedEvent))]
+[JsonSerializable(typeof(WorkspaceChangedEvent))]
+[JsonSerializable(typeof(SettingsChangedEvent))]
+[JsonSerializable(typeof(StreamZoneStatusChangedEvent))]
+[JsonSerializable(typeof(InternetStatusChangedEvent))]
+[JsonSerializable(typeof(LicenseStatusChangedEvent))]
+[JsonSerializable(typeof(UkraineAlarmStatusChangedEvent))]
+[JsonSerializable(typeof(AudioDeviceAlertEvent))]
+[JsonSerializable(typeof(PlayerAlertEvent))]
+[JsonSerializable(typeof(TaskExecutionLog))]
+[JsonSerializable(typeof(List<TaskExecutionLog>))]
+[JsonSerializable(typeof(global::OBMENIA.Core.Abstractions.SchedulerStatus))]
+[JsonSerializable(typeof(MediaFile))]
+[JsonSerializable(typeof(List<MediaFile>))]
+[JsonSerializable(typeof(LibraryFolder))]
+[JsonSerializable(typeof(List<LibraryFolder>))]
+[JsonSerializable(typeof(global::OBMENIA.Core.Abstractions.LibrarySearchFilter))]
+[JsonSerializable(typeof(global::OBMENIA.Core.Abstractions.LibrarySortColumn))]
+[JsonSerializable(typeof(List<Guid>))]
+[JsonSerializable(typeof(DateTimeOffset))]
+[JsonSerializable(typeof(DateTimeOffset?))]
+public partial class ObmeniaJsonContext : JsonSerializerContext;
