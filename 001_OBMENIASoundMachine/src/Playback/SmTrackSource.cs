@@ -141,7 +141,7 @@ internal sealed class SmTrackSource
                     await WaitOrWakeAsync(NothingScheduledRetryDelay, linked.Token);
                     continue;
                 }
-                _onState(SoundMachineSessionState.Reconnecting, exception.Message);
+                _onState(SoundMachineSessionState.WaitingForNetwork, exception.Message);
             }
 
             // Also reached when the fetch returned no track without an error.

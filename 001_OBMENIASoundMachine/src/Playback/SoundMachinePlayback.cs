@@ -106,7 +106,7 @@ public sealed class SoundMachinePlayback : ISoundMachinePlayback, IDisposable
             _entries[player.Id] = entry;
         }
 
-        Raise(player.Id, SoundMachineSessionState.Starting, null);
+        Raise(player.Id, SoundMachineSessionState.Connecting, null);
         SoundMachineTrack track;
         try
         {

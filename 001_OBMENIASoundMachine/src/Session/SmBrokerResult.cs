@@ -31,8 +31,8 @@ public sealed record SmBrokerResult(
     public SoundMachineSessionState FailureState =>
         ErrorCode switch
         {
-            "SM_INVALID_USER" => SoundMachineSessionState.InvalidCredentials,
-            "LICENSE_INVALID" or "FEATURE_NOT_ENABLED" => SoundMachineSessionState.LicenseDisabled,
+            "SM_INVALID_USER" => SoundMachineSessionState.AuthFailed,
+            "LICENSE_INVALID" or "FEATURE_NOT_ENABLED" => SoundMachineSessionState.LicenseRequired,
             "SM_REFUSED" => SoundMachineSessionState.PlaybackRefused,
             _ => SoundMachineSessionState.BrokerFailed
         };

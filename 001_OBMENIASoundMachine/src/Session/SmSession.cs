@@ -96,7 +96,7 @@ public sealed class SmSession
             Invalidate(creds);
             // Block stores the reason, so every later call on the account fails in ThrowIfBlocked
             // until Unblock or Reset.
-            throw Block(SoundMachineSessionState.SignedInElsewhere, "This SoundMachine user is signed in on another computer. Another computer running OBMENIA needs its own SoundMachine account.");
+            throw Block(SoundMachineSessionState.AccountInUseElsewhere, "This SoundMachine user is signed in on another computer. Another computer running OBMENIA needs its own SoundMachine account.");
         }
 
         return ThrowIfTransient(result);
@@ -136,7 +136,7 @@ public sealed class SmSession
             // Refused without blocking the account, so a later start with takeStream can still
             // take the stream.
             if (!takeStream)
-                throw new SoundMachineException(SoundMachineSessionState.AudioAccessLimited, "Playback from SoundMachine has been stopped because playback was started from another device. SoundMachine limits the number of simultaneous audio streams you can access from its service.");
+                throw new SoundMachineException(SoundMachineSessionState.TakenOver, "Playback from SoundMachine has been stopped because playback was started from another device. SoundMachine limits the number of simultaneous audio streams you can access from its service.");
 
             var started = await CallAsync(HttpMethod.Get, "/accesstoken/streaming/1", null, cancellationToken);
             if (!started.IsOk)
@@ -197,7 +197,7 @@ public sealed class SmSession
                 // Second human logging in elsewhere: stop, say so, say nothing
                 // more until the user starts this player again.
                 credentials = null;
-                throw Block(SoundMachineSessionState.SignedInElsewhere, "This SoundMachine user is signed in on another computer. Another computer running OBMENIA needs its own SoundMachine account.");
+                throw Block(SoundMachineSessionState.AccountInUseElsewhere, "This SoundMachine user is signed in on another computer. Another computer running OBMENIA needs its own SoundMachine account.");
             }
 
             logger.LogInformation("SoundMachine token for account {AccountId} rejected; signing in again", AccountId);
@@ -219,7 +219,7 @@ public sealed class SmSession
         // A missing account is reported as invalid credentials but does not block, so the next
         // call tries to load it again.
         var account = await loadAccount(AccountId, cancellationToken)
-            ?? throw new SoundMachineException(SoundMachineSessionState.InvalidCredentials, "SoundMachine account not found — re-add it in Settings.");
+            ?? throw new SoundMachineException(SoundMachineSessionState.AuthFailed, "SoundMachine account not found — re-add it in Settings.");
 
         var session = await broker.CreateSessionAsync(account.Username, account.Password, cancellationToken);
         // A success without credentials counts as failure; its FailureState comes from whatever
@@ -230,7 +230,7 @@ public sealed class SmSession
             throw session.FailureState switch
             {
                 // The user stays blocked until they start over.
-                SoundMachineSessionState.InvalidCredentials => Block(session.FailureState, message),
+                SoundMachineSessionState.AuthFailed => Block(session.FailureState, message),
                 // Everything else is reported without blocking.
                 _ => new SoundMachineException(session.FailureState, message)
             };
@@ -269,7 +269,7 @@ public sealed class SmSession
         // with the API message or the HTTP status.
         if (result.IsTransient)
             throw new SoundMachineException(
-                SoundMachineSessionState.Unavailable,
+                SoundMachineSessionState.ServiceUnavailable,
                 result.ErrorMessage ?? $"SoundMachine unavailable (HTTP {result.Status})");
 
         return result;

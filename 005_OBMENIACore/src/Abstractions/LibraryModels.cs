@@ -15,7 +15,7 @@ public sealed record LibrarySearchFilter
     public int? DurationMaxSeconds { get; init; }
     public int? TrackNumberMin { get; init; }
     public int? TrackNumberMax { get; init; }
-    public LibrarySortColumn OrderBy { get; init; } = LibrarySortColumn.None;
+    public LibrarySortColumn OrderBy { get; init; } = LibrarySortColumn.Default;
     public bool OrderDescending { get; init; }
 }
 

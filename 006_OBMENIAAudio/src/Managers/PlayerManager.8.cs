@@ -260,9 +260,9 @@ public sealed partial class PlayerManager : IPlayerManager
     }
 
     private static bool IsSoundMachineWaitingState(SoundMachineSessionState? state) =>
-        state is SoundMachineSessionState.Starting
-            or SoundMachineSessionState.Buffering
-            or SoundMachineSessionState.Switching;
+        state is SoundMachineSessionState.Connecting
+            or SoundMachineSessionState.WaitingForNetwork
+            or SoundMachineSessionState.NothingScheduled;
 
     private static void WakeSoundMachineRetryLocked(PlayerState state)
     {
@@ -414,9 +414,9 @@ public sealed partial class PlayerManager : IPlayerManager
 
     private static StopReason StopReasonFor(SoundMachineSessionState state) => state switch
     {
-        SoundMachineSessionState.ConsentMissing or SoundMachineSessionState.ConsentRevoked =>
+        SoundMachineSessionState.LicenseRequired =>
             StopReason.SoundMachineConsent,
-        SoundMachineSessionState.Terminated => StopReason.SoundMachineStopped,
+        SoundMachineSessionState.TakenOver => StopReason.SoundMachineStopped,
         _ => StopReason.SoundMachineError,
     };
 
@@ -458,8 +458,8 @@ public sealed partial class PlayerManager : IPlayerManager
                 marked = TryEnterSoundMachineStandbyLocked(id);
         }
         PublishSoundMachineStandby(id, playerName, marked);
-        // A Switching failure is passed on as nothing scheduled.
-        _ = Task.Run(() => RetrySoundMachineStartAsync(id, op, nothingScheduled: failure == SoundMachineSessionState.Switching));
+        // A NothingScheduled failure is passed on as nothing scheduled.
+        _ = Task.Run(() => RetrySoundMachineStartAsync(id, op, nothingScheduled: failure == SoundMachineSessionState.NothingScheduled));
     }
 
     private void BeginSoundMachineLoadRetry(

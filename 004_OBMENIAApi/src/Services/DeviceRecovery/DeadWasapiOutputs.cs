@@ -18,7 +18,7 @@ internal static class DeadWasapiOutputs
     /// </summary>
     public static List<Device> Find(IEnumerable<Device> devices, Func<Guid, bool> isRunning) =>
         devices.Where(d =>
-            d.DeviceType == DeviceType.WASAPI &&
+            d.DeviceType == DeviceType.Wasapi &&
             d.Zones.Count > 0 &&
             !isRunning(d.Id)).ToList();
 }

@@ -25,7 +25,7 @@ internal static class DeviceOutputStatus
     /// </summary>
     public static string? For(Device device, bool isRunning, int? openError)
     {
-        if (device.DeviceType != DeviceType.WASAPI)
+        if (device.DeviceType != DeviceType.Wasapi)
         {
             return null;
         }

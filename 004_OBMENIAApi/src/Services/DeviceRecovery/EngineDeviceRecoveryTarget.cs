@@ -118,7 +118,7 @@ internal sealed class EngineDeviceRecoveryTarget : IDeviceRecoveryTarget
             () => PlayerManager.RunWithAsioInputsHeld(device.NativeId, active =>
                 Engine.ReopenAsioDriver(device.Id, outputs, active)), ct).ConfigureAwait(false);
 
-        if (result == AsioReopenResult.Failed)
+        if (result == AsioReopenResult.Failure)
         {
             return RecoverOutcome.Failed;
         }

@@ -1,11 +1,13 @@
 namespace OBMENIA.Core.Domain.Enums;
 
 /// <summary>
-/// Outcome of reopening an ASIO device; RateChanged means the sample rate moved.
+/// Outcome of reopening an ASIO device; NewRate means the sample rate moved, UnsafeRolledBack that the
+/// reopen was undone because it was not safe.
 /// </summary>
 public enum AsioReopenResult
 {
-    Ok,
-    RateChanged,
-    Failed
+    Reopened,
+    NewRate,
+    Failure,
+    UnsafeRolledBack
 }

@@ -1,13 +1,12 @@
 namespace OBMENIA.Core.Domain.Enums;
 
-// WASAPI is the documented short name for Windows Audio Session API,
-// so it deliberately does not follow the project's general PascalCase enum naming.
+// Device ids are built from these member names, so renaming one changes every device id.
 public enum DeviceType
 {
     /// <summary>
     /// Windows audio output backends a device can be opened through.
     /// </summary>
     DirectSound,
-    WASAPI,
-    ASIO
+    Wasapi,
+    Asio
 }

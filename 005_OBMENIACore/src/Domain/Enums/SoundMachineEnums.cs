@@ -46,4 +46,18 @@ public enum SoundMachineSessionState
     /// <summary>The server authenticated but sent no current audio — nothing scheduled on air right now.
     /// Retried like <see cref="WaitingForNetwork"/> rather than treated as a failure.</summary>
     NothingScheduled,
+    /// <summary>The service refused to play on this account (validateplay said no).</summary>
+    PlaybackRefused,
+    /// <summary>The licence server could not broker SoundMachine credentials.</summary>
+    BrokerFailed,
+}
+
+/// <summary>Rules over <see cref="SoundMachineSessionState"/>.</summary>
+public static class SoundMachineSessionStates
+{
+    /// <summary>True for states that end the session: nothing retries them without an operator action.</summary>
+    public static bool IsTerminal(SoundMachineSessionState state) => state is
+        SoundMachineSessionState.TakenOver or SoundMachineSessionState.AuthFailed or
+        SoundMachineSessionState.LicenseRequired or SoundMachineSessionState.Error or
+        SoundMachineSessionState.PlaybackRefused or SoundMachineSessionState.BrokerFailed;
 }

@@ -1,0 +1,6 @@
+namespace OBMENIA.Core.Domain.ValueObjects;
+
+/// <summary>
+/// A frequency in hertz.
+/// </summary>
+public readonly record struct Frequency(float Hertz);
