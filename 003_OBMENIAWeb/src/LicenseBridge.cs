@@ -72,9 +72,8 @@ public sealed class LicenseBridge
             {
                 LicenseStatus.Trial => "info",
                 LicenseStatus.TrialExpired => "error",
-                LicenseStatus.LicenseExpired => "error",
-                LicenseStatus.Invalid or LicenseStatus.NoLicense => "error",
-                LicenseStatus.Error => "error",
+                LicenseStatus.Expired => "error",
+                LicenseStatus.Blocked or LicenseStatus.Revoked or LicenseStatus.None => "error",
                 _ => "info",
             };
 

@@ -273,17 +273,10 @@ public static class OsBridge
         try
         {
             // Get current window state information
-            var state = new
-            {
-                X = window.Left,
-                Y = window.Top,
-                Width = window.Width,
-                Height = window.Height,
-                IsMaximized = window.Maximized
-            };
+            var state = new WindowStateData(window.Left, window.Top, window.Width, window.Height, window.Maximized);
 
-            // Serialize the state information
-            var stateJson = JsonSerializer.Serialize(state);
+            // Serialized through the same camelCase context setWindowState reads with
+            var stateJson = JsonSerializer.Serialize(state, OsBridgeJsonContext.Default.WindowStateData);
 
             // getWindowState has no dedicated field, so the state JSON travels in FilePath and the
             // frontend has to parse it a second time.
@@ -324,6 +317,7 @@ public static class OsBridge
             window.SetTop(stateData.Y);
             window.SetWidth(stateData.Width);
             window.SetHeight(stateData.Height);
+            window.SetMaximized(stateData.IsMaximized);
 
             return new OsResponse
             {

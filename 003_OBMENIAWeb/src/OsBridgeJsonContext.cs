@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using OBMENIA.Api.Models;
 
 namespace OBMENIA.Web;
 
