@@ -5,7 +5,7 @@ namespace OBMENIA.Licensing;
 
 public static class LicenseFeatures
 {
-    public static bool IsEnabled(LicenseManager licenseManager, LicenseFeature feature)
+    public static bool IsEnabled(this LicenseManager licenseManager, LicenseFeature feature)
     {
         var license = licenseManager.CurrentStatus?.License;
         if (license is null) return false;
@@ -22,5 +22,5 @@ public static class LicenseFeatures
     /// the player.
     /// </summary>
     public static bool IsOperational(LicenseStatus? status)
-        => status is LicenseStatus.Trial or LicenseStatus.Valid or LicenseStatus.Grace or LicenseStatus.SupportExpired;
+        => status is LicenseStatus.Trial or LicenseStatus.Valid or LicenseStatus.GracePeriod or LicenseStatus.SupportExpired;
 }

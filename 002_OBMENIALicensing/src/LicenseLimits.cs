@@ -10,7 +10,7 @@ public static class LicenseLimits
     /// </summary>
     public const int Unlimited = 0;
 
-    public static int MaxZones(LicenseManager licenseManager)
+    public static int MaxZones(this LicenseManager licenseManager)
         => licenseManager.CurrentStatus?.License?.MaxZones ?? 0;
 
     public static bool CanCreateZone(LicenseManager licenseManager, int currentZoneCount)
@@ -39,7 +39,7 @@ public static class LicenseLimits
     }
 
     // How many AirPlay inputs may run at once.
-    public static int MaxAirPlayPlayers(LicenseManager licenseManager)
+    public static int MaxAirPlayPlayers(this LicenseManager licenseManager)
         => licenseManager.CurrentStatus?.License?.MaxAirPlayPlayers ?? Unlimited;
 
     /// <summary>

@@ -13,4 +13,7 @@ public class UninstallInfo
     public string? AppName { get; set; }
     public string? AppPublisher { get; set; }
     public string? AppVersion { get; set; }
+    public string? SoftwareName { get; set; }
+    public string? ComputerId { get; set; }
+    public string? ComputerName { get; set; }
 }
