@@ -27,6 +27,7 @@ using OBMENIA.SoundMachine.Playback;
 using OBMENIA.SoundMachine.Session;
 using OBMENIA.Api.Services;
 using OBMENIA.Api.Auth;
+using Scalar.AspNetCore;
 
 // UTF-8 console output so the structured request logs can carry non-ASCII jingle/track titles.
 // Set before WebApplication.CreateBuilder so the console logger binds UTF-8 too.
@@ -85,7 +86,7 @@ try
         logsDir,
         fileLogLevel,
         appSettings.MaxLogFileSizeMb,
-        retainedFileCountLimit: 10));
+        maxRetainedFiles: 10));
 
     // Lower the global minimum so the provider receives debug entries when the
     // configured level is more verbose than the host default.
@@ -804,7 +805,7 @@ public partial class Program
 
             // Stream-zone host: register the license predicate before StartAsync.
             var streamZoneHost = services.GetRequiredService<IStreamZoneHost>();
-            streamZoneHost.SetLicenseCheck(() => LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.StreamZone));
+            streamZoneHost.SetLicenseCheck(() => LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Streaming));
             // Must run AFTER audioEngine.InitializeAsync()
             await streamZoneHost.StartAsync();
             logger.LogInformation("Stream zone host started");

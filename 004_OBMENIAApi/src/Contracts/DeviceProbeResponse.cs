@@ -1,6 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using OBMENIA.AirPlay.Models;
-using OBMENIA.Audio.Models;
 
 namespace OBMENIA.Api.Contracts;
 

@@ -1,4 +1,3 @@
-using OBMENIA.Core.Models;
 
 namespace OBMENIA.Api.Contracts;
 

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Http.HttpResults;
 using OBMENIA.Api.Auth;
 using OBMENIA.Api.Contracts;
-using OBMENIA.Api.Extensions;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Licensing;
 using OBMENIA.Licensing.Services;
@@ -37,7 +36,7 @@ public static class AudioProcessesEndpoints
 
         // A missing licence gets the same 403 as a non-admin, so callers cannot tell the two apart
         // from the status.
-        if (!licenseManager.IsEnabled(LicenseFeature.ProcessLoopbackCapture))
+        if (!licenseManager.IsEnabled(LicenseFeature.ProcessLoopback))
             return TypedResults.StatusCode(StatusCodes.Status403Forbidden);
 
         // Runs after the auth and licence checks, so 501 is only ever seen by licensed admins.

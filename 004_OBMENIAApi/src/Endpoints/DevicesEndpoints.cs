@@ -1,11 +1,11 @@
 using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.AspNetCore.Mvc;
 using OBMENIA.Api.Auth;
 using OBMENIA.Api.Contracts;
 using OBMENIA.Api.Services;
 using OBMENIA.Api.Services.DeviceRecovery;
 using OBMENIA.Audio.Managers;
 using OBMENIA.Core.Abstractions;
-using OBMENIA.Core.Abstractions.Repositories;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
 

@@ -1,6 +1,3 @@
-using OBMENIA.Core.Models;
-using OBMENIA.Core.SoundMachine;
-using OBMENIA.Core.SoundMachine.Automation;
 
 namespace OBMENIA.Api.Endpoints
 

@@ -140,7 +140,7 @@ public static class LicenseEndpoints
             RefreshStreamZones(streamingWasEnabled, licenseManager, streamZoneHost, logger);
             // Trial success is TrialActive, not Valid as in the activate and offline-load
             // endpoints.
-            if (result.Status == LicenseStatus.TrialActive)
+            if (result.Status == LicenseStatus.Trial)
             {
                 return Results.Ok(new LicenseActivateResponse
             {
@@ -307,7 +307,7 @@ public static class LicenseEndpoints
                 StreamingEnabled = licenseManager.IsEnabled(LicenseFeature.Streaming),
                 TtsCloudEnabled = licenseManager.IsEnabled(LicenseFeature.TtsCloud),
                 MaxZones = licenseManager.MaxZones(),
-                AirPlayEnabled = licenseManager.IsEnabled(LicenseFeature.AirPlayReceiver),
+                AirPlayEnabled = licenseManager.IsEnabled(LicenseFeature.AirPlay),
                 SoundMachineEnabled = licenseManager.IsEnabled(LicenseFeature.SoundMachine),
                 UkraineAlarmEnabled = licenseManager.IsEnabled(LicenseFeature.UkraineAlarm),
                 MaxAirPlayPlayers = licenseManager.MaxAirPlayPlayers()
@@ -325,7 +325,7 @@ public static class LicenseEndpoints
             StreamingEnabled = licenseManager.IsEnabled(LicenseFeature.Streaming),
             TtsCloudEnabled = licenseManager.IsEnabled(LicenseFeature.TtsCloud),
             MaxZones = licenseManager.MaxZones(),
-            AirPlayEnabled = licenseManager.IsEnabled(LicenseFeature.AirPlayReceiver),
+            AirPlayEnabled = licenseManager.IsEnabled(LicenseFeature.AirPlay),
             SoundMachineEnabled = licenseManager.IsEnabled(LicenseFeature.SoundMachine),
             UkraineAlarmEnabled = licenseManager.IsEnabled(LicenseFeature.UkraineAlarm),
             MaxAirPlayPlayers = licenseManager.MaxAirPlayPlayers()

@@ -98,7 +98,7 @@ public static class McpEndpoints
 
         return new McpStatusResponse
         {
-            Licensed = LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Ai),
+            Licensed = LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Mcp),
             Url = BuildMcpUrl(httpContext),
             ActiveSessions = sessionTracker.ActiveSessions.Count,
             AuthEnabled = appSettings.AuthEnabled,

@@ -28,7 +28,7 @@ public static partial class PlayersEndpoints
             return Task.FromResult<Results<Ok<PlayerResponse[]>, UnauthorizedHttpResult>>(TypedResults.Unauthorized());
 
         // No filtering by ownership: every authenticated caller sees every player.
-        var response = playerManager.Players.Select(MapToResponse).ToArray();
+        var response = playerManager.GetAllAsync().Result.Select(MapToResponse).ToArray();
         return Task.FromResult<Results<Ok<PlayerResponse[]>, UnauthorizedHttpResult>>(TypedResults.Ok(response));
     }
 
@@ -86,7 +86,7 @@ public static partial class PlayersEndpoints
             // build, Windows loopback exclusion). Reject at create time rather than letting the
             // player attempt a doomed attach.
             if (settings.Api.IsHeadlessDaemon || !capture.IsSupported
-                || !LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.ProcessCapture))
+                || !LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.ProcessLoopback))
                 return TypedResults.StatusCode(StatusCodes.Status403Forbidden);
 
             if (string.IsNullOrWhiteSpace(request.ProcessTarget))
@@ -110,7 +110,7 @@ public static partial class PlayersEndpoints
         {
             // The Pro check runs before field validation, so an unlicensed caller gets 403 even
             // with an incomplete request.
-            if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Pro))
+            if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.SoundMachine))
                 return TypedResults.StatusCode(StatusCodes.Status403Forbidden);
 
             // Only the account and source kind are required; the other SoundMachine fields may be
@@ -190,7 +190,7 @@ public static partial class PlayersEndpoints
 
         // Loopback players (W3R) are the same Windows process-loopback rung as a Process tap;
         // gate the re-point to that license like a Process player (never for Input players).
-        if (player.Type == SourceType.Loopback && !LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.ProcessCapture))
+        if (player.Type == SourceType.Loopback && !LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.ProcessLoopback))
             return TypedResults.StatusCode(StatusCodes.Status403Forbidden);
 
         var isLoopbackType = player.Type == SourceType.Loopback;
@@ -270,7 +270,7 @@ public static partial class PlayersEndpoints
         State = player.State.ToString(),
         LastStopReason = player.LastStopReason == StopReason.None ? null : player.LastStopReason.ToString(),
         Volume = player.Volume.Value,
-        VolumeDb = ToWireDecibels(player.Volume.Value),
+        VolumeDb = ZonesEndpoints.ToWireDecibels(player.Volume.Value),
         IsMuted = player.IsMuted,
         CrossfadeDuration = player.CrossfadeDuration,
         CurrentTrack = player.CurrentTrack,
@@ -378,7 +378,7 @@ public static partial class PlayersEndpoints
             return TypedResults.NotFound();
 
         // Loopback playback needs the ProcessCapture licence; Input players are not gated here.
-        if (player.Type == SourceType.Loopback && !LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.ProcessCapture))
+        if (player.Type == SourceType.Loopback && !LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.ProcessLoopback))
             return TypedResults.StatusCode(StatusCodes.Status403Forbidden);
 
         try

@@ -8,7 +8,6 @@ using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
 using OBMENIA.Core.Domain.ValueObjects;
 using OBMENIA.Core.Events;
-using OBMENIA.Core.Events.Payloads;
 using OBMENIA.Licensing;
 
 namespace OBMENIA.Api.Endpoints;

@@ -54,7 +54,7 @@ public static partial class PlayersEndpoints
                 State = p.State.ToString(),
                 LastStopReason = p.LastStopReason == StopReason.None ? null : p.LastStopReason.ToString(),
                 Volume = p.Volume.Value,
-                VolumeDb = ToWireDecibels(p.Volume.Value),
+                VolumeDb = ZonesEndpoints.ToWireDecibels(p.Volume.Value),
                 IsMuted = p.IsMuted,
                 CrossfadeDuration = p.CrossfadeDuration,
                 CurrentTrack = p.CurrentTrack,

@@ -22,7 +22,7 @@ public static partial class PlayersEndpoints
 
         // GET and the POST below share the same empty pattern. Only the HTTP method tells them
         // apart.
-        group.MapGet("", GetAllPlayers)
+        group.MapGet("", ListPlayersAsync)
             .WithName("GetAllPlayers")
             .WithSummary("Get all players")
             .Produces<PlayerResponse[]>();

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Http.HttpResults;
 using OBMENIA.Api.Auth;
 using OBMENIA.Api.Contracts;
-using OBMENIA.Api.Extensions;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 

@@ -169,7 +169,7 @@ public static class SchedulerEndpoints
         {
             // The license is checked before the config is parsed. An unlicensed caller gets 403
             // even when the config would also fail with 400.
-            if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.ScheduledAirAlert))
+            if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.UkraineAlarm))
                 return TypedResults.StatusCode(StatusCodes.Status403Forbidden);
 
             if (!AirAlertTriggerConfig.TryParse(triggerConfig, out var aaConfig, out var aaError))
@@ -238,7 +238,7 @@ public static class SchedulerEndpoints
         // The license is needed only to switch a task to AirAlert. A task that is already AirAlert
         // can still be edited after the feature is no longer licensed.
         if (triggerType == TriggerType.AirAlert && task.TriggerType != TriggerType.AirAlert &&
-            !LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.ScheduledAirAlert))
+            !LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.UkraineAlarm))
             return TypedResults.StatusCode(StatusCodes.Status403Forbidden);
 
         string? triggerConfig = request.TriggerConfig;

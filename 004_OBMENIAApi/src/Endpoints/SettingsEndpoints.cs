@@ -567,6 +567,6 @@ public static class SettingsEndpoints
 
     private static string[] GetLanIpv4Addresses()
     {
-        return Core.Utils.LocalNetworkAddresses.GetLanIpv4Addresses();
+        return LocalNetworkAddresses.GetLanIpv4Addresses();
     }
 }

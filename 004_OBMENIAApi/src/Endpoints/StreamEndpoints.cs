@@ -7,7 +7,6 @@ using OBMENIA.Api.Serialization;
 using OBMENIA.Audio.Services;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Events;
-using OBMENIA.Core.Interfaces;
 
 namespace OBMENIA.Api.Endpoints;
 

@@ -532,7 +532,7 @@ public static class ZonesEndpoints
         {
             // For stream zones the license is checked before the settings are validated. An
             // unlicensed request gets 403 even when streamSettings is missing.
-            if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Stream)) return TypedResults.StatusCode(403);
+            if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Streaming)) return TypedResults.StatusCode(403);
             if (request.StreamSettings is null)
                 return TypedResults.BadRequest(new ProblemDetails { Title = "Stream settings required", Detail = "streamSettings is required when kind is \"stream\".", Status = 400 });
 
@@ -810,7 +810,7 @@ public static class ZonesEndpoints
         if (authContext.RequireAdmin()) return TypedResults.StatusCode(403);
         // The license check runs after the admin check and before any lookup. An unlicensed
         // install therefore gets 403 even for an unknown id.
-        if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Stream)) return TypedResults.StatusCode(403);
+        if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Streaming)) return TypedResults.StatusCode(403);
 
         try
         {
@@ -1007,7 +1007,7 @@ public static class ZonesEndpoints
     /// <summary>
     /// Converts a fader position to the API's VolumeDb value (-40 to 0 dB); silence maps to -40 dB.
     /// </summary>
-    private static double ToWireDecibels(float sliderValue)
+    internal static double ToWireDecibels(float sliderValue)
     {
         float db = VolumeHelper.SliderToFaderDecibels(sliderValue);
         // A silent fader converts to negative infinity, which JSON cannot represent. It is

@@ -283,8 +283,8 @@ public sealed class UserManager : IUserManager
 			var user = new User(
 				Guid.NewGuid(),
 				name,
-				PasswordHash: string.Empty,
-				Role: UserRole.Admin)
+				passwordHash: string.Empty,
+				role: UserRole.Admin)
 			{
 				IsAiAccount = true,
 				ApiKey = GenerateApiKey()

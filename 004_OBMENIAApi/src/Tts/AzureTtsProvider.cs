@@ -51,7 +51,7 @@ internal sealed class AzureTtsProvider : ITtsProvider
     public string AudioFileExtension => ".wav";
     public (float Min, float Max) SupportedRateRange => (0.5f, 2.0f);
 
-    public bool IsAvailable => _licenseManager.IsEnabled(LicenseFeature.VoiceOver);
+    public bool IsAvailable => _licenseManager.IsEnabled(LicenseFeature.TtsCloud);
 
     public async Task<IReadOnlyList<TtsVoice>> GetVoicesAsync(CancellationToken cancellationToken)
     {

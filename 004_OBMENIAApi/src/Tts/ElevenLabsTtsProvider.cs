@@ -61,7 +61,7 @@ internal sealed class ElevenLabsTtsProvider : ITtsProvider {
     public (float Min, float Max) SupportedRateRange => (0.7f, 1.2f);
 
     public bool IsAvailable =>
-        _licenseManager.IsEnabled(LicenseFeature.CloudTtsEnabled);
+        _licenseManager.IsEnabled(LicenseFeature.TtsCloud);
 
     public async Task<IReadOnlyList<TtsVoice>> GetVoicesAsync(CancellationToken cancellationToken) {
         var cfg = await _keyStore.LoadElevenLabsAsync();

@@ -32,7 +32,7 @@ public sealed class LibraryTools
         var ftsQuery = ComposeFtsQuery(query, artist, album, genre);
 
         var filter = new LibrarySearchFilter { Query = ftsQuery };
-        var files = await mediaLibrary.SearchFilesAsync(filter, page: 0, pageSize: limit);
+        var files = await mediaLibrary.SearchFilesAsync(filter, offset: 0, limit: limit);
 
         // Stats are fetched only when nothing matched, so the reply can tell an empty library from
         // a query with no hits.

@@ -6,6 +6,7 @@ using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
 using OBMENIA.Licensing;
 using OBMENIA.Licensing.Services;
+using LicenseManager = OBMENIA.Licensing.Services.LicenseManager;
 
 namespace OBMENIA.Api.Mcp.Tools;
 

@@ -5,6 +5,7 @@ using OBMENIA.Api.Services;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Licensing.Services;
+using LicenseManager = OBMENIA.Licensing.Services.LicenseManager;
 using OBMENIA.SoundMachine.Accounts;
 using OBMENIA.SoundMachine.Catalog;
 using ModelContextProtocol.Server;
@@ -25,7 +26,7 @@ public sealed class SoundMachineTools
     /// </summary>
     [McpServerTool(Name = "list_soundmachine_accounts", Title = "List SoundMachine Accounts",
         Destructive = false, ReadOnly = true, Idempotent = true)]
-    [Authorize(Policy = Policies.McpAdmin)]
+    [Authorize(Policy = McpAuthorizationPolicies.Admin)]
     [Description("Lists the SoundMachine accounts configured in OBMENIA with their id, how many players " +
         "use each (an account allows up to 10) and those players' names. Use an account's id, display " +
         "name or username with create_soundmachine_player or find_soundmachine_sources.")]
@@ -45,7 +46,7 @@ public sealed class SoundMachineTools
 
     [McpServerTool(Name = "find_soundmachine_sources", Title = "Find SoundMachine Sources",
         Destructive = false, ReadOnly = true, Idempotent = true)]
-    [Authorize(Policy = Policies.McpOperator)]
+    [Authorize(Policy = McpAuthorizationPolicies.Operator)]
     [Description("Finds SoundMachine stations, mixes or weekly schedules that a SoundMachine player " +
         "can play, with their ids for set_soundmachine_source. Pass playerId to browse that player's " +
         "account; administrators may pass account instead. Stations: without a query lists the account's " +
@@ -73,7 +74,7 @@ public sealed class SoundMachineTools
     /// </summary>
     [McpServerTool(Name = "set_soundmachine_source", Title = "Set SoundMachine Source",
         Destructive = false, ReadOnly = false)]
-    [Authorize(Policy = Policies.McpOperator)]
+    [Authorize(Policy = McpAuthorizationPolicies.Operator)]
     [Description("Changes what a SoundMachine player plays: a station, mix or weekly schedule from " +
         "find_soundmachine_sources. If the player is playing, the new source starts now (this does not count as a skip).")]
     public static async Task<string> SetSoundMachineSource(RequestContext<ModelContextProtocol.Protocol.CallToolRequestParams> request, IServiceProvider services, LicenseManager licenseManager, IWorkspaceManager workspaceManager,
@@ -94,7 +95,7 @@ public sealed class SoundMachineTools
     /// </summary>
     [McpServerTool(Name = "soundmachine_like", Title = "Like SoundMachine Song", Destructive = false,
         ReadOnly = false, Idempotent = false)]
-    [Authorize(Policy = Policies.McpOperator)]
+    [Authorize(Policy = McpAuthorizationPolicies.Operator)]
     [Description("Likes the song a SoundMachine player is playing, or removes the like if it is already " +
         "liked (a toggle). Not available while a message is playing.")]
     public static async Task<string> SoundMachineLike(RequestContext<ModelContextProtocol.Protocol.CallToolRequestParams> request, IServiceProvider services, LicenseManager licenseManager, IWorkspaceManager workspaceManager,
@@ -112,7 +113,7 @@ public sealed class SoundMachineTools
     /// </summary>
     [McpServerTool(Name = "soundmachine_dislike", Title = "Dislike SoundMachine Song", Destructive = true,
         ReadOnly = false, Idempotent = false)]
-    [Authorize(Policy = Policies.McpOperator)]
+    [Authorize(Policy = McpAuthorizationPolicies.Operator)]
     [Description("Dislikes the song a SoundMachine player is playing: SoundMachine will not play it " +
         "again on this account, and it is skipped if the skip limit (6 per hour) allows; otherwise it " +
         "finishes playing. Not available while a message is playing.")]
@@ -131,7 +132,7 @@ public sealed class SoundMachineTools
     /// </summary>
     [McpServerTool(Name = "create_soundmachine_player", Title = "Create SoundMachine Player",
         Destructive = false, ReadOnly = false)]
-    [Authorize(Policy = Policies.McpAdmin)]
+    [Authorize(Policy = McpAuthorizationPolicies.Admin)]
     [Description("Creates a SoundMachine player on an account (up to 10 players per account) playing a " +
         "station, mix or weekly schedule from find_soundmachine_sources. Route it to zones with " +
         "manage_routing, then start it with control_playback play.")]

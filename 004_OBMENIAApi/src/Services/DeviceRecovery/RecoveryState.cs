@@ -21,22 +21,4 @@ namespace OBMENIA.Api.Services.DeviceRecovery
         /// </summary>
         GaveUp
     }
-
-    /// <summary>
-    /// Действие, которое оркестратор выполняет ВНЕ машины.
-    /// <c>None</c> — изменилось только состояние.
-    /// </summary>
-    internal enum RecoveryActionKind
-    {
-        /// <summary>
-        /// Default value; an action with kind None asks the orchestrator to do nothing.
-        /// </summary>
-        None,
-        CancelPending,
-        CheckEndpoint,
-        Recover,
-        GiveUp,
-        Succeeded,
-        RateChanged
-    }
 }
