@@ -119,7 +119,7 @@ public static partial class PlayersEndpoints
                 return TypedResults.BadRequest("SoundMachineAccountId and SoundMachineSourceKind are required for SoundMachine players");
 
             // Validate the account exists.
-            var smAccount = (await smAccounts.GetAccountsAsync()).FirstOrDefault(a => a.Id == request.SoundMachineAccountId);
+            var smAccount = (await smAccounts.ListAsync()).FirstOrDefault(a => a.Id == request.SoundMachineAccountId);
             if (smAccount is null)
                 return TypedResults.BadRequest("SoundMachine account not found");
         }
