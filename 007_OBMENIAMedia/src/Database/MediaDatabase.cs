@@ -504,8 +504,8 @@ public sealed class MediaDatabase : IDisposable
             LibrarySortColumn.Year     => $"year {dir}, artist, album, track_number, id",
             LibrarySortColumn.Duration => $"duration_seconds {dir}, id",
             LibrarySortColumn.Codec    => $"codec COLLATE NOCASE {dir}, id",
-            LibrarySortColumn.Track    => $"track_number {dir}, id",
-            LibrarySortColumn.Path     => $"path COLLATE NOCASE {dir}, id",
+            LibrarySortColumn.TrackNumber => $"track_number {dir}, id",
+            LibrarySortColumn.Folder   => $"path COLLATE NOCASE {dir}, id",
             _                          => "artist, album, track_number, title, id",
         };
     }

@@ -168,7 +168,7 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
             }
 
             // Resolved before the list changes, since CurrentIndex means a shuffle slot in
-            // RandomAll mode and a track position otherwise, and either meaning can shift once
+            // Shuffle mode and a track position otherwise, and either meaning can shift once
             // tracks are added.
             var currentTrack = ResolveCurrentTrack(playlist);
 
@@ -176,10 +176,10 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
             playlist.Tracks.AddRange(trackList);
 
             // Patch shuffle order or current index if needed
-            if (playlist.Mode == PlaybackMode.RandomAll)
+            if (playlist.Mode == PlaybackMode.Shuffle)
             {
                 // Every track, old and new, gets a fresh random shuffle position, so the whole
-                // play order changes whenever tracks are added in RandomAll mode.
+                // play order changes whenever tracks are added in Shuffle mode.
                 var rng = new Random();
                 playlist.ShuffleOrder = Enumerable.Range(0, playlist.Tracks.Count)
                     .OrderBy(_ => rng.Next())
@@ -231,7 +231,7 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
             if (removedCount > 0)
             {
                 // Patch shuffle and index cleanly
-                if (playlist.Mode == PlaybackMode.RandomAll)
+                if (playlist.Mode == PlaybackMode.Shuffle)
                 {
                     var rng = new Random();
                     playlist.ShuffleOrder = Enumerable.Range(0, playlist.Tracks.Count)
@@ -253,7 +253,7 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
                 else
                 {
                     playlist.ShuffleOrder = null;
-                    // Outside RandomAll the index is a plain track position, so a surviving
+                    // Outside Shuffle the index is a plain track position, so a surviving
                     // current track is found by reference after RemoveAll has shifted the later
                     // entries down.
                     if (currentTrack != null && !idsToRemove.Contains(currentTrack.Id))
@@ -312,7 +312,7 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
             }
 
             // The current track is remembered by Id rather than by reference, and it is read as a
-            // plain track position even in RandomAll mode, where ShuffleOrder is not rebuilt here.
+            // plain track position even in Shuffle mode, where ShuffleOrder is not rebuilt here.
             Guid? currentTrackId = null;
             if (playlist.CurrentIndex >= 0 && playlist.CurrentIndex < playlist.Tracks.Count)
             {
@@ -352,11 +352,11 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
             }
 
             // The track position is taken while the old mode still decides how CurrentIndex is
-            // read: a shuffle slot in RandomAll, a track position otherwise.
+            // read: a shuffle slot in Shuffle, a track position otherwise.
             var currentActualIndex = -1;
             if (playlist.CurrentIndex >= 0)
             {
-                if (playlist.Mode == PlaybackMode.RandomAll && playlist.ShuffleOrder != null && playlist.CurrentIndex < playlist.ShuffleOrder.Count)
+                if (playlist.Mode == PlaybackMode.Shuffle && playlist.ShuffleOrder != null && playlist.CurrentIndex < playlist.ShuffleOrder.Count)
                 {
                     currentActualIndex = playlist.ShuffleOrder[playlist.CurrentIndex];
                 }
@@ -366,11 +366,11 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
                 }
             }
 
-            // Leaving RandomAll does not clear ShuffleOrder, but ResolveCurrentTrack only reads it
-            // in RandomAll mode.
+            // Leaving Shuffle does not clear ShuffleOrder, but ResolveCurrentTrack only reads it
+            // in Shuffle mode.
             playlist.Mode = mode;
             
-            if (mode == PlaybackMode.RandomAll && playlist.Tracks.Count > 0)
+            if (mode == PlaybackMode.Shuffle && playlist.Tracks.Count > 0)
             {
                 var rng = new Random();
                 playlist.ShuffleOrder = Enumerable.Range(0, playlist.Tracks.Count)
@@ -388,7 +388,7 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
                     }
                 }
             }
-            else if (mode != PlaybackMode.RandomAll && currentActualIndex != -1)
+            else if (mode != PlaybackMode.Shuffle && currentActualIndex != -1)
             {
                 playlist.CurrentIndex = currentActualIndex;
             }
@@ -610,7 +610,7 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
     }
 
     /// <summary>
-    /// Returns null when the index is negative or out of range; a RandomAll playlist with no
+    /// Returns null when the index is negative or out of range; a Shuffle playlist with no
     /// ShuffleOrder is read by plain position.
     /// </summary>
     private static Track? ResolveCurrentTrack(Playlist playlist)
@@ -620,7 +620,7 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
             return null;
         }
 
-        if (playlist.Mode == PlaybackMode.RandomAll && playlist.ShuffleOrder != null)
+        if (playlist.Mode == PlaybackMode.Shuffle && playlist.ShuffleOrder != null)
         {
             if (playlist.CurrentIndex < playlist.ShuffleOrder.Count)
             {

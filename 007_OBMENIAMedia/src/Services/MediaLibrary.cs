@@ -140,14 +140,14 @@ public sealed class MediaLibrary : IMediaLibrary
         CancellationToken ct)
     {
         // Exact matches are checked before covering parents, so re-adding a registered folder
-        // reports AlreadyRegistered even when a recursive parent also exists.
+        // reports AlreadyExists even when a recursive parent also exists.
         var folders = await _db.GetAllFoldersAsync(ct);
 
         var exact = folders.FirstOrDefault(f => LibraryPaths.AreSame(f.Path, normalizedPath));
         if (exact is not null)
         {
             _logger.LogInformation("Library folder {Path} is already registered", normalizedPath);
-            return new AddFolderResult(exact, AddFolderOutcome.AlreadyRegistered);
+            return new AddFolderResult(exact, AddFolderOutcome.AlreadyExists);
         }
 
         // Only recursive folders cover nested paths; a non-recursive parent does not see files in
