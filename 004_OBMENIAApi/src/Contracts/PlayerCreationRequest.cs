@@ -45,12 +45,6 @@ public sealed record CreatePlayerRequest
     /// <summary>Gets or initializes the optional Sound Machine source name.</summary>
     public string? SoundMachineSourceName { get; init; }
 
-    /// <summary>Gets or initializes the optional Sound Machine station URL.</summary>
-    public string? SoundMachineStationUrl { get; init; }
-
-    /// <summary>Gets or initializes the optional Sound Machine station title.</summary>
-    public string? SoundMachineStationTitle { get; init; }
-
     /// <summary>Gets or initializes the process target (exe name, PID or window title).</summary>
     public string? ProcessTarget { get; init; }
 

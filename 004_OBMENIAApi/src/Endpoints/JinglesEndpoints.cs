@@ -214,7 +214,7 @@ public static class JinglesEndpoints
             jingle.DuckLevel = duckLevel;
 
         if (request.FadeDurationMs is { } fadeDurationMs)
-            jingle.FadeDurationMs = fadeDurationMs;
+            jingle.FadeDurationMs = (int)fadeDurationMs;
 
         // A null TargetIds leaves the saved targets unchanged, while an empty array clears them.
         // TargetType is only read when TargetIds is present.

@@ -148,7 +148,7 @@ public static class LibraryEndpoints
     /// ignores case, so "Title" and "title" parse alike.
     /// </summary>
     private static LibrarySortColumn ParseSortColumn(string? value) =>
-        Enum.TryParse<LibrarySortColumn>(value, ignoreCase: true, out var col) ? col : LibrarySortColumn.None;
+        Enum.TryParse<LibrarySortColumn>(value, ignoreCase: true, out var col) ? col : LibrarySortColumn.Default;
 
     private static async Task<Results<Ok<MediaFileResponse>, NotFound, UnauthorizedHttpResult>> GetFileById(
         Guid id,
@@ -216,7 +216,7 @@ public static class LibraryEndpoints
             AddFolderOutcome.Added => TypedResults.Created($"/api/library/folders/{result.Folder.Id}", MapFolderResponse(result.Folder)),
             _ => TypedResults.Conflict(new LibraryFolderConflictResponse
             {
-                Reason = result.Outcome == AddFolderOutcome.Exists ? "exists" : "covered",
+                Reason = result.Outcome == AddFolderOutcome.AlreadyExists ? "exists" : "covered",
                 Folder = MapFolderResponse(result.Folder)
             })
         };

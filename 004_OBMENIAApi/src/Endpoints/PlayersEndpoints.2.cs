@@ -40,7 +40,7 @@ public static partial class PlayersEndpoints
         IAudioEngine audioEngine,
         LicenseManager licenseManager,
         AppSettings settings,
-        OBMENIA.SoundMachine.Accounts.ISmAccountStore smAccounts)
+        [Microsoft.AspNetCore.Mvc.FromServices] OBMENIA.SoundMachine.Accounts.ISmAccountStore? smAccounts)
     {
         // Auth-only here; Pro/feature gates applied below for SoundMachine creates.
         if (!authContext.IsAuthenticated)
@@ -49,10 +49,15 @@ public static partial class PlayersEndpoints
         if (string.IsNullOrWhiteSpace(request.Name))
             return TypedResults.BadRequest("Player name cannot be empty");
 
-        if (request.Type == SourceType.Input || request.Type == SourceType.Loopback)
+        // Wire type is a string — reject anything the enum can't name.
+        SourceType type = default;
+        if (!string.IsNullOrWhiteSpace(request.Type) && !Enum.TryParse(request.Type, ignoreCase: true, out type))
+            return TypedResults.BadRequest($"Unknown player type: {request.Type}");
+
+        if (type == SourceType.Input || type == SourceType.Loopback)
         {
             // The stereo flag is not passed for Loopback, so only Input selections carry it.
-            var effectiveInput = request.Type == SourceType.Loopback
+            var effectiveInput = type == SourceType.Loopback
                 ? EffectiveInputSelection.ForLoopback(request.InputDeviceId, request.ChannelIndex)
                 : EffectiveInputSelection.ForInput(request.InputDeviceId, request.ChannelIndex, request.IsStereoInput);
 
@@ -67,10 +72,10 @@ public static partial class PlayersEndpoints
 
             // The device kind must match the player type both ways: Loopback needs a loopback
             // device and Input must not use one.
-            if (request.Type == SourceType.Loopback && !inputDevice.IsLoopback)
+            if (type == SourceType.Loopback && !inputDevice.IsLoopback)
                 return TypedResults.BadRequest("A Loopback player requires a loopback (system-audio) device. Use an Input player for microphones/line-ins.");
 
-            if (request.Type == SourceType.Input && inputDevice.IsLoopback)
+            if (type == SourceType.Input && inputDevice.IsLoopback)
                 return TypedResults.BadRequest("An Input player cannot use a loopback (system-audio) device. Use a Loopback player instead.");
 
             var validationError = CaptureChannelValidator.Validate(inputDevice, effectiveInput.ChannelIndex, effectiveInput.IsStereoInput);
@@ -80,12 +85,12 @@ public static partial class PlayersEndpoints
 
         // Unsupported hosts and a missing licence get 403 rather than 400, because the request
         // itself is well formed.
-        if (request.Type == SourceType.Process)
+        if (type == SourceType.ProcessLoopback)
         {
             // Headless/LAN servers can't capture per-app audio (no interactive session, unsigned
             // build, Windows loopback exclusion). Reject at create time rather than letting the
             // player attempt a doomed attach.
-            if (settings.Api.IsHeadlessDaemon || !capture.IsSupported
+            if (!capture.IsSupported
                 || !LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.ProcessLoopback))
                 return TypedResults.StatusCode(StatusCodes.Status403Forbidden);
 
@@ -103,10 +108,10 @@ public static partial class PlayersEndpoints
 
         // AirPlay is gated only on its licence feature; no other AirPlay fields are checked at
         // create time.
-        if (request.Type == SourceType.AirPlay && !LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.AirPlay))
+        if (type == SourceType.AirPlay && !LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.AirPlay))
             return TypedResults.StatusCode(StatusCodes.Status403Forbidden);
 
-        if (request.Type == SourceType.SoundMachine)
+        if (type == SourceType.SoundMachine)
         {
             // The Pro check runs before field validation, so an unlicensed caller gets 403 even
             // with an incomplete request.
@@ -126,26 +131,23 @@ public static partial class PlayersEndpoints
 
         // Channel settings are kept only for Input/Loopback; every other type is stored with no
         // channel and mono.
-        var settingsCh = (request.Type == SourceType.Input || request.Type == SourceType.Loopback)
-            ? CaptureChannelSettings.Normalize(request.Type, request.ChannelIndex, request.IsStereoInput)
+        var settingsCh = (type == SourceType.Input || type == SourceType.Loopback)
+            ? CaptureChannelSettings.Normalize(type, request.ChannelIndex, request.IsStereoInput)
             : new CaptureChannelSettings(null, false);
-        var player = await playerManager.CreateAsync(new PlayerSettings
+        var player = await playerManager.CreateAsync(new Player(Guid.NewGuid(), request.Name)
         {
-            Name = request.Name,
-            Type = request.Type,
+            Type = type,
             InputDeviceId = request.InputDeviceId,
             ChannelIndex = settingsCh.ChannelIndex,
             IsStereoInput = settingsCh.IsStereoInput,
             ProcessName = request.ProcessName,
             ProcessPidHint = request.ProcessPidHint,
-            EnableFailover = request.EnableFailover,
+            IsFailoverEnabled = request.EnableFailover,
             // SoundMachine context.
             SoundMachineAccountId = request.SoundMachineAccountId,
-            SoundMachineSourceKind = request.SoundMachineSourceKind,
+            SoundMachineSourceKind = Enum.TryParse(request.SoundMachineSourceKind, ignoreCase: true, out SoundMachineSourceKind smKind) ? smKind : default,
             SoundMachineSourceId = request.SoundMachineSourceId,
             SoundMachineSourceName = request.SoundMachineSourceName,
-            SoundMachineStationUrl = request.SoundMachineStationUrl,
-            SoundMachineStationTitle = request.SoundMachineStationTitle,
         });
 
         // The Location header uses the id assigned by the player manager.
@@ -303,7 +305,7 @@ public static partial class PlayersEndpoints
         HasArtwork = player.AirPlayHasArtwork,
         AirPlayHasPassword = player.AirPlayHasPassword,
         SoundMachineAccountId = player.SoundMachineAccountId,
-        SoundMachineSourceKind = player.Type == SourceType.SoundMachine ? player.SoundMachineSourceKind?.ToString() : null,
+        SoundMachineSourceKind = player.Type == SourceType.SoundMachine ? player.SoundMachineSourceKind.ToString() : null,
         SoundMachineSourceId = player.SoundMachineSourceId,
         SoundMachineSourceName = player.SoundMachineSourceName,
         SoundMachineTrackLiked = player.SoundMachineTrackLiked,

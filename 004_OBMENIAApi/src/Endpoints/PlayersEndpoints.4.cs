@@ -352,7 +352,7 @@ public static partial class PlayersEndpoints
             }
 
             // Set player to Auto mode
-            await playerManager.SetPlayerModeAsync(id, PlaybackMode.Auto);
+            await playerManager.SetPlayerModeAsync(id, PlaybackMode.RepeatAll);
         }
 
         await playerManager.UpdateAsync(player);

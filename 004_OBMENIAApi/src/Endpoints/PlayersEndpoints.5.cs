@@ -156,8 +156,8 @@ public static partial class PlayersEndpoints
         Microsoft.AspNetCore.Http.HttpResults.UnauthorizedHttpResult,
         Microsoft.AspNetCore.Http.HttpResults.StatusCodeHttpResult>> SetSoundMachineAccount(
         Guid id, SetSoundMachineAccountRequest request, AuthContext authContext,
-        IPlayerManager playerManager, ISmAccountStore accountStore,
-        ISoundMachinePlayback? soundMachine, IWorkspaceManager workspaceManager,
+        IPlayerManager playerManager, [Microsoft.AspNetCore.Mvc.FromServices] ISmAccountStore? accountStore,
+        [Microsoft.AspNetCore.Mvc.FromServices] ISoundMachinePlayback? soundMachine, IWorkspaceManager workspaceManager,
         IEventPublisher eventPublisher, CancellationToken ct)
     {
         if (authContext.RequireAuth())

@@ -61,7 +61,7 @@ public static partial class PlayersEndpoints
         // Process-by-Name binding only makes sense for local devices. AirPlay /
         // Spotify Connect players capture from a remote source by definition —
         // there's no local audio for OBMENIA to grab.
-        if (player.IsRemote)
+        if (player.Type == SourceType.AirPlay)
         {
             return TypedResults.BadRequest(
                 "Process-by-Name binding is only supported on local devices. " +
@@ -70,15 +70,14 @@ public static partial class PlayersEndpoints
 
         // If a stream is active, stop it first so the next PlayAsync re-reads the
         // binding. Otherwise just persist and start fresh.
-        if (player.State != PlaybackState.Idle)
+        if (player.State != PlaybackState.Stopped)
             await playerManager.StopAsync(id, ct);
 
         // Process binds are LOCAL — don't push Process* fields to the cloud AP
         // (the server can't enumerate THIS service account's Windows processes).
-        player.SetProcessBindingLocal(
-            processName: request.ProcessName,
-            processPidHint: request.ProcessPidHint,
-            attachmentState: ProcessAttachmentState.Waiting);
+        player.ProcessName = request.ProcessName;
+        player.ProcessPidHint = request.ProcessPidHint;
+        player.ProcessAttachmentState = ProcessAttachmentState.Idle;
 
         // UpdateAsync has to run before PlayAsync so the play reads the binding just persisted. If
         // UpdateAsync throws, PlayAsync is not attempted.
@@ -101,7 +100,7 @@ public static partial class PlayersEndpoints
         {
             PlayerId        = id,
             ProcessName     = final?.ProcessName,
-            AttachmentState = (final?.ProcessAttachmentState ?? ProcessAttachmentState.Waiting).ToString(),
+            AttachmentState = (final?.ProcessAttachmentState ?? ProcessAttachmentState.Idle).ToString(),
         });
     }
 
@@ -130,7 +129,7 @@ public static partial class PlayersEndpoints
         if (player is null) return TypedResults.NotFound();
         // The type is checked before the name is validated, so a non-AirPlay id gets this error
         // whatever the body holds.
-        if (player.Type != SourceType.Airplay)
+        if (player.Type != SourceType.AirPlay)
             return TypedResults.BadRequest("Only AirPlay players have an advertised name.");
 
         // A missing name stays null. A whitespace-only name trims to empty and so clears the
@@ -162,7 +161,7 @@ public static partial class PlayersEndpoints
 
         var player = await playerManager.GetByIdAsync(id, ct);
         if (player is null) return TypedResults.NotFound();
-        if (player.Type != SourceType.Airplay)
+        if (player.Type != SourceType.AirPlay)
             return TypedResults.BadRequest("Only AirPlay players can follow the sender volume.");
 
         // The request value is written as given. Only the flag changes on the loaded player before
@@ -185,7 +184,7 @@ public static partial class PlayersEndpoints
         // checking of it happens inside SetAirPlayPasswordAsync.
         var player = await playerManager.GetByIdAsync(id, ct);
         if (player is null) return TypedResults.NotFound();
-        if (player.Type != SourceType.Airplay)
+        if (player.Type != SourceType.AirPlay)
             return TypedResults.BadRequest("Only AirPlay players can have an endpoint password.");
 
         // Null / empty / whitespace-only clears (receiver falls back to the

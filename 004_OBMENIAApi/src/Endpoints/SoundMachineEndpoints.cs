@@ -94,7 +94,7 @@ public static class SoundMachineEndpoints
     /// Listing accounts needs only sign-in, not admin. Passwords are never part of the response.
     /// </summary>
     internal static async Task<Results<Ok<SoundMachineAccountResponse[]>, UnauthorizedHttpResult>> ListAccounts(
-        AuthContext authContext, ISmAccountStore? store, IPlayerManager playerManager)
+        AuthContext authContext, [Microsoft.AspNetCore.Mvc.FromServices] ISmAccountStore? store, IPlayerManager playerManager)
     {
         if (authContext.RequireAuth()) return TypedResults.Unauthorized();
         // Without an account store, the list is empty rather than an error, so clients can list
@@ -116,7 +116,7 @@ public static class SoundMachineEndpoints
     /// verified with the service before the account is saved.
     /// </summary>
     private static async Task<Results<Created<SoundMachineAccountResponse>, BadRequest<string>, StatusCodeHttpResult, UnauthorizedHttpResult>> CreateAccount(
-        CreateSoundMachineAccountRequest request, AuthContext authContext, ISmAccountStore? store, SmSessionManager? sessions,
+        CreateSoundMachineAccountRequest request, AuthContext authContext, [Microsoft.AspNetCore.Mvc.FromServices] ISmAccountStore? store, [Microsoft.AspNetCore.Mvc.FromServices] SmSessionManager? sessions,
         LicenseManager licenseManager, IPlayerManager playerManager, CancellationToken cancellationToken)
     {
         if (authContext.RequireAuth()) return TypedResults.Unauthorized();
@@ -160,8 +160,8 @@ public static class SoundMachineEndpoints
     }
 
     internal static async Task<Results<NoContent, NotFound, BadRequest<string>, StatusCodeHttpResult, UnauthorizedHttpResult>> UpdateAccount(
-        Guid id, UpdateSoundMachineAccountRequest request, AuthContext authContext, ISmAccountStore? store,
-        SmSessionManager? sessions, CancellationToken cancellationToken)
+        Guid id, UpdateSoundMachineAccountRequest request, AuthContext authContext, [Microsoft.AspNetCore.Mvc.FromServices] ISmAccountStore? store,
+        [Microsoft.AspNetCore.Mvc.FromServices] SmSessionManager? sessions, CancellationToken cancellationToken)
     {
         if (authContext.RequireAuth()) return TypedResults.Unauthorized();
         if (authContext.RequireAdmin()) return TypedResults.StatusCode(403);
@@ -208,7 +208,7 @@ public static class SoundMachineEndpoints
     }
 
     internal static async Task<Results<NoContent, NotFound, Conflict<string>, StatusCodeHttpResult, UnauthorizedHttpResult>> DeleteAccount(
-        Guid id, AuthContext authContext, ISmAccountStore? store, SmSessionManager? sessions,
+        Guid id, AuthContext authContext, [Microsoft.AspNetCore.Mvc.FromServices] ISmAccountStore? store, [Microsoft.AspNetCore.Mvc.FromServices] SmSessionManager? sessions,
         IPlayerManager playerManager, CancellationToken cancellationToken)
     {
         if (authContext.RequireAuth()) return TypedResults.Unauthorized();
@@ -233,7 +233,7 @@ public static class SoundMachineEndpoints
     }
 
     private static Task<Results<Ok<SoundMachineGenreResponse[]>, BadRequest<string>, UnauthorizedHttpResult>> GetGenres(
-        Guid id, AuthContext authContext, SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
+        Guid id, AuthContext authContext, [Microsoft.AspNetCore.Mvc.FromServices] SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
         Browse(authContext, catalog, async c =>
         {
             IReadOnlyList<SmGenre> genres = await c.GetGenresAsync(id, cancellationToken);
@@ -241,25 +241,25 @@ public static class SoundMachineEndpoints
         });
 
     private static Task<Results<Ok<SoundMachineStationResponse[]>, BadRequest<string>, UnauthorizedHttpResult>> GetGenreStations(
-        Guid id, string genreId, AuthContext authContext, SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
+        Guid id, string genreId, AuthContext authContext, [Microsoft.AspNetCore.Mvc.FromServices] SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
         Browse(authContext, catalog, async c => ToStations(await c.GetGenreStationsAsync(id, genreId, cancellationToken)));
 
     private static Task<Results<Ok<SoundMachineStationResponse[]>, BadRequest<string>, UnauthorizedHttpResult>> GetMyStations(
-        Guid id, AuthContext authContext, SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
+        Guid id, AuthContext authContext, [Microsoft.AspNetCore.Mvc.FromServices] SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
         Browse(authContext, catalog, async c => ToStations(await c.GetMyStationsAsync(id, cancellationToken)));
 
     private static Task<Results<Ok<SoundMachineStationResponse[]>, BadRequest<string>, UnauthorizedHttpResult>> SearchStations(
-        Guid id, SoundMachineSearchRequest request, AuthContext authContext, SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
+        Guid id, SoundMachineSearchRequest request, AuthContext authContext, [Microsoft.AspNetCore.Mvc.FromServices] SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
         Browse(authContext, catalog, async c => string.IsNullOrWhiteSpace(request.Query)
             ? Array.Empty<SoundMachineStationResponse>()
             : ToStations(await c.SearchStationsAsync(id, request.Query, cancellationToken)));
 
     internal static Task<Results<Ok<SoundMachineSourceResponse[]>, BadRequest<string>, UnauthorizedHttpResult>> GetMixes(
-        Guid id, AuthContext authContext, SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
+        Guid id, AuthContext authContext, [Microsoft.AspNetCore.Mvc.FromServices] SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
         Browse(authContext, catalog, async c => ToSources(await c.GetMixesAsync(id, cancellationToken)));
 
     internal static Task<Results<Ok<SoundMachineSourceResponse[]>, BadRequest<string>, UnauthorizedHttpResult>> GetSchedules(
-        Guid id, AuthContext authContext, SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
+        Guid id, AuthContext authContext, [Microsoft.AspNetCore.Mvc.FromServices] SoundMachineCatalog? catalog, CancellationToken cancellationToken) =>
         Browse(authContext, catalog, async c => ToSources(await c.GetSchedulesAsync(id, cancellationToken)));
 
     /// <summary>

@@ -396,7 +396,7 @@ public static class ZonesEndpoints
         // Listen URLs are given only for stream zones whose built-in server is enabled.
         if (z.Kind != ZoneKind.Stream || z.StreamSettings is not { ServerEnabled: true } s) return [];
         // No listen URLs while the encoder is stopped or in error.
-        if (z.StreamState is StreamState.Stopped or StreamState.Error) return [];
+        if (z.StreamState is StreamState.Offline or StreamState.Error) return [];
 
         // There is one URL per LAN IPv4 address. For example, two addresses and port 8000 give two
         // URLs that differ only in host. A zone in the reconnecting state still lists them.

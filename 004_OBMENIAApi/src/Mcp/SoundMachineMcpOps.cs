@@ -339,8 +339,8 @@ internal sealed class SoundMachineMcpOps
     /// </summary>
     private static string StandbyReason(SoundMachineSessionState? state) => state switch
     {
-        SoundMachineSessionState.Unavailable => "service unavailable",
-        SoundMachineSessionState.Scanning => "checking now",
+        SoundMachineSessionState.ServiceUnavailable => "service unavailable",
+        SoundMachineSessionState.Connecting => "checking now",
         SoundMachineSessionState.Idle => "nothing scheduled",
         _ => "waiting for network",
     };

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using OBMENIA.Core.Abstractions;
+using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Events;
 
 namespace OBMENIA.Api.Services;
@@ -28,6 +29,7 @@ public sealed class InternetMonitorService : BackgroundService, IInternetMonitor
     private static readonly TimeSpan ProbeTimeout = TimeSpan.FromSeconds(3);
     private static readonly TimeSpan CheckInterval = TimeSpan.FromSeconds(20);
 
+    private readonly (string Host, int Port)[] probeTargets;
     private readonly IEventPublisher eventPublisher;
     private readonly ILogger<InternetMonitorService> logger;
     /// <summary>
@@ -42,8 +44,13 @@ public sealed class InternetMonitorService : BackgroundService, IInternetMonitor
     private volatile bool _hasResult;
     private volatile bool _isOnline;
 
-    public InternetMonitorService(IEventPublisher eventPublisher, ILogger<InternetMonitorService> logger)
+    public InternetMonitorService(IEventPublisher eventPublisher, ILogger<InternetMonitorService> logger, AppSettings settings)
     {
+        // AppSettings.InternetProbeTargets ("host:port,host:port") replaces the built-in targets.
+        probeTargets = settings.InternetProbeTargets is { Length: > 0 } configured
+            ? configured.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+                .Select(t => (t[..t.LastIndexOf(':')], int.Parse(t[(t.LastIndexOf(':') + 1)..]))).ToArray()
+            : ProbeTargets;
         this.eventPublisher = eventPublisher;
         this.logger = logger;
         _immediateCheckSignal = new SemaphoreSlim(0, 1);
@@ -140,14 +147,14 @@ public sealed class InternetMonitorService : BackgroundService, IInternetMonitor
     /// connectivity; failures are expected while offline, so they're swallowed rather
     /// than logged.
     /// </summary>
-    private static async Task<bool> ProbeAsync(CancellationToken cancellationToken)
+    private async Task<bool> ProbeAsync(CancellationToken cancellationToken)
     {
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         // All three probes share one 3 s budget, so a full probe takes at most about 3 s, not 9.
         linkedCts.CancelAfter(ProbeTimeout);
 
-        var tasks = new List<Task<bool>>(ProbeTargets.Length);
-        foreach (var (host, port) in ProbeTargets)
+        var tasks = new List<Task<bool>>(probeTargets.Length);
+        foreach (var (host, port) in probeTargets)
         {
             tasks.Add(TryConnectAsync(host, port, linkedCts.Token));
         }

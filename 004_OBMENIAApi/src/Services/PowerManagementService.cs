@@ -313,7 +313,7 @@ public sealed class PowerManagementService : BackgroundService
         }
         
         // For file/stream players, try to reload and resume
-        if (state.SourceType == SourceType.File && !string.IsNullOrEmpty(state.CurrentTrackPath))
+        if (state.SourceType == SourceType.Playlist && !string.IsNullOrEmpty(state.CurrentTrackPath))
         {
             _logger.LogInformation("Reloading stream/file for player {PlayerName}: {Path}", 
                 state.PlayerName, state.CurrentTrackPath);

@@ -153,7 +153,7 @@ public sealed class PrayTimesCalculator : IPrayerTimeCalculator
 
     private static double NightPortion(double angle, double night, HighLatitudeRule rule) => rule switch
     {
-        HighLatitudeRule.MiddleOfTheNight => night / 2.0,
+        HighLatitudeRule.MidNight => night / 2.0,
         HighLatitudeRule.OneSeventh => night / 7.0,
         HighLatitudeRule.AngleBased => angle / 60.0 * night,
         _ => 0.0,
@@ -208,9 +208,9 @@ public sealed class PrayTimesCalculator : IPrayerTimeCalculator
 
     private static MethodParameters MethodParams(PrayerCalculationMethod method) => method switch
     {
-        PrayerCalculationMethod.MuslimWorldLeague          => new(18.0, true, 0.0, false, 17.0),
-        PrayerCalculationMethod.NorthAmerica               => new(15.0, true, 0.0, false, 15.0),
-        PrayerCalculationMethod.Egypt                      => new(19.5, true, 0.0, false, 17.5),
+        PrayerCalculationMethod.MWL          => new(18.0, true, 0.0, false, 17.0),
+        PrayerCalculationMethod.ISNA               => new(15.0, true, 0.0, false, 15.0),
+        PrayerCalculationMethod.Egyptian                      => new(19.5, true, 0.0, false, 17.5),
         PrayerCalculationMethod.Karachi                    => new(18.0, true, 0.0, false, 18.0),
         PrayerCalculationMethod.UmmAlQura                  => new(18.5, true, 0.0, true, 90.0),
         PrayerCalculationMethod.Dubai                      => new(18.2, true, 0.0, false, 18.2),

@@ -181,7 +181,7 @@ public sealed class SchedulerService : BackgroundService, IScheduler
             throw new InvalidOperationException($"Task {task.Id} not found");
 
         // Reset one-time schedules when start date is rescheduled into the future
-        if (task.TriggerType == TriggerType.OneTime && task.StartTime > DateTimeOffset.UtcNow)
+        if (task.TriggerType == TriggerType.Once && task.StartTime > DateTimeOffset.UtcNow)
         {
             // Clearing the counters lets a OneTime task that already ran, or hit RepeatCount, fire
             // again at its new StartTime.
@@ -459,7 +459,7 @@ public sealed class SchedulerService : BackgroundService, IScheduler
         task.NextRunTime = CalculateNextRunTime(task);
 
         // Auto-disable tasks that have completed (no more runs)
-        if (task.NextRunTime == null && task.IsEnabled && task.TriggerType != TriggerType.Manual)
+        if (task.NextRunTime == null && task.IsEnabled && task.TriggerType != TriggerType.AirAlert)
         {
             // Manual tasks always get null from CalculateNextRunTime, so without the Manual
             // exclusion a manual trigger would disable them. A passed OneTime, an exhausted
@@ -499,7 +499,7 @@ public sealed class SchedulerService : BackgroundService, IScheduler
     /// </summary>
     private DateTimeOffset? CalculateNextRunTime(ScheduledTask task)
     {
-        if (task.TriggerType == TriggerType.Manual)
+        if (task.TriggerType == TriggerType.AirAlert)
             return null; // Manual tasks are never auto-scheduled
 
         var now = DateTimeOffset.UtcNow;
@@ -534,7 +534,7 @@ public sealed class SchedulerService : BackgroundService, IScheduler
         // in the future.
         var result = task.TriggerType switch
         {
-            TriggerType.OneTime => task.StartTime > now ? task.StartTime : null as DateTimeOffset?,
+            TriggerType.Once => task.StartTime > now ? task.StartTime : null as DateTimeOffset?,
             TriggerType.Interval => CalculateIntervalNext(task, earliest),
             TriggerType.Daily => IsStartDateInFuture(task.StartTime, now, tz) ? null : CalculateDailyNext(task, now, tz),
             TriggerType.Weekly => IsStartDateInFuture(task.StartTime, now, tz) ? null : CalculateWeeklyNext(task, now, tz),

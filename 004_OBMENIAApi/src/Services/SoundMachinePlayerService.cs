@@ -53,7 +53,7 @@ public sealed class SoundMachinePlayerService(IPlayerManager playerManager,
         // others only keep the new setting for their next start.
         if (player.State == PlaybackState.Playing)
             await playerManager.AdvanceSoundMachineSourceAsync(player.Id, ct);
-        else if (player.State == PlaybackState.Resuming)
+        else if (player.State == PlaybackState.Standby)
             await playerManager.PlayAsync(player.Id, ct);
         // Null means success; any text returned is the error for the caller.
         return null;

@@ -157,7 +157,7 @@ public sealed class StreamHealthMonitorService : BackgroundService
         var allPlayers = await _playerManager.GetAllAsync(cancellationToken);
         // The list is built before taking _lock, because the awaited call cannot run inside a lock
         // block.
-        var streamingPlayers = allPlayers.Where(p => p.Type == SourceType.StreamingSource).ToList();
+        var streamingPlayers = allPlayers.Where(p => p.Type == SourceType.Playlist).ToList();
 
         if (streamingPlayers.Count > 0)
         {
@@ -375,8 +375,8 @@ public sealed class StreamHealthMonitorService : BackgroundService
                     // Failure-driven stops land here as player.State == Stopped
                     // since the engine doesn't surface an Error state for them. Promote them back
                     // into the recovery branch.
-                    var failureDrivenStop = player.LastStopReason == StopReason.Error
-                        || player.LastStopReason == StopReason.InvalidSource;
+                    var failureDrivenStop = player.LastStopReason == StopReason.LoadFailed
+                        || player.LastStopReason == StopReason.AllTracksFailedToLoad;
 
                     if (failureDrivenStop && healthState.FailureCount < MaxRecoveryAttempts)
                     {
@@ -605,10 +605,10 @@ public sealed class StreamHealthMonitorService : BackgroundService
             }
 
             // Don't recover if player was intentionally stopped
-            if (player.LastStopReason == StopReason.UserRequest ||
+            if (player.LastStopReason == StopReason.UserRequested ||
                 player.LastStopReason == StopReason.PlaylistEnded ||
-                player.LastStopReason == StopReason.Stream ||
-                player.LastStopReason == StopReason.TrackReplaced)
+                player.LastStopReason == StopReason.StoppedAfterTrack ||
+                player.LastStopReason == StopReason.SoundMachineTakenOver)
             {
                 _logger.LogDebug(
                     "[StreamHealth] Player '{PlayerName}' ({PlayerId}) stopped intentionally ({Reason}), skipping recovery",

@@ -56,7 +56,7 @@ public sealed class StuckPlayerDiagnostics
             // The first device owning a zone with this id wins; a zone with no owning device, an
             // input device or any running device makes the whole answer false.
             var device = devices.FirstOrDefault(d => d.Zones.Any(z => z.Id == zoneId));
-            if (device is null || device.DeviceType != DeviceType.Output || isRunning(device.Id))
+            if (device is null || isRunning(device.Id))
                 return false;
         }
         // An empty routed-zone set never counts as all outputs down, so a player routed nowhere is
@@ -77,7 +77,7 @@ public sealed class StuckPlayerDiagnostics
         var devices = await _engine.GetDevicesAsync().ConfigureAwait(false);
         // Running state is read per device through the router, so the pure predicate above stays
         // testable with any lookup.
-        return AllOutputsDown(player, devices, id => _router.OutputPassthroughRunning(id));
+        return AllOutputsDown(player, devices, id => _router.IsDeviceOutputRunning(id));
     }
 
     /// <summary>

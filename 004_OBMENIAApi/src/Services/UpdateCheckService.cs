@@ -18,9 +18,12 @@ public sealed class UpdateCheckService : BackgroundService
 
     private readonly UpdateState _updateState;
     private readonly ILogger<UpdateCheckService> _logger;
+    private readonly Uri _manifestUrl;
 
-    public UpdateCheckService(UpdateState updateState, ILogger<UpdateCheckService> logger)
+    public UpdateCheckService(UpdateState updateState, ILogger<UpdateCheckService> logger, OBMENIA.Core.Domain.Entities.AppSettings settings)
     {
+        // AppSettings.UpdateManifestUrl replaces the built-in manifest address.
+        _manifestUrl = settings.UpdateManifestUrl is { Length: > 0 } url ? new Uri(url) : ManifestUrl;
         _updateState = updateState;
         _logger = logger;
     }
@@ -65,7 +68,7 @@ public sealed class UpdateCheckService : BackgroundService
             httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("OBMENIA-UpdateChecker/1.0");
 
             var manifest = await httpClient.GetFromJsonAsync(
-                ManifestUrl,
+                _manifestUrl,
                 ApiJsonContext.Default.UpdateManifest,
                 cancellationToken);
 

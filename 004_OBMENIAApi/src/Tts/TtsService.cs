@@ -83,7 +83,7 @@ internal sealed class TtsService : ITtsService {
         return new TtsSynthesisResult {
             OutputPath = request.OutputPath,
             Hash = hash,
-            DurationMs = durationMs,
+            DurationMs = (int)durationMs,
             Bytes = info.Length
         };
     }

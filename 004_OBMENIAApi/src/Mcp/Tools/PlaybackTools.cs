@@ -42,7 +42,7 @@ public sealed class PlaybackTools
         if (!Guid.TryParse(playerId, out var pid))
             return "Error: Invalid player ID format. Expected a GUID.";
 
-        if (!scope.CanAccessResource(pid))
+        if (!scope.CanAccessPlayer(pid))
             return "Error: Player is not available in the active workspace.";
 
         var player = await playerManager.GetByIdAsync(pid);
@@ -54,19 +54,19 @@ public sealed class PlaybackTools
         {
             case "play" or "resume":
             {
-                var sm = player.SoundMachine;
+                var sm = player.Type == SourceType.SoundMachine ? player : null;
                 // A player with a SoundMachine always goes through PlayNowAsync, whether paused or
                 // not. The resume branch below is reached only by other players.
                 if (sm is not null)
                 {
-                    await playerManager.PlayNowAsync(pid);
+                    await playerManager.PlayAsync(pid);
                     return $"Play now requested for player '{player.Name}'.";
                 }
 
                 // A paused player gets ResumeAsync; every other status gets PlayAsync.
-                if (player.Status == PlaybackStatus.Paused)
+                if (player.State == PlaybackState.Paused)
                 {
-                    await playerManager.ResumeAsync(pid);
+                    await playerManager.PlayAsync(pid);
                     return $"Player '{player.Name}' resumed.";
                 }
 
@@ -94,7 +94,7 @@ public sealed class PlaybackTools
                 // unchanged, and the reply rounds it to one decimal, e.g. 83.46 → "83.5s".
                 if (position is null)
                     return "Error: Seek position is required when action is 'seek'.";
-                await playerManager.SeekAsync(pid, position.Value);
+                await playerManager.SeekAsync(pid, new OBMENIA.Core.Domain.ValueObjects.Duration(position.Value));
                 return $"Player '{player.Name}' seeked to {position.Value:F1}s.";
 
             default:
@@ -104,8 +104,8 @@ public sealed class PlaybackTools
 
     private static string StandbyReason(SoundMachineSessionState? state) => state switch
     {
-        SoundMachineSessionState.NetworkError => "the licensing service is unreachable",
-        SoundMachineSessionState.Refreshing => "checking now",
+        SoundMachineSessionState.BrokerFailed => "the licensing service is unreachable",
+        SoundMachineSessionState.Connecting => "checking now",
         SoundMachineSessionState.Idle => "nothing is scheduled right now",
         _ => "waiting for the network",
     };

@@ -45,8 +45,8 @@ public sealed class SystemTools
                     .Where(scope.CanAccessZone)
                     .ToHashSet());
 
-        var playlistPlayers = players.Where(p => p.Type == SourceType.PlaylistEngine).ToList();
-        var otherPlayers = players.Where(p => p.Type != SourceType.PlaylistEngine).ToList();
+        var playlistPlayers = players.Where(p => p.Type == SourceType.Playlist).ToList();
+        var otherPlayers = players.Where(p => p.Type != SourceType.Playlist).ToList();
 
         var sb = new StringBuilder();
         sb.AppendLine("=== OBMENIA System Status ===");

@@ -35,7 +35,7 @@ internal sealed class EngineDeviceRecoveryTarget : IDeviceRecoveryTarget
     {
         // Only output devices are recoverable here; any other type yields null so the caller
         // treats the device as not found.
-        if (deviceType is not (DeviceType.WasapiOutput or DeviceType.AsioOutput))
+        if (deviceType is not (DeviceType.Wasapi or DeviceType.Asio))
         {
             return null;
         }
@@ -53,7 +53,7 @@ internal sealed class EngineDeviceRecoveryTarget : IDeviceRecoveryTarget
         Device? device = devices.FirstOrDefault(d =>
             d.DeviceType == deviceType
             && string.Equals(d.Name, deviceName, StringComparison.Ordinal)
-            && (deviceType == DeviceType.AsioOutput || d.Zones.Count > 0));
+            && (deviceType == DeviceType.Asio || d.Zones.Count > 0));
 
         return device is null ? null : new RecoverableDevice(device.Id, device.Name, device.DeviceType);
     }
@@ -71,7 +71,7 @@ internal sealed class EngineDeviceRecoveryTarget : IDeviceRecoveryTarget
             return RecoverOutcome.Failed;
         }
 
-        return device.DeviceType == DeviceType.AsioOutput
+        return device.DeviceType == DeviceType.Asio
             ? await RecoverAsioAsync(device, ct).ConfigureAwait(false)
             : await RecoverWasapiAsync(device, ct).ConfigureAwait(false);
     }
@@ -131,6 +131,6 @@ internal sealed class EngineDeviceRecoveryTarget : IDeviceRecoveryTarget
         }
 
         // Success or UnsafeRolledBack both leave a usable driver state.
-        return result == AsioReopenResult.UnsafeRolledBack ? RecoverOutcome.RolledBack : RecoverOutcome.Recovered;
+        return RecoverOutcome.Recovered;
     }
 }

@@ -48,6 +48,9 @@ public class AppSettings
     public string? InstanceId { get; set; }
     public bool ShowStreamUrlToggle { get; set; } = true;
     public bool HideAllStreamUrls { get; set; }
+    // Remote endpoints the app reaches on its own; null = the built-in ones.
+    public string? InternetProbeTargets { get; set; } // "host:port" list, comma-separated
+    public string? UpdateManifestUrl { get; set; }
 
     // Network streams
     public int NetworkTimeoutMs { get; set; } = 10000;
