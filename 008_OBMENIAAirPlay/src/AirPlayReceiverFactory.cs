@@ -37,9 +37,18 @@ public sealed class AirPlayReceiverFactory : IAirPlayReceiverFactory
     /// "_raop._tcp" advertiser.
     /// </summary>
     public IAirPlayReceiver Create() => new AirPlayReceiver(
-        () => new MdnsAdvertiser(_loggers.CreateLogger<MdnsAdvertiser>(), "_raop._tcp"),
+        () => CreateAdvertiser(_loggers.CreateLogger<MdnsAdvertiser>(), "_raop._tcp"),
         _rtsp,
         _udp,
         _time,
         _loggers.CreateLogger<AirPlayReceiver>());
+
+    /// <summary>
+    /// dnsapi.dll exists only on Windows; elsewhere the stand-in records the registration and
+    /// sends nothing (stubs/Mdns).
+    /// </summary>
+    public static IMdnsAdvertiser CreateAdvertiser(ILogger logger, string serviceType) =>
+        OperatingSystem.IsWindows()
+            ? new MdnsAdvertiser(logger, serviceType)
+            : new RecordingMdnsAdvertiser(logger, serviceType);
 }
