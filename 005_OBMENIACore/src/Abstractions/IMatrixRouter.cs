@@ -95,9 +95,9 @@ public interface IMatrixRouter
     IReadOnlyList<AsioZoneOutput> GetAsioZoneOutputs(Guid deviceId);
 
     /// <summary>
-    /// Tuple fields carry no names; read the implementation before relying on their order.
+    /// Every ASIO zone: its ASIO device index, first output channel and stereo flag.
     /// </summary>
-    IReadOnlyDictionary<Guid, (int, int, bool)> GetAsioZoneInfo();
+    IReadOnlyDictionary<Guid, (int DeviceIndex, int ChannelOffset, bool IsStereo)> GetAsioZoneInfo();
 
     /// <summary>
     /// Removes the zone's mixer and splitter from the gateway's topology and
@@ -114,10 +114,10 @@ public interface IMatrixRouter
     IReadOnlyList<int> GetZoneSplitterHandles(Guid zoneId);
 
     /// <summary>
-    /// The (zoneId, playerId) keys of all zone splitters for a zone, so the
+    /// The (playerId, zoneId) keys of all zone splitters for a zone, so the
     /// caller can locate matching velocity toggles when removing a player.
     /// </summary>
-    IReadOnlyList<(Guid ZoneId, Guid PlayerId)> GetZoneSplitterPairs(Guid zoneId);
+    IReadOnlyList<(Guid PlayerId, Guid ZoneId)> GetZoneSplitterPairs(Guid zoneId);
 
     /// <summary>
     /// Re-attach a Stream zone's mixer into the current gateway/backend

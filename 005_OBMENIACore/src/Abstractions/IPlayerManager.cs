@@ -279,7 +279,7 @@ public interface IPlayerManager
     /// Null when the player is not loaded or has published none. Never
     /// touches the engine.
     /// </summary>
-    (byte[] Bytes, string StreamType)? GetAirPlayArtwork(Guid playerId);
+    (byte[] Bytes, string ContentType)? GetAirPlayArtwork(Guid playerId);
 
     /// <summary>
     /// Updates an AirPlay player's advertised name and bounces its receiver so the

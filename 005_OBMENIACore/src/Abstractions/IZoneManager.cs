@@ -50,7 +50,7 @@ public interface IZoneManager
     Task SetNameAsync(Guid id, string name, CancellationToken cancellationToken = default);
     Task SetFavoriteAsync(Guid id, bool isFavorite, CancellationToken cancellationToken = default);
     /// <summary>
-    /// Current output meter levels for the zone's left and right channels.
+    /// The zone's current output level: RMS and peak.
     /// </summary>
-    Task<(float left, float right)> GetLevelsAsync(Guid id, CancellationToken cancellationToken = default);
+    Task<(float Rms, float Peak)> GetLevelsAsync(Guid id, CancellationToken cancellationToken = default);
 }

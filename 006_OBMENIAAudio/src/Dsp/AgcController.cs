@@ -35,9 +35,9 @@ internal static class AgcController
     /// </summary>
     public static AgcSpeedProfile Profile(AgcSpeed speed) => speed switch
     {
-        AgcSpeed.VerySlow => new(3000, 0.5f, 2f),
+        AgcSpeed.Slow     => new(3000, 0.5f, 2f),
         AgcSpeed.Fast     => new(1000, 3f,  6f),
-        _                 => new(3000, 1f,  3f),   // Slow, and the defensive default
+        _                 => new(3000, 1f,  3f),   // Normal, and the defensive default
     };
 
     /// <summary>

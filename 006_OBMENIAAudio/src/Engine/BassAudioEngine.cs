@@ -668,7 +668,7 @@ public sealed class BassAudioEngine : IAudioEngine
             var offline = new List<Zone>();
             foreach (var definition in GetDefinitionsSnapshot())
             {
-                if (definition.Kind == ZoneKind.Input)
+                if (definition.Kind == ZoneKind.Stream)
                 {
                     continue;
                 }
@@ -678,7 +678,7 @@ public sealed class BassAudioEngine : IAudioEngine
                 if (!presentDeviceNames.Contains(definition.DeviceKey))
                 {
                     // Guid.Empty stands for "no device" in offline zones.
-                    offline.Add(definition.ToZone(Guid.Empty, active: false));
+                    offline.Add(definition.ToZone(Guid.Empty, isAssigned: false));
                 }
             }
 
@@ -1158,7 +1158,7 @@ public sealed class BassAudioEngine : IAudioEngine
 
             // GetDefinitionsSnapshot has already applied the license limit, so blocked zones never
             // reach this point.
-            device.Zones.Add(definition.ToZone(device.Id, active: true));
+            device.Zones.Add(definition.ToZone(device.Id, isAssigned: true));
         }
     }
 

@@ -212,7 +212,7 @@ public sealed class JingleManager : IJingleManager
         {
             HashSet<Guid>? zones = null;
             foreach (var s in _activeJingles.Values)
-                if (s.TargetType == JingleTargetType.Zone)
+                if (s.TargetType == JingleTargetType.Zones)
                     (zones ??= []).Add(s.TargetId);
             // When nothing matches, a shared empty set is returned and no allocation is made.
             return zones ?? (IReadOnlySet<Guid>)ImmutableHashSet<Guid>.Empty;
@@ -225,7 +225,7 @@ public sealed class JingleManager : IJingleManager
         {
             HashSet<Guid>? players = null;
             foreach (var s in _activeJingles.Values)
-                if (s.TargetType == JingleTargetType.Player)
+                if (s.TargetType == JingleTargetType.Players)
                     (players ??= []).Add(s.TargetId);
             return players ?? (IReadOnlySet<Guid>)ImmutableHashSet<Guid>.Empty;
         }
@@ -246,7 +246,7 @@ public sealed class JingleManager : IJingleManager
 
         // A handle of 0 means the player or zone has no output mixer, so nothing is ducked or
         // created for it.
-        var mixerHandle = targetType == JingleTargetType.Player
+        var mixerHandle = targetType == JingleTargetType.Players
             ? _playerManager.GetOutputMixerHandle(targetId)
             : _matrixRouter.GetZoneMixerHandle(targetId);
         if (mixerHandle == 0)
@@ -274,7 +274,7 @@ public sealed class JingleManager : IJingleManager
         var fadeDurationMs = (int)jingle.FadeDurationMs;
         var duckKey = new DuckerKey(DuckerKind.Jingle, targetId);
 
-        if (targetType == JingleTargetType.Player)
+        if (targetType == JingleTargetType.Players)
         {
             _duckingCoordinator.RegisterSourceDucker(duckKey, [targetId], jingle.DuckLevel, fadeDurationMs);
             PublishDuckingChanged(targetId, jingle, true,
@@ -285,7 +285,7 @@ public sealed class JingleManager : IJingleManager
             var splitterPairs = _matrixRouter.GetZoneSplitterPairs(targetId);
             _duckingCoordinator.RegisterSplitterDucker(duckKey, splitterPairs, jingle.DuckLevel, fadeDurationMs);
             PublishDuckingChanged(targetId, jingle, true,
-                splitterPairs.Select(p => p.OutputId).ToHashSet(),
+                splitterPairs.Select(p => p.PlayerId).ToHashSet(),
                 splitterPairs.Select(p => p.ZoneId).ToHashSet());
         }
 
@@ -329,7 +329,7 @@ public sealed class JingleManager : IJingleManager
         // AGC compensation: subtract the target's current AGC gain so the
         // jingle lands at the slider-set level on an AGC-pumping source.
         // Applies only on the Player path (zone mixers have no source AGC).
-        if (targetType == JingleTargetType.Player)
+        if (targetType == JingleTargetType.Players)
         {
             // Negating the AGC gain in dB cancels it. For example, a +6 dB AGC gain multiplies the
             // volume by about 0.5, so the jingle ends up at the level the slider sets.
@@ -419,7 +419,7 @@ public sealed class JingleManager : IJingleManager
                 JingleName = jingle.Name,
                 IsPlaying = false,
                 TargetType = state.TargetType,
-                TargetIds = [state.TargetId]
+                TargetIds = new HashSet<Guid> { state.TargetId }
             });
         }
     }
@@ -467,7 +467,7 @@ public sealed class JingleManager : IJingleManager
     /// </summary>
     private void ReleaseDuck(JingleTargetType targetType, DuckerKey key)
     {
-        if (targetType == JingleTargetType.Player)
+        if (targetType == JingleTargetType.Players)
             _duckingCoordinator.ReleaseSourceDucker(key);
         else
             _duckingCoordinator.ReleaseSplitterDucker(key);

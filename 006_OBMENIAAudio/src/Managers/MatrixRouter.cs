@@ -101,7 +101,7 @@ public sealed class MatrixRouter(ILogger<MatrixRouter> logger, IAudioEngine audi
     {
         _duckingCoordinator = coordinator;
         _onRoutingChangedForDucking = onRoutingChangedForDucking;
-        coordinator.Attach(GetSplitterHandle, GetPlayerZones, sourceChannels: null);
+        coordinator.Attach(GetSplitterHandle, GetPlayerZones, getSourceHandles: null);
     }
 
     /// <summary>
@@ -1582,7 +1582,7 @@ public sealed class MatrixRouter(ILogger<MatrixRouter> logger, IAudioEngine audi
     /// <summary>
     /// Every ASIO zone, with its device native id, channel index and stereo flag.
     /// </summary>
-    public IReadOnlyDictionary<Guid, (int DeviceNativeId, int ChannelIndex, bool IsStereo)> GetAsioZoneInfo()
+    public IReadOnlyDictionary<Guid, (int DeviceIndex, int ChannelOffset, bool IsStereo)> GetAsioZoneInfo()
     {
         lock (_lock)
         {

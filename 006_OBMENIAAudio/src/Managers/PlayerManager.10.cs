@@ -5,13 +5,10 @@ using ManagedBass.Wasapi;
 
 using Microsoft.Extensions.Logging;
 
-using OBMENIA.Audio.Models;
 using OBMENIA.Core.Abstractions;
-using OBMENIA.Core.Contracts.Messages;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
 using OBMENIA.Core.Domain.ValueObjects;
-using OBMENIA.Core.Extensions;
 
 namespace OBMENIA.Audio.Managers;
 
@@ -57,7 +54,7 @@ public sealed partial class PlayerManager : IPlayerManager
 
         if (machine is null || next is null)
         {
-            await AbandonCrossfadeAsync(playerId, state, outgoingStream, rollback: false, afterRollbackAsync: null);
+            await AbandonCrossfadeAsync(playerId, state, outgoingStream, advanceAnyway: false, advance: null);
             return;
         }
 
@@ -72,7 +69,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 // Preload gave up (the file errored, failed playback, or was stopped) while
                 // waiting at the fade point. The outgoing stream is still playing - leave it
                 // untouched so playback continues rather than cutting off.
-                await AbandonCrossfadeAsync(playerId, state, outgoingStream, rollback: false, afterRollbackAsync: null);
+                await AbandonCrossfadeAsync(playerId, state, outgoingStream, advanceAnyway: false, advance: null);
                 return;
             }
 
@@ -94,7 +91,7 @@ public sealed partial class PlayerManager : IPlayerManager
             if (incomingDurationSeconds)
             {
                 // Routes are fetched here because an await cannot sit inside the lock below.
-                routes = await _mediaOutputRouter.GetPlayerRoutesAsync(playerId);
+                routes = await _matrixRouter.GetPlayerRoutesAsync(playerId);
             }
 
             bool wasPlaying;
@@ -110,7 +107,7 @@ public sealed partial class PlayerManager : IPlayerManager
             {
                 ManagedBass.Bass.StreamFree(streamHandle);
                 _logger.LogInformation("Player '{Name}' ({Id}) SoundMachine crossfade abandoned: stopped or paused during the preload", player.Name, playerId);
-                await AbandonCrossfadeAsync(playerId, state, outgoingStream, rollback: false, afterRollbackAsync: null);
+                await AbandonCrossfadeAsync(playerId, state, outgoingStream, advanceAnyway: false, advance: null);
 
                 return;
             }
@@ -124,8 +121,8 @@ public sealed partial class PlayerManager : IPlayerManager
 
                 // Hand ownership back to the machine.
                 var rollback = await AbandonCrossfadeAsync(
-                    playerId, state, outgoingStream, rollback: true,
-                    afterRollbackAsync: () => RestoreAfterSoundMachineRollbackAsync(playerId, player, next, routes, wasPlaying)
+                    playerId, state, outgoingStream, advanceAnyway: true,
+                    advance: () => NextSoundMachineTrackAsync(playerId, player, wasPlaying, routes ?? NoSavedRoutes, 0, CancellationToken.None, next)
                 );
 
                 if (!rollback)
@@ -145,7 +142,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 _logger.LogError("Player '{Name}' ({Id}) failed to add SoundMachine crossfade stream to mixer: {Error}",
                     player.Name, playerId, ManagedBass.Bass.LastError);
                 ManagedBass.Bass.StreamFree(streamHandle);
-                await AbandonCrossfadeAsync(playerId, state, outgoingStream, rollback: false, afterRollbackAsync: null);
+                await AbandonCrossfadeAsync(playerId, state, outgoingStream, advanceAnyway: false, advance: null);
 
                 return;
             }
@@ -171,7 +168,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 ManagedBass.Mix.BassMix.MixerRemoveChannel(streamHandle);
                 ManagedBass.Bass.StreamFree(streamHandle);
                 _logger.LogInformation("Player '{Name}' ({Id}) SoundMachine crossfade abandoned: stopped or paused during the preload", player.Name, playerId);
-                await AbandonCrossfadeAsync(playerId, state, outgoingStream, rollback: false, afterRollbackAsync: null);
+                await AbandonCrossfadeAsync(playerId, state, outgoingStream, advanceAnyway: false, advance: null);
 
                 return;
             }

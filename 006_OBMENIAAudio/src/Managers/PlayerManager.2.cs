@@ -32,7 +32,7 @@ public sealed partial class PlayerManager : IPlayerManager
 					// callback races a new update.
 					if (_volumeLogTimers.TryRemove(playerId, out var removed))
 					{
-						ju.LogInformation("Player '{Name}' ({Id}) volume: {Volume:F2} muted={IsMuted}",
+						_logger.LogInformation("Player '{Name}' ({Id}) volume: {Volume:F2} muted={IsMuted}",
 							removed.PlayerName, playerId, removed.Volume, removed.IsMuted);
 					}
 				}, null, 500, Timeout.Infinite);
@@ -83,7 +83,7 @@ public sealed partial class PlayerManager : IPlayerManager
 		_duckingCoordinator?.ForgetPlayer(id);
 
 		// Clear player->mixer routes from database to prevent foreign key violations
-		await jv.ClearPlayerRoutesAsync(id, cancellationToken);
+		await _matrixRouter.ClearPlayerRoutesAsync(id, cancellationToken);
 
 		string playerName;
 		// Existence is checked only after the route clearing above, so a missing id still has its
@@ -115,14 +115,14 @@ public sealed partial class PlayerManager : IPlayerManager
 					// freed.
 					ReportSoundMachineProgressLocked(id, state);
 					Bass.StreamFree(state.StreamHandle);
-					ju.LogDebug("Player '{Name}' ({Id}) freed stream handle", playerName, id);
+					_logger.LogDebug("Player '{Name}' ({Id}) freed stream handle", playerName, id);
 				}
 				// State is removed even when no stream was loaded, so no bookkeeping outlives the
 				// player.
 				_playerStates.Remove(id);
 			}
 
-			ju.LogInformation("Deleted player '{Name}' ({Id})", playerName, id);
+			_logger.LogInformation("Deleted player '{Name}' ({Id})", playerName, id);
 		}
 
 		// Release happens after the player is gone from the maps, unlike Stop, which only stops
@@ -130,8 +130,8 @@ public sealed partial class PlayerManager : IPlayerManager
 		_soundMachine?.Release(id);
 
 		// Delete the transient playlist owned by the player; a cleanup failure never breaks the deletion.
-		try { await jx.DeleteOwnedTransientAsync(id, cancellationToken); }
-		catch (Exception ex) { ju.LogWarning(ex, "Failed to delete owned transient playlist for player '{Name}' ({Id})", playerName, id); }
+		try { await _playlistManager.DeleteOwnedTransientAsync(id, cancellationToken); }
+		catch (Exception ex) { _logger.LogWarning(ex, "Failed to delete owned transient playlist for player '{Name}' ({Id})", playerName, id); }
 
 		// Deletion is announced as Stopped to Stopped, so listeners see a final state for the id.
 		PublishStateChangeEvent(id, playerName, PlaybackState.Stopped, PlaybackState.Stopped);
@@ -194,26 +194,26 @@ public sealed partial class PlayerManager : IPlayerManager
 		if (!_isPlaybackLicensed())
 		{
 			// Operational event, not a state-change announce.
-			ju.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, PlaybackLicenseMessage);
+			_logger.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, PlaybackLicenseMessage);
 			throw new InvalidOperationException(PlaybackLicenseMessage);
 		}
 		// Capture sources are individually licensed. ProcessLoopback records the refusal on
 		// LastStopReason; DeviceLoopback just refuses.
-		if (player.Type == SourceType.DeviceLoopback && !_isDeviceLoopbackLicensed())
+		if (player.Type == SourceType.Loopback && !_isDeviceLoopbackLicensed())
 		{
-			ju.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, DeviceLoopbackLicenseMessage);
+			_logger.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, DeviceLoopbackLicenseMessage);
 			throw new InvalidOperationException(DeviceLoopbackLicenseMessage);
 		}
 		if (player.Type == SourceType.ProcessLoopback && !_isProcessLoopbackLicensed())
 		{
-			player.LastStopReason = StopReason.LicenseViolation;
-			ju.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, ProcessLoopbackLicenseMessage);
+			player.LastStopReason = StopReason.LicenseRevoked;
+			_logger.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, ProcessLoopbackLicenseMessage);
 			throw new InvalidOperationException(ProcessLoopbackLicenseMessage);
 		}
 
 		// Activate audio capture for Input (Line-In or Bluetooth) and DeviceLoopback.
 		// This happens before the normal playback path.
-		if (player.Type is SourceType.Input or SourceType.DeviceLoopback)
+		if (player.Type is SourceType.Input or SourceType.Loopback)
 		{
 			await ActivateInputAsync(id, player, cancellationToken);
 		}
@@ -232,15 +232,15 @@ public sealed partial class PlayerManager : IPlayerManager
 				if (_airPlayCaptures.ContainsKey(id))
 				{
 					// Already receiving: a repeated play is a no-op.
-					ju.LogDebug("Player '{Name}' ({Id}) AirPlay endpoint already active; ignoring duplicate start",
+					_logger.LogDebug("Player '{Name}' ({Id}) AirPlay endpoint already active; ignoring duplicate start",
 						player.Name, id);
 					return;
 				}
 			}
 			if (!_isAirPlayLicensed())
 			{
-				player.LastStopReason = StopReason.LicenseViolation;
-				ju.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, AirPlayLicenseMessage);
+				player.LastStopReason = StopReason.LicenseRevoked;
+				_logger.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, AirPlayLicenseMessage);
 				throw new InvalidOperationException(AirPlayLicenseMessage);
 			}
 			// The receiver cap: a new endpoint past the limit is refused like an unlicensed one,
@@ -254,8 +254,8 @@ public sealed partial class PlayerManager : IPlayerManager
 			// start is refused.
 			if (maxAirPlay > 0 && activeAirPlay >= maxAirPlay)
 			{
-				player.LastStopReason = StopReason.LicenseViolation;
-				ju.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, AirPlayLimitMessage(maxAirPlay));
+				player.LastStopReason = StopReason.LicenseRevoked;
+				_logger.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, AirPlayLimitMessage(maxAirPlay));
 				throw new InvalidOperationException(AirPlayLimitMessage(maxAirPlay));
 			}
 			await ActivateAirPlayAsync(id, player, cancellationToken);
@@ -279,7 +279,7 @@ public sealed partial class PlayerManager : IPlayerManager
 			    if (_playerStates.TryGetValue(id, out var betweenState)
 			        && IsBetweenTracksLocked(player, betweenState))
 			    {
-			        ju.LogDebug("Player '{Name}' ({Id}) is between tracks; ignoring Play", player.Name, id);
+			        _logger.LogDebug("Player '{Name}' ({Id}) is between tracks; ignoring Play", player.Name, id);
 			        return;
 			    }
 
@@ -314,7 +314,7 @@ public sealed partial class PlayerManager : IPlayerManager
 			// after releasing the player lock.
 			if (trackToReload == null && playlistToAutoSelect != null)
 			{
-				var autoPlaylist = await jx.GetByIdAsync(playlistToAutoSelect.Value, cancellationToken);
+				var autoPlaylist = await _playlistManager.GetByIdAsync(playlistToAutoSelect.Value, cancellationToken);
 				var autoTrack = autoPlaylist?.GetCurrentTrack();
 				// A playlist whose index points past its tracks restarts at the first track, and
 				// the index change is published.
@@ -328,13 +328,13 @@ public sealed partial class PlayerManager : IPlayerManager
 				if (autoTrack != null)
 				{
 					trackToReload = autoTrack.Path;
-					ju.LogInformation("Player '{Name}' ({Id}) resolved track from playlist: {Path}", player.Name, id, trackToReload);
+					_logger.LogInformation("Player '{Name}' ({Id}) resolved track from playlist: {Path}", player.Name, id, trackToReload);
 				}
 			}
 
 			if (trackToReload != null)
 			{
-				ju.LogInformation("Player '{Name}' ({Id}) reloading track before playing: {Path}", player.Name, id, trackToReload);
+				_logger.LogInformation("Player '{Name}' ({Id}) reloading track before playing: {Path}", player.Name, id, trackToReload);
 				await LoadAsync(id, trackToReload, cancellationToken);
 			}
 
@@ -383,12 +383,12 @@ public sealed partial class PlayerManager : IPlayerManager
 			if (IsDecodeStreamOverride?.Invoke(stream) ?? (Bass.ChannelGetInfo(stream).Flags & BassFlags.Decode) != 0)
 			{
 				pumpedDecodeStream = true;
-				ju.LogDebug("Player '{Name}' ({Id}) resumed (decode stream)", p.Name, id);
+				_logger.LogDebug("Player '{Name}' ({Id}) resumed (decode stream)", p.Name, id);
 			}
 			else if (!Bass.ChannelPlay(stream))
 			{
 				var error = Bass.LastError;
-				ju.LogError("Player '{Name}' ({Id}) failed to play: {Error}", player.Name, id, error);
+				_logger.LogError("Player '{Name}' ({Id}) failed to play: {Error}", player.Name, id, error);
 				var oldStateErr = player.State;
 				// The Error state is published before throwing so listeners see the failure even
 				// though the caller gets an exception.
@@ -407,11 +407,11 @@ public sealed partial class PlayerManager : IPlayerManager
 				PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Playing);
 			}
 			// Route connection is handled by the router; no route checks here.
-			ju.LogDebug("Playing player '{Name}' ({Id}) route checks skipped (handled by router)", player.Name, id);
+			_logger.LogDebug("Playing player '{Name}' ({Id}) route checks skipped (handled by router)", player.Name, id);
 		}
 		// A decode stream is pumped by the router; have it resume this player.
 		if (pumpedDecodeStream
-			&& jv is MatrixRouter { } router)
+			&& _matrixRouter is MatrixRouter { } router)
 		{
 			router.ResumePlayer(id);
 		}
@@ -428,7 +428,7 @@ public sealed partial class PlayerManager : IPlayerManager
 				throw new InvalidOperationException($"Player with ID {id} not found");
 			}
 		}
-		if (player.Type is SourceType.Input or SourceType.DeviceLoopback)
+		if (player.Type is SourceType.Input or SourceType.Loopback)
 		{
 			DeactivateInput(id, player);
 			return Task.CompletedTask;
@@ -449,7 +449,7 @@ public sealed partial class PlayerManager : IPlayerManager
 			// Standby players ignore Pause without error, while a missing stream throws.
 			if (player.State == PlaybackState.Standby)
 			{
-				ju.LogDebug("Player '{Name}' ({Id}) on standby; Pause ignored", player.Name, id);
+				_logger.LogDebug("Player '{Name}' ({Id}) on standby; Pause ignored", player.Name, id);
 				return Task.CompletedTask;
 			}
 			if (!_playerStates.TryGetValue(id, out var pauseState) || pauseState.StreamHandle == 0)
@@ -462,10 +462,10 @@ public sealed partial class PlayerManager : IPlayerManager
 			// output.
 			player.State = PlaybackState.Paused;
 			PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Paused);
-			ju.LogInformation("Paused player '{Name}' ({Id})", player.Name, id);
+			_logger.LogInformation("Paused player '{Name}' ({Id})", player.Name, id);
 		}
 		// Output audibility of a paused source is owned by the router.
-		if (jv is MatrixRouter router)
+		if (_matrixRouter is MatrixRouter router)
 		{
 			router.PausePlayer(id);
 		}
@@ -485,12 +485,12 @@ public sealed partial class PlayerManager : IPlayerManager
 		}
 
 		// Building the stack trace is costly, so it is done only when debug logging is enabled.
-		if (ju.IsEnabled(LogLevel.Debug))
+		if (_logger.IsEnabled(LogLevel.Debug))
 		{
-			ju.LogDebug("Player '{Name}' ({Id}) StopAsync called from {Caller}", player.Name, id, CallerChain.Describe(new StackTrace(1).ToString(), 3));
+			_logger.LogDebug("Player '{Name}' ({Id}) StopAsync called from {Caller}", player.Name, id, CallerChain.Describe(new StackTrace(1).ToString(), 3));
 		}
 
-		if (player.Type is SourceType.Input or SourceType.DeviceLoopback)
+		if (player.Type is SourceType.Input or SourceType.Loopback)
 		{
 			DeactivateInput(id, player);
 			return Task.CompletedTask;
@@ -528,7 +528,7 @@ public sealed partial class PlayerManager : IPlayerManager
 				// is no current track.
 				if (player.LastStopReason == StopReason.None)
 				{
-					player.LastStopReason = StopReason.UserStopped;
+					player.LastStopReason = StopReason.UserRequested;
 				}
 				var oldState = player.State;
 				player.State = PlaybackState.Stopped;
@@ -544,13 +544,13 @@ public sealed partial class PlayerManager : IPlayerManager
 					CancelSoundMachineRetryLocked(id);
 				}
 				PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Stopped);
-				ju.LogInformation("Player '{Name}' ({Id}) already stopped (no audio loaded)", player.Name, id);
+				_logger.LogInformation("Player '{Name}' ({Id}) already stopped (no audio loaded)", player.Name, id);
 				return Task.CompletedTask;
 			}
 		}
 
 		// Have the router pause the player's output, outside the lock.
-		if (jv is MatrixRouter router)
+		if (_matrixRouter is MatrixRouter router)
 		{
 			router.PausePlayer(id);
 		}
@@ -585,7 +585,7 @@ public sealed partial class PlayerManager : IPlayerManager
 
 			if (player.LastStopReason == StopReason.None)
 			{
-				player.LastStopReason = StopReason.UserStopped;
+				player.LastStopReason = StopReason.UserRequested;
 			}
 			var oldState = player.State;
 			player.State = PlaybackState.Stopped;
@@ -600,7 +600,7 @@ public sealed partial class PlayerManager : IPlayerManager
 				CancelSoundMachineRetryLocked(id);
 			}
 			PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Stopped);
-			ju.LogInformation("Stopped player '{Name}' ({Id})", player.Name, id);
+			_logger.LogInformation("Stopped player '{Name}' ({Id})", player.Name, id);
 			return Task.CompletedTask;
 		}
 	}
@@ -624,7 +624,7 @@ public sealed partial class PlayerManager : IPlayerManager
 			// A length of -1 means unknown length, so the seek is skipped without an error.
 			if (totalBytes == -1)
 			{
-				ju.LogDebug("Skipping seek for player '{Name}' ({Id}): stream has no known length (live or push stream)", player.Name, id);
+				_logger.LogDebug("Skipping seek for player '{Name}' ({Id}): stream has no known length (live or push stream)", player.Name, id);
 				return Task.CompletedTask;
 			}
 
@@ -633,7 +633,7 @@ public sealed partial class PlayerManager : IPlayerManager
 			if (Bass.ChannelSetPosition(state.StreamHandle, position_bytes))
 			{
 				player.Position = position;
-				ju.LogDebug("Player '{Name}' ({Id}) seeked to {Position}s", player.Name, id, position.TotalSeconds);
+				_logger.LogDebug("Player '{Name}' ({Id}) seeked to {Position}s", player.Name, id, position.TotalSeconds);
 			}
 			else
 			{
@@ -642,11 +642,11 @@ public sealed partial class PlayerManager : IPlayerManager
 				// Log as debug rather than warning — this is an expected race during stream startup.
 				if (error == Errors.NotFile)
 				{
-					ju.LogDebug("Cannot seek player '{Name}' ({Id}): stream does not support seeking (buffered stream not yet at position)", player.Name, id);
+					_logger.LogDebug("Cannot seek player '{Name}' ({Id}): stream does not support seeking (buffered stream not yet at position)", player.Name, id);
 				}
 				else
 				{
-					ju.LogWarning("Failed to seek player '{Name}' ({Id}): {Error}", player.Name, id, error);
+					_logger.LogWarning("Failed to seek player '{Name}' ({Id}): {Error}", player.Name, id, error);
 				}
 			}
 		}
@@ -660,11 +660,11 @@ public sealed partial class PlayerManager : IPlayerManager
 	/// <summary>
 	/// Advances a player to its next track using the player's current routes.
 	/// </summary>
-	private async Task AdvanceTrackAsync(Guid id, CancellationToken cancellationToken)
+	private async Task AdvanceTrackAsync(Guid id, CancellationToken cancellationToken = default)
 	{
 		// The current routes are read first and handed through, so the advance plays on the same
 		// routes.
-		IReadOnlySet<Guid> rotatedRoutes = await jv.GetPlayerRoutesAsync(id, cancellationToken);
+		IReadOnlySet<Guid> rotatedRoutes = await _matrixRouter.GetPlayerRoutesAsync(id, cancellationToken);
 
 		// Index 0 and a 0 second fade are passed as given.
 		await NextTrackAsync(id, 0, rotatedRoutes, cancellationToken, 0f);

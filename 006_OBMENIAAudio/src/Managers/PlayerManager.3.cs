@@ -16,7 +16,7 @@ public sealed partial class PlayerManager : IPlayerManager {
         List<Guid>? lostProcessIds = null;
         lock (_lock) {
             foreach (var (id, player) in _players) {
-                if (player.Type == SourceType.Wasapi
+                if (player.Type == SourceType.ProcessLoopback
                     && _processLoopbackHandles.TryGetValue(id, out var processHandle)
                     && _playerStates.TryGetValue(id, out var titleState)
                     && !string.IsNullOrEmpty(player.ProcessName)) {
@@ -72,7 +72,7 @@ public sealed partial class PlayerManager : IPlayerManager {
                                                   + TimeSpan.FromSeconds(player.CrossfadeDuration + 30);
                             if (state.CrossfadeState == CrossfadeState.PreparingNext
                                 && DateTime.UtcNow - state.TrackEndedSeenAt.Value > trackEndedGrace) {
-                                ju.LogError(
+                                _logger.LogError(
                                     "Player '{Name}' ({Id}) crossfade still preparing {Seconds:F0}s after the track ended; advancing directly",
                                     player.Name,
                                     id,
@@ -117,7 +117,7 @@ public sealed partial class PlayerManager : IPlayerManager {
                                 if (state.StallStartTime == null) {
                                     state.StallStartTime = DateTime.UtcNow;
                                     state.StallSkipLogEmitted = false;
-                                    ju.LogInformation(
+                                    _logger.LogInformation(
                                         "Player '{Name}' ({Id}) [StallSkip] stream stall detected (BASS Stalled), waiting for {Threshold}s threshold",
                                         player.Name,
                                         id,
@@ -134,7 +134,7 @@ public sealed partial class PlayerManager : IPlayerManager {
                                     var capturedId = id;
                                     var capturedName = player.Name;
                                     var capturedDuration = stallDuration;
-                                    ju.LogWarning(
+                                    _logger.LogWarning(
                                         "Player '{Name}' ({Id}) [StallSkip] stream stalled for {Duration:F1}s, skipping to next track",
                                         player.Name,
                                         id,
@@ -142,12 +142,12 @@ public sealed partial class PlayerManager : IPlayerManager {
                                     _ = Task.Run(async () => {
                                         try {
                                             await AdvanceTrackAsync(capturedId);
-                                            ju.LogInformation(
+                                            _logger.LogInformation(
                                                 "Player '{Name}' ({Id}) [StallSkip] successfully advanced to next track after stall",
                                                 capturedName,
                                                 capturedId);
                                         } catch (Exception ex) {
-                                            ju.LogError(
+                                            _logger.LogError(
                                                 ex,
                                                 "Player '{Name}' ({Id}) [StallSkip] failed to skip after stall",
                                                 capturedName,
@@ -171,7 +171,7 @@ public sealed partial class PlayerManager : IPlayerManager {
                                 if (state.StallStartTime != null) {
                                     var stallResumedAfter = (DateTime.UtcNow - state.StallStartTime.Value).TotalSeconds;
                                     if (stallResumedAfter >= 1.0) {
-                                        ju.LogInformation(
+                                        _logger.LogInformation(
                                             "Player '{Name}' ({Id}) [StallSkip] stream self-recovered from BASS stall after {Duration:F1}s",
                                             player.Name,
                                             id,
@@ -204,7 +204,7 @@ public sealed partial class PlayerManager : IPlayerManager {
                                     var stallDuration = (DateTime.UtcNow - state.StallStartTime.Value).TotalSeconds;
                                     if (stallDuration >= 1.0 && !state.StallSkipLogEmitted) {
                                         state.StallSkipLogEmitted = true;
-                                        ju.LogInformation(
+                                        _logger.LogInformation(
                                             "Player '{Name}' ({Id}) [StallSkip] stream position stuck at {Position:F1}s while BASS reports Playing, waiting for {Threshold}s threshold",
                                             player.Name,
                                             id,
@@ -222,7 +222,7 @@ public sealed partial class PlayerManager : IPlayerManager {
                                         var capturedId = id;
                                         var capturedName = player.Name;
                                         var capturedDuration = stallDuration;
-                                        ju.LogWarning(
+                                        _logger.LogWarning(
                                             "Player '{Name}' ({Id}) [StallSkip] stream position stuck for {Duration:F1}s at {Position:F1}s, skipping to next track",
                                             player.Name,
                                             id,
@@ -231,12 +231,12 @@ public sealed partial class PlayerManager : IPlayerManager {
                                         _ = Task.Run(async () => {
                                             try {
                                                 await AdvanceTrackAsync(capturedId);
-                                                ju.LogInformation(
+                                                _logger.LogInformation(
                                                     "Player '{Name}' ({Id}) [StallSkip] successfully advanced to next track after position stuck",
                                                     capturedName,
                                                     capturedId);
                                             } catch (Exception ex) {
-                                                ju.LogError(
+                                                _logger.LogError(
                                                     ex,
                                                     "Player '{Name}' ({Id}) [StallSkip] failed to skip after position stuck",
                                                     capturedName,
@@ -254,7 +254,7 @@ public sealed partial class PlayerManager : IPlayerManager {
                                     if (state.StallSkipLogEmitted) {
                                         var resumedDuration =
                                             (DateTime.UtcNow - state.StallStartTime.GetValueOrDefault()).TotalSeconds;
-                                        ju.LogInformation(
+                                        _logger.LogInformation(
                                             "Player '{Name}' ({Id}) [StallSkip] stream position resumed at {Position:F1}s after {Duration:F1}s stuck",
                                             player.Name,
                                             id,
@@ -303,14 +303,14 @@ public sealed partial class PlayerManager : IPlayerManager {
             _playerStates.TryGetValue(id, out state);
         }
 
-        ju.LogInformation(
+        _logger.LogInformation(
             "Player '{Name}' ({Id}) lost capture target '{Exe}' (pid {Pid} exited); awaiting restart",
             player.Name, id, player.ProcessName, handle?.AttachedPid);
 
         try {
             handle?.Dispose();
         } catch (Exception ex) {
-            ju.LogWarning(ex, "Error disposing lost capture handle for player {Id}", id);
+            _logger.LogWarning(ex, "Error disposing lost capture handle for player {Id}", id);
         }
 
         lock (_lock) {
@@ -325,11 +325,11 @@ public sealed partial class PlayerManager : IPlayerManager {
             player.CurrentTrack = null;
         }
 
-        UpdateProcessAttachmentState(id, player, ProcessAttachmentState.NotFound);
+        UpdateProcessAttachmentState(id, player, ProcessAttachmentState.Lost);
 
         if (!string.IsNullOrEmpty(player.ProcessName)) {
-            kb?.SetCallback(OnProcessAppearedAsync);
-            kb?.Register(id, player.ProcessName);
+            _sessionWatcher?.SetCallback((playerId, _) => RetryProcessLoopbackAttachAsync(playerId));
+            _sessionWatcher?.Register(id, player.ProcessName);
         }
     }
 
@@ -410,7 +410,7 @@ public sealed partial class PlayerManager : IPlayerManager {
         var trackCount = playlist.Tracks.Count;
 
         switch (playlist.Mode) {
-            case PlaybackMode.AllOnce:
+            case PlaybackMode.Sequential:
                 // Normal sequential playback - advances to next track, completes at end
                 return currentIndex == -1 ? -1 : (currentIndex + 1 >= trackCount ? -1 : currentIndex + 1);
 
@@ -422,7 +422,7 @@ public sealed partial class PlayerManager : IPlayerManager {
                 // Circular loop through all tracks
                 return (currentIndex + 1) % trackCount;
 
-            case PlaybackMode.StopAfter:
+            case PlaybackMode.StopAfterCurrent:
                 // Stop after current track finishes - no next track
                 return -1;
 
@@ -454,9 +454,9 @@ public sealed partial class PlayerManager : IPlayerManager {
         var trackCount = playlist.Tracks.Count;
 
         switch (playlist.Mode) {
-            case PlaybackMode.AllOnce:
+            case PlaybackMode.Sequential:
             case PlaybackMode.RepeatOne:
-            case PlaybackMode.StopAfter:
+            case PlaybackMode.StopAfterCurrent:
                 // Sequential with wrap-around to end
                 return currentIndex - 1 < 0 ? trackCount - 1 : currentIndex - 1;
 
@@ -484,7 +484,7 @@ public sealed partial class PlayerManager : IPlayerManager {
                     if (tag.StartsWith("icy-name:", StringComparison.OrdinalIgnoreCase)) {
                         var name = tag.Substring(9).Trim();
                         if (!string.IsNullOrWhiteSpace(name)) {
-                            ju.LogDebug("Found ICY station name: {Name}", name);
+                            _logger.LogDebug("Found ICY station name: {Name}", name);
                             return name;
                         }
                     }
@@ -499,14 +499,14 @@ public sealed partial class PlayerManager : IPlayerManager {
                     if (tag.StartsWith("icy-name:", StringComparison.OrdinalIgnoreCase)) {
                         var name = tag.Substring(9).Trim();
                         if (!string.IsNullOrWhiteSpace(name)) {
-                            ju.LogDebug("Found HTTP station name: {Name}", name);
+                            _logger.LogDebug("Found HTTP station name: {Name}", name);
                             return name;
                         }
                     }
                 }
             }
         } catch (Exception ex) {
-            ju.LogWarning(ex, "Failed to extract station name from stream");
+            _logger.LogWarning(ex, "Failed to extract station name from stream");
         }
         return null;
     }
@@ -520,7 +520,7 @@ public sealed partial class PlayerManager : IPlayerManager {
                 if (!string.IsNullOrEmpty(raw)) {
                     var title = ParseStreamTitle(raw);
                     if (!string.IsNullOrWhiteSpace(title)) {
-                        ju.LogDebug("Found META StreamTitle: {Title}", title);
+                        _logger.LogDebug("Found META StreamTitle: {Title}", title);
                         return title;
                     }
                 }
@@ -541,12 +541,12 @@ public sealed partial class PlayerManager : IPlayerManager {
                     var metadata = !string.IsNullOrWhiteSpace(artist)
                         ? artist + " - " + title
                         : title;
-                    ju.LogDebug("Found OGG metadata: {Title}", metadata);
+                    _logger.LogDebug("Found OGG metadata: {Title}", metadata);
                     return metadata;
                 }
             }
         } catch (Exception ex) {
-            ju.LogWarning(ex, "Failed to extract current stream title");
+            _logger.LogWarning(ex, "Failed to extract current stream title");
         }
         return null;
     }
@@ -560,7 +560,7 @@ public sealed partial class PlayerManager : IPlayerManager {
         if (!playlistId.HasValue) return null;
 
         try {
-            var playlist = await jx.GetByIdAsync(playlistId.Value, cancellationToken);
+            var playlist = await _playlistManager.GetByIdAsync(playlistId.Value, cancellationToken);
             if (playlist == null) return null;
 
             var current = playlist.GetCurrentTrack();
@@ -569,7 +569,7 @@ public sealed partial class PlayerManager : IPlayerManager {
 
             return playlist.Tracks.FirstOrDefault(t => PlaylistContinuesCurrentTrack(t.Path, pathOrUrl));
         } catch (Exception ex) when (ex is not OperationCanceledException) {
-            ju.LogDebug(ex, "Player {Id} could not resolve playlist metadata for {Path}", id, pathOrUrl);
+            _logger.LogDebug(ex, "Player {Id} could not resolve playlist metadata for {Path}", id, pathOrUrl);
             return null;
         }
     }
@@ -605,10 +605,10 @@ public sealed partial class PlayerManager : IPlayerManager {
         // Other sources: use filename as track name
         try {
             var name = Path.GetFileNameWithoutExtension(pathOrUrl);
-            ju.LogDebug("Using filename as track: {Filename}", name);
+            _logger.LogDebug("Using filename as track: {Filename}", name);
             return name;
         } catch (Exception ex) {
-            ju.LogWarning(ex, "Failed to extract metadata from stream");
+            _logger.LogWarning(ex, "Failed to extract metadata from stream");
             return null;
         }
     }

@@ -8,7 +8,7 @@ using OBMENIA.Audio.Capture.ProcessLoopback;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
-using OBMENIA.Core.Domain.Exceptions;
+using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 using OBMENIA.Core.Domain.ValueObjects;
 using OBMENIA.Core.Events;
 using OBMENIA.Core.Utils;
@@ -129,27 +129,27 @@ public sealed partial class PlayerManager : IPlayerManager
     private async System.Threading.Tasks.Task ActivateInputAsync(Guid id, Player player,
         System.Threading.CancellationToken cancellationToken)
     {
-        ju.LogInformation("Player '{Name}' ({Id}) activating input", player.Name, id);
+        _logger.LogInformation("Player '{Name}' ({Id}) activating input", player.Name, id);
 
         if (!player.InputDeviceId.HasValue)
         {
-            ju.LogError("Player '{Name}' ({Id}) has no InputDeviceId", player.Name, id);
+            _logger.LogError("Player '{Name}' ({Id}) has no InputDeviceId", player.Name, id);
             throw new System.InvalidOperationException("Input player must have InputDeviceId set");
         }
 
         // Step 1: Get routed zones from router
-        var routerZones = await jv.GetPlayerRoutesAsync(id, cancellationToken);
-        // A set, so zones reported both by jv and by the player state are routed only once.
+        var routerZones = await _matrixRouter.GetPlayerRoutesAsync(id, cancellationToken);
+        // A set, so zones reported both by _matrixRouter and by the player state are routed only once.
         var routedZones = new HashSet<Guid>(routerZones);
-        ju.LogInformation("Player '{Name}' ({Id}) router reports {Count} existing routes: {Routes}",
+        _logger.LogInformation("Player '{Name}' ({Id}) router reports {Count} existing routes: {Routes}",
             player.Name, id, routerZones.Count, string.Join(", ", routerZones));
 
         // Step 2: Get input device info
-        var devices = await jw.GetInputDevicesAsync(cancellationToken);
+        var devices = await _audioEngine.GetInputDevicesAsync(cancellationToken);
         var inputDevice = devices.FirstOrDefault(d => d.Id == player.InputDeviceId.Value);
         if (inputDevice is null)
         {
-            ju.LogError("Player '{Name}' ({Id}) input device {DeviceId} (Active: {Count}) not found",
+            _logger.LogError("Player '{Name}' ({Id}) input device {DeviceId} (Active: {Count}) not found",
                 player.Name, id, player.InputDeviceId, devices.Count);
             throw new System.InvalidOperationException($"Input device {player.InputDeviceId} not found");
         }
@@ -164,32 +164,32 @@ public sealed partial class PlayerManager : IPlayerManager
                 foreach (var zoneId in player.RoutedZoneIds)
                     routedZones.Add(zoneId);
             }
-            ju.LogInformation("Player '{Name}' ({Id}) final route set (Router + Player): {Count} zones: {Zones}",
+            _logger.LogInformation("Player '{Name}' ({Id}) final route set (Router + Player): {Count} zones: {Zones}",
                 player.Name, id, routedZones.Count, string.Join(", ", routedZones));
 
             // Check if already activated (push stream exists)
             if (_inputPushStreams.TryGetValue(id, out int existingHandle))
             {
-                ju.LogInformation("Player '{Name}' ({Id}) already active (Handle: {Handle}), resuming...",
+                _logger.LogInformation("Player '{Name}' ({Id}) already active (Handle: {Handle}), resuming...",
                     player.Name, id, existingHandle);
-                if (jv is MatrixRouter matrixRouter)
+                if (_matrixRouter is MatrixRouter matrixRouter)
                     matrixRouter.ResumePlayer(id);
 
                 var oldState = player.State;
                 player.State = PlaybackState.Playing;
                 PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Playing);
-                ju.LogInformation("Player '{Name}' ({Id}) resumed input", player.Name, id);
+                _logger.LogInformation("Player '{Name}' ({Id}) resumed input", player.Name, id);
                 return;
             }
 
             // Step 3: Start capture on the input device (WASAPI or ASIO)
             try
             {
-                ju.LogInformation("Player '{Name}' ({Id}) activating device '{DeviceName}' (Type: {Type})",
+                _logger.LogInformation("Player '{Name}' ({Id}) activating device '{DeviceName}' (Type: {Type})",
                     player.Name, id, inputDevice.Name, inputDevice.DeviceType);
-                if (inputDevice.DeviceType == DeviceType.WASAPIInput)
+                if (inputDevice.DeviceType == DeviceType.Wasapi)
                     ActivateWasapiInput(id, player, inputDevice);
-                else if (inputDevice.DeviceType == DeviceType.ASIOInput)
+                else if (inputDevice.DeviceType == DeviceType.Asio)
                     ActivateAsioInput(id, player, inputDevice);
                 else
                     throw new System.InvalidOperationException($"Unsupported input device type: {inputDevice.DeviceType}");
@@ -201,11 +201,11 @@ public sealed partial class PlayerManager : IPlayerManager
                     PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Playing);
                 }
 
-                ju.LogInformation("Player '{Name}' ({Id}) input activated successfully", player.Name, id);
+                _logger.LogInformation("Player '{Name}' ({Id}) input activated successfully", player.Name, id);
             }
             catch (System.Exception ex)
             {
-                ju.LogError(ex, "Player '{Name}' ({Id}) failed to activate input", player.Name, id);
+                _logger.LogError(ex, "Player '{Name}' ({Id}) failed to activate input", player.Name, id);
                 var oldState = player.State;
                 player.State = PlaybackState.Error;
                 PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Error);
@@ -216,22 +216,22 @@ public sealed partial class PlayerManager : IPlayerManager
         // Step 4: Route push stream to zone splitters
         if (routedZones.Count > 0)
         {
-            ju.LogInformation("Player '{Name}' ({Id}) routing to {Count} zones...",
+            _logger.LogInformation("Player '{Name}' ({Id}) routing to {Count} zones...",
                 player.Name, id, routedZones.Count);
-            await jv.RouteAsync(id, routedZones, cancellationToken: cancellationToken);
+            await _matrixRouter.RouteAsync(id, routedZones, cancellationToken: cancellationToken);
 
             // Step 5: Apply player volume to all splitter channels
             float db = BaseGain(player);
-            ju.LogInformation("Player '{Name}' ({Id}) applying volume {Volume} (Muted: {Muted})",
+            _logger.LogInformation("Player '{Name}' ({Id}) applying volume {Volume} (Muted: {Muted})",
                 player.Name, id, db, player.IsMuted);
 
             ApplyPlayerVolume(id, db);
 
-            ju.LogInformation("Player '{Name}' ({Id}) volume applied to splitters", player.Name, id);
+            _logger.LogInformation("Player '{Name}' ({Id}) volume applied to splitters", player.Name, id);
         }
         else
         {
-            ju.LogWarning("Player '{Name}' ({Id}) no zones to route. Audio will not be audible.",
+            _logger.LogWarning("Player '{Name}' ({Id}) no zones to route. Audio will not be audible.",
                 player.Name, id);
         }
     }
@@ -242,15 +242,15 @@ public sealed partial class PlayerManager : IPlayerManager
     private async System.Threading.Tasks.Task ActivateProcessLoopbackAsync(
         Guid id, Player player, System.Threading.CancellationToken cancellationToken)
     {
-        if (ka is null)
+        if (_processLoopback is null)
         {
-            ju.LogError("Player '{Name}' ({Id}) ProcessLoopback requires IProcessLoopbackCapture service",
+            _logger.LogError("Player '{Name}' ({Id}) ProcessLoopback requires IProcessLoopbackCapture service",
                 player.Name, id);
             throw new System.InvalidOperationException("Process loopback service is not registered.");
         }
-        if (!ka.IsSupported)
+        if (!_processLoopback.IsSupported)
         {
-            ju.LogError("Player '{Name}' ({Id}) ProcessLoopback requires Windows 10 build 19041 or later",
+            _logger.LogError("Player '{Name}' ({Id}) ProcessLoopback requires Windows 10 build 19041 or later",
                 player.Name, id);
             throw new System.PlatformNotSupportedException(
                 "Process loopback requires Windows 10 build 19041 or later.");
@@ -258,24 +258,24 @@ public sealed partial class PlayerManager : IPlayerManager
 
         if (string.IsNullOrWhiteSpace(player.ProcessName))
         {
-            ju.LogError("Player '{Name}' ({Id}) ProcessLoopback has no ProcessName", player.Name, id);
+            _logger.LogError("Player '{Name}' ({Id}) ProcessLoopback has no ProcessName", player.Name, id);
             throw new System.InvalidOperationException(
                 "ProcessLoopback player must have ProcessName set.");
         }
 
-        var routedZones = new HashSet<Guid>(await jv.GetPlayerRoutesAsync(id, cancellationToken));
+        var routedZones = new HashSet<Guid>(await _matrixRouter.GetPlayerRoutesAsync(id, cancellationToken));
 
         IProcessCaptureHandle? handle;
         try
         {
             // A PID hint of zero or less is passed as null so the attach is done by process name
             // alone.
-            handle = ka.TryAttach(id, player.ProcessName, (uint?)(player.ProcessPidHint > 0 ? player.ProcessPidHint : null));
+            handle = _processLoopback.TryAttach(id, player.ProcessName, (uint?)(player.ProcessPidHint > 0 ? player.ProcessPidHint : null));
         }
         catch (System.Exception ex)
         {
-            ju.LogError(ex, "Player '{Name}' ({Id}) ProcessLoopback attach failed", player.Name, id);
-            UpdateProcessAttachmentState(id, player, ProcessAttachmentState.Failed, ex.Message);
+            _logger.LogError(ex, "Player '{Name}' ({Id}) ProcessLoopback attach failed", player.Name, id);
+            UpdateProcessAttachmentState(id, player, ProcessAttachmentState.Error, ex.Message);
             throw;
         }
 
@@ -284,12 +284,12 @@ public sealed partial class PlayerManager : IPlayerManager
         if (handle is null)
         {
             // Target not running yet — transition to Attaching, register watcher.
-            ju.LogInformation("Player '{Name}' ({Id}) target '{Exe}' not running, entering Attaching state",
+            _logger.LogInformation("Player '{Name}' ({Id}) target '{Exe}' not running, entering Attaching state",
                 player.Name, id, player.ProcessName);
             UpdateProcessAttachmentState(id, player, ProcessAttachmentState.Attaching);
             // The callback is set before Register so an appearance reported at once is not lost.
-            kb?.SetCallback(OnProcessAppearedAsync);
-            kb?.Register(id, player.ProcessName);
+            _sessionWatcher?.SetCallback((playerId, _) => RetryProcessLoopbackAttachAsync(playerId));
+            _sessionWatcher?.Register(id, player.ProcessName);
 
             // Player state stays "Playing" from the user's perspective (channel is running),
             // but no audio is delivered yet.
@@ -326,17 +326,17 @@ public sealed partial class PlayerManager : IPlayerManager
         }
 
         // Attachment state is updated after the lock is released, as it publishes an event.
-        UpdateProcessAttachmentState(id, player, ProcessAttachmentState.Attached);
+        UpdateProcessAttachmentState(id, player, ProcessAttachmentState.Captured);
 
         if (player.RoutedZoneIds.Count > 0)
             foreach (var zone in player.RoutedZoneIds) routedZones.Add(zone);
         if (routedZones.Count > 0)
         {
-            await jv.RouteAsync(id, routedZones, cancellationToken: cancellationToken);
+            await _matrixRouter.RouteAsync(id, routedZones, cancellationToken: cancellationToken);
             ApplyPlayerVolume(id, BaseGain(player));
         }
 
-        ju.LogInformation("Player '{Name}' ({Id}) attached to process '{Exe}' pid={Pid}",
+        _logger.LogInformation("Player '{Name}' ({Id}) attached to process '{Exe}' pid={Pid}",
             player.Name, id, player.ProcessName, handle.AttachedPid);
     }
 
@@ -345,7 +345,7 @@ public sealed partial class PlayerManager : IPlayerManager
     private void UpdateProcessAttachmentState(Guid playerId, Player player,
         ProcessAttachmentState newState, string? errorMessage = null)
     {
-        var oldState = player.ProcessAttachmentState ?? ProcessAttachmentState.None;
+        var oldState = player.ProcessAttachmentState ?? ProcessAttachmentState.Idle;
         // An unchanged state still publishes when an error message is given, so repeated failures
         // are each reported.
         if (oldState == newState && string.IsNullOrEmpty(errorMessage))
@@ -356,7 +356,7 @@ public sealed partial class PlayerManager : IPlayerManager
         {
             // The publish task is not awaited; only a synchronous throw from PublishAsync is
             // caught here.
-            jy.PublishAsync(new ProcessAttachmentChangedEvent
+            _eventPublisher.PublishAsync(new ProcessAttachmentChangedEvent
             {
                 PlayerId = playerId,
                 OldState = oldState,
@@ -367,7 +367,7 @@ public sealed partial class PlayerManager : IPlayerManager
         }
         catch (System.Exception ex)
         {
-            ju.LogDebug(ex, "Failed to publish ProcessAttachmentChangedEvent for player {Id}", playerId);
+            _logger.LogDebug(ex, "Failed to publish ProcessAttachmentChangedEvent for player {Id}", playerId);
         }
     }
 
@@ -375,25 +375,25 @@ public sealed partial class PlayerManager : IPlayerManager
     private async System.Threading.Tasks.Task ActivateAirPlayAsync(
         Guid id, Player player, System.Threading.CancellationToken cancellationToken)
     {
-        if (kc is null)
+        if (_airPlayFactory is null)
         {
-            ju.LogError("Player '{Name}' ({Id}) AirPlay requires IAirPlayReceiverFactory service",
+            _logger.LogError("Player '{Name}' ({Id}) AirPlay requires IAirPlayReceiverFactory service",
                 player.Name, id);
             throw new System.InvalidOperationException("AirPlay receiver service is not registered.");
         }
 
-        var routedZones = new HashSet<Guid>(await jv.GetPlayerRoutesAsync(id, cancellationToken));
+        var routedZones = new HashSet<Guid>(await _matrixRouter.GetPlayerRoutesAsync(id, cancellationToken));
         foreach (var zoneId in player.RoutedZoneIds)
             routedZones.Add(zoneId);
 
         AirPlayCapture capture;
         try
         {
-            capture = new AirPlayCapture(ju, kc.Create(), id);
+            capture = new AirPlayCapture(_logger, _airPlayFactory.Create(), id);
         }
         catch (System.Exception ex)
         {
-            ju.LogError(ex, "Player '{Name}' ({Id}) AirPlay receiver creation failed", player.Name, id);
+            _logger.LogError(ex, "Player '{Name}' ({Id}) AirPlay receiver creation failed", player.Name, id);
             UpdateAirPlaySessionState(id, player, AirPlaySessionState.Error, error: ex.Message);
             throw;
         }
@@ -426,12 +426,12 @@ public sealed partial class PlayerManager : IPlayerManager
             // zones to play into.
             if (routedZones.Count > 0)
             {
-                await jv.RouteAsync(id, routedZones, cancellationToken: cancellationToken);
+                await _matrixRouter.RouteAsync(id, routedZones, cancellationToken: cancellationToken);
                 ApplyPlayerVolume(id, BaseGain(player));
             }
             else
             {
-                ju.LogWarning("Player '{Name}' ({Id}) no zones to route. AirPlay audio will not be audible.",
+                _logger.LogWarning("Player '{Name}' ({Id}) no zones to route. AirPlay audio will not be audible.",
                     player.Name, id);
             }
 
@@ -454,7 +454,7 @@ public sealed partial class PlayerManager : IPlayerManager
             throw;
         }
 
-        ju.LogInformation("Player '{Name}' ({Id}) AirPlay endpoint started as '{Advertised}'",
+        _logger.LogInformation("Player '{Name}' ({Id}) AirPlay endpoint started as '{Advertised}'",
             player.Name, id, player.EffectiveAirPlayName);
     }
 
@@ -474,7 +474,7 @@ public sealed partial class PlayerManager : IPlayerManager
         player.AirPlayError = error;
         try
         {
-            jy.PublishAsync(new AirPlaySessionChangedEvent
+            _eventPublisher.PublishAsync(new AirPlaySessionChangedEvent
             {
                 PlayerId = playerId,
                 OldState = oldState,
@@ -485,7 +485,7 @@ public sealed partial class PlayerManager : IPlayerManager
         }
         catch (System.Exception ex)
         {
-            ju.LogDebug(ex, "Failed to publish AirPlaySessionChangedEvent for player {Id}", playerId);
+            _logger.LogDebug(ex, "Failed to publish AirPlaySessionChangedEvent for player {Id}", playerId);
         }
     }
 
@@ -501,10 +501,10 @@ public sealed partial class PlayerManager : IPlayerManager
         }
         switch (state)
         {
-            case AirPlayReceiverState.SessionActive:
-                UpdateAirPlaySessionState(id, player, AirPlaySessionState.Active, senderName: detail);
+            case AirPlayReceiverState.Connected:
+                UpdateAirPlaySessionState(id, player, AirPlaySessionState.Connected, senderName: detail);
                 break;
-            case AirPlayReceiverState.Listening:
+            case AirPlayReceiverState.Advertising:
                 {
                     // Computed before clearing so a state-change event is only published when
                     // there was visible track, station or artwork to remove.
@@ -518,13 +518,13 @@ public sealed partial class PlayerManager : IPlayerManager
                     {
                         _airPlayArtwork.Remove(id);
                     }
-                    UpdateAirPlaySessionState(id, player, AirPlaySessionState.Listening);
+                    UpdateAirPlaySessionState(id, player, AirPlaySessionState.Advertising);
                     if (hadCurrent)
                         PublishStateChangeEvent(id, player.Name, player.State, player.State);
                     break;
                 }
             case AirPlayReceiverState.Error:
-                ju.LogWarning("Player '{Name}' ({Id}) AirPlay error: {Detail}",
+                _logger.LogWarning("Player '{Name}' ({Id}) AirPlay error: {Detail}",
                     player.Name, id, detail ?? "-");
                 UpdateAirPlaySessionState(id, player, AirPlaySessionState.Error, error: detail);
                 break;
@@ -621,14 +621,14 @@ public sealed partial class PlayerManager : IPlayerManager
 
     /// <summary>Latest sender artwork for an AirPlay input player, or null
     /// when the player has none.</summary>
-    public (byte[] Bytes, string MimeType)? GetAirPlayArtwork(Guid playerId)
+    public (byte[] Bytes, string ContentType)? GetAirPlayArtwork(Guid playerId)
     {
         using (_lock.EnterScope())
         {
             if (!_airPlayArtwork.TryGetValue(playerId, out var meta))
                 return null;
             // The stored array is returned as is, not copied.
-            return (meta.Bytes, meta.MimeType);
+            return (meta.Bytes, meta.ContentType);
         }
     }
 
@@ -668,7 +668,7 @@ public sealed partial class PlayerManager : IPlayerManager
             UdpPortCount = _settings.AirPlayUdpPortCount,
             Password = player.AirPlayPassword
         }, cancellationToken);
-        ju.LogInformation("Player '{Name}' ({Id}) AirPlay endpoint re-advertised as '{Advertised}'",
+        _logger.LogInformation("Player '{Name}' ({Id}) AirPlay endpoint re-advertised as '{Advertised}'",
             player.Name, id, player.EffectiveAirPlayName);
     }
 
@@ -710,7 +710,7 @@ public sealed partial class PlayerManager : IPlayerManager
             UdpPortCount = _settings.AirPlayUdpPortCount,
             Password = player.AirPlayPassword
         }, cancellationToken);
-        ju.LogInformation("Player '{Name}' ({Id}) AirPlay endpoint re-advertised with password {HasPassword}",
+        _logger.LogInformation("Player '{Name}' ({Id}) AirPlay endpoint re-advertised with password {HasPassword}",
             player.Name, id, player.AirPlayPassword is not null);
     }
 }

@@ -4,6 +4,7 @@ using OBMENIA.Audio.Interop;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
+using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 using ManagedBass;
 using ManagedBass.Wasapi;
 using ManagedBass.Asio;
@@ -29,7 +30,7 @@ public sealed partial class PlayerManager : IPlayerManager
         }
 
         var playerChIdx = player.ChannelIndex.Value;
-        ju.LogInformation("Player '{Name}' ({Id}) WASAPI input: ChannelIndex={PlayerChIdx}, Device.SourceChannelIndex={DeviceSourceChIdx}, Device.NativeId={NativeId}",
+        _logger.LogInformation("Player '{Name}' ({Id}) WASAPI input: ChannelIndex={PlayerChIdx}, Device.SourceChannelIndex={DeviceSourceChIdx}, Device.NativeId={NativeId}",
             player.Name, playerId, playerChIdx, device.SourceChannelIndex, device.NativeId);
 
         var deviceInfo = BassWasapi.GetDeviceInfo(device.NativeId);
@@ -43,7 +44,7 @@ public sealed partial class PlayerManager : IPlayerManager
 
         // Native device sample rate
         var deviceRate = deviceInfo.MixFrequency;
-        ju.LogInformation("Player '{PlayerName}' ({PlayerId}) WASAPI device='{DeviceName}', NativeId={DeviceId}, PhysChannels={Phys}, Index={Idx}, CaptureAll={All}, OutCh={Out}, SampleRate={Rate}",
+        _logger.LogInformation("Player '{PlayerName}' ({PlayerId}) WASAPI device='{DeviceName}', NativeId={DeviceId}, PhysChannels={Phys}, Index={Idx}, CaptureAll={All}, OutCh={Out}, SampleRate={Rate}",
             player.Name, playerId, device.Name, device.NativeId, totalDeviceChannels, playerChIdx, captureAll, outChannels, deviceRate);
 
         // Clear device context before BASS stream creation
@@ -193,10 +194,10 @@ public sealed partial class PlayerManager : IPlayerManager
 
             if (device.IsLoopback && !_settings.WasapiInputMode.Equals("Shared", StringComparison.OrdinalIgnoreCase))
             {
-                ju.LogDebug("Forcing Shared mode for loopback device {Device} (Exclusive not supported for loopback)", device.Name);
+                _logger.LogDebug("Forcing Shared mode for loopback device {Device} (Exclusive not supported for loopback)", device.Name);
             }
 
-            ju.LogInformation("Initializing WASAPI input device {Device} with mode: {Mode}, buffer: {Buffer}ms, period: {Period}ms",
+            _logger.LogInformation("Initializing WASAPI input device {Device} with mode: {Mode}, buffer: {Buffer}ms, period: {Period}ms",
                 device.Name, modeName, _settings.WasapiInputBufferMs, _settings.WasapiInputBufferMs / 2);
 
             // Operate shared device capture
@@ -235,7 +236,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 throw new InvalidOperationException("Failed to start WASAPI capture on " + device.Name);
             }
 
-            ju.LogInformation("Started shared WASAPI capture on device {Device}", device.Name);
+            _logger.LogInformation("Started shared WASAPI capture on device {Device}", device.Name);
         }
 
         // Store push stream mapping
@@ -263,17 +264,17 @@ public sealed partial class PlayerManager : IPlayerManager
             {
                 if (AddStreamToOutputMixer(outputMixer, pushStream))
                 {
-                    ju.LogDebug("Added WASAPI input push stream {Stream} to mixer {Mixer}", pushStream, outputMixer);
+                    _logger.LogDebug("Added WASAPI input push stream {Stream} to mixer {Mixer}", pushStream, outputMixer);
                 }
                 else
                 {
-                    ju.LogWarning("Failed to add WASAPI input push stream {Stream} to mixer {Mixer}: {Error}", pushStream, outputMixer, Bass.LastError);
+                    _logger.LogWarning("Failed to add WASAPI input push stream {Stream} to mixer {Mixer}: {Error}", pushStream, outputMixer, Bass.LastError);
                 }
             }
         }
 
         // Subscribers.Count is read outside capture.Lock, so it is informational only.
-        ju.LogInformation("Player '{Name}' ({Id}) attached to shared WASAPI device {Device} (Subscribers: {Count})",
+        _logger.LogInformation("Player '{Name}' ({Id}) attached to shared WASAPI device {Device} (Subscribers: {Count})",
             player.Name, playerId, device.Name, capture.Subscribers.Count);
     }
 
@@ -295,7 +296,7 @@ public sealed partial class PlayerManager : IPlayerManager
 
         // ASIO input channels are enabled once at engine startup. Activation only looks up their
         // handles and never enables new channels.
-        int leftStream = jw.GetAsioInputStreamHandle(deviceIndex, channel);
+        int leftStream = _audioEngine.GetAsioInputStreamHandle(deviceIndex, channel);
         if (leftStream == 0)
         {
             throw new InvalidOperationException(
@@ -306,7 +307,7 @@ public sealed partial class PlayerManager : IPlayerManager
         int rightStream = 0;
         if (isStereo)
         {
-            rightStream = jw.GetAsioInputStreamHandle(deviceIndex, channel + 1);
+            rightStream = _audioEngine.GetAsioInputStreamHandle(deviceIndex, channel + 1);
             if (rightStream == 0)
             {
                 throw new InvalidOperationException(
@@ -319,11 +320,11 @@ public sealed partial class PlayerManager : IPlayerManager
             && !BassAsio.Init(deviceIndex, AsioInitFlags.None) && BassAsio.LastError != Errors.Already)
         {
             var err = BassAsio.LastError;
-            ju.LogError("Failed to initialize ASIO device {Id}: {Error}", deviceIndex, err);
+            _logger.LogError("Failed to initialize ASIO device {Id}: {Error}", deviceIndex, err);
             throw new InvalidOperationException($"Failed to initialize ASIO device: {err}");
         }
 
-        ju.LogInformation("ASIO input activation: Device {Dev} IsStarted={Started}, Channel={Ch}, Stereo={Stereo}",
+        _logger.LogInformation("ASIO input activation: Device {Dev} IsStarted={Started}, Channel={Ch}, Stereo={Stereo}",
             deviceIndex, BassAsio.IsStarted, channel, isStereo);
 
         BassAsio.CurrentDevice = deviceIndex;
@@ -349,7 +350,7 @@ public sealed partial class PlayerManager : IPlayerManager
         int splitStreamLeft = BassMix.CreateSplitStream(leftStream, BassFlags.Float | BassFlags.Decode, null);
         if (splitStreamLeft == 0)
         {
-            ju.LogWarning("Unwinding ASIO channel refcount(s) after left split creation failed for channel {Channel} on device {Dev}", channel, deviceIndex);
+            _logger.LogWarning("Unwinding ASIO channel refcount(s) after left split creation failed for channel {Channel} on device {Dev}", channel, deviceIndex);
             // If the split fails, the references just taken are released so that the channel use
             // counts stay balanced.
             PauseAsioInputChannelIfUnused(
@@ -382,7 +383,7 @@ public sealed partial class PlayerManager : IPlayerManager
             splitStreamRight = BassMix.CreateSplitStream(rightStream, BassFlags.Float | BassFlags.Decode, null);
             if (splitStreamRight == 0)
             {
-                ju.LogWarning("Unwinding ASIO channel refcount(s) and left split after right split creation failed for channel {Channel} on device {Dev}", channel + 1, deviceIndex);
+                _logger.LogWarning("Unwinding ASIO channel refcount(s) and left split after right split creation failed for channel {Channel} on device {Dev}", channel + 1, deviceIndex);
                 // The left split already exists at this point, so it is freed before both channel
                 // references are released.
                 Bass.StreamFree(splitStreamLeft);
@@ -425,7 +426,7 @@ public sealed partial class PlayerManager : IPlayerManager
 
         // The mixer uses the engine sample rate, not a device-reported rate as the WASAPI path
         // does.
-        var outputSampleRate = jw.SampleRate;
+        var outputSampleRate = _audioEngine.SampleRate;
 
         // Create/Update output mixer if player targets an output device
         var outputMixer = GetOrCreateOutputMixer(playerId, state, outputSampleRate);
@@ -441,19 +442,19 @@ public sealed partial class PlayerManager : IPlayerManager
 
                 if (!addedLeft || !addedRight)
                 {
-                    ju.LogWarning("Failed to add stereo ASIO pair to mixer {Mixer} (left={L}, right={R}): {Error}", outputMixer, addedLeft, addedRight, Bass.LastError);
+                    _logger.LogWarning("Failed to add stereo ASIO pair to mixer {Mixer} (left={L}, right={R}): {Error}", outputMixer, addedLeft, addedRight, Bass.LastError);
                 }
             }
             else
             {
                 if (!AddStreamToOutputMixer(outputMixer, splitStreamLeft))
                 {
-                    ju.LogWarning("Failed to add ASIO input split stream {Stream} to mixer {Mixer}: {Error}", splitStreamLeft, outputMixer, Bass.LastError);
+                    _logger.LogWarning("Failed to add ASIO input split stream {Stream} to mixer {Mixer}: {Error}", splitStreamLeft, outputMixer, Bass.LastError);
                 }
             }
         }
 
-        ju.LogInformation("Player '{Name}' ({Id}) activated ASIO input channel(s) {Channel}{Pair} (LeftSplit={Left}, RightSplit={Right}, Mixer={Mixer})",
+        _logger.LogInformation("Player '{Name}' ({Id}) activated ASIO input channel(s) {Channel}{Pair} (LeftSplit={Left}, RightSplit={Right}, Mixer={Mixer})",
             player.Name, playerId, channel, isStereo ? $"+{channel + 1}" : "", splitStreamLeft, splitStreamRight, outputMixer);
     }
 
@@ -466,7 +467,7 @@ public sealed partial class PlayerManager : IPlayerManager
         // running channel and must not rewind it.
         if (_asioChannelUseCounts.Acquire(deviceIndex, channelIndex) > 1)
         {
-            ju.LogDebug("ASIO input channel {Channel} on device {Dev} already running; sharing", channelIndex, deviceIndex);
+            _logger.LogDebug("ASIO input channel {Channel} on device {Dev} already running; sharing", channelIndex, deviceIndex);
             return;
         }
 
@@ -475,7 +476,7 @@ public sealed partial class PlayerManager : IPlayerManager
         Bass.ChannelSetPosition(pushStream, 0, PositionFlags.Bytes);
         if (!BassAsio.ChannelReset(true, channelIndex, AsioChannelResetFlags.Pause))
         {
-            ju.LogWarning("Failed to unpause ASIO input channel {Channel}: {Error}", channelIndex, BassAsio.LastError);
+            _logger.LogWarning("Failed to unpause ASIO input channel {Channel}: {Error}", channelIndex, BassAsio.LastError);
         }
     }
 
@@ -509,7 +510,7 @@ public sealed partial class PlayerManager : IPlayerManager
     private void DeactivateProcessLoopback(Guid id, Player player)
     {
         // Unregistering happens before the handle is disposed, outside the lock.
-        kb?.Unregister(id);
+        _sessionWatcher?.Unregister(id);
 
         IProcessCaptureHandle? handle = null;
         int pushStream = 0;
@@ -530,7 +531,7 @@ public sealed partial class PlayerManager : IPlayerManager
         }
         catch (Exception ex)
         {
-            ju.LogWarning(ex, "Error disposing process loopback handle for player {Id}", id);
+            _logger.LogWarning(ex, "Error disposing process loopback handle for player {Id}", id);
         }
 
         using (_lock.EnterScope())
@@ -554,12 +555,12 @@ public sealed partial class PlayerManager : IPlayerManager
             player.CurrentTrack = null;
 
             var oldState = player.State;
-            player.State = PlaybackState.Offline;
-            PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Offline);
+            player.State = PlaybackState.Stopped;
+            PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Stopped);
         }
 
-        UpdateProcessAttachmentState(id, player, Core.Domain.Enums.ProcessAttachmentState.Offline, null);
-        ju.LogInformation("Deactivated ProcessLoopback player '{Name}' ({Id})", player.Name, id);
+        UpdateProcessAttachmentState(id, player, Core.Domain.Enums.ProcessAttachmentState.Idle, null);
+        _logger.LogInformation("Deactivated ProcessLoopback player '{Name}' ({Id})", player.Name, id);
     }
 
     private void DeactivateAirPlay(Guid id, Player player)
@@ -582,7 +583,7 @@ public sealed partial class PlayerManager : IPlayerManager
         }
         catch (Exception ex)
         {
-            ju.LogWarning(ex, "Error disposing AirPlay capture for player {Id}", id);
+            _logger.LogWarning(ex, "Error disposing AirPlay capture for player {Id}", id);
         }
 
         using (_lock.EnterScope())
@@ -611,12 +612,12 @@ public sealed partial class PlayerManager : IPlayerManager
             _airPlayArtwork.Remove(id);
 
             var oldState = player.State;
-            player.State = PlaybackState.Offline;
-            PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Offline);
+            player.State = PlaybackState.Stopped;
+            PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Stopped);
         }
 
-        UpdateAirPlaySessionState(id, player, Core.Domain.Enums.AirPlaySessionState.Stopped, null, null);
-        ju.LogInformation("Deactivated AirPlay player '{Name}' ({Id})", player.Name, id);
+        UpdateAirPlaySessionState(id, player, Core.Domain.Enums.AirPlaySessionState.Idle, null, null);
+        _logger.LogInformation("Deactivated AirPlay player '{Name}' ({Id})", player.Name, id);
     }
 
     private void DeactivateInput(Guid id, Player player)
@@ -627,11 +628,11 @@ public sealed partial class PlayerManager : IPlayerManager
             // final state.
             if (!_inputPushStreams.TryGetValue(id, out var pushStream))
             {
-                ju.LogWarning("Player '{Name}' ({Id}) input is not active", player.Name, id);
+                _logger.LogWarning("Player '{Name}' ({Id}) input is not active", player.Name, id);
 
                 var oldState = player.State;
-                player.State = PlaybackState.Offline;
-                PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Offline);
+                player.State = PlaybackState.Stopped;
+                PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Stopped);
                 return;
             }
 
@@ -653,7 +654,7 @@ public sealed partial class PlayerManager : IPlayerManager
                         lock (capture.Lock)
                         {
                             capture.Subscribers.RemoveAll(s => s.PlayerId == id);
-                            ju.LogDebug("Player '{Name}' ({Id}) removed from WASAPI device {Index} subscribers", player.Name, id, wDevIdx);
+                            _logger.LogDebug("Player '{Name}' ({Id}) removed from WASAPI device {Index} subscribers", player.Name, id, wDevIdx);
 
                             // Stop device if no more subscribers remain
                             if (capture.Subscribers.Count == 0)
@@ -665,11 +666,11 @@ public sealed partial class PlayerManager : IPlayerManager
                                     BassWasapi.CurrentDevice = wDevIdx;
                                     BassWasapi.Stop(true);
                                     BassWasapi.Free();
-                                    ju.LogInformation("Stopped and freed shared WASAPI device {Index} (No more subscribers)", wDevIdx);
+                                    _logger.LogInformation("Stopped and freed shared WASAPI device {Index} (No more subscribers)", wDevIdx);
                                 }
                                 catch (Exception ex)
                                 {
-                                    ju.LogWarning(ex, "Error stopping WASAPI device {Index}", wDevIdx);
+                                    _logger.LogWarning(ex, "Error stopping WASAPI device {Index}", wDevIdx);
                                 }
                             }
                         }
@@ -690,12 +691,12 @@ public sealed partial class PlayerManager : IPlayerManager
                 // 2. Unregister from ASIO Channel
                 if (_asioChannelMap.TryGetValue(id, out var aData))
                 {
-                    var asioStream = jw.GetAsioInputStreamHandle(aData.Device, aData.Channel);
+                    var asioStream = _audioEngine.GetAsioInputStreamHandle(aData.Device, aData.Channel);
                     PauseAsioInputChannelIfUnused(aData.Device, aData.Channel, asioStream, player.Name, id);
 
                     if (pushStreamRight != 0)
                     {
-                        var asioStreamRight = jw.GetAsioInputStreamHandle(aData.Device, aData.Channel + 1);
+                        var asioStreamRight = _audioEngine.GetAsioInputStreamHandle(aData.Device, aData.Channel + 1);
                         PauseAsioInputChannelIfUnused(aData.Device, aData.Channel + 1, asioStreamRight, player.Name, id);
                     }
                     _asioChannelMap.Remove(id);
@@ -709,12 +710,12 @@ public sealed partial class PlayerManager : IPlayerManager
                         if (pushStream != 0)
                         {
                             BassMix.MixerRemoveChannel(pushStream);
-                            ju.LogDebug("Removed source stream {Stream} from mixer {Mixer}", pushStream, state.OutputMixerHandle);
+                            _logger.LogDebug("Removed source stream {Stream} from mixer {Mixer}", pushStream, state.OutputMixerHandle);
                         }
                         if (pushStreamRight != 0)
                         {
                             BassMix.MixerRemoveChannel(pushStreamRight);
-                            ju.LogDebug("Removed right source stream {Stream} from mixer {Mixer}", pushStreamRight, state.OutputMixerHandle);
+                            _logger.LogDebug("Removed right source stream {Stream} from mixer {Mixer}", pushStreamRight, state.OutputMixerHandle);
                         }
 
                         // ASIO mixers are kept and rewound for reuse. Only WASAPI mixers are
@@ -726,7 +727,7 @@ public sealed partial class PlayerManager : IPlayerManager
                         {
                             Bass.StreamFree(state.OutputMixerHandle);
                             state.OutputMixerHandle = 0;
-                            ju.LogDebug("Player '{Name}' ({Id}) freed output mixer for WASAPI input", player.Name, id);
+                            _logger.LogDebug("Player '{Name}' ({Id}) freed output mixer for WASAPI input", player.Name, id);
                         }
                     }
                     state.StreamHandle = 0;
@@ -739,12 +740,12 @@ public sealed partial class PlayerManager : IPlayerManager
                     if (pushStream != 0)
                     {
                         Bass.StreamFree(pushStream);
-                        ju.LogDebug("Player '{Name}' ({Id}) freed ASIO input split {Handle}", player.Name, id, pushStream);
+                        _logger.LogDebug("Player '{Name}' ({Id}) freed ASIO input split {Handle}", player.Name, id, pushStream);
                     }
                     if (pushStreamRight != 0)
                     {
                         Bass.StreamFree(pushStreamRight);
-                        ju.LogDebug("Player '{Name}' ({Id}) freed ASIO input right split {Handle}", player.Name, id, pushStreamRight);
+                        _logger.LogDebug("Player '{Name}' ({Id}) freed ASIO input right split {Handle}", player.Name, id, pushStreamRight);
                     }
                 }
                 else
@@ -753,19 +754,19 @@ public sealed partial class PlayerManager : IPlayerManager
                     if (pushStream != 0)
                     {
                         Bass.StreamFree(pushStream);
-                        ju.LogDebug("Player '{Name}' ({Id}) freed WASAPI push stream {Handle}", player.Name, id, pushStream);
+                        _logger.LogDebug("Player '{Name}' ({Id}) freed WASAPI push stream {Handle}", player.Name, id, pushStream);
                     }
                 }
 
                 var oldState = player.State;
-                player.State = PlaybackState.Offline;
-                PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Offline);
+                player.State = PlaybackState.Stopped;
+                PublishStateChangeEvent(id, player.Name, oldState, PlaybackState.Stopped);
 
-                ju.LogInformation("Deactivated input player '{Name}' ({Id})", player.Name, id);
+                _logger.LogInformation("Deactivated input player '{Name}' ({Id})", player.Name, id);
             }
             catch (Exception ex)
             {
-                ju.LogError(ex, "Player '{Name}' ({Id}) error deactivating input", player.Name, id);
+                _logger.LogError(ex, "Player '{Name}' ({Id}) error deactivating input", player.Name, id);
                 // The exception is rethrown after logging. By then the stream entries have already
                 // been removed from the maps.
                 throw;
@@ -783,7 +784,7 @@ public sealed partial class PlayerManager : IPlayerManager
         // Release this player's reference; only the last user pauses the channel.
         if (_asioChannelUseCounts.Release(deviceIndex, channelIndex) > 0)
         {
-            ju.LogDebug(
+            _logger.LogDebug(
                 "Player '{Name}' ({Id}) released ASIO input channel {Channel}; still in use by another player",
                 playerName,
                 playerId,
@@ -798,11 +799,11 @@ public sealed partial class PlayerManager : IPlayerManager
             BassAsio.CurrentDevice = deviceIndex;
             if (!BassAsio.ChannelPause(true, channelIndex))
             {
-                ju.LogWarning("Failed to pause ASIO input channel {Channel}: {Error}", channelIndex, BassAsio.LastError);
+                _logger.LogWarning("Failed to pause ASIO input channel {Channel}: {Error}", channelIndex, BassAsio.LastError);
             }
             else
             {
-                ju.LogDebug("Player '{Name}' ({Id}) paused ASIO input channel {Channel}", playerName, playerId, channelIndex);
+                _logger.LogDebug("Player '{Name}' ({Id}) paused ASIO input channel {Channel}", playerName, playerId, channelIndex);
                 if (poolPushStream != 0)
                 {
                     // The pooled stream is rewound so that the next first user starts without
@@ -813,7 +814,7 @@ public sealed partial class PlayerManager : IPlayerManager
         }
         catch (Exception ex)
         {
-            ju.LogWarning(ex, "Player '{Name}' ({Id}) failed to pause ASIO input channel {Channel} (device may be gone); refcount already released",
+            _logger.LogWarning(ex, "Player '{Name}' ({Id}) failed to pause ASIO input channel {Channel} (device may be gone); refcount already released",
                 playerName, playerId, channelIndex);
         }
     }

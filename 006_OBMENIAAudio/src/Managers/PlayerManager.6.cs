@@ -76,12 +76,12 @@ public sealed partial class PlayerManager : IPlayerManager
 
                     if (atFadePoint)
                     {
-                        ju.LogInformation("Player '{Name}' ({Id}) starting crossfade, duration: {Duration}s",
+                        _logger.LogInformation("Player '{Name}' ({Id}) starting crossfade, duration: {Duration}s",
                             player.Name, playerId, crossfadeDuration);
                     }
                     else
                     {
-                        ju.LogInformation("Player '{Name}' ({Id}) preloading next track for crossfade (duration: {Duration}s)",
+                        _logger.LogInformation("Player '{Name}' ({Id}) preloading next track for crossfade (duration: {Duration}s)",
                             player.Name, playerId, crossfadeDuration);
                     }
                 }
@@ -90,7 +90,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 // here.
                 if (player.Type == SourceType.SoundMachine)
                 {
-                    await StartSoundMachineCrossfadeAsync(playerId, player, state, crossfadeDuration, outgoingStream, fadeSignal, token);
+                    await PerformCrossfadeSoundMachineAsync(playerId, player, state, outgoingStream, crossfadeDuration, fadeSignal, token);
                     return;
                 }
 
@@ -107,7 +107,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 if (nextTrack.IsStream && !await WaitForFadePointAsync(fadeSignal, token))
                     return;
 
-                ju.LogDebug("Player '{Name}' ({Id}) loading next track for crossfade: {Path}",
+                _logger.LogDebug("Player '{Name}' ({Id}) loading next track for crossfade: {Path}",
                     player.Name, playerId, nextTrack.Path);
 
                 // The fade signal is passed in so URL retries stop once the fade point arrives
@@ -142,7 +142,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 // forces a second preload.
                 if (!string.Equals(fadeTrack.Path, nextTrack.Path, StringComparison.Ordinal))
                 {
-                    ju.LogInformation("Player '{Name}' ({Id}) next track changed during the preload; loading {Path}",
+                    _logger.LogInformation("Player '{Name}' ({Id}) next track changed during the preload; loading {Path}",
                         player.Name, playerId, fadeTrack.Path);
                     Bass.StreamFree(nextStreamHandle);
 
@@ -164,14 +164,14 @@ public sealed partial class PlayerManager : IPlayerManager
                 if (fadeReturning)
                 {
                     var playlist = player.PlaylistId.HasValue
-                        ? await jx.GetByIdAsync(player.PlaylistId.Value, cancellationToken)
+                        ? await _playlistManager.GetByIdAsync(player.PlaylistId.Value, cancellationToken)
                         : null;
                     if (playlist is not null)
                     {
                         _failoverResume.Remember(playerId, playlist.CurrentIndex);
                     }
 
-                    ju.LogInformation("Player '{Name}' ({Id}) crossfading back to primary stream (index {Index}) — internet online",
+                    _logger.LogInformation("Player '{Name}' ({Id}) crossfading back to primary stream (index {Index}) — internet online",
                         player.Name, playerId, nextIndex);
                 }
 
@@ -185,7 +185,7 @@ public sealed partial class PlayerManager : IPlayerManager
                     // 6.0 s track is played by direct advance instead.
                     if (seconds <= crossfadeDuration + 1f)
                     {
-                        ju.LogInformation(
+                        _logger.LogInformation(
                             "Player '{Name}' ({Id}) next track too short to crossfade into ({Seconds:F1}s <= {Threshold:F1}s); falling back to direct advance",
                             player.Name, playerId, seconds, crossfadeDuration + 1f);
                         Bass.StreamFree(nextStreamHandle);
@@ -218,7 +218,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 Bass.ChannelSetAttribute(nextStreamHandle, ChannelAttribute.Volume, 0f);
                 if (!AddStreamToOutputMixer(mixer, nextStreamHandle))
                 {
-                    ju.LogError("Player '{Name}' ({Id}) failed to add next stream to mixer: {Error}",
+                    _logger.LogError("Player '{Name}' ({Id}) failed to add next stream to mixer: {Error}",
                         player.Name, playerId, Bass.LastError);
                     Bass.StreamFree(nextStreamHandle);
                     await AbandonCrossfadeAsync(playerId, state, outgoingStream);
@@ -245,7 +245,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 {
                     BassMix.MixerRemoveChannel(nextStreamHandle);
                     Bass.StreamFree(nextStreamHandle);
-                    ju.LogInformation("Player '{Name}' ({Id}) crossfade abandoned: stopped or paused during the preload",
+                    _logger.LogInformation("Player '{Name}' ({Id}) crossfade abandoned: stopped or paused during the preload",
                         player.Name, playerId);
                     await AbandonCrossfadeAsync(playerId, state, outgoingStream);
                     return;
@@ -255,7 +255,7 @@ public sealed partial class PlayerManager : IPlayerManager
             }
             catch (Exception ex)
             {
-                ju.LogError(ex, "Player '{Name}' ({Id}) error during crossfade",
+                _logger.LogError(ex, "Player '{Name}' ({Id}) error during crossfade",
                     _playerNames.GetValueOrDefault(playerId, "?"), playerId);
                 // Any exception, including a cancelled fade rethrown by PerformCrossfadeAsync,
                 // ends up here.
@@ -273,7 +273,7 @@ public sealed partial class PlayerManager : IPlayerManager
             CancellationToken cancellationToken)
         {
             var playlist = player.PlaylistId.HasValue
-                ? await jx.GetByIdAsync(player.PlaylistId.Value, cancellationToken)
+                ? await _playlistManager.GetByIdAsync(player.PlaylistId.Value, cancellationToken)
                 : null;
 
             if (playlist is null || playlist.Tracks.Count == 0)
@@ -346,7 +346,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 if (token.IsCancellationRequested)
                     return 0;
 
-                ju.LogWarning(
+                _logger.LogWarning(
                     "Player '{Name}' ({Id}) retrying next-track download (attempt {Attempt}): {Url}",
                     _playerNames.GetValueOrDefault(playerId, "?"),
                     playerId,
@@ -389,12 +389,12 @@ public sealed partial class PlayerManager : IPlayerManager
                 if (newStream == 0)
                 {
                     var err = Bass.LastError;
-                    ju.LogError("[ERR] Failed to create decode stream for crossfade: {Path}, BASS Error: {Error} ({ErrorCode})",
+                    _logger.LogError("[ERR] Failed to create decode stream for crossfade: {Path}, BASS Error: {Error} ({ErrorCode})",
                         logUrl, err, (int)err);
                 }
                 else
                 {
-                    ju.LogDebug("[OK] Created decode stream: {Handle} for {Path}", newStream, logUrl);
+                    _logger.LogDebug("[OK] Created decode stream: {Handle} for {Path}", newStream, logUrl);
                 }
 
                 return newStream;
@@ -408,7 +408,7 @@ public sealed partial class PlayerManager : IPlayerManager
             }
             catch (TimeoutException)
             {
-                ju.LogWarning("Crossfade preload timed out: {Path}", logUrl);
+                _logger.LogWarning("Crossfade preload timed out: {Path}", logUrl);
                 // The creation cannot be aborted, so a stream that arrives after the timeout is
                 // freed when it finally finishes instead of being left open.
                 _ = streamTask.ContinueWith(t =>
@@ -433,7 +433,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 // abandonment no longer match this crossfade.
                 state.CrossfadeState = CrossfadeState.Fading;
 
-                ju.LogDebug("Player '{Name}' ({Id}) beginning volume fade (Mixer based)",
+                _logger.LogDebug("Player '{Name}' ({Id}) beginning volume fade (Mixer based)",
                     _playerNames.GetValueOrDefault(playerId, "?"), playerId);
             }
 
@@ -479,7 +479,7 @@ public sealed partial class PlayerManager : IPlayerManager
             }
             catch (TaskCanceledException)
             {
-                ju.LogInformation("[XFADE] Crossfade cancelled");
+                _logger.LogInformation("[XFADE] Crossfade cancelled");
                 throw;
             }
             finally
@@ -494,7 +494,7 @@ public sealed partial class PlayerManager : IPlayerManager
             // in StartCrossfadeAsync bei Manual-Advance bereits gesteuert.
 
             _playerNames.TryGetValue(playerId, out var displayName);
-            ju.LogDebug("[SWAP] Crossfade complete, finalize swap for '{Name}' ({Id})", displayName, playerId);
+            _logger.LogDebug("[SWAP] Crossfade complete, finalize swap for '{Name}' ({Id})", displayName, playerId);
             await CompleteCrossfadeAsync(playerId, nextIndex);
         }
 
@@ -541,7 +541,7 @@ public sealed partial class PlayerManager : IPlayerManager
             }
             catch (Exception ex)
             {
-                ju.LogDebug("Player ({Id}) fade-in interrupted: {Error}", playerId, ex.Message);
+                _logger.LogDebug("Player ({Id}) fade-in interrupted: {Error}", playerId, ex.Message);
             }
         }
 
@@ -663,14 +663,14 @@ public sealed partial class PlayerManager : IPlayerManager
             // Update playlist index in DB (Outside lock as PlaylistManager is async/DB based)
             if (_players.TryGetValue(playerId, out var p) && p.PlaylistId != null)
             {
-                var playlist = await jx.GetByIdAsync(p.PlaylistId.Value, CancellationToken.None);
+                var playlist = await _playlistManager.GetByIdAsync(p.PlaylistId.Value, CancellationToken.None);
                 if (playlist != null)
                 {
                     var previousIndex = playlist.CurrentIndex;
                     // The index is written even if it equals the old one; subscribers get the
                     // previous value to compare.
                     playlist.CurrentIndex = nextIndex;
-                    await jx.UpdateAsync(playlist, CancellationToken.None);
+                    await _playlistManager.UpdateAsync(playlist, CancellationToken.None);
 
                     PublishPlaylistIndexChanged(playlist, previousIndex);
                 }
@@ -782,7 +782,7 @@ public sealed partial class PlayerManager : IPlayerManager
             // logged as warnings.
             if (deferred && !advanceAnyway)
             {
-                ju.LogWarning(
+                _logger.LogWarning(
                     "Player '{Name}' ({Id}) could not prepare the next track before the current one ended; advancing directly",
                     _playerNames.GetValueOrDefault(playerId, "?"), playerId);
             }

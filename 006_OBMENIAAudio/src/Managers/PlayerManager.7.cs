@@ -4,12 +4,10 @@ using ManagedBass;
 using ManagedBass.Mix;
 using Microsoft.Extensions.Logging;
 using OBMENIA.AirPlay;
-using OBMENIA.Audio.Sources;
-using OBMENIA.Audio.Sources.SoundMachine;
 using OBMENIA.Core.Abstractions;
-using OBMENIA.Core.Configuration;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
+using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 
 namespace OBMENIA.Audio.Managers;
 
@@ -45,7 +43,7 @@ public sealed partial class PlayerManager : IPlayerManager
                     }
                     catch (Exception ex)
                     {
-                        ju.LogError(ex, "Player '{Name}' ({Id}) failed to handle track end",
+                        _logger.LogError(ex, "Player '{Name}' ({Id}) failed to handle track end",
                             player.Name, playerId);
                     }
                 });
@@ -75,19 +73,19 @@ public sealed partial class PlayerManager : IPlayerManager
                         {
                             try
                             {
-                                ju.LogDebug("Player '{Name}' ({Id}) crossfade sync triggered at {Position}s",
+                                _logger.LogDebug("Player '{Name}' ({Id}) crossfade sync triggered at {Position}s",
                                     player.Name, playerId, triggerPosition);
-                                await OnCrossfadePointAsync(playerId, handle);
+                                await StartCrossfadeIfCurrentAsync(playerId, handle);
                             }
                             catch (Exception ex)
                             {
-                                ju.LogError(ex, "Player '{Name}' ({Id}) failed to start crossfade",
+                                _logger.LogError(ex, "Player '{Name}' ({Id}) failed to start crossfade",
                                     player.Name, playerId);
                             }
                         });
                     });
 
-                ju.LogDebug("Player '{Name}' ({Id}) registered crossfade sync at {Position}s (duration: {Duration}s)",
+                _logger.LogDebug("Player '{Name}' ({Id}) registered crossfade sync at {Position}s (duration: {Duration}s)",
                     player.Name, playerId, triggerPosition, crossfadeDuration);
 
                 // Pre-emptive load: start loading the next playlist track well before the
@@ -122,15 +120,15 @@ public sealed partial class PlayerManager : IPlayerManager
                             {
                                 try
                                 {
-                                    ju.LogDebug("Player '{Name}' ({Id}) preload sync triggered at {Position}s",
+                                    _logger.LogDebug("Player '{Name}' ({Id}) preload sync triggered at {Position}s",
                                         player.Name, playerId, preloadPosition);
-                                    // autoAdvance false only loads the next track. The crossfade
+                                    // atFadePoint false only loads the next track. The crossfade
                                     // point or the track end later performs the actual switch.
-                                    await StartCrossfadeAsync(playerId, handle, autoAdvance: false, CancellationToken.None);
+                                    await StartCrossfadeAsync(playerId, handle, atFadePoint: false, CancellationToken.None);
                                 }
                                 catch (Exception ex)
                                 {
-                                    ju.LogError(ex, "Player '{Name}' ({Id}) failed to preload the next track",
+                                    _logger.LogError(ex, "Player '{Name}' ({Id}) failed to preload the next track",
                                         player.Name, playerId);
                                 }
                             });
@@ -160,7 +158,7 @@ public sealed partial class PlayerManager : IPlayerManager
             // earlier stream and must not advance the new one.
             if (state.StreamHandle != streamHandle)
             {
-                ju.LogDebug("Player '{Name}' ({Id}) ignoring End sync because stream has changed (Crossfade completed?)",
+                _logger.LogDebug("Player '{Name}' ({Id}) ignoring End sync because stream has changed (Crossfade completed?)",
                     player.Name, playerId);
                 return;
             }
@@ -172,7 +170,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 // The next track is still loading: signal the crossfade's wait so it takes over the advance.
                 state.TrackEndedDuringPreload = true;
                 state.CrossfadeFadeSignal?.TrySetResult();
-                ju.LogDebug("Player '{Name}' ({Id}) track ended while the next track is still loading; the crossfade takes over the advance",
+                _logger.LogDebug("Player '{Name}' ({Id}) track ended while the next track is still loading; the crossfade takes over the advance",
                     player.Name, playerId);
                 return;
             }
@@ -180,7 +178,7 @@ public sealed partial class PlayerManager : IPlayerManager
             // Any other crossfade state already owns the transition.
             if (state.CrossfadeState != CrossfadeState.None)
             {
-                ju.LogDebug("Player '{Name}' ({Id}) ignoring End sync because crossfade is in progress (state: {State})",
+                _logger.LogDebug("Player '{Name}' ({Id}) ignoring End sync because crossfade is in progress (state: {State})",
                     player.Name, playerId, state.CrossfadeState);
                 return;
             }
@@ -189,7 +187,7 @@ public sealed partial class PlayerManager : IPlayerManager
             // so only one End sync can start an advance. RunHeldAdvanceAsync clears it again.
             if (state.IsAdvancingTrack)
             {
-                ju.LogDebug("Player '{Name}' ({Id}) ignoring End sync because track advancement is already in progress",
+                _logger.LogDebug("Player '{Name}' ({Id}) ignoring End sync because track advancement is already in progress",
                     player.Name, playerId);
                 return;
             }
@@ -197,7 +195,7 @@ public sealed partial class PlayerManager : IPlayerManager
             state.IsAdvancingTrack = true;
         }
 
-        ju.LogDebug("Player '{Name}' ({Id}) track ended, auto-advancing to next track",
+        _logger.LogDebug("Player '{Name}' ({Id}) track ended, auto-advancing to next track",
             player.Name, playerId);
 
         // The advance runs outside the lock, because AdvanceTrackAsync is async and may take a
@@ -242,7 +240,7 @@ public sealed partial class PlayerManager : IPlayerManager
         }
         catch (Exception ex)
         {
-            ju.LogError(ex, "Player '{Name}' ({Id}) failed to auto-advance to next track",
+            _logger.LogError(ex, "Player '{Name}' ({Id}) failed to auto-advance to next track",
                 _playerNames.GetValueOrDefault(playerId, "?"), playerId);
         }
         finally
@@ -286,7 +284,7 @@ public sealed partial class PlayerManager : IPlayerManager
                         player.CurrentTrack = title;
                     }
 
-                    ju.LogDebug("Player '{Name}' ({Id}) stream metadata updated: {Title}",
+                    _logger.LogDebug("Player '{Name}' ({Id}) stream metadata updated: {Title}",
                         player.Name, playerId, title);
 
                     // The playback state is published unchanged as both old and new state. The
@@ -295,7 +293,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 }
                 catch (Exception ex)
                 {
-                    ju.LogWarning(ex, "Player '{Name}' ({Id}) failed to process metadata update",
+                    _logger.LogWarning(ex, "Player '{Name}' ({Id}) failed to process metadata update",
                         player.Name, playerId);
                 }
             });
@@ -329,20 +327,20 @@ public sealed partial class PlayerManager : IPlayerManager
                             player.CurrentTrack = title;
                         }
 
-                        ju.LogDebug("Player '{Name}' ({Id}) OGG stream metadata updated: {Title}",
+                        _logger.LogDebug("Player '{Name}' ({Id}) OGG stream metadata updated: {Title}",
                             player.Name, playerId, title);
 
                         PublishStateChangeEvent(playerId, player.Name, player.State, player.State);
                     }
                     catch (Exception ex)
                     {
-                        ju.LogWarning(ex, "Player '{Name}' ({Id}) failed to process OGG metadata update",
+                        _logger.LogWarning(ex, "Player '{Name}' ({Id}) failed to process OGG metadata update",
                             player.Name, playerId);
                     }
                 });
             });
 
-        ju.LogDebug("Player '{Name}' ({Id}) registered metadata syncs", player.Name, playerId);
+        _logger.LogDebug("Player '{Name}' ({Id}) registered metadata syncs", player.Name, playerId);
     }
 
     /// <summary>
@@ -411,7 +409,7 @@ public sealed partial class PlayerManager : IPlayerManager
 
         if (state.CrossfadeState != CrossfadeState.None)
         {
-            ju.LogDebug("Player '{Name}' ({Id}) cleaned up crossfade resources",
+            _logger.LogDebug("Player '{Name}' ({Id}) cleaned up crossfade resources",
                 _playerNames.GetValueOrDefault(playerId, "?"), playerId);
         }
 
@@ -445,8 +443,8 @@ public sealed partial class PlayerManager : IPlayerManager
         // An unlicensed installation may not start SoundMachine players.
         if (!_isSoundMachineLicensed!())
         {
-            player.LastStopReason = StopReason.SoundMachineUnavailable;
-            ju.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, SoundMachineLicenseMessage);
+            player.LastStopReason = StopReason.LicenseRevoked;
+            _logger.LogWarning("Player '{Name}' ({Id}) not started: {Reason}", player.Name, id, SoundMachineLicenseMessage);
             throw new InvalidOperationException(SoundMachineLicenseMessage);
         }
 
@@ -467,7 +465,7 @@ public sealed partial class PlayerManager : IPlayerManager
 
             // A loaded SoundMachine stream means the player is already carrying a track.
             bool hasSoundMachineStream = state.StreamHandle != 0 && state.SoundMachineTrack != null;
-            if (player.State == PlaybackState.NothingScheduled && state.SoundMachineRetryCts is { IsCancellationRequested: false })
+            if (player.State == PlaybackState.Standby && state.SoundMachineRetryCts is { IsCancellationRequested: false })
             {
                 // Standby: a retry in backoff is woken now; otherwise the SoundMachine is asked to check again.
                 if (state.SoundMachineRetryBackoff)
@@ -498,14 +496,14 @@ public sealed partial class PlayerManager : IPlayerManager
 
         if (standbyMaintained)
         {
-            ju.LogInformation("Player '{Name}' ({Id}) on standby: retrying SoundMachine now", player.Name, id);
+            _logger.LogInformation("Player '{Name}' ({Id}) on standby: retrying SoundMachine now", player.Name, id);
             return;
         }
 
         if (alreadyStandby)
         {
             // A standby retry is pending: ask the SoundMachine to check now.
-            ju.LogInformation("Player '{Name}' ({Id}) on standby: checking SoundMachine now", player.Name, id);
+            _logger.LogInformation("Player '{Name}' ({Id}) on standby: checking SoundMachine now", player.Name, id);
             soundMachine.CheckNow(id);
             return;
         }
@@ -522,7 +520,7 @@ public sealed partial class PlayerManager : IPlayerManager
         if (standbyCts is null)
         {
             // An operation is already in flight; treat the request as a duplicate and leave the in-flight operation to finish.
-            ju.LogDebug("Player '{Name}' ({Id}) SoundMachine already playing or starting; ignoring duplicate start", player.Name, id);
+            _logger.LogDebug("Player '{Name}' ({Id}) SoundMachine already playing or starting; ignoring duplicate start", player.Name, id);
             return;
         }
 
@@ -537,13 +535,13 @@ public sealed partial class PlayerManager : IPlayerManager
             }
             catch (SoundMachineException ex) when (ex.IsTransient)
             {
-                ju.LogWarning("Player '{Name}' ({Id}) SoundMachine unavailable ({Reason}); retrying in the background", player.Name, id, ex.Message);
+                _logger.LogWarning("Player '{Name}' ({Id}) SoundMachine unavailable ({Reason}); retrying in the background", player.Name, id, ex.Message);
                 BeginSoundMachineRetry(id, standbyCts, ex.State);
                 return;
             }
             catch (OperationCanceledException) when (standbyCts.IsCancellationRequested)
             {
-                ju.LogDebug("Player '{Name}' ({Id}) SoundMachine start cancelled (stopped)", player.Name, id);
+                _logger.LogDebug("Player '{Name}' ({Id}) SoundMachine start cancelled (stopped)", player.Name, id);
                 return;
             }
 
@@ -551,7 +549,7 @@ public sealed partial class PlayerManager : IPlayerManager
             {
                 // A null savedRoutes here, against NoSavedRoutes in the retry below, marks a first
                 // start.
-                await LoadSoundMachineTrackAsync(id, player, first, standbyCts, null, playIfReady: true, linked.Token);
+                await LoadSoundMachineTrackAsync(id, player, first, standbyCts, null, start: true, linked.Token);
             }
             catch (Exception) when (standbyCts.IsCancellationRequested)
             {
@@ -559,8 +557,8 @@ public sealed partial class PlayerManager : IPlayerManager
             }
             catch (Exception ex)
             {
-                ju.LogWarning(ex, "Player '{Name}' ({Id}) first SoundMachine track failed to load; retrying downloads in the background", player.Name, id);
-                BeginSoundMachineLoadRetry(id, standbyCts, player, playIfReady: true, NoSavedRoutes);
+                _logger.LogWarning(ex, "Player '{Name}' ({Id}) first SoundMachine track failed to load; retrying downloads in the background", player.Name, id);
+                BeginSoundMachineLoadRetry(id, standbyCts, player, wasPlaying: true, NoSavedRoutes);
             }
         }
         finally
@@ -611,11 +609,11 @@ public sealed partial class PlayerManager : IPlayerManager
         {
             if (alreadySkipping)
             {
-                ju.LogDebug("Player '{Name}' ({Id}) Next ignored: a SoundMachine skip is already in progress", player.Name, id);
+                _logger.LogDebug("Player '{Name}' ({Id}) Next ignored: a SoundMachine skip is already in progress", player.Name, id);
             }
             else
             {
-                ju.LogDebug("Player '{Name}' ({Id}) Next ignored: no SoundMachine track playing", player.Name, id);
+                _logger.LogDebug("Player '{Name}' ({Id}) Next ignored: no SoundMachine track playing", player.Name, id);
             }
 
             return;
@@ -627,7 +625,7 @@ public sealed partial class PlayerManager : IPlayerManager
             // A server rejection propagates from here. The finally block still clears the flags,
             // and DislikeSoundMachineTrackAsync catches SoundMachineSkipNotAllowedException.
             await soundMachine.SkipAsync(id, current, cancellationToken);
-            ju.LogInformation("Player '{Name}' ({Id}) skipped SoundMachine track '{Track}'", player.Name, id, current.Display);
+            _logger.LogInformation("Player '{Name}' ({Id}) skipped SoundMachine track '{Track}'", player.Name, id, current.Display);
 
             // The player may have moved on during the skip; advancing again would step past the new track.
             bool onSameTrack;
@@ -640,7 +638,7 @@ public sealed partial class PlayerManager : IPlayerManager
 
             if (!onSameTrack)
             {
-                ju.LogDebug("Player '{Name}' ({Id}) moved on during the SoundMachine skip; not advancing again", player.Name, id);
+                _logger.LogDebug("Player '{Name}' ({Id}) moved on during the SoundMachine skip; not advancing again", player.Name, id);
                 return;
             }
 
@@ -714,7 +712,7 @@ public sealed partial class PlayerManager : IPlayerManager
             liveState = player.State;
         }
 
-        ju.LogInformation("Player '{Name}' ({Id}) {Action} SoundMachine song '{Track}'",
+        _logger.LogInformation("Player '{Name}' ({Id}) {Action} SoundMachine song '{Track}'",
             player.Name, id, liked ? "liked" : "unliked", current.Display);
 
         if (publish)
@@ -733,7 +731,7 @@ public sealed partial class PlayerManager : IPlayerManager
         await (_soundMachine ?? throw new InvalidOperationException(SoundMachineUnavailableMessage))
             .BlockAsync(id, current, cancellationToken);
 
-        ju.LogInformation("Player '{Name}' ({Id}) disliked SoundMachine song '{Track}'", player.Name, id, current.Display);
+        _logger.LogInformation("Player '{Name}' ({Id}) disliked SoundMachine song '{Track}'", player.Name, id, current.Display);
 
         try
         {
@@ -745,7 +743,7 @@ public sealed partial class PlayerManager : IPlayerManager
         catch (SoundMachineSkipNotAllowedException)
         {
             // The disliked song runs to its end untouched.
-            ju.LogInformation("Player '{Name}' ({Id}) disliked song stays until its end: skip limit reached", player.Name, id);
+            _logger.LogInformation("Player '{Name}' ({Id}) disliked song stays until its end: skip limit reached", player.Name, id);
             return new SoundMachineDislikeResult(Blocked: true, Skipped: false);
         }
     }
@@ -839,7 +837,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 }
                 catch (SoundMachineException ex)
                 {
-                    ju.LogWarning("Player '{Name}' ({Id}) SoundMachine next track unavailable: {State} {Reason}",
+                    _logger.LogWarning("Player '{Name}' ({Id}) SoundMachine next track unavailable: {State} {Reason}",
                         player.Name, id, ex.State, ex.Message);
                     // A SoundMachine failure moves the player to standby with the state the server
                     // reported.
@@ -858,7 +856,7 @@ public sealed partial class PlayerManager : IPlayerManager
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                ju.LogError(ex, "Player '{Name}' ({Id}) failed to load SoundMachine track '{Track}'", player.Name, id, next.Display);
+                _logger.LogError(ex, "Player '{Name}' ({Id}) failed to load SoundMachine track '{Track}'", player.Name, id, next.Display);
 
                 if (attempt + 1 < 3)
                 {

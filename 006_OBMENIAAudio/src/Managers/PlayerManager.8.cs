@@ -81,8 +81,8 @@ public sealed partial class PlayerManager : IPlayerManager
 
             // A load that found the player unrouted gets its saved routes back.
             if (savedRoutes is { Count: > 0 }
-                && (await jv.GetPlayerRoutesAsync(id, cancellationToken).ConfigureAwait(false)).Count == 0)
-                await jv.RouteAsync(id, savedRoutes, true, cancellationToken).ConfigureAwait(false);
+                && (await _matrixRouter.GetPlayerRoutesAsync(id, cancellationToken).ConfigureAwait(false)).Count == 0)
+                await _matrixRouter.RouteAsync(id, savedRoutes, true, cancellationToken).ConfigureAwait(false);
         }
         catch
         {
@@ -124,13 +124,13 @@ public sealed partial class PlayerManager : IPlayerManager
         {
             // Consumers see Paused straight away; the matrix keeps the player muted.
             PublishStateChangeEvent(id, player.Name, from, PlaybackState.Paused);
-            if (jv is MatrixRouter mr) mr.PausePlayer(id);
+            if (_matrixRouter is MatrixRouter mr) mr.PausePlayer(id);
         }
         if (stale)
         {
-            ju.LogInformation("Player '{Name}' ({Id}) SoundMachine track loaded after a stop; not starting it", player.Name, id);
+            _logger.LogInformation("Player '{Name}' ({Id}) SoundMachine track loaded after a stop; not starting it", player.Name, id);
             // The discarded track had been attached: keep the player muted at the matrix.
-            if (resumeMuted && jv is MatrixRouter mr) mr.PausePlayer(id);
+            if (resumeMuted && _matrixRouter is MatrixRouter mr) mr.PausePlayer(id);
             return false;
         }
 
@@ -375,7 +375,7 @@ public sealed partial class PlayerManager : IPlayerManager
     private void PublishSoundMachineStandby(Guid id, string name, PlaybackState? from)
     {
         if (from is not { } previous) return;
-        ju.LogInformation("Player '{Name}' ({Id}) on standby: SoundMachine has nothing to play right now; it resumes by itself", name, id);
+        _logger.LogInformation("Player '{Name}' ({Id}) on standby: SoundMachine has nothing to play right now; it resumes by itself", name, id);
         PublishStateChangeEvent(id, name, previous, PlaybackState.Standby);
     }
 
@@ -408,15 +408,15 @@ public sealed partial class PlayerManager : IPlayerManager
         _ = Task.Run(async () =>
         {
             try { await StopAsync(id).ConfigureAwait(false); }
-            catch (Exception ex) { ju.LogWarning(ex, "Failed to stop SoundMachine player {Id} after {State}", id, terminal); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Failed to stop SoundMachine player {Id} after {State}", id, terminal); }
         });
     }
 
     private static StopReason StopReasonFor(SoundMachineSessionState state) => state switch
     {
         SoundMachineSessionState.LicenseRequired =>
-            StopReason.SoundMachineConsent,
-        SoundMachineSessionState.TakenOver => StopReason.SoundMachineStopped,
+            StopReason.LicenseRevoked,
+        SoundMachineSessionState.TakenOver => StopReason.SoundMachineTakenOver,
         _ => StopReason.SoundMachineError,
     };
 
@@ -459,7 +459,7 @@ public sealed partial class PlayerManager : IPlayerManager
         }
         PublishSoundMachineStandby(id, playerName, marked);
         // A NothingScheduled failure is passed on as nothing scheduled.
-        _ = Task.Run(() => RetrySoundMachineStartAsync(id, op, nothingScheduled: failure == SoundMachineSessionState.NothingScheduled));
+        _ = Task.Run(() => RunSoundMachineStartRetryAsync(id, op, nothingScheduled: failure == SoundMachineSessionState.NothingScheduled));
     }
 
     private void BeginSoundMachineLoadRetry(
@@ -483,17 +483,17 @@ public sealed partial class PlayerManager : IPlayerManager
             // until it can play.
             marked = TryEnterSoundMachineStandbyLocked(id);
         }
-        ju.LogWarning(
+        _logger.LogWarning(
             "Player '{Name}' ({Id}) SoundMachine tracks keep failing to download; retrying every {Delay}s",
             player.Name, id, (int)SoundMachineLoadRetryDelay.TotalSeconds);
         PublishSoundMachineStandby(id, player.Name, marked);
         _soundMachine?.ReportWaitingForNetwork(id, SoundMachineDownloadFailingMessage);
-        PublishPlayerAlert(id, player.Name, PlayerAlertKind.SoundMachineDownloadFailing);
-        _ = Task.Run(() => RetrySoundMachineLoadAsync(id, player, wasPlaying, savedRoutes, op));
+        PublishPlayerAlert(id, player.Name, PlayerAlertKind.DownloadsFailing);
+        _ = Task.Run(() => RunSoundMachineLoadRetryAsync(id, op, player, wasPlaying, savedRoutes));
     }
 
     private void PublishPlayerAlert(Guid id, string name, PlayerAlertKind kind) =>
-        jy.PublishAsync(new PlayerAlertEvent { PlayerId = id, PlayerName = name, Kind = kind });
+        _eventPublisher.PublishAsync(new PlayerAlertEvent { PlayerId = id, PlayerName = name, Kind = kind });
 
     private void CancelSoundMachineRetry(Guid id)
     {
@@ -553,7 +553,7 @@ public sealed partial class PlayerManager : IPlayerManager
         // A terminal session ends any pending retry, so the player cannot be restarted.
         if (SoundMachineSessionStates.IsTerminal(newState))
             CancelSoundMachineRetry(playerId);
-        jy.PublishAsync(new SoundMachineSessionChangedEvent
+        _eventPublisher.PublishAsync(new SoundMachineSessionChangedEvent
         {
             PlayerId = playerId,
             AccountId = player.SoundMachineAccountId,
@@ -566,7 +566,7 @@ public sealed partial class PlayerManager : IPlayerManager
 
         if (stopForward)
         {
-            ju.LogWarning("Player '{Name}' ({Id}) stopped by SoundMachine: {State} — {Reason}", player.Name, playerId, newState, message);
+            _logger.LogWarning("Player '{Name}' ({Id}) stopped by SoundMachine: {State} — {Reason}", player.Name, playerId, newState, message);
             _ = Task.Run(async () =>
             {
                 try
@@ -575,7 +575,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 }
                 catch (Exception ex)
                 {
-                    ju.LogWarning(ex, "Failed to stop SoundMachine player {Id} after {State}", playerId, newState);
+                    _logger.LogWarning(ex, "Failed to stop SoundMachine player {Id} after {State}", playerId, newState);
                 }
             });
         }

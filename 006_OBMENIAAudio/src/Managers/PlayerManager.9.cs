@@ -207,7 +207,7 @@ public sealed partial class PlayerManager : IPlayerManager
         try
         {
             await ActivateProcessLoopbackAsync(playerId, player, CancellationToken.None);
-            _attachRetries?.Unregister(playerId);
+            _sessionWatcher?.Unregister(playerId);
         }
         catch (Exception ex)
         {
@@ -277,7 +277,7 @@ public sealed partial class PlayerManager : IPlayerManager
                     {
                         soundMachine.ReportPlaying(id);
                         _logger.LogInformation("Player '{Name}' ({Id}) SoundMachine track downloads work again", player.Name, id);
-                        PublishPlayerAlert(id, player.Name, PlayerAlertKind.DownloadsRestored);
+                        PublishPlayerAlert(id, player.Name, PlayerAlertKind.DownloadsRecovered);
                     }
 
                     return;

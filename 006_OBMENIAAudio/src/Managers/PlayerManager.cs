@@ -32,7 +32,7 @@ public sealed partial class PlayerManager : IPlayerManager
     private readonly ISoundMachinePlayback? _soundMachine;
     private readonly Dictionary<Guid, IProcessCaptureHandle> _processLoopbackHandles = new();
     private readonly Dictionary<Guid, AirPlayCapture> _airPlayCaptures = new();
-    private readonly Dictionary<Guid, (byte[] Data, string ContentType)> _airPlayArtwork = new();
+    private readonly Dictionary<Guid, (byte[] Bytes, string ContentType)> _airPlayArtwork = new();
     private readonly Lock _lock = new();
     internal const string PlaybackLicenseMessage = "Playback requires a valid license";
     /// <summary>
@@ -83,7 +83,7 @@ public sealed partial class PlayerManager : IPlayerManager
     private readonly ConcurrentDictionary<Guid, VolumeLogEntry> _volumeLogTimers = new();
     private readonly Dictionary<Guid, int> _inputPushStreams = new();
     private readonly Dictionary<Guid, int> _wasapiDeviceMap = new(); // playerId -> BASS WASAPI device number
-    private readonly Dictionary<Guid, (int sourceCh, int destCh)> _asioChannelMap = new(); // playerId -> (sourceCh, destCh)
+    private readonly Dictionary<Guid, (int Device, int Channel)> _asioChannelMap = new(); // playerId -> (device, channel)
     private readonly Dictionary<Guid, int> _inputPushStreamsRight = new(); // playerId -> right channel stream handle
     private readonly AsioChannelUseCounter _asioChannelUseCounts = new();
 
@@ -265,7 +265,7 @@ public sealed partial class PlayerManager : IPlayerManager
     }
 
     private static bool IsDuckingMicrophone(Player player)
-        => player.Type == SourceType.Microphone && player.AutoDuckOthers;
+        => player.Type == SourceType.Input && player.AutoDuckOthers;
 
     /// <summary>
     /// Engages <paramref name="microphone"/>'s splitter duck: every non-microphone player paired
@@ -297,7 +297,7 @@ public sealed partial class PlayerManager : IPlayerManager
                 if (playerId == microphone.Id) continue;
                 using (_lock.EnterScope())
                 {
-                    if (!_players.TryGetValue(playerId, out var player) || player.Type == SourceType.Microphone) continue;
+                    if (!_players.TryGetValue(playerId, out var player) || player.Type == SourceType.Input) continue;
                 }
                 pairs.Add((playerId, zoneId));
             }
@@ -412,7 +412,7 @@ public sealed partial class PlayerManager : IPlayerManager
     }
 
     /// <summary>Per-player ASIO source channels; null when no ASIO input is bound.</summary>
-    public (int sourceCh, int destCh)? GetAsioInputInfo(Guid playerId)
+    public (int DeviceIndex, int ChannelIndex)? GetAsioInputInfo(Guid playerId)
     {
         using (_lock.EnterScope())
         {

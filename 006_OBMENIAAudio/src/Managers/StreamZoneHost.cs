@@ -308,7 +308,7 @@ public sealed class StreamZoneHost : IStreamZoneHost
             TearDownCore(existing, events);
         }
 
-        var zone = def.ToZone(Guid.Empty, isOwner: true);
+        var zone = def.ToZone(Guid.Empty, isAssigned: true);
         zone.StreamState = StreamState.Error;
         var live = new LiveStream { Zone = zone, Snapshot = StreamZoneSettingsSnapshot.Of(def) };
         _streams[def.Id] = live;
@@ -323,7 +323,7 @@ public sealed class StreamZoneHost : IStreamZoneHost
     /// </summary>
     private LiveStream BuildChain(ZoneDefinition def, List<StreamZoneStatusChangedEvent> events)
     {
-        var zone = def.ToZone(Guid.Empty, isOwner: true);
+        var zone = def.ToZone(Guid.Empty, isAssigned: true);
         // Settings are cloned into the snapshot so later edits to the stored definition cannot
         // change what the running chain reports or uses. Changes arrive only through a rebuild.
         var live = new LiveStream { Zone = zone, Snapshot = StreamZoneSettingsSnapshot.Of(def) };
@@ -347,7 +347,7 @@ public sealed class StreamZoneHost : IStreamZoneHost
                 return FailStart(live, def, events, $"Mixer playback failed: {Bass.LastError}");
             }
 
-            var encoderHandle = s.Codec == StreamCodec.OggOpus
+            var encoderHandle = s.Codec == StreamCodec.Opus
                 ? BassEncOpusAot.Start(mixerHandle, $"--bitrate {s.BitrateKbps}", 0, IntPtr.Zero, IntPtr.Zero)
                 : BassEncMp3Aot.Start(mixerHandle, $"-b {s.BitrateKbps}", 0, IntPtr.Zero, IntPtr.Zero);
             if (encoderHandle == 0)
@@ -394,7 +394,7 @@ public sealed class StreamZoneHost : IStreamZoneHost
             // FailStart never calls OnNotify.
             BassEncAot.SetNotify(encoderHandle, live.NotifyProc, IntPtr.Zero);
 
-            zone.StreamState = castError is null ? StreamState.Streaming : StreamState.Reconnecting;
+            zone.StreamState = castError is null ? StreamState.OnAir : StreamState.Reconnecting;
             // The mixer is registered with the router only after the whole chain succeeded. A
             // failed build is never routed to.
             _matrixRouter.RegisterStreamZone(zone, mixerHandle);
@@ -462,7 +462,7 @@ public sealed class StreamZoneHost : IStreamZoneHost
 
         _streams.Remove(live.Zone.Id);
 
-        live.Zone.StreamState = StreamState.Stopped;
+        live.Zone.StreamState = StreamState.Offline;
         live.Zone.ListenerCount = 0;
         Interlocked.Exchange(ref live.Listeners, 0);
         events.Add(StatusEvent(live));
@@ -497,7 +497,7 @@ public sealed class StreamZoneHost : IStreamZoneHost
     {
         var s = live.Settings;
         var url = $"{s.CastUrl}:{s.CastPort}{s.CastMount}";
-        var isOgg = s.Codec == StreamCodec.OggOpus;
+        var isOgg = s.Codec == StreamCodec.Opus;
         var contentType = isOgg ? "audio/ogg" : "audio/mpeg";
 
         return BassEncAot.CastInit(
@@ -689,7 +689,7 @@ public sealed class StreamZoneHost : IStreamZoneHost
                 // Clearing LastTitle makes the next metadata pass see every title as new, so the
                 // fresh cast connection gets the current title.
                 live.LastTitle = null; // force a metadata push over the fresh connection
-                live.Zone.StreamState = StreamState.Streaming;
+                live.Zone.StreamState = StreamState.OnAir;
                 _logger.LogInformation("Stream zone '{Name}': cast connection restored", live.Snapshot.Name);
                 publish = StatusEvent(live);
             }
@@ -855,7 +855,7 @@ public sealed class StreamZoneHost : IStreamZoneHost
                 var pushed = false;
                 try
                 {
-                    var isOgg = live.Settings.Codec == StreamCodec.OggOpus;
+                    var isOgg = live.Settings.Codec == StreamCodec.Opus;
                     pushed = BassEncAot.CastSetTitle(
                         live.EncoderHandle, BassEncAot.EncodeTitle(title, isOgg), null);
 
@@ -929,7 +929,7 @@ public sealed class StreamZoneHost : IStreamZoneHost
         var state = live.Zone.StreamState;
         // Stopped and Streaming always clear the error. Other states keep the previous error when
         // none is passed, so a listener count update does not erase a reconnect message.
-        if (state is StreamState.Stopped or StreamState.Streaming)
+        if (state is StreamState.Offline or StreamState.OnAir)
         {
             live.Zone.StreamError = null;
         }

@@ -121,7 +121,7 @@ public sealed class WorkspaceManager : IWorkspaceManager
 
     /// <summary>User-created players (playlist, capture, AirPlay, SoundMachine), as opposed to input/loopback players.</summary>
     internal static bool IsUserCreated(Player p) =>
-        p.Type is SourceType.Playlist or SourceType.ProcessCapture or SourceType.AirPlaySource or SourceType.SoundMachine;
+        p.Type is SourceType.Playlist or SourceType.ProcessLoopback or SourceType.AirPlay or SourceType.SoundMachine;
 
     /// <summary>
     /// Fresh instance carrying only persistent operator intent. Omits runtime fields
@@ -645,7 +645,7 @@ public sealed class WorkspaceManager : IWorkspaceManager
 
                 // Capture/AirPlay players have no playlist path: attach them to their remapped zones
                 // and resume playback if they were playing when saved.
-                if (player.Type is SourceType.ProcessCapture or SourceType.AirPlaySource)
+                if (player.Type is SourceType.ProcessLoopback or SourceType.AirPlay)
                 {
                     if (newZoneIds.Count > 0)
                         await playerManager.AttachToZonesAsync(player.Id, newZoneIds, cancellationToken);
@@ -774,7 +774,7 @@ public sealed class WorkspaceManager : IWorkspaceManager
                                 logger.LogInformation("Background stream load starting for player '{Name}' ({Id})",
                                     capturedPlayerName, capturedPlayerId);
 
-                                await playerManager.GotoTrackAsync(capturedPlayerId, capturedTrackIndex, autoStart: false, CancellationToken.None);
+                                await playerManager.GotoTrackAsync(capturedPlayerId, capturedTrackIndex, startPlayback: false, CancellationToken.None);
                                 logger.LogDebug("Background stream loaded for player {Name}", capturedPlayerName);
 
                                 await playerManager.AttachToZonesAsync(capturedPlayerId, capturedZoneIds, CancellationToken.None);
@@ -810,7 +810,7 @@ public sealed class WorkspaceManager : IWorkspaceManager
                         // Step 2: Load the saved track
                         if (player.PlaylistId.HasValue && savedTrackIndex >= 0)
                         {
-                            await playerManager.GotoTrackAsync(player.Id, savedTrackIndex, autoStart: false, cancellationToken);
+                            await playerManager.GotoTrackAsync(player.Id, savedTrackIndex, startPlayback: false, cancellationToken);
                             logger.LogDebug("Loaded track {Index} for player {Name}", savedTrackIndex, player.Name);
                         }
 
@@ -1274,7 +1274,7 @@ public sealed class WorkspaceManager : IWorkspaceManager
         var missingDeviceKeys = new HashSet<string>(StringComparer.Ordinal);
         var missingZones      = new List<Zone>();
 
-        foreach (var d in savedZones.Where(d => d.Kind != ZoneKind.InputMonitor && usedZoneIds.Contains(d.Id)))
+        foreach (var d in savedZones.Where(d => d.Kind != ZoneKind.Stream && usedZoneIds.Contains(d.Id)))
         {
             if (!currentDeviceNames.Contains(d.DeviceKey))
             {

@@ -13,5 +13,7 @@ public enum PlaybackState
     Error,
     /// <summary>Player is in standby, emitting silence on its own clock so its zone
     /// processing chain keeps receiving timed frames.</summary>
-    Standby
+    Standby,
+    /// <summary>The player reached the end of what it had to play; Play resumes the stream it still holds.</summary>
+    Ended
 }

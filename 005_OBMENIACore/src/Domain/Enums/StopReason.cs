@@ -25,4 +25,6 @@ public enum StopReason
     StoppedAfterTrack,
     /// <summary>Another Sound Machine session took over; distinct from a login or licence problem.</summary>
     SoundMachineTakenOver,
+    /// <summary>The Sound Machine session failed for a reason that is not a takeover or a licence refusal.</summary>
+    SoundMachineError,
 }

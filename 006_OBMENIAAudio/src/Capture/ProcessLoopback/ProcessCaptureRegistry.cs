@@ -397,7 +397,7 @@ public sealed class ProcessCaptureRegistry : IProcessLoopbackCapture
                     nodes.Add(new ProcessTreeNode(
                         Pid: pid,
                         ParentPid: ProcessLoopbackInterop.TryGetParentPid(pid) ?? 0u,
-                        StartTimeUtc: c.StartTime,
+                        StartTime: c.StartTime,
                         HasAudioSession: audioPids.Contains(pid)));
                 }
                 catch { /* process disappeared between calls */ }

@@ -113,7 +113,7 @@ internal static class ProcessInfoEnumerator
 
                     var info = TryBuildProcessInfo((int)pid);
                     if (info is not null)
-                        results.Add(info.Value with { HasAudioSession = true });
+                        results.Add(info with { HasAudioSession = true });
                 }
                 finally
                 {
