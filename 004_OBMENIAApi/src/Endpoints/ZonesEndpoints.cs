@@ -965,7 +965,7 @@ public static class ZonesEndpoints
     /// Resolves the request to a <see cref="Level"/> fader position. Provide either
     /// 'volume' (0..1 fader position) or 'volumeDb' (-40..0 dB), not both.
     /// </summary>
-    private static bool TryResolveVolume(float? volume, double? volumeDb, out Level level, out string error)
+    internal static bool TryResolveVolume(float? volume, double? volumeDb, out Level level, out string error)
     {
         // When this returns false, level stays at its default and must not be used.
         level = default;
