@@ -61,7 +61,7 @@ public static partial class PlayersEndpoints
                 ? EffectiveInputSelection.ForLoopback(request.InputDeviceId, request.ChannelIndex)
                 : EffectiveInputSelection.ForInput(request.InputDeviceId, request.ChannelIndex, request.IsStereoInput);
 
-            if (string.IsNullOrWhiteSpace(effectiveInput.InputDeviceId))
+            if (effectiveInput.InputDeviceId is null)
                 return TypedResults.BadRequest("An input device is required for an Input or Loopback");
 
             var inputDevices = await audioEngine.GetInputDevicesAsync();

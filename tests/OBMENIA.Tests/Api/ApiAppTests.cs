@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
+using OBMENIA.Stubs.LicenseServer;
 
 namespace OBMENIA.Tests.Api;
 
@@ -13,30 +14,37 @@ namespace OBMENIA.Tests.Api;
 /// The API as Program composes it, on a clean HOME with every remote endpoint on loopback.
 /// Runs alone: HOME is process-wide.
 /// </summary>
-public sealed class ApiApp : WebApplicationFactory<Program>
+public sealed class ApiApp : WebApplicationFactory<Program>, IAsyncLifetime
 {
     private readonly string? _home = Environment.GetEnvironmentVariable("HOME");
     private readonly string _tempHome = Directory.CreateTempSubdirectory("obmenia-home-").FullName;
+    private LicenseServerStub? _licenseServer;
 
-    public ApiApp()
+    public async Task InitializeAsync()
     {
-        foreach (var (name, value) in LoopbackEnvironment(_tempHome))
+        _licenseServer = await LicenseServerStub.StartAsync();
+        foreach (var (name, value) in LoopbackEnvironment(_tempHome, _licenseServer.BaseUrl))
             Environment.SetEnvironmentVariable(name, value);
     }
 
-    internal static IEnumerable<(string, string?)> LoopbackEnvironment(string home) =>
+    /// <summary>The README's start settings: clean HOME, every remote endpoint on loopback.</summary>
+    internal static IEnumerable<(string, string?)> LoopbackEnvironment(string home, string licenseServer) =>
     [
         ("HOME", home),
         ("XDG_CONFIG_HOME", null),
         ("XDG_DATA_HOME", null),
+        ("OBMENIA_LICENSE_API", licenseServer),
         ("AppSettings__InternetProbeTargets", "127.0.0.1:9"),
         ("AppSettings__UpdateManifestUrl", "http://127.0.0.1:9/update.json"),
     ];
 
-    protected override void Dispose(bool disposing)
+    async Task IAsyncLifetime.DisposeAsync()
     {
-        base.Dispose(disposing);
+        await base.DisposeAsync();
+        if (_licenseServer is not null) await _licenseServer.DisposeAsync();
         Environment.SetEnvironmentVariable("HOME", _home);
+        foreach (var (name, _) in LoopbackEnvironment("", "").Skip(1))
+            Environment.SetEnvironmentVariable(name, null);
         try { Directory.Delete(_tempHome, recursive: true); } catch (IOException) { }
     }
 }
