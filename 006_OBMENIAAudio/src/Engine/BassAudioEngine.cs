@@ -151,8 +151,8 @@ public sealed class BassAudioEngine : IAudioEngine
     {
         // This repeats the network settings from InitializeAsync, so a change to settings can be
         // applied without reinitializing.
-        Bass.Configure(Configuration.NetTimeout, settings.NetworkTimeoutMs);
-        Bass.Configure(Configuration.NetBuffer, settings.NetworkBufferMs);
+        Bass.Configure(Configuration.NetTimeOut, settings.NetworkTimeoutMs);
+        Bass.Configure(Configuration.NetBufferLength, settings.NetworkBufferMs);
         Bass.Configure(Configuration.NetPreBuffer, settings.NetworkPreBufferPercent);
         Bass.Configure(Configuration.NetPlaylist, settings.NetworkPlaylistMode);
 
@@ -190,14 +190,14 @@ public sealed class BassAudioEngine : IAudioEngine
                 // Set volume curve to linear
                 // This ensures BASS uses linear volume scale (0.0 to 1.0)
                 // We apply volume curve manually in code via VolumeHelper
-                Bass.Configure(Configuration.CurveVolume, false);
+                Bass.Configure(Configuration.LogarithmicVolumeCurve, false);
                 logger.LogInformation("BASS internal volume curve set to Linear; volume curve applied in code via VolumeHelper");
 
                 // Configure BASS for network streaming with bad network handling
                 // BASS_CONFIG_NET_TIMEOUT: Connection timeout in milliseconds
-                Bass.Configure(Configuration.NetTimeout, settings.NetworkTimeoutMs);
+                Bass.Configure(Configuration.NetTimeOut, settings.NetworkTimeoutMs);
                 // BASS_CONFIG_NET_BUFFER: Buffer size in milliseconds (prevents choppy playback)
-                Bass.Configure(Configuration.NetBuffer, settings.NetworkBufferMs);
+                Bass.Configure(Configuration.NetBufferLength, settings.NetworkBufferMs);
                 // BASS_CONFIG_NET_PREBUF percentage
                 Bass.Configure(Configuration.NetPreBuffer, settings.NetworkPreBufferPercent);
                 // BASS_CONFIG_NET_PLAYLIST mode

@@ -236,7 +236,7 @@ public sealed class MatrixRouter(ILogger<MatrixRouter> logger, IAudioEngine audi
 
                                 // Downmix to the zone mixer's channel count; no ramp-in, since
                                 // the splitter joins an already-playing mixer.
-                                BassFlags addFlags = BassFlags.MixerChanDownMix | BassFlags.MixerChanNoRampIn;
+                                BassFlags addFlags = BassFlags.MixerChanDownMix | BassFlags.MixerChanNoRampin;
 
                                 // If startPaused=true, add channel paused to preserve sync
                                 if (startPaused)

@@ -12,6 +12,7 @@ using OBMENIA.Core.Domain.Exceptions;
 using OBMENIA.Core.Domain.ValueObjects;
 using OBMENIA.Core.Events;
 using OBMENIA.Core.Utils;
+using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 
 namespace OBMENIA.Audio.Managers;
 

@@ -9,6 +9,7 @@ using ManagedBass.Wasapi;
 using ManagedBass.Asio;
 using ManagedBass.Mix;
 using Microsoft.Extensions.Logging;
+using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 
 namespace OBMENIA.Audio.Managers;
 

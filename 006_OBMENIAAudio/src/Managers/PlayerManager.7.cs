@@ -10,6 +10,7 @@ using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Configuration;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
+using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 
 namespace OBMENIA.Audio.Managers;
 

@@ -10,6 +10,7 @@ using OBMENIA.Core.Events;
 using OBMENIA.Core.Serialization;
 using ManagedBass;
 using ManagedBass.Mix;
+using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 
 namespace OBMENIA.Audio.Managers;
 

@@ -97,13 +97,13 @@ public sealed class BassTagReader
         {
             ChannelType.MP3 => "MP3",
             ChannelType.OGG => "OGG",
-            ChannelType.WAV or ChannelType.WAV_FLOAT or ChannelType.WAV_PCM => "WAV",
+            ChannelType.Wave or ChannelType.WaveFloat or ChannelType.WavePCM => "WAV",
             ChannelType.FLAC or ChannelType.FLAC_OGG => "FLAC",
             ChannelType.AAC => "AAC",
             ChannelType.MP4 => "M4A",
             ChannelType.AIFF => "AIFF",
             ChannelType.WMA => "WMA",
-            ChannelType.Opus => "OPUS",
+            ChannelType.OPUS => "OPUS",
             _ => info.ChannelType.ToString()
         };
 
