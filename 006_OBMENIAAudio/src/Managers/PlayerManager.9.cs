@@ -17,7 +17,7 @@ public sealed partial class PlayerManager : IPlayerManager
     {
         public int OutputMixerHandle { get; set; }
         public string? CurrentPath { get; set; }
-        public OBMENIA.Core.Domain.ValueObjects.Duration? Duration { get; set; }
+        public OBMENIA.Core.Domain.ValueObjects.Duration Duration { get; set; }
         public int EndSyncHandle { get; set; }
         public CrossfadeState CrossfadeState { get; set; }
         public int CrossfadeSyncHandle { get; set; }
