@@ -43,7 +43,7 @@ public static class ScanEndpoints
             .Produces(404);
     }
 
-    private static Results<Ok<ScanResponse[]>, UnauthorizedHttpResult> ListScans(
+    internal static Results<Ok<ScanResponse[]>, UnauthorizedHttpResult> ListScans(
         LibraryScanCoordinator coordinator, AuthContext auth)
     {
         if (auth.RequireAuth()) return TypedResults.Unauthorized();
@@ -58,7 +58,7 @@ public static class ScanEndpoints
         return scan.ScanId == scanId ? TypedResults.Ok(ToResponse(scan)) : TypedResults.NotFound();
     }
 
-    private static async Task<Results<Accepted<ScanResponse>, NotFound, Conflict<string>, UnauthorizedHttpResult, StatusCodeHttpResult>> StartScan(
+    internal static async Task<Results<Accepted<ScanResponse>, NotFound, Conflict<string>, UnauthorizedHttpResult, StatusCodeHttpResult>> StartScan(
         StartScanRequest request, IMediaLibrary library, LibraryScanCoordinator coordinator, AuthContext auth)
     {
         if (auth.RequireAuth()) return TypedResults.Unauthorized();
@@ -90,7 +90,7 @@ public static class ScanEndpoints
         return TypedResults.Accepted($"/api/library/scans/{scanId}", response);
     }
 
-    private static Results<NoContent, NotFound, UnauthorizedHttpResult, StatusCodeHttpResult> CancelScan(
+    internal static Results<NoContent, NotFound, UnauthorizedHttpResult, StatusCodeHttpResult> CancelScan(
         Guid scanId, LibraryScanCoordinator coordinator, AuthContext auth)
     {
         if (auth.RequireAuth()) return TypedResults.Unauthorized();
