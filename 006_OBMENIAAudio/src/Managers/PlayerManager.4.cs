@@ -8,10 +8,10 @@ using OBMENIA.Audio.Capture.ProcessLoopback;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
-using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 using OBMENIA.Core.Domain.ValueObjects;
 using OBMENIA.Core.Events;
 using OBMENIA.Core.Utils;
+using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 
 namespace OBMENIA.Audio.Managers;
 

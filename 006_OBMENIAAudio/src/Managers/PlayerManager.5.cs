@@ -4,12 +4,12 @@ using OBMENIA.Audio.Interop;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
-using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 using ManagedBass;
 using ManagedBass.Wasapi;
 using ManagedBass.Asio;
 using ManagedBass.Mix;
 using Microsoft.Extensions.Logging;
+using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 
 namespace OBMENIA.Audio.Managers;
 
