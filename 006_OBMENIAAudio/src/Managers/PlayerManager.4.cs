@@ -8,7 +8,6 @@ using OBMENIA.Audio.Capture.ProcessLoopback;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
-using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 using OBMENIA.Core.Domain.ValueObjects;
 using OBMENIA.Core.Events;
 using OBMENIA.Core.Utils;

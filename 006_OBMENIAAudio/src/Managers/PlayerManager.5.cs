@@ -4,7 +4,6 @@ using OBMENIA.Audio.Interop;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
-using PlaybackState = OBMENIA.Core.Domain.Enums.PlaybackState;
 using ManagedBass;
 using ManagedBass.Wasapi;
 using ManagedBass.Asio;
