@@ -325,13 +325,15 @@ public static class Bass
         return info;
     }
 
-    /// <summary>Peak of the latest data: left in the low word, right in the high word, 0..32768.</summary>
+    /// <summary>Peak of the latest data as the channel is heard (its volume applied): left in the low word,
+    /// right in the high word, 0..32768.</summary>
     public static int ChannelGetLevel(int Handle) => Core.Run(() =>
     {
         if (Core.Get(Handle) is not { } c) return Core.Fail(Errors.Handle, -1);
         if (!c.IsDecode && !c.Playing) return Core.Fail(Errors.NotPlaying, 0);
         if (Environment.TickCount64 - c.PeakTick > 250) return Core.Ok(0);
-        int L = (int)(Math.Min(1f, c.PeakL) * 32768), R = (int)(Math.Min(1f, c.PeakR) * 32768);
+        float v = Math.Max(0f, c.Volume.Get());
+        int L = (int)(Math.Min(1f, c.PeakL * v) * 32768), R = (int)(Math.Min(1f, c.PeakR * v) * 32768);
         return Core.Ok(L | R << 16);
     });
 
@@ -374,12 +376,13 @@ public static class Bass
     public static bool ChannelRemoveSync(int Handle, int Sync) => Core.Run(() =>
         Core.Get(Handle) is { } c && c.Syncs.RemoveAll(s => s.Handle == Sync) > 0 ? Core.Ok(true) : Core.Fail(Errors.Handle, false));
 
-    /// <summary>Effects keep their parameters but do not alter the audio in the stand-in.</summary>
+    /// <summary>Effects keep their parameters; a PeakEQ also filters the audio, the others do not alter it.</summary>
     public static int ChannelSetFX(int Handle, EffectType Type, int Priority) => Core.Run(() =>
     {
         if (Core.Get(Handle) is not { } c) return Core.Fail(Errors.Handle, 0);
         int fx = Core.NewHandle();
         c.Fx[fx] = (Type, null);
+        if (Type == EffectType.PeakEQ) c.Taps.Add(new PeakEqTap(fx, Priority));
         return Core.Ok(fx);
     });
 
@@ -389,9 +392,27 @@ public static class Bass
         if (c is null) return Core.Fail(Errors.Handle, false);
         if (c.Fx[Handle].Type != Parameters.FXType) return Core.Fail(Errors.Parameter, false);
         c.Fx[Handle] = (Parameters.FXType, Parameters);
+        if (Parameters is Fx.PeakEQParameters eq) c.Taps.OfType<PeakEqTap>().First(t => t.Handle == Handle).Set(eq, c.Freq);
         return Core.Ok(true);
     });
 
     public static bool ChannelRemoveFX(int Handle, int FX) => Core.Run(() =>
-        Core.Get(Handle) is { } c && c.Fx.Remove(FX) ? Core.Ok(true) : Core.Fail(Errors.Handle, false));
+    {
+        if (Core.Get(Handle) is not { } c || !c.Fx.Remove(FX)) return Core.Fail(Errors.Handle, false);
+        c.Taps.RemoveAll(t => t is PeakEqTap && t.Handle == FX);
+        return Core.Ok(true);
+    });
+
+    /// <summary>A DSP on the channel: called with each block the channel produces, in its sample format.</summary>
+    public static int ChannelSetDSP(int Handle, DSPProcedure Procedure, IntPtr User = default, int Priority = 0) => Core.Run(() =>
+    {
+        if (Core.Get(Handle) is not { } c) return Core.Fail(Errors.Handle, 0);
+        var tap = new UserDspTap(Procedure, User) { Priority = Priority };
+        c.Taps.Add(tap);
+        return Core.Ok(tap.Handle);
+    });
+
+    public static bool ChannelRemoveDSP(int Handle, int DSP) => Core.Run(() =>
+        Core.Get(Handle) is { } c && c.Taps.RemoveAll(t => t is UserDspTap && t.Handle == DSP) > 0
+            ? Core.Ok(true) : Core.Fail(Errors.Handle, false));
 }

@@ -193,6 +193,59 @@ internal sealed class VolDspTap : Tap
     }
 }
 
+/// <summary>A user DSP (ChannelSetDSP): sees the block in the channel's format, float or 16-bit.</summary>
+internal sealed class UserDspTap(DSPProcedure proc, IntPtr user) : Tap
+{
+    public override void Process(Chan c, float[] buf, int off, int frames)
+    {
+        int n = frames * c.Chans, at = off * c.Chans;
+        if (c.Bps == 4)
+        {
+            var pin = GCHandle.Alloc(buf, GCHandleType.Pinned);
+            try { proc(Handle, c.Handle, pin.AddrOfPinnedObject() + at * 4, n * 4, user); }
+            finally { pin.Free(); }
+            return;
+        }
+        var s = new short[n];
+        for (int i = 0; i < n; i++) s[i] = Core.ToShort(buf[at + i]);
+        var pinS = GCHandle.Alloc(s, GCHandleType.Pinned);
+        try { proc(Handle, c.Handle, pinS.AddrOfPinnedObject(), n * 2, user); }
+        finally { pinS.Free(); }
+        for (int i = 0; i < n; i++) buf[at + i] = s[i] / 32768f;
+    }
+}
+
+/// <summary>A BASS_FX PeakEQ band: an RBJ peaking biquad at fCenter, fGain dB, fBandwidth octaves (or fQ).</summary>
+internal sealed class PeakEqTap : Tap
+{
+    double _b0 = 1, _b1, _b2, _a1, _a2;
+    double[] _z = [];
+
+    public PeakEqTap(int handle, int priority) => (Handle, Priority) = (handle, priority);
+
+    public void Set(Fx.PeakEQParameters p, int rate)
+    {
+        double w0 = 2 * Math.PI * Math.Clamp(p.fCenter, 1f, rate * 0.49f) / rate, sin = Math.Sin(w0), cos = Math.Cos(w0);
+        double alpha = p.fQ > 0 ? sin / (2 * p.fQ) : sin * Math.Sinh(Math.Log(2) / 2 * p.fBandwidth * w0 / sin);
+        double a = Math.Pow(10, p.fGain / 40), a0 = 1 + alpha / a;
+        (_b0, _b1, _b2, _a1, _a2) = ((1 + alpha * a) / a0, -2 * cos / a0, (1 - alpha * a) / a0, -2 * cos / a0, (1 - alpha / a) / a0);
+    }
+
+    public override void Process(Chan c, float[] buf, int off, int frames)
+    {
+        if (_z.Length != c.Chans * 2) _z = new double[c.Chans * 2];
+        for (int f = off; f < off + frames; f++)
+        for (int ch = 0; ch < c.Chans; ch++)
+        {
+            int i = f * c.Chans + ch;
+            double x = buf[i], y = _b0 * x + _z[2 * ch];
+            _z[2 * ch] = _b1 * x - _a1 * y + _z[2 * ch + 1];
+            _z[2 * ch + 1] = _b2 * x - _a2 * y;
+            buf[i] = (float)y;
+        }
+    }
+}
+
 internal sealed record Sync(int Handle, SyncFlags Type, long Param, SyncProcedure Proc, IntPtr User);
 
 /// <summary>Any stream: file, URL, push, procedure, mixer or splitter.</summary>

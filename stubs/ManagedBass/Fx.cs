@@ -1,5 +1,5 @@
 // Stand-in for the BASS_FX add-on of the BASS audio library (ManagedBass.Fx): the effect parameter sets the
-// project configures. The stand-in keeps them on the channel; it does not apply them to the audio.
+// project configures. The stand-in keeps them on the channel; only PeakEQ is applied to the audio.
 namespace ManagedBass.Fx;
 
 public static class BassFx

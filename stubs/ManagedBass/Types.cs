@@ -61,6 +61,7 @@ public enum Resolution { Short = 0, Byte = 1, Float = 256 }
 public delegate void SyncProcedure(int Handle, int Channel, int Data, IntPtr User);
 public delegate int StreamProcedure(int Handle, IntPtr Buffer, int Length, IntPtr User);
 public delegate void DownloadProcedure(IntPtr Buffer, int Length, IntPtr User);
+public delegate void DSPProcedure(int Handle, int Channel, IntPtr Buffer, int Length, IntPtr User);
 
 /// <summary>Parameters of an effect set with <see cref="Bass.FXSetParameters"/>.</summary>
 public interface IEffectParameter

@@ -56,7 +56,7 @@ public delegate bool EncodeClientProc(int handle, [MarshalAs(UnmanagedType.Bool)
 public delegate void WasapiNotifyProc(int notify, int device, nint user);
 public delegate void AsioNotifyProc(int notify, nint user);
 
-internal static class BassEncOpusAot
+internal static partial class BassEncOpusAot
 {
     /// <summary>
     /// options is passed as a native byte string pointer, and the returned value is an encoder
@@ -66,7 +66,7 @@ internal static class BassEncOpusAot
     internal static extern unsafe int EncodeOpusStart(int handle, byte* options, uint flags, nint proc, nint user);
 }
 
-internal static class BassEncMp3Aot
+internal static partial class BassEncMp3Aot
 {
     [DllImport("bassenc_mp3", EntryPoint = "BASS_Encode_MP3_Start", ExactSpelling = true)]
     internal static extern unsafe int EncodeMp3Start(int handle, byte* options, uint flags, nint proc, nint user);

@@ -1012,7 +1012,7 @@ public sealed class WorkspaceManager : IWorkspaceManager
         // Without this, PlayerIds accumulates stale deleted player IDs across the full session.
         var deletedPlayerIds = allPlayers.Select(p => p.Id).ToHashSet();
         foreach (var inputDevice in await audioEngine.GetInputDevicesAsync(cancellationToken))
-            inputDevice.PlayerIds.RemoveAll(deletedPlayerIds.Contains);
+            inputDevice.PlayerIds.RemoveWhere(deletedPlayerIds.Contains);
 
         // 2. Delete ALL zones (reset to empty workspace)
         var zones = await zoneManager.GetAllAsync(cancellationToken);
