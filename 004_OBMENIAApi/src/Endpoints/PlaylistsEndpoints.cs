@@ -483,7 +483,7 @@ public static class PlaylistsEndpoints
 
     private static async Task<Results<NoContent, NotFound, BadRequest<string>, UnauthorizedHttpResult, StatusCodeHttpResult>> RemoveTracks(
         Guid id,
-        RemoveTracksRequest request,
+        [Microsoft.AspNetCore.Mvc.FromBody] RemoveTracksRequest request,
         AuthContext authContext,
         IPlaylistManager playlistManager,
         IPlayerManager playerManager)

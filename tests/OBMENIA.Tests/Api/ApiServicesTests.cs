@@ -35,7 +35,7 @@ public sealed class ApiServicesTests(ApiApp app)
             await udp.SendAsync("OBMENIA_DISCOVER"u8.ToArray(), target);
 
             var reply = JsonDocument.Parse((await udp.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer).RootElement;
-            var second = udp.ReceiveAsync().AsTask();
+            var second = udp.ReceiveAsync();
 
             Assert.Equal(app.Services.GetRequiredService<AppSettings>().InstanceId, reply.GetProperty("instanceId").GetString());
             Assert.NotSame(second, await Task.WhenAny(second, Task.Delay(500)));
