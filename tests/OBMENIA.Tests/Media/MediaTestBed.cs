@@ -1,3 +1,4 @@
+using ManagedBass;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging.Abstractions;
 using OBMENIA.Core.Abstractions;
@@ -20,6 +21,8 @@ public sealed class MediaTestBed : IDisposable, IEventPublisher
 
     public MediaTestBed()
     {
+        // The engine opens BASS's "No sound" device 0 at start-up (BassAudioEngine); tags and durations use it.
+        Bass.Init(0);
         Db = new MediaDatabase(Path.Combine(Root, "db", "library.db"), NullLogger<MediaDatabase>.Instance);
         var scanner = new MediaScanner(Db, new BassTagReader(NullLogger<BassTagReader>.Instance), NullLogger<MediaScanner>.Instance);
         Library = new MediaLibrary(Db, scanner, new FolderWatcher(scanner, this, NullLogger<FolderWatcher>.Instance),

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using OBMENIA.Core.Domain.Entities;
+using OBMENIA.Core.Domain.Enums;
 using OBMENIA.Core.Events;
 using OBMENIA.Media.Managers;
 using OBMENIA.Media.Migration;
@@ -10,7 +11,7 @@ namespace OBMENIA.Tests.Media;
 public class PlaylistTests
 {
     [Fact]
-    public async Task Playlists_are_created_renamed_and_reordered_in_the_database()
+    public async Task Playlists_are_created_renamed_reordered_and_shuffled_in_the_database()
     {
         using var bed = new MediaTestBed();
         var a = bed.WriteWav("a.wav", 1, 2);
@@ -21,11 +22,13 @@ public class PlaylistTests
         playlist.Name = "Evening";
         await bed.Playlists.UpdateAsync(playlist);
         await bed.Playlists.ReorderTracksAsync(playlist.Id, [1, 0]);
+        await bed.Playlists.SetModeAsync(playlist.Id, PlaybackMode.Shuffle);
 
         var reloaded = new SqlitePlaylistManager(bed.Db, NullLogger<SqlitePlaylistManager>.Instance);
         await reloaded.InitializeAsync();
         var stored = await reloaded.GetByIdAsync(playlist.Id);
-        Assert.Equal("Evening", stored!.Name);
+        Assert.Equal(("Evening", PlaybackMode.Shuffle), (stored!.Name, stored.Mode));
+        Assert.Equal([0, 1], stored.ShuffleOrder!.Order());
         Assert.Equal(["B", "A"], stored.Tracks.Select(t => t.Title));
         Assert.Equal([1.0, 2.0], stored.Tracks.Select(t => Math.Round(t.Duration.TotalSeconds, 2)));
     }
