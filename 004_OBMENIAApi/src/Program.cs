@@ -33,6 +33,11 @@ using Scalar.AspNetCore;
 // Set before WebApplication.CreateBuilder so the console logger binds UTF-8 too.
 Console.OutputEncoding = System.Text.Encoding.UTF8;
 
+// Off Windows, GetFolderPath answers "" until ~/.config (~/.local/share) exists, which would put the data
+// in the working directory: create the folders so the data lands where it does on Windows.
+Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+
 // Ensure wwwroot exists before WebApplication.CreateBuilder() snapshots it.
 var wwwroot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wwwroot");
 if (!Directory.Exists(wwwroot))

@@ -20,6 +20,8 @@ public sealed class ApiApp : WebApplicationFactory<Program>, IAsyncLifetime
     private readonly string _tempHome = Directory.CreateTempSubdirectory("obmenia-home-").FullName;
     private LicenseServerStub? _licenseServer;
 
+    public string Home => _tempHome;
+
     public async Task InitializeAsync()
     {
         _licenseServer = await LicenseServerStub.StartAsync();
@@ -69,6 +71,7 @@ public sealed class ApiAppTests(ApiApp app)
         Assert.Contains("\"/api/zones\"", openApi);
         Assert.Equal(HttpStatusCode.OK, scalar.StatusCode);
         Assert.Equal("none", licence.GetProperty("status").GetString());
+        Assert.True(File.Exists(Path.Combine(app.Home, ".config", "OBMENIA", "obmenia.db")));
     }
 
     [Fact]
