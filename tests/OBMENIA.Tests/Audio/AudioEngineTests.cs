@@ -8,7 +8,6 @@ using OBMENIA.Core.Utils;
 
 namespace OBMENIA.Tests.Audio;
 
-[Collection(BassCollection.Name)]
 public sealed class AudioEngineTests
 {
     [Fact]

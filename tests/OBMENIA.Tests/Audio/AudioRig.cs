@@ -1,21 +1,17 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging.Abstractions;
 using OBMENIA.Audio.Engine;
 using OBMENIA.Audio.Managers;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Events;
+using OBMENIA.Media.Database;
+using OBMENIA.Media.Managers;
 
 namespace OBMENIA.Tests.Audio;
-
-/// <summary>The BASS stand-in is one process-wide engine: its tests run alone.</summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class BassCollection
-{
-    public const string Name = "BASS stand-in";
-}
 
 /// <summary>Records every published event.</summary>
 internal sealed class RecordingPublisher : IEventPublisher
@@ -41,7 +37,7 @@ internal sealed class RecordingPublisher : IEventPublisher
 
 /// <summary>
 /// The audio services wired as Program.cs wires them, on the BASS stand-in's WASAPI output, with
-/// Audio's in-memory playlist manager and WAV files written to a temp folder.
+/// Media's SQLite playlist manager and WAV files in a temp folder.
 /// </summary>
 internal sealed class AudioRig : IAsyncDisposable
 {
@@ -50,15 +46,18 @@ internal sealed class AudioRig : IAsyncDisposable
     public readonly RecordingPublisher Publisher = new();
     public readonly ZoneDefinitionStore Store = new(NullLogger<ZoneDefinitionStore>.Instance);
     public readonly DuckingCoordinator Ducking = new(NullLogger<DuckingCoordinator>.Instance);
-    public readonly PlaylistManager Playlists = new(NullLogger<PlaylistManager>.Instance);
+    public readonly SqlitePlaylistManager Playlists;
     public readonly BassAudioEngine Engine;
     public readonly MatrixRouter Router;
     public readonly PlayerManager Players;
     public readonly ZoneManager Zones;
     private readonly string _dir = Directory.CreateTempSubdirectory("obmenia-audio-").FullName;
+    private readonly MediaDatabase _db;
 
     private AudioRig()
     {
+        _db = new MediaDatabase(Path.Combine(_dir, "library.db"), NullLogger<MediaDatabase>.Instance);
+        Playlists = new SqlitePlaylistManager(_db, NullLogger<SqlitePlaylistManager>.Instance);
         Engine = new BassAudioEngine(NullLogger<BassAudioEngine>.Instance, Settings, Store, Publisher);
         Router = new MatrixRouter(NullLogger<MatrixRouter>.Instance, Engine, Publisher, Settings);
         Players = new PlayerManager(NullLogger<PlayerManager>.Instance, Router, Engine, Playlists, Publisher);
@@ -73,6 +72,8 @@ internal sealed class AudioRig : IAsyncDisposable
         rig.Players.SetDuckingCoordinator(rig.Ducking);
         rig.Router.SetDuckingCoordinator(rig.Ducking, rig.Players.RefreshMicrophoneDucks);
         rig.Zones.SetSettings(rig.Settings);
+        await rig._db.InitializeAsync();
+        await rig.Playlists.InitializeAsync();
         await rig.Engine.InitializeAsync();
         await rig.Router.InitializeMixersAsync();
         return rig;
@@ -122,6 +123,9 @@ internal sealed class AudioRig : IAsyncDisposable
         return path;
     }
 
+    /// <summary>The playlist's stored position.</summary>
+    public int IndexOf(Playlist playlist) => Playlists.GetByIdAsync(playlist.Id).GetAwaiter().GetResult()!.CurrentIndex;
+
     /// <summary>Polls until the condition holds, failing after the timeout.</summary>
     public static async Task WaitUntilAsync(Func<bool> condition, double seconds = 10, string? what = null)
     {
@@ -141,6 +145,8 @@ internal sealed class AudioRig : IAsyncDisposable
         }
         await Router.ShutdownAsync();
         await Engine.ShutdownAsync();
+        _db.Dispose();
+        SqliteConnection.ClearAllPools();
         try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
     }
 }

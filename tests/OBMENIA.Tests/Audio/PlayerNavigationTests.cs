@@ -5,12 +5,8 @@ using OBMENIA.Core.Events;
 namespace OBMENIA.Tests.Audio;
 
 /// <summary>PlayerManager's loading and navigation on the stand-in engine, with real WAV tracks.</summary>
-[Collection(BassCollection.Name)]
 public sealed class PlayerNavigationTests
 {
-    private static async Task<int> IndexAsync(AudioRig rig, Playlist playlist)
-        => (await rig.Playlists.GetByIdAsync(playlist.Id))!.CurrentIndex;
-
     [Fact]
     public async Task PlaylistPlaysThroughItsTracks_AdvancingAtTrackEnd()
     {
@@ -21,7 +17,7 @@ public sealed class PlayerNavigationTests
 
         await rig.Players.PlayAsync(player.Id);
 
-        await AudioRig.WaitUntilAsync(() => playlist.CurrentIndex == 2, what: "the third track");
+        await AudioRig.WaitUntilAsync(() => rig.IndexOf(playlist) == 2, what: "the third track");
         Assert.Equal(PlaybackState.Playing, player.State);
         Assert.Equal(playlist.Tracks[2].Path, player.CurrentTrackPath);
         Assert.True(rig.Router.IsPlayerAudible(player.Id));
@@ -37,17 +33,17 @@ public sealed class PlayerNavigationTests
         await rig.Players.PlayAsync(player.Id);
 
         await rig.Players.NextTrackAsync(player.Id);
-        var afterNext = (await IndexAsync(rig, playlist), player.CurrentTrackPath, player.State);
+        var afterNext = (rig.IndexOf(playlist), player.CurrentTrackPath, player.State);
         await rig.Players.PreviousTrackAsync(player.Id);
-        var afterPrevious = (await IndexAsync(rig, playlist), player.CurrentTrackPath, player.State);
+        var afterPrevious = (rig.IndexOf(playlist), player.CurrentTrackPath, player.State);
         await rig.Players.GotoTrackAsync(player.Id, 2);
-        var afterGoto = (await IndexAsync(rig, playlist), player.CurrentTrackPath, player.State);
+        var afterGoto = (rig.IndexOf(playlist), player.CurrentTrackPath, player.State);
         await rig.Players.GotoTrackAsync(player.Id, 1, startPlayback: false);
 
         Assert.Equal((1, playlist.Tracks[1].Path, PlaybackState.Playing), afterNext);
         Assert.Equal((0, playlist.Tracks[0].Path, PlaybackState.Playing), afterPrevious);
         Assert.Equal((2, playlist.Tracks[2].Path, PlaybackState.Playing), afterGoto);
-        Assert.Equal((1, playlist.Tracks[1].Path, PlaybackState.Stopped), (await IndexAsync(rig, playlist), player.CurrentTrackPath, player.State));
+        Assert.Equal((1, playlist.Tracks[1].Path, PlaybackState.Stopped), (rig.IndexOf(playlist), player.CurrentTrackPath, player.State));
         Assert.Empty(rig.Players.GetPlayerSourceHandles(player.Id));
     }
 
@@ -84,7 +80,7 @@ public sealed class PlayerNavigationTests
         await AudioRig.WaitUntilAsync(() => rig.Players.GetPlayerSourceHandles(player.Id) is [var h] && h != first,
             what: "the track to be loaded again");
 
-        Assert.Equal(0, playlist.CurrentIndex);
+        Assert.Equal(0, rig.IndexOf(playlist));
         Assert.Equal(playlist.Tracks[0].Path, player.CurrentTrackPath);
         Assert.Equal(PlaybackState.Playing, player.State);
     }
@@ -101,7 +97,7 @@ public sealed class PlayerNavigationTests
         await rig.Players.PlayAsync(player.Id);
         await AudioRig.WaitUntilAsync(() => rig.Players.GetPlayerSourceHandles(player.Id).Count == 2, what: "the crossfade");
         var fadingAt = DateTime.UtcNow - started;
-        await AudioRig.WaitUntilAsync(() => playlist.CurrentIndex == 1 && rig.Players.GetPlayerSourceHandles(player.Id).Count == 1,
+        await AudioRig.WaitUntilAsync(() => rig.IndexOf(playlist) == 1 && rig.Players.GetPlayerSourceHandles(player.Id).Count == 1,
             what: "the crossfade to finish");
 
         Assert.InRange(fadingAt.TotalSeconds, 1.0, 2.4);
@@ -119,7 +115,7 @@ public sealed class PlayerNavigationTests
         var player = await rig.AddPlayerAsync(zone, playlist);
 
         await rig.Players.PlayAsync(player.Id);
-        await AudioRig.WaitUntilAsync(() => playlist.CurrentIndex == 2 && player.CurrentTrackPath == playlist.Tracks[2].Path,
+        await AudioRig.WaitUntilAsync(() => rig.IndexOf(playlist) == 2 && player.CurrentTrackPath == playlist.Tracks[2].Path,
             what: "the skip past the missing track");
 
         var alerts = rig.Publisher.Events.OfType<PlayerAlertEvent>().Where(e => e.PlayerId == player.Id).Select(e => e.Kind).ToList();
