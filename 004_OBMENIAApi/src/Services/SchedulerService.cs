@@ -461,8 +461,8 @@ public sealed class SchedulerService : BackgroundService, IScheduler
         // Auto-disable tasks that have completed (no more runs)
         if (task.NextRunTime == null && task.IsEnabled && task.TriggerType != TriggerType.AirAlert)
         {
-            // Manual tasks always get null from CalculateNextRunTime, so without the Manual
-            // exclusion a manual trigger would disable them. A passed OneTime, an exhausted
+            // AirAlert tasks always get null from CalculateNextRunTime, so without the AirAlert
+            // exclusion an alarm trigger would disable them. A passed OneTime, an exhausted
             // RepeatCount, a passed EndTime or an empty WeekdayMask ends here.
             task.IsEnabled = false;
             _logger.LogInformation("[Scheduler] Task '{Name}' auto-disabled (expired/completed)", task.Name);
@@ -500,7 +500,7 @@ public sealed class SchedulerService : BackgroundService, IScheduler
     private DateTimeOffset? CalculateNextRunTime(ScheduledTask task)
     {
         if (task.TriggerType == TriggerType.AirAlert)
-            return null; // Manual tasks are never auto-scheduled
+            return null; // AirAlert tasks are fired by the alarm monitor, never auto-scheduled
 
         var now = DateTimeOffset.UtcNow;
 
