@@ -36,6 +36,7 @@ public sealed class ApiApp : WebApplicationFactory<Program>, IAsyncLifetime
         ("OBMENIA_LICENSE_API", licenseServer),
         ("AppSettings__InternetProbeTargets", "127.0.0.1:9"),
         ("AppSettings__UpdateManifestUrl", "http://127.0.0.1:9/update.json"),
+        ("OBMENIA_UKRAINEALARM_API", "http://127.0.0.1:9/"),
     ];
 
     async Task IAsyncLifetime.DisposeAsync()
