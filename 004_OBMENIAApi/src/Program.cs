@@ -27,10 +27,16 @@ using OBMENIA.SoundMachine.Playback;
 using OBMENIA.SoundMachine.Session;
 using OBMENIA.Api.Services;
 using OBMENIA.Api.Auth;
+using Scalar.AspNetCore;
 
 // UTF-8 console output so the structured request logs can carry non-ASCII jingle/track titles.
 // Set before WebApplication.CreateBuilder so the console logger binds UTF-8 too.
 Console.OutputEncoding = System.Text.Encoding.UTF8;
+
+// Off Windows, GetFolderPath answers "" until ~/.config (~/.local/share) exists, which would put the data
+// in the working directory: create the folders so the data lands where it does on Windows.
+Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
+Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 
 // Ensure wwwroot exists before WebApplication.CreateBuilder() snapshots it.
 var wwwroot = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wwwroot");
@@ -85,7 +91,7 @@ try
         logsDir,
         fileLogLevel,
         appSettings.MaxLogFileSizeMb,
-        retainedFileCountLimit: 10));
+        maxRetainedFiles: 10));
 
     // Lower the global minimum so the provider receives debug entries when the
     // configured level is more verbose than the host default.
@@ -804,7 +810,7 @@ public partial class Program
 
             // Stream-zone host: register the license predicate before StartAsync.
             var streamZoneHost = services.GetRequiredService<IStreamZoneHost>();
-            streamZoneHost.SetLicenseCheck(() => LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.StreamZone));
+            streamZoneHost.SetLicenseCheck(() => LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Streaming));
             // Must run AFTER audioEngine.InitializeAsync()
             await streamZoneHost.StartAsync();
             logger.LogInformation("Stream zone host started");

@@ -44,6 +44,12 @@ public sealed record CreatePlayerRequest
 
     /// <summary>Gets or initializes the optional Sound Machine source name.</summary>
     public string? SoundMachineSourceName { get; init; }
+
+    /// <summary>Gets or initializes the process target (exe name, PID or window title).</summary>
+    public string? ProcessTarget { get; init; }
+
+    /// <summary>Gets or initializes whether stream failover is enabled.</summary>
+    public bool EnableFailover { get; init; }
 }
 
 /// <summary>HTTP request body for renaming a player.</summary>

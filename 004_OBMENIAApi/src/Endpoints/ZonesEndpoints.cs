@@ -396,7 +396,7 @@ public static class ZonesEndpoints
         // Listen URLs are given only for stream zones whose built-in server is enabled.
         if (z.Kind != ZoneKind.Stream || z.StreamSettings is not { ServerEnabled: true } s) return [];
         // No listen URLs while the encoder is stopped or in error.
-        if (z.StreamState is StreamState.Stopped or StreamState.Error) return [];
+        if (z.StreamState is StreamState.Offline or StreamState.Error) return [];
 
         // There is one URL per LAN IPv4 address. For example, two addresses and port 8000 give two
         // URLs that differ only in host. A zone in the reconnecting state still lists them.
@@ -532,7 +532,7 @@ public static class ZonesEndpoints
         {
             // For stream zones the license is checked before the settings are validated. An
             // unlicensed request gets 403 even when streamSettings is missing.
-            if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Stream)) return TypedResults.StatusCode(403);
+            if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Streaming)) return TypedResults.StatusCode(403);
             if (request.StreamSettings is null)
                 return TypedResults.BadRequest(new ProblemDetails { Title = "Stream settings required", Detail = "streamSettings is required when kind is \"stream\".", Status = 400 });
 
@@ -810,7 +810,7 @@ public static class ZonesEndpoints
         if (authContext.RequireAdmin()) return TypedResults.StatusCode(403);
         // The license check runs after the admin check and before any lookup. An unlicensed
         // install therefore gets 403 even for an unknown id.
-        if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Stream)) return TypedResults.StatusCode(403);
+        if (!LicenseFeatures.IsEnabled(licenseManager, LicenseFeature.Streaming)) return TypedResults.StatusCode(403);
 
         try
         {
@@ -965,7 +965,7 @@ public static class ZonesEndpoints
     /// Resolves the request to a <see cref="Level"/> fader position. Provide either
     /// 'volume' (0..1 fader position) or 'volumeDb' (-40..0 dB), not both.
     /// </summary>
-    private static bool TryResolveVolume(float? volume, double? volumeDb, out Level level, out string error)
+    internal static bool TryResolveVolume(float? volume, double? volumeDb, out Level level, out string error)
     {
         // When this returns false, level stays at its default and must not be used.
         level = default;
@@ -1007,7 +1007,7 @@ public static class ZonesEndpoints
     /// <summary>
     /// Converts a fader position to the API's VolumeDb value (-40 to 0 dB); silence maps to -40 dB.
     /// </summary>
-    private static double ToWireDecibels(float sliderValue)
+    internal static double ToWireDecibels(float sliderValue)
     {
         float db = VolumeHelper.SliderToFaderDecibels(sliderValue);
         // A silent fader converts to negative infinity, which JSON cannot represent. It is

@@ -101,7 +101,7 @@ public sealed class MatrixRouter(ILogger<MatrixRouter> logger, IAudioEngine audi
     {
         _duckingCoordinator = coordinator;
         _onRoutingChangedForDucking = onRoutingChangedForDucking;
-        coordinator.Attach(GetSplitterHandle, GetPlayerZones, sourceChannels: null);
+        coordinator.Attach(GetSplitterHandle, GetPlayerZones, getSourceHandles: null);
     }
 
     /// <summary>
@@ -236,7 +236,7 @@ public sealed class MatrixRouter(ILogger<MatrixRouter> logger, IAudioEngine audi
 
                                 // Downmix to the zone mixer's channel count; no ramp-in, since
                                 // the splitter joins an already-playing mixer.
-                                BassFlags addFlags = BassFlags.MixerChanDownMix | BassFlags.MixerChanNoRampIn;
+                                BassFlags addFlags = BassFlags.MixerChanDownMix | BassFlags.MixerChanNoRampin;
 
                                 // If startPaused=true, add channel paused to preserve sync
                                 if (startPaused)
@@ -1582,7 +1582,7 @@ public sealed class MatrixRouter(ILogger<MatrixRouter> logger, IAudioEngine audi
     /// <summary>
     /// Every ASIO zone, with its device native id, channel index and stereo flag.
     /// </summary>
-    public IReadOnlyDictionary<Guid, (int DeviceNativeId, int ChannelIndex, bool IsStereo)> GetAsioZoneInfo()
+    public IReadOnlyDictionary<Guid, (int DeviceIndex, int ChannelOffset, bool IsStereo)> GetAsioZoneInfo()
     {
         lock (_lock)
         {

@@ -17,7 +17,7 @@ public sealed partial class PlayerManager : IPlayerManager
     {
         public int OutputMixerHandle { get; set; }
         public string? CurrentPath { get; set; }
-        public OBMENIA.Core.Domain.ValueObjects.Duration? Duration { get; set; }
+        public OBMENIA.Core.Domain.ValueObjects.Duration Duration { get; set; }
         public int EndSyncHandle { get; set; }
         public CrossfadeState CrossfadeState { get; set; }
         public int CrossfadeSyncHandle { get; set; }
@@ -207,7 +207,7 @@ public sealed partial class PlayerManager : IPlayerManager
         try
         {
             await ActivateProcessLoopbackAsync(playerId, player, CancellationToken.None);
-            _attachRetries?.Unregister(playerId);
+            _sessionWatcher?.Unregister(playerId);
         }
         catch (Exception ex)
         {
@@ -277,7 +277,7 @@ public sealed partial class PlayerManager : IPlayerManager
                     {
                         soundMachine.ReportPlaying(id);
                         _logger.LogInformation("Player '{Name}' ({Id}) SoundMachine track downloads work again", player.Name, id);
-                        PublishPlayerAlert(id, player.Name, PlayerAlertKind.DownloadsRestored);
+                        PublishPlayerAlert(id, player.Name, PlayerAlertKind.DownloadsRecovered);
                     }
 
                     return;
