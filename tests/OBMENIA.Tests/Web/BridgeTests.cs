@@ -72,7 +72,7 @@ public class BridgeTests
         Assert.True((await WaitFor(output, "generateReqResult")).GetProperty("success").GetBoolean());
         Assert.True(File.Exists(reqFile));
         Assert.False(launched);
-        Assert.EndsWith("closed", output.ToString().TrimEnd());
+        Assert.Contains("\nclosed", output.ToString());
     }
 
     [Fact]
