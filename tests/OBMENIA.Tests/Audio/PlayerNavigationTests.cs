@@ -17,9 +17,9 @@ public sealed class PlayerNavigationTests
 
         await rig.Players.PlayAsync(player.Id);
 
-        await AudioRig.WaitUntilAsync(() => rig.IndexOf(playlist) == 2, what: "the third track");
+        await AudioRig.WaitUntilAsync(() => player.CurrentTrackPath == playlist.Tracks[2].Path, what: "the third track");
+        Assert.Equal(2, rig.IndexOf(playlist));
         Assert.Equal(PlaybackState.Playing, player.State);
-        Assert.Equal(playlist.Tracks[2].Path, player.CurrentTrackPath);
         Assert.True(rig.Router.IsPlayerAudible(player.Id));
     }
 
