@@ -8,7 +8,6 @@ using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
 using OBMENIA.Core.Domain.ValueObjects;
 using OBMENIA.Core.Events;
-using OBMENIA.Core.Events.Payloads;
 using OBMENIA.Licensing;
 
 namespace OBMENIA.Api.Endpoints;
@@ -353,7 +352,7 @@ public static partial class PlayersEndpoints
             }
 
             // Set player to Auto mode
-            await playerManager.SetPlayerModeAsync(id, PlaybackMode.Auto);
+            await playerManager.SetPlayerModeAsync(id, PlaybackMode.RepeatAll);
         }
 
         await playerManager.UpdateAsync(player);
