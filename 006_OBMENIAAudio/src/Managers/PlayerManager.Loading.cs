@@ -424,8 +424,12 @@ public sealed partial class PlayerManager : IPlayerManager
         var playlist = (player.PlaylistId is { } playlistId
             ? await _playlistManager.GetByIdAsync(playlistId, cancellationToken)
             : null) ?? throw new InvalidOperationException($"Player '{player.Name}' has no playlist");
+        // An index past the playlist leaves the player where it is, as a next past the end does.
         if (trackIndex < 0 || trackIndex >= playlist.Tracks.Count)
-            throw new ArgumentOutOfRangeException(nameof(trackIndex), trackIndex, "No such track in the player's playlist");
+        {
+            _logger.LogWarning("Player '{Name}' ({Id}) has no track {Index}", player.Name, id, trackIndex);
+            return;
+        }
 
         var position = PositionOfTrack(playlist, trackIndex);
         bool wasPlaying;
