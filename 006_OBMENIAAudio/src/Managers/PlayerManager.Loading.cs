@@ -525,6 +525,12 @@ public sealed partial class PlayerManager : IPlayerManager
             playlist = await _playlistManager.GetOrCreateTransientAsync(id, player.Name, cancellationToken);
             lock (_lock) player.PlaylistId = playlist.Id;
         }
+        else if (!playlist.IsTransient)
+        {
+            // The mode is this player's own: it moves onto a working copy, so a saved playlist keeps its mode.
+            playlist = await _playlistManager.ForkToTransientAsync(id, player.Name, playlist.Id, cancellationToken);
+            await SetPlaylistAsync(id, playlist.Id, cancellationToken);
+        }
 
         await _playlistManager.SetModeAsync(playlist.Id, mode, cancellationToken);
         _logger.LogInformation("Player '{Name}' ({Id}) playback mode set to {Mode}", player.Name, id, mode);

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
@@ -32,14 +34,21 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
 
         var playlist = await CallAsync("POST", "/api/players", new { name = "Music" });
         var capture = await CallAsync("POST", "/api/players", new { name = "Desk", type = "loopback", inputDeviceId = loopback.Id });
+        var radio = await CallAsync("POST", "/api/players", new { name = "Radio" });
+        await using var station = await WavServer.StartAsync(File.ReadAllBytes(Wav("station.wav", 3)));
+        var load = await CallAsync("POST", $"/api/players/{Id(radio)}/load", new { pathOrUrl = station.Url });
+        var missing = await CallAsync("POST", $"/api/players/{Id(radio)}/load", new { pathOrUrl = Path.Combine(_dir, "gone.wav") });
         var listed = await CallAsync("GET", "/api/players");
 
         Assert.Equal(201, playlist.Status);
         Assert.Equal("Playlist", playlist.Body.GetProperty("type").GetString());
         Assert.Equal(201, capture.Status);
         Assert.Equal(loopback.Id, capture.Body.GetProperty("inputDeviceId").GetGuid());
+        Assert.Equal(204, load.Status);
+        Assert.Equal(station.Url, (await Get<IPlayerManager>().GetByIdAsync(Id(radio)))!.CurrentTrackPath);
+        Assert.Equal((400, $"Failed to load '{Path.Combine(_dir, "gone.wav")}'"), (missing.Status, missing.Body.GetString()));
         Assert.Contains(listed.Body.EnumerateArray(), p => p.GetProperty("name").GetString() == "Desk");
-        foreach (var created in new[] { playlist, capture })
+        foreach (var created in new[] { playlist, capture, radio })
             Assert.Equal(204, (await CallAsync("DELETE", $"/api/players/{Id(created)}")).Status);
         Assert.Equal(404, (await CallAsync("DELETE", $"/api/players/{Id(playlist)}")).Status);
     }
@@ -110,6 +119,58 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         Assert.Equal(404, (await CallAsync("POST", $"/api/players/{Guid.NewGuid()}/stop")).Status);
     }
 
+    [Fact]
+    public async Task Player_level_crossfade_mode_ducking_and_agc_settings_are_applied()
+    {
+        var (player, _, playlist) = await PlaylistPlayerAsync(5);
+        var mic = await InputPlayerAsync();
+
+        var volume = await CallAsync("PUT", $"/api/players/{player}/volume", new { volumeDb = -6 });
+        var mute = await CallAsync("PUT", $"/api/players/{player}/mute", new { isMuted = true });
+        var crossfade = await CallAsync("PUT", $"/api/players/{player}/crossfade", new { crossfadeDuration = 3 });
+        var mode = await CallAsync("PUT", $"/api/players/{player}/mode", new { mode = "RepeatAll" });
+        var agc = await CallAsync("PUT", $"/api/players/{player}/agc", new { enabled = true, targetLufs = -16, maxBoostDb = 6, speed = "Fast" });
+        var ducking = await CallAsync("PUT", $"/api/players/{mic}/ducking", new { autoDuckOthers = true, duckLevel = 0.3, duckFadeMs = 200 });
+        var listed = (await CallAsync("GET", "/api/players")).Body.EnumerateArray().ToList();
+        var shown = listed.Single(p => p.GetProperty("id").GetGuid() == player);
+        var micShown = listed.Single(p => p.GetProperty("id").GetGuid() == mic);
+        var working = (await CallAsync("GET", $"/api/playlists/{mode.Body.GetProperty("playlistId").GetGuid()}")).Body;
+
+        Assert.All(new[] { volume, mute, crossfade, agc, ducking }, r => Assert.Equal(204, r.Status));
+        Assert.Equal(-6, shown.GetProperty("volumeDb").GetDouble(), 0.1);
+        Assert.True(shown.GetProperty("isMuted").GetBoolean());
+        Assert.Equal(3, shown.GetProperty("crossfadeDuration").GetDouble());
+        Assert.Equal((true, -16), (shown.GetProperty("agc").GetProperty("enabled").GetBoolean(), shown.GetProperty("agc").GetProperty("targetLufs").GetDouble()));
+        Assert.Equal((true, 0.3f, 200), (micShown.GetProperty("autoDuckOthers").GetBoolean(),
+            micShown.GetProperty("duckLevel").GetSingle(), micShown.GetProperty("duckFadeMs").GetInt32()));
+        Assert.Equal("RepeatAll", working.GetProperty("mode").GetString());
+        Assert.NotEqual(playlist, working.GetProperty("id").GetGuid());
+        Assert.Equal(PlaybackMode.Sequential, (await Get<IPlaylistManager>().GetByIdAsync(playlist))!.Mode);
+    }
+
+    [Fact]
+    public async Task Player_settings_out_of_range_or_on_the_wrong_player_type_are_refused()
+    {
+        var (player, _, _) = await PlaylistPlayerAsync(5);
+        var mic = await InputPlayerAsync();
+
+        var both = await CallAsync("PUT", $"/api/players/{player}/volume", new { volume = 0.5, volumeDb = -6 });
+        var fader = await CallAsync("PUT", $"/api/players/{player}/volume", new { volume = 1.5 });
+        var crossfade = await CallAsync("PUT", $"/api/players/{player}/crossfade", new { crossfadeDuration = 11 });
+        var duckPlaylist = await CallAsync("PUT", $"/api/players/{player}/ducking", new { autoDuckOthers = true });
+        var duckLevel = await CallAsync("PUT", $"/api/players/{mic}/ducking", new { autoDuckOthers = true, duckLevel = 2 });
+        var agc = await CallAsync("PUT", $"/api/players/{player}/agc", new { enabled = true, targetLufs = -30 });
+
+        Assert.Equal("Supply either volume or volumeDb, not both", both.Body.GetString());
+        Assert.Equal("Volume must be between 0 and 1", fader.Body.GetString());
+        Assert.Equal("Crossfade duration must be between 0 and 10 seconds", crossfade.Body.GetString());
+        Assert.Equal("Auto-ducking is only available on Input (microphone) players.", duckPlaylist.Body.GetString());
+        Assert.Equal("duckLevel must be between 0 and 1.", duckLevel.Body.GetString());
+        Assert.Equal("targetLufs must be between -24 and -10.", agc.Body.GetString());
+        Assert.All(new[] { both, fader, crossfade, duckPlaylist, duckLevel, agc }, r => Assert.Equal(400, r.Status));
+        Assert.Equal(1f, (await Get<IPlayerManager>().GetByIdAsync(player))!.Volume.Value);
+    }
+
     // ---- harness ----
 
     private T Get<T>() where T : notnull => app.Services.GetRequiredService<T>();
@@ -130,6 +191,18 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         Assert.Equal(204, (await CallAsync("PUT", $"/api/players/{player}/playlist", new { playlistId = playlist })).Status);
         Assert.Equal(204, (await CallAsync("POST", $"/api/players/{player}/attach-zones", new { zoneIds = new[] { zone.Id } })).Status);
         return (player, zone.Id, playlist);
+    }
+
+    /// <summary>
+    /// An Input (microphone) player on the stand-in's capture device. The stand-in has no microphone, so
+    /// the route refuses one (a loopback device); the player is made as a workspace restore makes it.
+    /// </summary>
+    private async Task<Guid> InputPlayerAsync()
+    {
+        var device = (await Get<IAudioEngine>().GetInputDevicesAsync()).First();
+        var player = await Get<IPlayerManager>().CreateAsync(new Player(Guid.NewGuid(), "Mic") { Type = SourceType.Input, InputDeviceId = device.Id });
+        _players.Add(player.Id);
+        return player.Id;
     }
 
     /// <summary>Writes a silent 16-bit stereo 48 kHz WAV file into the test's folder.</summary>
@@ -187,7 +260,8 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
     private (RouteEndpoint, RouteValueDictionary) Match(string method, string path)
     {
         var endpoints = Get<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
-            .Where(e => e.Metadata.GetMetadata<IHttpMethodMetadata>()?.HttpMethods.Contains(method) == true)
+            .Where(e => e.Metadata.GetMetadata<IHttpMethodMetadata>()?.HttpMethods.Contains(method) == true
+                && !e.RoutePattern.Parameters.Any(p => p.IsCatchAll))
             .OrderBy(e => e.RoutePattern.Parameters.Count);
         foreach (var endpoint in endpoints)
         {
@@ -198,6 +272,38 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
                 return (endpoint, values);
         }
         throw new InvalidOperationException($"No route for {method} {path}");
+    }
+
+    /// <summary>An HTTP server on loopback that answers every GET with one WAV file, as an internet radio would.</summary>
+    private sealed class WavServer(HttpListener listener, Task serving) : IAsyncDisposable
+    {
+        public string Url => listener.Prefixes.Single() + "station.wav";
+
+        public static Task<WavServer> StartAsync(byte[] wav)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
+            listener.Start();
+            return Task.FromResult(new WavServer(listener, Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = await listener.GetContextAsync();
+                    context.Response.ContentType = "audio/wav";
+                    await context.Response.OutputStream.WriteAsync(wav);
+                    context.Response.Close();
+                }
+            })));
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            listener.Close();
+            try { await serving; } catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { }
+        }
     }
 
     private sealed class BodyDetection(bool canHaveBody) : IHttpRequestBodyDetectionFeature
