@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Routing.Template;
 using Microsoft.Extensions.DependencyInjection;
 using OBMENIA.Api.Auth;
+using OBMENIA.Api.Services;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
@@ -169,6 +170,124 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         Assert.Equal("targetLufs must be between -24 and -10.", agc.Body.GetString());
         Assert.All(new[] { both, fader, crossfade, duckPlaylist, duckLevel, agc }, r => Assert.Equal(400, r.Status));
         Assert.Equal(1f, (await Get<IPlayerManager>().GetByIdAsync(player))!.Volume.Value);
+    }
+
+    [Fact]
+    public async Task Playlists_are_created_renamed_edited_exported_imported_and_deleted()
+    {
+        var created = await CallAsync("POST", "/api/playlists", new { name = "Morning" });
+        var id = Id(created);
+        var renamed = await CallAsync("PUT", $"/api/playlists/{id}", new { name = "Breakfast" });
+        await CallAsync("POST", $"/api/playlists/{id}/tracks", new { paths = new[] { Wav("a.wav", 1), Wav("b.wav", 1), Wav("c.wav", 1) } });
+        var reordered = await CallAsync("POST", $"/api/playlists/{id}/reorder", new { newOrder = new[] { 2, 0, 1 } });
+        var tracks = (await CallAsync("GET", $"/api/playlists/{id}")).Body.GetProperty("tracks").EnumerateArray().ToList();
+        var removed = await CallAsync("DELETE", $"/api/playlists/{id}/tracks", new { trackIds = new[] { tracks[1].GetProperty("id").GetGuid() } });
+        var m3u = Path.Combine(_dir, "breakfast.m3u");
+        var exported = await CallAsync("POST", $"/api/playlists/{id}/export", new { filePath = m3u });
+        var imported = await CallAsync("POST", "/api/playlists/import", new { filePath = m3u });
+        var deleted = await CallAsync("DELETE", $"/api/playlists/{id}");
+
+        Assert.Equal((201, 204, 204, 204, 204, 204), (created.Status, renamed.Status, reordered.Status, removed.Status, exported.Status, deleted.Status));
+        Assert.Equal(["c", "a", "b"], tracks.Select(t => t.GetProperty("title").GetString()));
+        Assert.Equal(201, imported.Status);
+        Assert.Equal("breakfast", imported.Body.GetProperty("name").GetString());
+        Assert.Equal(["c", "b"], imported.Body.GetProperty("tracks").EnumerateArray().Select(t => t.GetProperty("title").GetString()));
+        Assert.Equal(1, imported.Body.GetProperty("tracks")[0].GetProperty("duration").GetDouble(), 0.01);
+        Assert.Equal(404, (await CallAsync("GET", $"/api/playlists/{id}")).Status);
+        await CallAsync("DELETE", $"/api/playlists/{Id(imported)}");
+    }
+
+    [Fact]
+    public async Task Playlist_imports_keep_a_line_naming_a_missing_file_for_verify_and_refuse_bad_files()
+    {
+        var m3u = Path.Combine(_dir, "mixed.m3u");
+        File.WriteAllText(m3u, $"#EXTM3U\n#EXTINF:bad,Intro\n{Wav("intro.wav", 1)}\ngone.wav\n");
+        File.WriteAllText(Path.Combine(_dir, "list.txt"), "a.wav\n");
+
+        var imported = await CallAsync("POST", "/api/playlists/import", new { filePath = m3u });
+        var verify = (await CallAsync("GET", $"/api/playlists/{Id(imported)}/verify")).Body;
+        var unsupported = await CallAsync("POST", "/api/playlists/import", new { filePath = Path.Combine(_dir, "list.txt") });
+        var missing = await CallAsync("POST", "/api/playlists/import", new { filePath = Path.Combine(_dir, "none.m3u") });
+        var reorder = await CallAsync("POST", $"/api/playlists/{Id(imported)}/reorder", new { newOrder = new[] { 0 } });
+        var unnamed = await CallAsync("POST", "/api/playlists", new { name = "" });
+
+        Assert.Equal(["Intro", "gone"], imported.Body.GetProperty("tracks").EnumerateArray().Select(t => t.GetProperty("title").GetString()));
+        Assert.Equal((2, 1), (verify.GetProperty("totalTracks").GetInt32(), verify.GetProperty("invalidTracks").GetInt32()));
+        Assert.Equal("File not found", verify.GetProperty("tracks")[1].GetProperty("errorMessage").GetString());
+        Assert.StartsWith("Failed to import playlist: Playlist format '.txt' is not supported", unsupported.Body.GetString());
+        Assert.Equal((400, $"File not found: {Path.Combine(_dir, "none.m3u")}"), (missing.Status, missing.Body.GetString()));
+        Assert.Equal((400, "New order count must match track count"), (reorder.Status, reorder.Body.GetString()));
+        Assert.Equal((400, "Playlist name is required"), (unnamed.Status, unnamed.Body.GetString()));
+        await CallAsync("DELETE", $"/api/playlists/{Id(imported)}");
+    }
+
+    [Fact]
+    public async Task Bulk_playlists_come_one_per_subfolder_and_a_missing_root_is_refused()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(_dir, "bulk")).FullName;
+        foreach (var (folder, count) in new[] { ("Jazz", 2), ("Rock", 1) })
+        {
+            Directory.CreateDirectory(Path.Combine(root, folder));
+            for (var i = 0; i < count; i++) Wav(Path.Combine("bulk", folder, $"{folder}{i}.wav"), 0.5);
+        }
+
+        var bulk = await CallAsync("POST", "/api/playlists/bulk-from-folder", new { path = root });
+        var missing = await CallAsync("POST", "/api/playlists/bulk-from-folder", new { path = Path.Combine(_dir, "nowhere") });
+        var playlists = (await CallAsync("GET", "/api/playlists")).Body.EnumerateArray()
+            .Where(p => p.GetProperty("name").GetString() is "Jazz" or "Rock").ToList();
+
+        Assert.Equal(200, bulk.Status);
+        Assert.Equal((2, 2, 3), (bulk.Body.GetProperty("foldersFound").GetInt32(), bulk.Body.GetProperty("playlistsCreated").GetInt32(),
+            bulk.Body.GetProperty("tracksAdded").GetInt32()));
+        Assert.Equal([2, 1], playlists.OrderBy(p => p.GetProperty("name").GetString()).Select(p => p.GetProperty("trackCount").GetInt32()));
+        Assert.Equal((400, $"Folder not found: {Path.Combine(_dir, "nowhere")}"), (missing.Status, missing.Body.GetString()));
+        foreach (var playlist in playlists) await CallAsync("DELETE", $"/api/playlists/{playlist.GetProperty("id").GetGuid()}");
+        var library = Get<IMediaLibrary>();
+        foreach (var folder in (await library.GetFoldersAsync()).Where(f => f.Path.StartsWith(_dir))) await library.RemoveFolderAsync(folder.Id);
+    }
+
+    [Fact]
+    public async Task A_library_folder_is_added_scanned_searched_counted_and_removed()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "library")).FullName;
+        Wav(Path.Combine("library", "Quokka Dawn.wav"), 2);
+        Wav(Path.Combine("library", "Wombat Dusk.wav"), 1);
+        var before = (await CallAsync("GET", "/api/library/stats")).Body.GetProperty("totalFiles").GetInt32();
+
+        var added = await CallAsync("POST", "/api/library/folders", new { path = folder, recursive = true, watchEnabled = false });
+        var scan = await CallAsync("POST", $"/api/library/folders/{Id(added)}/scan");
+        await Get<LibraryScanCoordinator>().WaitForCompletionAsync(scan.Body.GetProperty("scanId").GetGuid());
+        var found = await CallAsync("GET", "/api/library/files?query=quokka*");
+        var count = await CallAsync("GET", "/api/library/files/count?durationMin=2");
+        var stats = (await CallAsync("GET", "/api/library/stats")).Body;
+        var removed = await CallAsync("DELETE", $"/api/library/folders/{Id(added)}");
+
+        Assert.Equal((201, 202, 204), (added.Status, scan.Status, removed.Status));
+        var file = Assert.Single(found.Body.EnumerateArray());
+        Assert.Equal(("Quokka Dawn", 2.0), (file.GetProperty("title").GetString(), file.GetProperty("durationSeconds").GetDouble()));
+        Assert.True(count.Body.GetProperty("totalCount").GetInt32() >= 1);
+        Assert.Equal(before + 2, stats.GetProperty("totalFiles").GetInt32());
+        Assert.Empty((await CallAsync("GET", "/api/library/files?query=quokka*")).Body.EnumerateArray());
+        Assert.Equal(404, (await CallAsync("DELETE", $"/api/library/folders/{Id(added)}")).Status);
+    }
+
+    [Fact]
+    public async Task Library_folders_already_held_missing_or_unknown_are_refused()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "held", "inner")).Parent!.FullName;
+        var added = await CallAsync("POST", "/api/library/folders", new { path = folder, recursive = true });
+
+        var again = await CallAsync("POST", "/api/library/folders", new { path = folder, recursive = true });
+        var inner = await CallAsync("POST", "/api/library/folders", new { path = Path.Combine(folder, "inner") });
+        var missing = await CallAsync("POST", "/api/library/folders", new { path = Path.Combine(_dir, "absent") });
+        var unknownScan = await CallAsync("POST", $"/api/library/folders/{Guid.NewGuid()}/scan");
+        await CallAsync("DELETE", $"/api/library/folders/{Id(added)}");
+
+        Assert.Equal((409, "exists"), (again.Status, again.Body.GetProperty("reason").GetString()));
+        Assert.Equal((409, "covered"), (inner.Status, inner.Body.GetProperty("reason").GetString()));
+        Assert.Equal(Id(added), inner.Body.GetProperty("folder").GetProperty("id").GetGuid());
+        Assert.Equal((400, $"Directory does not exist: {Path.Combine(_dir, "absent")}"), (missing.Status, missing.Body.GetString()));
+        Assert.Equal(404, unknownScan.Status);
     }
 
     // ---- harness ----
