@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Routing;
@@ -12,6 +13,7 @@ using OBMENIA.Api.Services;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.Enums;
+using OBMENIA.Core.Domain.ValueObjects;
 using OBMENIA.Licensing;
 using OBMENIA.Licensing.Services;
 using OBMENIA.Tests.Api;
@@ -288,6 +290,105 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         Assert.Equal(Id(added), inner.Body.GetProperty("folder").GetProperty("id").GetGuid());
         Assert.Equal((400, $"Directory does not exist: {Path.Combine(_dir, "absent")}"), (missing.Status, missing.Body.GetString()));
         Assert.Equal(404, unknownScan.Status);
+    }
+
+    [Fact]
+    public async Task Workspace_window_layout_and_ui_state_are_saved_to_a_file_and_loaded_back()
+    {
+        var (player, zone, playlist) = await PlaylistPlayerAsync(5);
+        var file = Path.Combine(_dir, "studio.obmenia");
+        await CallAsync("PUT", "/api/workspace/window-state", new { x = 10, y = 20, width = 1280, height = 720, isMaximized = true });
+        await CallAsync("PUT", "/api/workspace/layout-state", new { layoutState = "{\"split\":0.4}" });
+        await CallAsync("PUT", "/api/workspace/ui-state", new { activeActivityView = "players", playerSortMode = "name" });
+        await CallAsync("POST", "/api/workspace/mark-dirty");
+        var dirty = (await CallAsync("GET", "/api/workspace")).Body;
+
+        var saved = await CallAsync("POST", "/api/workspace/save", new { filePath = file });
+        Assert.Equal(204, (await CallAsync("DELETE", $"/api/players/{player}")).Status);
+        var loaded = await CallAsync("POST", "/api/workspace/load", new { filePath = file });
+        var restored = await Get<IPlayerManager>().GetByIdAsync(player);
+
+        Assert.True(dirty.GetProperty("isDirty").GetBoolean());
+        Assert.Equal((200, "studio", false), (saved.Status, saved.Body.GetProperty("name").GetString(), saved.Body.GetProperty("isDirty").GetBoolean()));
+        Assert.Equal(200, loaded.Status);
+        Assert.Equal((1280, true), (loaded.Body.GetProperty("windowState").GetProperty("width").GetInt32(),
+            loaded.Body.GetProperty("windowState").GetProperty("isMaximized").GetBoolean()));
+        Assert.Equal(0.4, JsonNode.Parse(loaded.Body.GetProperty("layoutState").GetString()!)!["split"]!.GetValue<double>());
+        Assert.Equal(("players", "name"), (loaded.Body.GetProperty("uiState").GetProperty("activeActivityView").GetString(),
+            loaded.Body.GetProperty("uiState").GetProperty("playerSortMode").GetString()));
+        Assert.Equal(playlist, restored!.PlaylistId);
+        Assert.Equal([zone], restored.RoutedZoneIds);
+    }
+
+    [Fact]
+    public async Task Loading_a_workspace_whose_devices_are_gone_reports_the_mismatch_once_and_a_missing_file_is_refused()
+    {
+        var (_, zone, _) = await PlaylistPlayerAsync(5);
+        var file = Path.Combine(_dir, "moved.obmenia");
+        await CallAsync("POST", "/api/workspace/save", new { filePath = file });
+        var json = JsonNode.Parse(File.ReadAllText(file))!;
+        json["zoneDefinitions"]!.AsArray().Single(z => z!["id"]!.GetValue<Guid>() == zone)!["deviceKey"] = "USB Speakers (gone)";
+        json["inputDevices"]!.AsArray().Add(new JsonObject { ["id"] = Guid.NewGuid(), ["name"] = "USB Mic (gone)", ["deviceType"] = 0 });
+        File.WriteAllText(file, json.ToJsonString());
+
+        var check = (await CallAsync("POST", "/api/workspace/check-mismatch", new { filePath = file })).Body;
+        var loaded = await CallAsync("POST", "/api/workspace/load", new { filePath = file });
+        var consumed = await CallAsync("POST", "/api/workspace/consume-mismatch");
+        var again = await CallAsync("POST", "/api/workspace/consume-mismatch");
+        var missing = await CallAsync("POST", "/api/workspace/load", new { filePath = Path.Combine(_dir, "none.obmenia") });
+
+        Assert.True(check.GetProperty("hasMismatch").GetBoolean());
+        var device = Assert.Single(check.GetProperty("missingDevices").EnumerateArray());
+        Assert.Equal("USB Speakers (gone)", device.GetProperty("name").GetString());
+        Assert.Equal("USB Mic (gone)", Assert.Single(check.GetProperty("missingInputDevices").EnumerateArray()).GetProperty("name").GetString());
+        Assert.Equal(200, loaded.Status);
+        Assert.Equal("USB Mic (gone)", Assert.Single(consumed.Body.GetProperty("missingInputDevices").EnumerateArray()).GetProperty("deviceName").GetString());
+        Assert.Equal(JsonValueKind.Undefined, again.Body.ValueKind);
+        Assert.Equal((404, $"Workspace file not found: {Path.Combine(_dir, "none.obmenia")}"), (missing.Status, missing.Body.GetString()));
+        Assert.False((await Get<IZoneManager>().GetByIdAsync(zone))!.IsAssigned);
+    }
+
+    [Fact]
+    public async Task Eq_and_compressor_presets_are_saved_and_applied_to_a_zone_by_name()
+    {
+        var (_, zone, _) = await PlaylistPlayerAsync(5);
+        float[] bands = [3, 2, 1, 0, 0, 0, 0, 1, 2, 3];
+        var eq = await CallAsync("POST", "/api/presets/eq", new { name = "Warm " + zone, bands });
+        var comp = await CallAsync("POST", "/api/presets/compressor",
+            new { name = "Voice " + zone, threshold = -18, ratio = 4, attackMs = 5, releaseMs = 150, makeupGain = 2 });
+        var renamed = await CallAsync("PUT", $"/api/presets/eq/{Id(eq)}", new { name = "Warmer " + zone });
+        await using var mcp = await McpTests.McpPipe.StartAsync(app.Services, "Admin");
+
+        var eqReply = await mcp.CallToolAsync("set_equalizer", new { zoneId = zone.ToString(), preset = "warmer " + zone });
+        var compReply = await mcp.CallToolAsync("set_compressor", new { zoneId = zone.ToString(), preset = "Voice " + zone });
+        var applied = (await Get<IZoneManager>().GetByIdAsync(zone))!;
+
+        Assert.Equal((201, 201, 204), (eq.Status, comp.Status, renamed.Status));
+        Assert.DoesNotContain("Error", eqReply + compReply);
+        Assert.Equal(bands, applied.Equalizer.Bands);
+        Assert.True(applied.Equalizer.Enabled);
+        Assert.Equal((-18f, 4f, 150f, true), (applied.Compressor.Threshold, applied.Compressor.Ratio, applied.Compressor.ReleaseMs, applied.Compressor.Enabled));
+        Assert.Contains("Warmer " + zone, File.ReadAllText(Path.Combine(app.Home, ".config", "OBMENIA", "presets.json")));
+        Assert.Contains((await CallAsync("GET", "/api/presets/compressor")).Body.EnumerateArray(), p => p.GetProperty("name").GetString() == "Voice " + zone);
+        Assert.Equal(204, (await CallAsync("DELETE", $"/api/presets/eq/{Id(eq)}")).Status);
+        Assert.Equal(204, (await CallAsync("DELETE", $"/api/presets/compressor/{Id(comp)}")).Status);
+    }
+
+    [Fact]
+    public async Task Presets_without_a_name_unknown_ids_and_unknown_names_are_refused()
+    {
+        var (_, zone, _) = await PlaylistPlayerAsync(5);
+        await using var mcp = await McpTests.McpPipe.StartAsync(app.Services, "Admin");
+
+        var unnamed = await CallAsync("POST", "/api/presets/eq", new { name = " ", bands = new float[10] });
+        var unknownUpdate = await CallAsync("PUT", $"/api/presets/compressor/{Guid.NewGuid()}", new { name = "X" });
+        var unknownDelete = await CallAsync("DELETE", $"/api/presets/eq/{Guid.NewGuid()}");
+        var unknownName = await mcp.CallToolAsync("set_equalizer", new { zoneId = zone.ToString(), preset = "No such preset" });
+
+        Assert.Equal((400, 404, 404), (unnamed.Status, unknownUpdate.Status, unknownDelete.Status));
+        Assert.StartsWith("Error: EQ preset 'No such preset' not found. Available presets:", unknownName);
+        Assert.EndsWith("flat.", unknownName);
+        Assert.Equal(EqualizerSettings.Flat.Bands, (await Get<IZoneManager>().GetByIdAsync(zone))!.Equalizer.Bands);
     }
 
     // ---- harness ----
