@@ -170,6 +170,8 @@ public sealed class WorkspaceManager : IWorkspaceManager
 
         var workspace = await GetCurrentAsync(cancellationToken);
         workspace.LastSaved = DateTime.UtcNow;
+        // The file carries the name the workspace takes from it below, so loading it gives that name back.
+        workspace.Name = Path.GetFileNameWithoutExtension(filePath);
 
         logger.LogInformation("Collected workspace state: {PlayerCount} players, {PlaylistCount} playlists, {ZoneCount} zones, {DeviceCount} devices",
             workspace.Players.Count, 

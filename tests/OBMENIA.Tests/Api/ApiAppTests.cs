@@ -19,6 +19,7 @@ public sealed class ApiApp : WebApplicationFactory<Program>, IAsyncLifetime
     private readonly string? _home = Environment.GetEnvironmentVariable("HOME");
     private readonly string _tempHome = Directory.CreateTempSubdirectory("obmenia-home-").FullName;
     private LicenseServerStub? _licenseServer;
+    private bool _stopped;
 
     public string Home => _tempHome;
 
@@ -41,9 +42,24 @@ public sealed class ApiApp : WebApplicationFactory<Program>, IAsyncLifetime
         ("OBMENIA_UKRAINEALARM_API", "http://127.0.0.1:9/"),
     ];
 
+    /// <summary>Stops the app; its audio devices are let go as a process exit lets them go, for the next app in this process.</summary>
+    public override async ValueTask DisposeAsync()
+    {
+        if (_stopped) return;
+        _stopped = true;
+        await ReleaseAudioAsync(Services);
+        await base.DisposeAsync();
+    }
+
+    internal static async Task ReleaseAudioAsync(IServiceProvider services)
+    {
+        await services.GetRequiredService<IMatrixRouter>().ShutdownAsync();
+        await services.GetRequiredService<IAudioEngine>().ShutdownAsync();
+    }
+
     async Task IAsyncLifetime.DisposeAsync()
     {
-        await base.DisposeAsync();
+        await DisposeAsync();
         if (_licenseServer is not null) await _licenseServer.DisposeAsync();
         Environment.SetEnvironmentVariable("HOME", _home);
         foreach (var (name, _) in LoopbackEnvironment("", "").Skip(1))

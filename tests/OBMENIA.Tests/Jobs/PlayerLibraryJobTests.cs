@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Routing.Template;
 using Microsoft.Extensions.DependencyInjection;
@@ -310,7 +311,7 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
 
         Assert.True(dirty.GetProperty("isDirty").GetBoolean());
         Assert.Equal((200, "studio", false), (saved.Status, saved.Body.GetProperty("name").GetString(), saved.Body.GetProperty("isDirty").GetBoolean()));
-        Assert.Equal(200, loaded.Status);
+        Assert.Equal((200, "studio"), (loaded.Status, loaded.Body.GetProperty("name").GetString()));
         Assert.Equal((1280, true), (loaded.Body.GetProperty("windowState").GetProperty("width").GetInt32(),
             loaded.Body.GetProperty("windowState").GetProperty("isMaximized").GetBoolean()));
         Assert.Equal(0.4, JsonNode.Parse(loaded.Body.GetProperty("layoutState").GetString()!)!["split"]!.GetValue<double>());
@@ -391,9 +392,79 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         Assert.Equal(EqualizerSettings.Flat.Bands, (await Get<IZoneManager>().GetByIdAsync(zone))!.Equalizer.Bands);
     }
 
+    [Fact]
+    public async Task Mcp_tools_fill_a_playlist_play_it_search_the_library_and_save_and_load_the_workspace()
+    {
+        using var licensed = Licensed();
+        var zone = (await PlaylistPlayerAsync(30)).Zone;
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "mcp")).FullName;
+        string[] tracks = [Wav(Path.Combine("mcp", "Numbat One.wav"), 30), Wav(Path.Combine("mcp", "Numbat Two.wav"), 30)];
+        var libraryFolder = await CallAsync("POST", "/api/library/folders", new { path = folder });
+        await Get<LibraryScanCoordinator>().WaitForCompletionAsync(
+            (await CallAsync("POST", $"/api/library/folders/{Id(libraryFolder)}/scan")).Body.GetProperty("scanId").GetGuid());
+        await using var mcp = await McpTests.McpPipe.StartAsync(app.Services, "Admin");
+        Guid IdIn(string reply) => Guid.Parse(reply.Split("ID: ")[1][..36]);
+
+        var search = await mcp.CallToolAsync("search_library", new { query = "numbat*" });
+        var player = IdIn(await mcp.CallToolAsync("create_player", new { name = "Mcp player" }));
+        _players.Add(player);
+        var playlist = IdIn(await mcp.CallToolAsync("create_playlist", new { name = "Mcp list" }));
+        var added = await mcp.CallToolAsync("manage_tracks", new { action = "add", playlistId = playlist.ToString(), items = string.Join(",", tracks) });
+        await mcp.CallToolAsync("manage_tracks", new { action = "reorder", playlistId = playlist.ToString(), items = "1,0" });
+        await mcp.CallToolAsync("set_playback_mode", new { playlistId = playlist.ToString(), mode = "repeatall" });
+        await mcp.CallToolAsync("assign_playlist", new { playerId = player.ToString(), playlistId = playlist.ToString() });
+        await CallAsync("POST", $"/api/players/{player}/attach-zones", new { zoneIds = new[] { zone } });
+        var play = await mcp.CallToolAsync("control_playback", new { playerId = player.ToString(), action = "play" });
+        await mcp.CallToolAsync("control_playback", new { playerId = player.ToString(), action = "seek", position = 4.5 });
+        var playing = (await Get<IPlayerManager>().GetByIdAsync(player))!;
+        var (state, path, position) = (playing.State, playing.CurrentTrackPath, playing.Position.TotalSeconds);
+        var saved = await mcp.CallToolAsync("manage_workspace", new { action = "save", filename = "mcp-jobs" });
+        var listed = await mcp.CallToolAsync("get_workspace_info", new { action = "list" });
+        var loaded = await mcp.CallToolAsync("manage_workspace", new { action = "load", filename = "mcp-jobs" });
+        var resource = (await mcp.RequestAsync("resources/read", new { uri = "obmenia://workspace" }))!["contents"]![0]!["text"]!.GetValue<string>();
+        await CallAsync("DELETE", $"/api/library/folders/{Id(libraryFolder)}");
+
+        Assert.StartsWith("Found 2 file(s):", search);
+        Assert.Contains(tracks[0], search);
+        Assert.Equal("Added 2 track(s) to playlist 'Mcp list'. Total tracks: 2.", added);
+        Assert.Equal($"Player 'Mcp player' is now playing.", play);
+        Assert.Equal((PlaybackState.Playing, tracks[1]), (state, path));
+        Assert.InRange(position, 4.5, 5.5);
+        Assert.Equal("Workspace saved to: mcp-jobs.obmenia.", saved);
+        Assert.Contains("mcp-jobs.obmenia", listed);
+        Assert.Equal("Workspace 'mcp-jobs' loaded from: mcp-jobs.obmenia.", loaded);
+        Assert.Contains("Playlist: Mcp list (2 tracks, mode: RepeatAll)", resource);
+        Assert.Contains($"Routed to: {(await Get<IZoneManager>().GetByIdAsync(zone))!.Name} ({zone})", resource);
+    }
+
+    [Fact]
+    public async Task Mcp_tools_answer_bad_arguments_missing_files_and_unlicensed_play_with_errors()
+    {
+        var (player, _, playlist) = await PlaylistPlayerAsync(5);
+        await using var mcp = await McpTests.McpPipe.StartAsync(app.Services, "Admin");
+
+        var seek = await mcp.CallToolAsync("control_playback", new { playerId = player.ToString(), action = "seek" });
+        var action = await mcp.CallToolAsync("control_playback", new { playerId = player.ToString(), action = "rewind" });
+        var unlicensed = await mcp.RequestAsync("tools/call", new { name = "control_playback", arguments = new { playerId = player.ToString(), action = "play" } });
+        var reorder = await mcp.CallToolAsync("manage_tracks", new { action = "reorder", playlistId = playlist.ToString(), items = "0,1" });
+        var mode = await mcp.CallToolAsync("set_playback_mode", new { playlistId = playlist.ToString(), mode = "Loop" });
+        var load = await mcp.CallToolAsync("manage_workspace", new { action = "load", filename = "nowhere" });
+
+        Assert.Equal("Error: Seek position is required when action is 'seek'.", seek);
+        Assert.StartsWith("Error: Unknown action 'rewind'.", action);
+        Assert.True(unlicensed!["isError"]!.GetValue<bool>());
+        Assert.Equal(PlaybackState.Stopped, (await Get<IPlayerManager>().GetByIdAsync(player))!.State);
+        Assert.Equal("Error: Reorder requires exactly 1 indices (one per track), got 2.", reorder);
+        Assert.StartsWith("Error: Invalid playback mode 'Loop'.", mode);
+        Assert.Equal("Error: Workspace file 'nowhere.obmenia' not found.", load);
+    }
+
     // ---- harness ----
 
     private T Get<T>() where T : notnull => app.Services.GetRequiredService<T>();
+
+    private Task<(int Status, JsonElement Body)> CallAsync(string method, string path, object? body = null) =>
+        Routes.CallAsync(app.Services, method, path, body);
 
     private static Guid Id((int Status, JsonElement Body) created) => created.Body.GetProperty("id").GetGuid();
 
@@ -446,54 +517,6 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         return new Undo(() => players.SetPlaybackLicenseCheck(() => LicenseFeatures.IsOperational(licence)));
     }
 
-    /// <summary>
-    /// Runs the endpoint Program maps for <paramref name="method"/> and <paramref name="path"/> in a request
-    /// scope whose caller is signed in as AuthMiddleware signs it in with auth off (admin).
-    /// </summary>
-    private async Task<(int Status, JsonElement Body)> CallAsync(string method, string path, object? body = null)
-    {
-        var (endpoint, values) = Match(method, path.Split('?')[0]);
-        using var scope = app.Services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<AuthContext>()
-            .SignIn(false, Guid.Empty, "admin", UserRole.Admin, null, [], ResourceScope.Unrestricted);
-        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        context.Features.Set<IHttpRequestBodyDetectionFeature>(new BodyDetection(body is not null));
-        context.Request.Method = method;
-        context.Request.Path = path.Split('?')[0];
-        if (path.Contains('?')) context.Request.QueryString = new QueryString(path[path.IndexOf('?')..]);
-        context.Request.RouteValues = values;
-        context.SetEndpoint(endpoint);
-        if (body is not null)
-        {
-            var bytes = JsonSerializer.SerializeToUtf8Bytes(body, JsonSerializerOptions.Web);
-            context.Request.ContentType = "application/json";
-            context.Request.ContentLength = bytes.Length;
-            context.Request.Body = new MemoryStream(bytes);
-        }
-        var response = new MemoryStream();
-        context.Response.Body = response;
-        await endpoint.RequestDelegate!(context);
-        var text = Encoding.UTF8.GetString(response.ToArray());
-        return (context.Response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
-    }
-
-    private (RouteEndpoint, RouteValueDictionary) Match(string method, string path)
-    {
-        var endpoints = Get<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
-            .Where(e => e.Metadata.GetMetadata<IHttpMethodMetadata>()?.HttpMethods.Contains(method) == true
-                && !e.RoutePattern.Parameters.Any(p => p.IsCatchAll))
-            .OrderBy(e => e.RoutePattern.Parameters.Count);
-        foreach (var endpoint in endpoints)
-        {
-            var values = new RouteValueDictionary();
-            if (new TemplateMatcher(new RouteTemplate(endpoint.RoutePattern), []).TryMatch(path, values)
-                && endpoint.RoutePattern.Parameters.All(p => p.ParameterPolicies.All(c => c.Content != "guid")
-                    || Guid.TryParse(values[p.Name]?.ToString(), out _)))
-                return (endpoint, values);
-        }
-        throw new InvalidOperationException($"No route for {method} {path}");
-    }
-
     /// <summary>An HTTP server on loopback that answers every GET with one WAV file, as an internet radio would.</summary>
     private sealed class WavServer(HttpListener listener, Task serving) : IAsyncDisposable
     {
@@ -526,12 +549,7 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         }
     }
 
-    private sealed class BodyDetection(bool canHaveBody) : IHttpRequestBodyDetectionFeature
-    {
-        public bool CanHaveBody => canHaveBody;
-    }
-
-    private sealed class Undo(Action undo) : IDisposable
+    internal sealed class Undo(Action undo) : IDisposable
     {
         public void Dispose() => undo();
     }
@@ -542,5 +560,111 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
             if (Get<IPlayerManager>().GetByIdAsync(player).Result is not null) Get<IPlayerManager>().DeleteAsync(player).Wait();
         Get<IZoneManager>().DeleteManyAsync(_zones).Wait();
         try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+    }
+}
+
+/// <summary>
+/// The app's routes behind the licence gate: the endpoint Program maps for a method and path, run in a
+/// request scope whose caller is signed in as AuthMiddleware signs it in with auth off (admin).
+/// </summary>
+internal static class Routes
+{
+    public static async Task<(int Status, JsonElement Body)> CallAsync(IServiceProvider services, string method, string path, object? body = null)
+    {
+        var (endpoint, values) = Match(services, method, path.Split('?')[0]);
+        using var scope = services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<AuthContext>()
+            .SignIn(false, Guid.Empty, "admin", UserRole.Admin, null, [], ResourceScope.Unrestricted);
+        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        context.Features.Set<IHttpRequestBodyDetectionFeature>(new BodyDetection(body is not null));
+        context.Request.Method = method;
+        context.Request.Path = path.Split('?')[0];
+        if (path.Contains('?')) context.Request.QueryString = new QueryString(path[path.IndexOf('?')..]);
+        context.Request.RouteValues = values;
+        context.SetEndpoint(endpoint);
+        if (body is not null)
+        {
+            var bytes = JsonSerializer.SerializeToUtf8Bytes(body, JsonSerializerOptions.Web);
+            context.Request.ContentType = "application/json";
+            context.Request.ContentLength = bytes.Length;
+            context.Request.Body = new MemoryStream(bytes);
+        }
+        var response = new MemoryStream();
+        context.Response.Body = response;
+        await endpoint.RequestDelegate!(context);
+        var text = Encoding.UTF8.GetString(response.ToArray());
+        return (context.Response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
+    }
+
+    private static (RouteEndpoint, RouteValueDictionary) Match(IServiceProvider services, string method, string path)
+    {
+        var endpoints = services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
+            .Where(e => e.Metadata.GetMetadata<IHttpMethodMetadata>()?.HttpMethods.Contains(method) == true
+                && !e.RoutePattern.Parameters.Any(p => p.IsCatchAll))
+            .OrderBy(e => e.RoutePattern.Parameters.Count);
+        foreach (var endpoint in endpoints)
+        {
+            var values = new RouteValueDictionary();
+            if (new TemplateMatcher(new RouteTemplate(endpoint.RoutePattern), []).TryMatch(path, values)
+                && endpoint.RoutePattern.Parameters.All(p => p.ParameterPolicies.All(c => c.Content != "guid")
+                    || Guid.TryParse(values[p.Name]?.ToString(), out _)))
+                return (endpoint, values);
+        }
+        throw new InvalidOperationException($"No route for {method} {path}");
+    }
+
+    private sealed class BodyDetection(bool canHaveBody) : IHttpRequestBodyDetectionFeature
+    {
+        public bool CanHaveBody => canHaveBody;
+    }
+}
+
+/// <summary>
+/// A workspace saved by one run of the app and loaded into the next run on the same machine's data
+/// (HOME, library database); outside the shared app's collection, so one app runs at a time.
+/// </summary>
+public sealed class WorkspaceRestartJobTests
+{
+    [Fact]
+    public async Task A_saved_workspace_loads_into_a_fresh_app_with_its_zones_players_and_playlists()
+    {
+        var first = new ApiApp();
+        await ((IAsyncLifetime)first).InitializeAsync();
+        try
+        {
+            var file = Path.Combine(first.Home, "show.obmenia");
+            var wav = Path.Combine(first.Home, "song.wav");
+            File.WriteAllBytes(wav, [.. "RIFF"u8, .. BitConverter.GetBytes(36 + 192000), .. "WAVEfmt "u8, 16, 0, 0, 0, 1, 0, 2, 0,
+                .. BitConverter.GetBytes(48000), .. BitConverter.GetBytes(192000), 4, 0, 16, 0, .. "data"u8, .. BitConverter.GetBytes(192000), .. new byte[192000]]);
+            var zone = await first.Services.GetRequiredService<IZoneManager>().CreateAsync(
+                new ZoneDefinition(Guid.NewGuid(), "Hall", "Speakers (OBMENIA Stand-in Audio)", 0, isStereo: true));
+            var playlist = (await Routes.CallAsync(first.Services, "POST", "/api/playlists", new { name = "Show" })).Body.GetProperty("id").GetGuid();
+            await Routes.CallAsync(first.Services, "POST", $"/api/playlists/{playlist}/tracks", new { paths = new[] { wav } });
+            var player = (await Routes.CallAsync(first.Services, "POST", "/api/players", new { name = "Stage" })).Body.GetProperty("id").GetGuid();
+            await Routes.CallAsync(first.Services, "PUT", $"/api/players/{player}/playlist", new { playlistId = playlist });
+            await Routes.CallAsync(first.Services, "POST", $"/api/players/{player}/attach-zones", new { zoneIds = new[] { zone.Id } });
+            await Routes.CallAsync(first.Services, "PUT", $"/api/players/{player}/volume", new { volume = 0.25 });
+            Assert.Equal(200, (await Routes.CallAsync(first.Services, "POST", "/api/workspace/save", new { filePath = file })).Status);
+            await first.DisposeAsync();
+
+            await using var second = new WebApplicationFactory<Program>();
+            using var release = new PlayerLibraryJobTests.Undo(() => ApiApp.ReleaseAudioAsync(second.Services).Wait());
+            var started = await second.Services.GetRequiredService<IPlayerManager>().GetByIdAsync(player);
+            var loaded = await Routes.CallAsync(second.Services, "POST", "/api/workspace/load", new { filePath = file });
+            var restored = (await second.Services.GetRequiredService<IPlayerManager>().GetByIdAsync(player))!;
+            var hall = await second.Services.GetRequiredService<IZoneManager>().GetByIdAsync(zone.Id);
+            var show = (await Routes.CallAsync(second.Services, "GET", $"/api/playlists/{playlist}")).Body;
+
+            Assert.NotNull(started);
+            Assert.Equal((200, "show"), (loaded.Status, loaded.Body.GetProperty("name").GetString()));
+            Assert.Equal(("Stage", playlist, 0.25f), (restored.Name, restored.PlaylistId, restored.Volume.Value));
+            Assert.Equal([zone.Id], restored.RoutedZoneIds);
+            Assert.True(hall!.IsAssigned);
+            Assert.Equal(wav, Assert.Single(show.GetProperty("tracks").EnumerateArray()).GetProperty("path").GetString());
+        }
+        finally
+        {
+            await ((IAsyncLifetime)first).DisposeAsync();
+        }
     }
 }

@@ -84,12 +84,13 @@ public sealed class PlaylistTools
                     tracks.Add(new Track(Guid.NewGuid(), url, name));
                 }
 
+                // The total is the count loaded before the add plus the number added, taken before
+                // the add: the manager adds to the very playlist loaded above.
+                var total = playlist.Tracks.Count + tracks.Count;
                 await playlistManager.AddTracksAsync(pid, tracks);
                 await eventPublisher.PublishAsync(new PlaylistChangedEvent { PlaylistId = pid });
 
-                // The total is the count loaded before the add plus the number added; the playlist
-                // is not reloaded.
-                return $"Added {tracks.Count} track(s) to playlist '{playlist.Name}'. Total tracks: {playlist.Tracks.Count + tracks.Count}.";
+                return $"Added {tracks.Count} track(s) to playlist '{playlist.Name}'. Total tracks: {total}.";
 
             case "reorder":
                 var indexParts = items.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
