@@ -39,17 +39,24 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         var playlist = await CallAsync("POST", "/api/players", new { name = "Music" });
         var capture = await CallAsync("POST", "/api/players", new { name = "Desk", type = "loopback", inputDeviceId = loopback.Id });
         var radio = await CallAsync("POST", "/api/players", new { name = "Radio" });
-        await using var station = await WavServer.StartAsync(File.ReadAllBytes(Wav("station.wav", 3)));
-        var load = await CallAsync("POST", $"/api/players/{Id(radio)}/load", new { pathOrUrl = station.Url });
+        var station = new TcpListener(IPAddress.Loopback, 0); // an internet radio on loopback, serving one WAV
+        station.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)station.LocalEndpoint).Port}/live";
+        var serving = Task.Run(async () =>
+        {
+            using var client = await station.AcceptTcpClientAsync();
+            await client.GetStream().ReadAsync(new byte[4096]);
+            await client.GetStream().WriteAsync((byte[])[.. "HTTP/1.0 200 OK\r\n\r\n"u8, .. File.ReadAllBytes(Wav("station.wav", 3))]);
+        });
+        var load = await CallAsync("POST", $"/api/players/{Id(radio)}/load", new { pathOrUrl = url });
+        await serving;
+        station.Stop();
         var missing = await CallAsync("POST", $"/api/players/{Id(radio)}/load", new { pathOrUrl = Path.Combine(_dir, "gone.wav") });
         var listed = await CallAsync("GET", "/api/players");
 
-        Assert.Equal(201, playlist.Status);
-        Assert.Equal("Playlist", playlist.Body.GetProperty("type").GetString());
-        Assert.Equal(201, capture.Status);
+        Assert.Equal((201, "Playlist", 201, 204), (playlist.Status, playlist.Body.GetProperty("type").GetString(), capture.Status, load.Status));
         Assert.Equal(loopback.Id, capture.Body.GetProperty("inputDeviceId").GetGuid());
-        Assert.Equal(204, load.Status);
-        Assert.Equal(station.Url, (await Get<IPlayerManager>().GetByIdAsync(Id(radio)))!.CurrentTrackPath);
+        Assert.Equal(url, (await Get<IPlayerManager>().GetByIdAsync(Id(radio)))!.CurrentTrackPath);
         Assert.Equal((400, $"Failed to load '{Path.Combine(_dir, "gone.wav")}'"), (missing.Status, missing.Body.GetString()));
         Assert.Contains(listed.Body.EnumerateArray(), p => p.GetProperty("name").GetString() == "Desk");
         foreach (var created in new[] { playlist, capture, radio })
@@ -81,12 +88,9 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         var (position, path) = (seeked.Position.TotalSeconds, seeked.CurrentTrackPath);
         var stopped = await Do("stop");
 
-        Assert.Equal(PlaybackState.Playing, played);
-        Assert.Equal(PlaybackState.Paused, paused);
-        Assert.EndsWith("t1.wav", afterNext);
-        Assert.EndsWith("t2.wav", path);
+        Assert.Equal((PlaybackState.Playing, PlaybackState.Paused, PlaybackState.Stopped), (played, paused, stopped));
+        Assert.Equal((Path.Combine(_dir, "t1.wav"), Path.Combine(_dir, "t2.wav")), (afterNext, path));
         Assert.InRange(position, 2.5, 3.5);
-        Assert.Equal(PlaybackState.Stopped, stopped);
         Assert.Equal(204, (await CallAsync("POST", $"/api/players/{player}/detach-zones", new { zoneIds = new[] { zone } })).Status);
         Assert.Empty((await playerManager.GetByIdAsync(player))!.RoutedZoneIds);
     }
@@ -142,8 +146,7 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
 
         Assert.All(new[] { volume, mute, crossfade, agc, ducking }, r => Assert.Equal(204, r.Status));
         Assert.Equal(-6, shown.GetProperty("volumeDb").GetDouble(), 0.1);
-        Assert.True(shown.GetProperty("isMuted").GetBoolean());
-        Assert.Equal(3, shown.GetProperty("crossfadeDuration").GetDouble());
+        Assert.Equal((true, 3), (shown.GetProperty("isMuted").GetBoolean(), shown.GetProperty("crossfadeDuration").GetDouble()));
         Assert.Equal((true, -16), (shown.GetProperty("agc").GetProperty("enabled").GetBoolean(), shown.GetProperty("agc").GetProperty("targetLufs").GetDouble()));
         Assert.Equal((true, 0.3f, 200), (micShown.GetProperty("autoDuckOthers").GetBoolean(),
             micShown.GetProperty("duckLevel").GetSingle(), micShown.GetProperty("duckFadeMs").GetInt32()));
@@ -192,12 +195,10 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
 
         Assert.Equal((201, 204, 204, 204, 204, 204), (created.Status, renamed.Status, reordered.Status, removed.Status, exported.Status, deleted.Status));
         Assert.Equal(["c", "a", "b"], tracks.Select(t => t.GetProperty("title").GetString()));
-        Assert.Equal(201, imported.Status);
-        Assert.Equal("breakfast", imported.Body.GetProperty("name").GetString());
+        Assert.Equal((201, "breakfast"), (imported.Status, imported.Body.GetProperty("name").GetString()));
         Assert.Equal(["c", "b"], imported.Body.GetProperty("tracks").EnumerateArray().Select(t => t.GetProperty("title").GetString()));
         Assert.Equal(1, imported.Body.GetProperty("tracks")[0].GetProperty("duration").GetDouble(), 0.01);
         Assert.Equal(404, (await CallAsync("GET", $"/api/playlists/{id}")).Status);
-        await CallAsync("DELETE", $"/api/playlists/{Id(imported)}");
     }
 
     [Fact]
@@ -221,7 +222,6 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         Assert.Equal((400, $"File not found: {Path.Combine(_dir, "none.m3u")}"), (missing.Status, missing.Body.GetString()));
         Assert.Equal((400, "New order count must match track count"), (reorder.Status, reorder.Body.GetString()));
         Assert.Equal((400, "Playlist name is required"), (unnamed.Status, unnamed.Body.GetString()));
-        await CallAsync("DELETE", $"/api/playlists/{Id(imported)}");
     }
 
     [Fact]
@@ -245,8 +245,6 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         Assert.Equal([2, 1], playlists.OrderBy(p => p.GetProperty("name").GetString()).Select(p => p.GetProperty("trackCount").GetInt32()));
         Assert.Equal((400, $"Folder not found: {Path.Combine(_dir, "nowhere")}"), (missing.Status, missing.Body.GetString()));
         foreach (var playlist in playlists) await CallAsync("DELETE", $"/api/playlists/{playlist.GetProperty("id").GetGuid()}");
-        var library = Get<IMediaLibrary>();
-        foreach (var folder in (await library.GetFoldersAsync()).Where(f => f.Path.StartsWith(_dir))) await library.RemoveFolderAsync(folder.Id);
     }
 
     [Fact]
@@ -284,7 +282,6 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         var inner = await CallAsync("POST", "/api/library/folders", new { path = Path.Combine(folder, "inner") });
         var missing = await CallAsync("POST", "/api/library/folders", new { path = Path.Combine(_dir, "absent") });
         var unknownScan = await CallAsync("POST", $"/api/library/folders/{Guid.NewGuid()}/scan");
-        await CallAsync("DELETE", $"/api/library/folders/{Id(added)}");
 
         Assert.Equal((409, "exists"), (again.Status, again.Body.GetProperty("reason").GetString()));
         Assert.Equal((409, "covered"), (inner.Status, inner.Body.GetProperty("reason").GetString()));
@@ -339,8 +336,7 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         var missing = await CallAsync("POST", "/api/workspace/load", new { filePath = Path.Combine(_dir, "none.obmenia") });
 
         Assert.True(check.GetProperty("hasMismatch").GetBoolean());
-        var device = Assert.Single(check.GetProperty("missingDevices").EnumerateArray());
-        Assert.Equal("USB Speakers (gone)", device.GetProperty("name").GetString());
+        Assert.Equal("USB Speakers (gone)", Assert.Single(check.GetProperty("missingDevices").EnumerateArray()).GetProperty("name").GetString());
         Assert.Equal("USB Mic (gone)", Assert.Single(check.GetProperty("missingInputDevices").EnumerateArray()).GetProperty("name").GetString());
         Assert.Equal(200, loaded.Status);
         Assert.Equal("USB Mic (gone)", Assert.Single(consumed.Body.GetProperty("missingInputDevices").EnumerateArray()).GetProperty("deviceName").GetString());
@@ -422,9 +418,8 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         var listed = await mcp.CallToolAsync("get_workspace_info", new { action = "list" });
         var loaded = await mcp.CallToolAsync("manage_workspace", new { action = "load", filename = "mcp-jobs" });
         var resource = (await mcp.RequestAsync("resources/read", new { uri = "obmenia://workspace" }))!["contents"]![0]!["text"]!.GetValue<string>();
-        await CallAsync("DELETE", $"/api/library/folders/{Id(libraryFolder)}");
 
-        Assert.StartsWith("Found 2 file(s):", search);
+        Assert.StartsWith($"Found 2 file(s):", search);
         Assert.Contains(tracks[0], search);
         Assert.Equal("Added 2 track(s) to playlist 'Mcp list'. Total tracks: 2.", added);
         Assert.Equal($"Player 'Mcp player' is now playing.", play);
@@ -484,10 +479,7 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         return (player, zone.Id, playlist);
     }
 
-    /// <summary>
-    /// An Input (microphone) player on the stand-in's capture device. The stand-in has no microphone, so
-    /// the route refuses one (a loopback device); the player is made as a workspace restore makes it.
-    /// </summary>
+    /// <summary>An Input player, made as a workspace restore makes one: the stand-in has no microphone for the route.</summary>
     private async Task<Guid> InputPlayerAsync()
     {
         var device = (await Get<IAudioEngine>().GetInputDevicesAsync()).First();
@@ -496,10 +488,12 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         return player.Id;
     }
 
-    /// <summary>Writes a silent 16-bit stereo 48 kHz WAV file into the test's folder.</summary>
-    private string Wav(string name, double seconds)
+    private string Wav(string name, double seconds) => Wav(_dir, name, seconds);
+
+    /// <summary>Writes a silent 16-bit stereo 48 kHz WAV file into <paramref name="dir"/>.</summary>
+    internal static string Wav(string dir, string name, double seconds)
     {
-        var path = Path.Combine(_dir, name);
+        var path = Path.Combine(dir, name);
         int bytes = (int)(seconds * 48000) * 4;
         using var w = new BinaryWriter(File.Create(path));
         w.Write("RIFF"u8); w.Write(36 + bytes); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)2);
@@ -517,38 +511,6 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         return new Undo(() => players.SetPlaybackLicenseCheck(() => LicenseFeatures.IsOperational(licence)));
     }
 
-    /// <summary>An HTTP server on loopback that answers every GET with one WAV file, as an internet radio would.</summary>
-    private sealed class WavServer(HttpListener listener, Task serving) : IAsyncDisposable
-    {
-        public string Url => listener.Prefixes.Single() + "station.wav";
-
-        public static Task<WavServer> StartAsync(byte[] wav)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
-            listener.Start();
-            return Task.FromResult(new WavServer(listener, Task.Run(async () =>
-            {
-                while (listener.IsListening)
-                {
-                    var context = await listener.GetContextAsync();
-                    context.Response.ContentType = "audio/wav";
-                    await context.Response.OutputStream.WriteAsync(wav);
-                    context.Response.Close();
-                }
-            })));
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            listener.Close();
-            try { await serving; } catch (Exception e) when (e is HttpListenerException or ObjectDisposedException) { }
-        }
-    }
-
     internal sealed class Undo(Action undo) : IDisposable
     {
         public void Dispose() => undo();
@@ -559,6 +521,8 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         foreach (var player in _players)
             if (Get<IPlayerManager>().GetByIdAsync(player).Result is not null) Get<IPlayerManager>().DeleteAsync(player).Wait();
         Get<IZoneManager>().DeleteManyAsync(_zones).Wait();
+        foreach (var folder in Get<IMediaLibrary>().GetFoldersAsync().Result.Where(f => f.Path.StartsWith(_dir)))
+            Get<IMediaLibrary>().RemoveFolderAsync(folder.Id).Wait();
         try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
     }
 }
@@ -576,7 +540,6 @@ internal static class Routes
         scope.ServiceProvider.GetRequiredService<AuthContext>()
             .SignIn(false, Guid.Empty, "admin", UserRole.Admin, null, [], ResourceScope.Unrestricted);
         var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        context.Features.Set<IHttpRequestBodyDetectionFeature>(new BodyDetection(body is not null));
         context.Request.Method = method;
         context.Request.Path = path.Split('?')[0];
         if (path.Contains('?')) context.Request.QueryString = new QueryString(path[path.IndexOf('?')..]);
@@ -585,6 +548,7 @@ internal static class Routes
         if (body is not null)
         {
             var bytes = JsonSerializer.SerializeToUtf8Bytes(body, JsonSerializerOptions.Web);
+            context.Features.Set<IHttpRequestBodyDetectionFeature>(new HasBody());
             context.Request.ContentType = "application/json";
             context.Request.ContentLength = bytes.Length;
             context.Request.Body = new MemoryStream(bytes);
@@ -613,10 +577,7 @@ internal static class Routes
         throw new InvalidOperationException($"No route for {method} {path}");
     }
 
-    private sealed class BodyDetection(bool canHaveBody) : IHttpRequestBodyDetectionFeature
-    {
-        public bool CanHaveBody => canHaveBody;
-    }
+    private sealed class HasBody : IHttpRequestBodyDetectionFeature { public bool CanHaveBody => true; }
 }
 
 /// <summary>
@@ -633,9 +594,7 @@ public sealed class WorkspaceRestartJobTests
         try
         {
             var file = Path.Combine(first.Home, "show.obmenia");
-            var wav = Path.Combine(first.Home, "song.wav");
-            File.WriteAllBytes(wav, [.. "RIFF"u8, .. BitConverter.GetBytes(36 + 192000), .. "WAVEfmt "u8, 16, 0, 0, 0, 1, 0, 2, 0,
-                .. BitConverter.GetBytes(48000), .. BitConverter.GetBytes(192000), 4, 0, 16, 0, .. "data"u8, .. BitConverter.GetBytes(192000), .. new byte[192000]]);
+            var wav = PlayerLibraryJobTests.Wav(first.Home, "song.wav", 1);
             var zone = await first.Services.GetRequiredService<IZoneManager>().CreateAsync(
                 new ZoneDefinition(Guid.NewGuid(), "Hall", "Speakers (OBMENIA Stand-in Audio)", 0, isStereo: true));
             var playlist = (await Routes.CallAsync(first.Services, "POST", "/api/playlists", new { name = "Show" })).Body.GetProperty("id").GetGuid();
