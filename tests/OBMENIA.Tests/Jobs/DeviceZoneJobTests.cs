@@ -332,12 +332,13 @@ public sealed class DeviceZoneJobTests(ApiApp app)
         {
             await using var events = await SseClient.OpenAsync(this, "/api/stream/events");
             await using var levels = await SseClient.OpenAsync(this, "/api/stream/levels");
+            await events.SubscribedAsync(Get<IEventPublisher>());
             await CallAsync("PUT", "/api/zones/{id:guid}/volume", new { volume = 0.25f }, ("id", zone.Id));
 
-            var changed = await events.NextAsync(nameof(ZoneVolumeChangedEvent));
-            var frame = await levels.NextAsync(nameof(LevelUpdateEvent));
+            var (changed, _) = await events.NextAsync(nameof(ZoneVolumeChangedEvent), e => e.GetProperty("zoneId").GetGuid() == zone.Id);
+            var (frame, _) = await levels.NextAsync(nameof(LevelUpdateEvent));
 
-            Assert.Equal(zone.Id, changed.GetProperty("zoneId").GetGuid());
+            Assert.Equal(0.25f, changed.GetProperty("newVolume").GetProperty("value").GetSingle());
             Assert.True(frame.GetProperty("zoneLevels").TryGetProperty(zone.Id.ToString(), out _));
         }
         finally
@@ -353,12 +354,13 @@ public sealed class DeviceZoneJobTests(ApiApp app)
         var viewer = As(UserRole.Viewer, ResourceScope.ForPlayers());
         await using var events = await SseClient.OpenAsync(this, "/api/stream/events", viewer);
         var publisher = Get<IEventPublisher>();
+        await events.SubscribedAsync(publisher);
         await publisher.PublishAsync(new ZoneVolumeChangedEvent { ZoneId = zone, NewVolume = Level.Unity });
         await publisher.PublishAsync(new WorkspaceChangedEvent { Name = "scoped" });
 
-        var first = await events.NextAsync(null);
+        var (_, before) = await events.NextAsync(nameof(WorkspaceChangedEvent), e => e.GetProperty("name").GetString() == "scoped");
 
-        Assert.Equal("scoped", first.GetProperty("name").GetString());
+        Assert.DoesNotContain(nameof(ZoneVolumeChangedEvent), before);
         Assert.Equal(401, (await CallAsync("GET", "/api/stream/events", caller: Anonymous)).Status);
         Assert.Equal(403, (await CallAsync("GET", "/api/stream/player/{id}", route: ("id", Guid.NewGuid()), caller: viewer)).Status);
     }
@@ -453,17 +455,32 @@ public sealed class DeviceZoneJobTests(ApiApp app)
             return client;
         }
 
-        /// <summary>The data of the next event of the given type (any type when null).</summary>
-        public async Task<JsonElement> NextAsync(string? eventType)
+        /// <summary>The data of the next event of the given type that matches, and the types of the events before it.</summary>
+        public async Task<(JsonElement Data, List<string> Before)> NextAsync(string eventType, Func<JsonElement, bool>? match = null)
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            var before = new List<string>();
             while (await _reader.ReadLineAsync(timeout.Token) is { } line)
             {
-                if (!line.StartsWith("event: ") || (eventType is not null && line != "event: " + eventType)) continue;
-                var data = await _reader.ReadLineAsync(timeout.Token);
-                return JsonDocument.Parse(data!["data: ".Length..]).RootElement;
+                if (!line.StartsWith("event: ")) continue;
+                var data = JsonDocument.Parse((await _reader.ReadLineAsync(timeout.Token))!["data: ".Length..]).RootElement;
+                if (line == "event: " + eventType && (match?.Invoke(data) ?? true)) return (data, before);
+                before.Add(line["event: ".Length..]);
             }
             throw new EndOfStreamException();
+        }
+
+        /// <summary>Publishes a marker until the stream carries it: the route subscribes only after ": connected".</summary>
+        public async Task SubscribedAsync(IEventPublisher publisher)
+        {
+            var marker = Guid.NewGuid().ToString();
+            var seen = NextAsync(nameof(WorkspaceChangedEvent), e => e.GetProperty("name").GetString() == marker);
+            while (!seen.IsCompleted)
+            {
+                await publisher.PublishAsync(new WorkspaceChangedEvent { Name = marker });
+                await Task.WhenAny(seen, Task.Delay(50));
+            }
+            await seen;
         }
 
         public async ValueTask DisposeAsync()
