@@ -545,7 +545,7 @@ public static class WorkspaceEndpoints
                 IsMaximized = info.WindowState.IsMaximized
             } : null,
             LayoutState = info.LayoutState,
-            UiState = info.UiState != null ? new UiStateDto
+            UiState = info.UiState != null ? new UpdateUiStateRequest
             {
                 ActiveActivityView = info.UiState.ActiveActivityView,
                 SelectedZoneId = info.UiState.SelectedZoneId,
