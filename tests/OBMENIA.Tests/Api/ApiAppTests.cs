@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using OBMENIA.Core.Abstractions;
 using OBMENIA.Core.Domain.Entities;
@@ -21,6 +23,21 @@ public sealed class ApiApp : WebApplicationFactory<Program>, IAsyncLifetime
     private LicenseServerStub? _licenseServer;
 
     public string Home => _tempHome;
+
+    /// <summary>Answers the cloud TTS providers' named clients (AzureTts, ElevenLabsTts); unset: 503.</summary>
+    public Func<HttpRequestMessage, HttpResponseMessage>? CloudTts { get; set; }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.ConfigureTestServices(services =>
+    {
+        foreach (var name in new[] { "AzureTts", "ElevenLabsTts" })
+            services.AddHttpClient(name).ConfigurePrimaryHttpMessageHandler(() => new ReplyHandler(this));
+    });
+
+    private sealed class ReplyHandler(ApiApp app) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(app.CloudTts?.Invoke(request) ?? new HttpResponseMessage(HttpStatusCode.ServiceUnavailable));
+    }
 
     public async Task InitializeAsync()
     {

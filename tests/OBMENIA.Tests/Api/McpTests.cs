@@ -70,7 +70,7 @@ public sealed class McpTests(ApiApp app)
     }
 
     /// <summary>An MCP session on an in-memory transport; every request carries the given role.</summary>
-    private sealed class McpPipe : ITransport
+    internal sealed class McpPipe : ITransport
     {
         private readonly Channel<JsonRpcMessage> _in = Channel.CreateUnbounded<JsonRpcMessage>();
         private readonly Channel<JsonRpcMessage> _out = Channel.CreateUnbounded<JsonRpcMessage>();

@@ -107,10 +107,13 @@ internal sealed class AudioRig : IAsyncDisposable
 
     /// <summary>Writes a 16-bit stereo 48 kHz sine WAV and returns its path.</summary>
     public string Wav(string name, double seconds, float amplitude = 0.5f, double hz = 440)
+        => WriteWav(Path.Combine(_dir, name + ".wav"), seconds, amplitude, hz);
+
+    /// <summary>Writes a 16-bit stereo 48 kHz sine WAV at <paramref name="path"/> and returns the path.</summary>
+    public static string WriteWav(string path, double seconds, float amplitude = 0.5f, double hz = 440)
     {
         const int rate = 48000;
         int frames = (int)(seconds * rate);
-        var path = Path.Combine(_dir, name + ".wav");
         using var w = new BinaryWriter(File.Create(path));
         w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + frames * 4); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
         w.Write(16); w.Write((short)1); w.Write((short)2); w.Write(rate); w.Write(rate * 4); w.Write((short)4); w.Write((short)16);
