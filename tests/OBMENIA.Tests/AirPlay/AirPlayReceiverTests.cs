@@ -140,7 +140,7 @@ public sealed class AirPlayReceiverTests
         return $"Authorization: Digest username=\"iTunes\", realm=\"raop\", nonce=\"{nonce}\", uri=\"{RtspSender.Uri}\", response=\"{response}\"";
     }
 
-    private static byte[] RtpAudio(ushort seq, byte[] payload)
+    internal static byte[] RtpAudio(ushort seq, byte[] payload)
     {
         var packet = new byte[12 + payload.Length];
         packet[0] = 0x80;
@@ -160,7 +160,7 @@ public sealed class AirPlayReceiverTests
         return atom;
     }
 
-    private sealed class RtspSender(int port) : IDisposable
+    internal sealed class RtspSender(int port) : IDisposable
     {
         public const string Uri = "rtsp://127.0.0.1/3413821438";
         private static int _cseq;
