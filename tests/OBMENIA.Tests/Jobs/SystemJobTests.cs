@@ -216,6 +216,7 @@ public sealed class SystemJobTests(ApiApp app)
     public async Task Settings_update_is_saved_renames_the_discovery_name_and_asks_for_a_restart_when_exposure_changes()
     {
         var settings = S<AppSettings>();
+        var before = (settings.ExposeToLocalNetwork, settings.InstanceName, settings.DefaultCrossfadeDuration);
         Environment.SetEnvironmentVariable("OBMENIA_BIND_HOST", "127.0.0.1");
         try
         {
@@ -234,7 +235,7 @@ public sealed class SystemJobTests(ApiApp app)
         finally
         {
             Environment.SetEnvironmentVariable("OBMENIA_BIND_HOST", null);
-            (settings.ExposeToLocalNetwork, settings.InstanceName, settings.DefaultCrossfadeDuration) = (false, null, 0);
+            (settings.ExposeToLocalNetwork, settings.InstanceName, settings.DefaultCrossfadeDuration) = before;
         }
     }
 
