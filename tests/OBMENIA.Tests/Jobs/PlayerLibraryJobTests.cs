@@ -18,6 +18,7 @@ using OBMENIA.Core.Domain.ValueObjects;
 using OBMENIA.Licensing;
 using OBMENIA.Licensing.Services;
 using OBMENIA.Tests.Api;
+using OBMENIA.Tests.Audio;
 
 namespace OBMENIA.Tests.Jobs;
 
@@ -463,7 +464,7 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
 
     private static Guid Id((int Status, JsonElement Body) created) => created.Body.GetProperty("id").GetGuid();
 
-    /// <summary>A zone on the stand-in output, a playlist of silent WAV tracks and a player on both, made through the routes.</summary>
+    /// <summary>A zone on the stand-in output, a playlist of WAV tracks and a player on both, made through the routes.</summary>
     private async Task<(Guid Player, Guid Zone, Guid Playlist)> PlaylistPlayerAsync(params double[] seconds)
     {
         var zone = await Get<IZoneManager>().CreateAsync(new ZoneDefinition(Guid.NewGuid(), "Zone " + Guid.NewGuid().ToString("N")[..6],
@@ -488,21 +489,9 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
         return player.Id;
     }
 
-    private string Wav(string name, double seconds) => Wav(_dir, name, seconds);
+    private string Wav(string name, double seconds) => AudioRig.WriteSine(Path.Combine(_dir, name), seconds);
 
-    /// <summary>Writes a silent 16-bit stereo 48 kHz WAV file into <paramref name="dir"/>.</summary>
-    internal static string Wav(string dir, string name, double seconds)
-    {
-        var path = Path.Combine(dir, name);
-        int bytes = (int)(seconds * 48000) * 4;
-        using var w = new BinaryWriter(File.Create(path));
-        w.Write("RIFF"u8); w.Write(36 + bytes); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)2);
-        w.Write(48000); w.Write(48000 * 4); w.Write((short)4); w.Write((short)16); w.Write("data"u8); w.Write(bytes);
-        w.Write(new byte[bytes]);
-        return path;
-    }
-
-    /// <summary>Lets playback through the licence predicate for the test's length, as Program wires it after.</summary>
+    /// <summary>Lets playback through the licence predicate for the test's length; then the predicate is Program's again.</summary>
     private IDisposable Licensed()
     {
         var players = Get<IPlayerManager>();
@@ -594,7 +583,7 @@ public sealed class WorkspaceRestartJobTests
         try
         {
             var file = Path.Combine(first.Home, "show.obmenia");
-            var wav = PlayerLibraryJobTests.Wav(first.Home, "song.wav", 1);
+            var wav = AudioRig.WriteSine(Path.Combine(first.Home, "song.wav"), 1);
             var zone = await first.Services.GetRequiredService<IZoneManager>().CreateAsync(
                 new ZoneDefinition(Guid.NewGuid(), "Hall", "Speakers (OBMENIA Stand-in Audio)", 0, isStereo: true));
             var playlist = (await Routes.CallAsync(first.Services, "POST", "/api/playlists", new { name = "Show" })).Body.GetProperty("id").GetGuid();
