@@ -3,9 +3,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using OBMENIA.Api.Auth;
 using OBMENIA.Core.Abstractions;
@@ -330,8 +330,8 @@ public sealed class DeviceZoneJobTests(ApiApp app)
         var zone = await zones.CreateAsync(new ZoneDefinition(Guid.NewGuid(), "Live", AudioRig.Speakers, 0, true));
         try
         {
-            await using var events = await SseClient.OpenAsync(this, "/api/stream/events");
-            await using var levels = await SseClient.OpenAsync(this, "/api/stream/levels");
+            await using var events = await SseClient.OpenAsync(app.Services, "/api/stream/events");
+            await using var levels = await SseClient.OpenAsync(app.Services, "/api/stream/levels");
             await events.SubscribedAsync(Get<IEventPublisher>());
             await CallAsync("PUT", "/api/zones/{id:guid}/volume", new { volume = 0.25f }, ("id", zone.Id));
 
@@ -352,7 +352,7 @@ public sealed class DeviceZoneJobTests(ApiApp app)
     {
         var zone = Guid.NewGuid();
         var viewer = As(UserRole.Viewer, ResourceScope.ForPlayers());
-        await using var events = await SseClient.OpenAsync(this, "/api/stream/events", viewer);
+        await using var events = await SseClient.OpenAsync(app.Services, "/api/stream/events", viewer);
         var publisher = Get<IEventPublisher>();
         await events.SubscribedAsync(publisher);
         await publisher.PublishAsync(new ZoneVolumeChangedEvent { ZoneId = zone, NewVolume = Level.Unity });
@@ -396,41 +396,15 @@ public sealed class DeviceZoneJobTests(ApiApp app)
         return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 
-    /// <summary>A request to the endpoint mapped at <paramref name="pattern"/>, in its own service scope.</summary>
-    private (HttpContext Context, RequestDelegate Handler, AsyncServiceScope Scope) Request(
-        string method, string pattern, object? body, (string Name, object Value)[] route, Action<AuthContext>? caller)
-    {
-        var endpoint = app.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>().Single(e =>
-            e.RoutePattern.RawText?.TrimEnd('/') == pattern && e.Metadata.GetMetadata<HttpMethodMetadata>()!.HttpMethods.Contains(method));
-        var scope = app.Services.CreateAsyncScope();
-        (caller ?? Admin)(scope.ServiceProvider.GetRequiredService<AuthContext>());
-        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        context.Request.Method = method;
-        foreach (var (name, value) in route) context.Request.RouteValues[name] = value.ToString();
-        if (body is not null)
-        {
-            context.Request.ContentType = "application/json";
-            var json = JsonSerializer.SerializeToUtf8Bytes(body, JsonSerializerOptions.Web);
-            (context.Request.Body, context.Request.ContentLength) = (new MemoryStream(json), json.Length);
-            context.Features.Set<IHttpRequestBodyDetectionFeature>(new BodyDetection());
-        }
-        return (context, endpoint.RequestDelegate!, scope);
-    }
+    /// <summary>The route mapped at <paramref name="pattern"/>, with the route value filled in.</summary>
+    private static string PathOf(string pattern, (string Name, object Value)? route) =>
+        route is { } r ? Regex.Replace(pattern, "\\{" + r.Name + "(:[^}]*)?\\}", r.Value.ToString()!) : pattern;
 
     private async Task<Reply> CallAsync(string method, string pattern, object? body = null,
         (string Name, object Value)? route = null, Action<AuthContext>? caller = null)
     {
-        var (context, handler, scope) = Request(method, pattern, body, route is { } r ? [r] : [], caller);
-        await using var _ = scope;
-        var response = new MemoryStream();
-        context.Response.Body = response;
-        await handler(context);
-        return new Reply(context.Response.StatusCode, Encoding.UTF8.GetString(response.ToArray()));
-    }
-
-    private sealed class BodyDetection : IHttpRequestBodyDetectionFeature
-    {
-        public bool CanHaveBody => true;
+        var (status, json) = await Routes.CallAsync(app.Services, method, PathOf(pattern, route), body, caller: caller ?? Admin);
+        return new Reply(status, json.ValueKind == JsonValueKind.Undefined ? "" : json.GetRawText());
     }
 
     /// <summary>An SSE route running in the background; its events are read as the client would.</summary>
@@ -442,10 +416,10 @@ public sealed class DeviceZoneJobTests(ApiApp app)
         private Task _run = Task.CompletedTask;
         private AsyncServiceScope _scope;
 
-        public static async Task<SseClient> OpenAsync(DeviceZoneJobTests tests, string pattern, Action<AuthContext>? caller = null)
+        public static async Task<SseClient> OpenAsync(IServiceProvider services, string pattern, Action<AuthContext>? caller = null)
         {
             var client = new SseClient();
-            var (context, handler, scope) = tests.Request("GET", pattern, null, [], caller);
+            var (context, handler, scope) = Routes.Request(services, "GET", pattern, caller: caller ?? Admin);
             client._scope = scope;
             context.Response.Body = client._pipe.Writer.AsStream();
             context.RequestAborted = client._stop.Token;

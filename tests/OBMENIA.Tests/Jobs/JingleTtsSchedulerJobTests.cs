@@ -2,12 +2,8 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.AspNetCore.Routing.Template;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
-using OBMENIA.Api.Auth;
 using OBMENIA.Api.Endpoints;
 using OBMENIA.Api.Tts;
 using OBMENIA.Core.Abstractions;
@@ -365,41 +361,8 @@ public sealed class JingleTtsSchedulerJobTests(ApiApp app)
     private static HttpResponseMessage Json(string body) => new(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
 
     /// <summary>Runs the route Program mapped for <paramref name="path"/>: the auth middleware, then the endpoint.</summary>
-    private async Task<(int Status, JsonElement Body)> CallAsync(string method, string path, object? body = null)
-    {
-        var uri = new Uri("http://localhost" + path);
-        var values = new RouteValueDictionary();
-        var endpoint = app.Services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
-            .Where(e => e.Metadata.GetMetadata<IHttpMethodMetadata>()?.HttpMethods.Contains(method) == true)
-            .Select(e => (Endpoint: e, Template: TemplateParser.Parse(e.RoutePattern.RawText!)))
-            .OrderBy(e => RoutePrecedence.ComputeInbound(e.Template))
-            .First(e => new TemplateMatcher(e.Template, []).TryMatch(uri.AbsolutePath, values = [])).Endpoint;
-        await using var scope = app.Services.CreateAsyncScope();
-        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        context.Request.Method = method;
-        context.Request.Path = uri.AbsolutePath;
-        context.Request.QueryString = new QueryString(uri.Query);
-        context.Request.RouteValues = values;
-        context.SetEndpoint(endpoint);
-        if (body is not null)
-        {
-            context.Request.ContentType = "application/json";
-            var bytes = JsonSerializer.SerializeToUtf8Bytes(body, JsonSerializerOptions.Web);
-            (context.Request.Body, context.Request.ContentLength) = (new MemoryStream(bytes), bytes.Length);
-            context.Features.Set<IHttpRequestBodyDetectionFeature>(new WithBody());
-        }
-        context.Response.Body = new MemoryStream();
-        var services = scope.ServiceProvider;
-        await new AuthMiddleware(endpoint.RequestDelegate!).InvokeAsync(context, services.GetRequiredService<AuthContext>(),
-            services.GetRequiredService<AppSettings>(), services.GetRequiredService<IUserManager>());
-        var text = Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray());
-        return (context.Response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
-    }
-
-    private sealed class WithBody : IHttpRequestBodyDetectionFeature
-    {
-        public bool CanHaveBody => true;
-    }
+    private Task<(int Status, JsonElement Body)> CallAsync(string method, string path, object? body = null) =>
+        Routes.CallAsync(app.Services, method, path, body);
 
     /// <summary>A zone on the stand-in output and a player playing a loud tone into it, playback licensed.</summary>
     private sealed class Stage(ApiApp app, string dir) : IAsyncDisposable

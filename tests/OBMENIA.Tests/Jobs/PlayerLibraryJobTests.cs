@@ -1,13 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.AspNetCore.Routing.Template;
 using Microsoft.Extensions.DependencyInjection;
 using OBMENIA.Api.Auth;
 using OBMENIA.Api.Services;
@@ -514,59 +510,6 @@ public sealed class PlayerLibraryJobTests(ApiApp app) : IDisposable
             Get<IMediaLibrary>().RemoveFolderAsync(folder.Id).Wait();
         try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
     }
-}
-
-/// <summary>
-/// The app's routes behind the licence gate: the endpoint Program maps for a method and path, run in a
-/// request scope whose caller is signed in as AuthMiddleware signs it in with auth off (admin).
-/// </summary>
-internal static class Routes
-{
-    public static async Task<(int Status, JsonElement Body)> CallAsync(IServiceProvider services, string method, string path, object? body = null)
-    {
-        var (endpoint, values) = Match(services, method, path.Split('?')[0]);
-        using var scope = services.CreateScope();
-        scope.ServiceProvider.GetRequiredService<AuthContext>()
-            .SignIn(false, Guid.Empty, "admin", UserRole.Admin, null, [], ResourceScope.Unrestricted);
-        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        context.Request.Method = method;
-        context.Request.Path = path.Split('?')[0];
-        if (path.Contains('?')) context.Request.QueryString = new QueryString(path[path.IndexOf('?')..]);
-        context.Request.RouteValues = values;
-        context.SetEndpoint(endpoint);
-        if (body is not null)
-        {
-            var bytes = JsonSerializer.SerializeToUtf8Bytes(body, JsonSerializerOptions.Web);
-            context.Features.Set<IHttpRequestBodyDetectionFeature>(new HasBody());
-            context.Request.ContentType = "application/json";
-            context.Request.ContentLength = bytes.Length;
-            context.Request.Body = new MemoryStream(bytes);
-        }
-        var response = new MemoryStream();
-        context.Response.Body = response;
-        await endpoint.RequestDelegate!(context);
-        var text = Encoding.UTF8.GetString(response.ToArray());
-        return (context.Response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
-    }
-
-    private static (RouteEndpoint, RouteValueDictionary) Match(IServiceProvider services, string method, string path)
-    {
-        var endpoints = services.GetRequiredService<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
-            .Where(e => e.Metadata.GetMetadata<IHttpMethodMetadata>()?.HttpMethods.Contains(method) == true
-                && !e.RoutePattern.Parameters.Any(p => p.IsCatchAll))
-            .OrderBy(e => e.RoutePattern.Parameters.Count);
-        foreach (var endpoint in endpoints)
-        {
-            var values = new RouteValueDictionary();
-            if (new TemplateMatcher(new RouteTemplate(endpoint.RoutePattern), []).TryMatch(path, values)
-                && endpoint.RoutePattern.Parameters.All(p => p.ParameterPolicies.All(c => c.Content != "guid")
-                    || Guid.TryParse(values[p.Name]?.ToString(), out _)))
-                return (endpoint, values);
-        }
-        throw new InvalidOperationException($"No route for {method} {path}");
-    }
-
-    private sealed class HasBody : IHttpRequestBodyDetectionFeature { public bool CanHaveBody => true; }
 }
 
 /// <summary>

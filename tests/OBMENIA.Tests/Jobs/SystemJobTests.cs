@@ -10,9 +10,6 @@ using ManagedBass;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.AspNetCore.Routing.Template;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -553,40 +550,13 @@ public sealed class SystemJobTests(ApiApp app)
     /// Calls a route behind the licence check: the handler as Program maps it, after the app's own
     /// AuthMiddleware, on a request scope of the running app. Auth off: the caller is the admin.
     /// </summary>
-    private async Task<(int Status, JsonElement Body)> Route(string method, string path, object? body = null,
-        string? token = null, (string Name, string Value)? header = null)
-    {
-        var values = new RouteValueDictionary();
-        var endpoint = S<EndpointDataSource>().Endpoints.OfType<RouteEndpoint>()
-            .Where(e => e.Metadata.GetMetadata<HttpMethodMetadata>()?.HttpMethods.Contains(method) == true
-                && !e.RoutePattern.Parameters.Any(p => p.IsCatchAll))
-            .OrderBy(e => e.RoutePattern.Parameters.Count)
-            .First(e => new TemplateMatcher(new RouteTemplate(e.RoutePattern), new()).TryMatch(path, values = new()));
-        using var scope = app.Services.CreateScope();
-        var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-        context.Request.Method = method;
-        context.Request.Path = path;
-        context.Request.RouteValues = values;
-        if (token is not null) context.Request.Headers.Authorization = "Bearer " + token;
-        if (header is { } h) context.Request.Headers[h.Name] = h.Value;
-        if (body is not null)
+    private Task<(int Status, JsonElement Body)> Route(string method, string path, object? body = null,
+        string? token = null, (string Name, string Value)? header = null) =>
+        Routes.CallAsync(app.Services, method, path, body, request =>
         {
-            context.Features.Set<IHttpRequestBodyDetectionFeature>(new WithBody());
-            context.Request.ContentType = "application/json";
-            context.Request.Body = new MemoryStream(JsonSerializer.SerializeToUtf8Bytes(body));
-        }
-        context.Response.Body = new MemoryStream();
-        context.SetEndpoint(endpoint);
-        await new AuthMiddleware(endpoint.RequestDelegate!).InvokeAsync(context,
-            scope.ServiceProvider.GetRequiredService<AuthContext>(), S<AppSettings>(), S<IUserManager>());
-        var text = Encoding.UTF8.GetString(((MemoryStream)context.Response.Body).ToArray());
-        return (context.Response.StatusCode, text.Length > 0 ? JsonDocument.Parse(text).RootElement : default);
-    }
-
-    private sealed class WithBody : IHttpRequestBodyDetectionFeature
-    {
-        public bool CanHaveBody => true;
-    }
+            if (token is not null) request.Headers.Authorization = "Bearer " + token;
+            if (header is { } h) request.Headers[h.Name] = h.Value;
+        });
 
     private void RewireLicence() => DevicesEndpoints.WireLicenseGates(S<IAudioEngine>(), S<IZoneManager>(),
         S<IPlayerManager>(), S<IJingleManager>(), S<LicenseManager>());
