@@ -354,7 +354,7 @@ builder.Services.AddHostedService(sp => sp.GetRequiredService<OBMENIA.Api.Servic
 // mDNS (DNS-SD) advertisement of the API as "_obmenia._tcp", in addition to the UDP beacon.
 builder.Services.AddSingleton(sp => new OBMENIA.Api.Services.Discovery.DiscoveryMdnsService(
     appSettings.ExposeToLocalNetwork,
-    () => new OBMENIA.AirPlay.Mdns.MdnsAdvertiser(
+    () => OBMENIA.AirPlay.AirPlayReceiverFactory.CreateAdvertiser(
         sp.GetRequiredService<ILoggerFactory>().CreateLogger<OBMENIA.AirPlay.Mdns.MdnsAdvertiser>(),
         "_obmenia._tcp"),
     sp.GetRequiredService<OBMENIA.Api.Services.Discovery.DiscoveryInfoProvider>(),
