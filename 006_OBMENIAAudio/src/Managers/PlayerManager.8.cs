@@ -154,14 +154,7 @@ public sealed partial class PlayerManager : IPlayerManager
         // Order matters: crossfade and syncs go first so no callback fires on the freed handle,
         // and progress is read while the stream still exists.
         CleanupCrossfadeLocked(id, state);
-        RemoveTrackEndSyncs(state);
-        RemoveMetadataSyncs(state);
-        ReportSoundMachineProgressLocked(id, state);
-        // A stream attached to an output mixer is removed from it before it is freed.
-        if (state.OutputMixerHandle != 0)
-            BassMix.MixerRemoveChannel(state.StreamHandle);
-        Bass.StreamFree(state.StreamHandle);
-        state.StreamHandle = 0;
+        UnloadStreamLocked(id, state);
 
         ClearTrackTitle(player);
         if (player.State != PlaybackState.Stopped)
