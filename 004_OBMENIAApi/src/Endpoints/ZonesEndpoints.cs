@@ -861,6 +861,7 @@ public static class ZonesEndpoints
         Guid id,
         AuthContext authContext,
         IZoneManager zoneManager,
+        IPlayerManager playerManager,
         ILogger<Program> logger)
     {
         if (authContext.RequireAuth()) return TypedResults.Unauthorized();
@@ -873,6 +874,11 @@ public static class ZonesEndpoints
             // The definition list is checked first so that an unknown id returns 404 before
             // DeleteAsync is called.
             if (def is null) return TypedResults.NotFound();
+
+            // Players keep their zones in RoutedZoneIds and route them again on every load, so the
+            // zone leaves them before it goes.
+            foreach (var player in await playerManager.GetAllAsync())
+                if (player.RoutedZoneIds.Contains(id)) await playerManager.DetachFromZonesAsync(player.Id, [id]);
 
             await zoneManager.DeleteAsync(id);
             logger.LogInformation("Deleted zone {Id}", id);

@@ -209,6 +209,29 @@ public sealed class DeviceZoneJobTests(ApiApp app)
     }
 
     [Fact]
+    public async Task A_deleted_zone_does_not_come_back_into_the_matrix_with_the_next_route()
+    {
+        var (zones, players) = (Get<IZoneManager>(), Get<IPlayerManager>());
+        var gone = await zones.CreateAsync(new ZoneDefinition(Guid.NewGuid(), "Gone", AudioRig.Speakers, 0, false));
+        var kept = await zones.CreateAsync(new ZoneDefinition(Guid.NewGuid(), "Kept", AudioRig.Speakers, 1, false));
+        var player = await players.CreateAsync(new Player(Guid.NewGuid(), "Rerouted"));
+        try
+        {
+            await CallAsync("POST", "/api/matrix/route", new { playerId = player.Id, zoneId = gone.Id });
+            Assert.Equal(204, (await CallAsync("DELETE", "/api/zones/{id:guid}", route: ("id", gone.Id))).Status);
+            await CallAsync("POST", "/api/matrix/route", new { playerId = player.Id, zoneId = kept.Id });
+
+            var matrix = (await CallAsync("GET", "/api/matrix")).Json.GetProperty(player.Id.ToString());
+            Assert.Equal([kept.Id.ToString()], matrix.EnumerateArray().Select(e => e.GetString()));
+        }
+        finally
+        {
+            await players.DeleteAsync(player.Id);
+            await zones.DeleteManyAsync([kept.Id]);
+        }
+    }
+
+    [Fact]
     public async Task Routing_refuses_empty_ids_unknown_players_and_zones_and_callers_without_control()
     {
         var zone = Guid.NewGuid();
