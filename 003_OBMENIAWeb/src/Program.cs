@@ -16,7 +16,7 @@ namespace OBMENIA.Web;
 /// </summary>
 public static class Program
 {
-    private static readonly string SettingsPath = Path.Combine(
+    internal static readonly string SettingsPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OBMENIA", "user-settings.json");
 
     [STAThread]
@@ -114,10 +114,19 @@ public static class Program
         return process;
     }
 
-    private static void SaveSettings(AppSettings settings)
+    /// <summary>
+    /// Writes what OsBridge changes over the file as it is now, because the API saves its settings
+    /// to the same file while the shell runs.
+    /// </summary>
+    internal static void SaveSettings(AppSettings settings)
     {
+        var saved = (File.Exists(SettingsPath)
+            ? JsonSerializer.Deserialize(File.ReadAllText(SettingsPath), UserSettingsJsonContext.Default.UserSettingsWrapper)?.AppSettings
+            : null) ?? settings;
+        saved.LastUsedDirectory = settings.LastUsedDirectory;
+        saved.LastWorkspacePath = settings.LastWorkspacePath;
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
-        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(new UserSettingsWrapper(settings), UserSettingsJsonContext.Default.UserSettingsWrapper));
+        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(new UserSettingsWrapper(saved), UserSettingsJsonContext.Default.UserSettingsWrapper));
     }
 
     private static void Log(string message) => Console.Error.WriteLine(message);

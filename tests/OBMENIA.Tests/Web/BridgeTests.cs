@@ -1,4 +1,5 @@
 using System.Text.Json;
+using OBMENIA.Audio.Managers;
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Stubs.LicenseServer;
 using OBMENIA.Tests.Licensing;
@@ -92,5 +93,31 @@ public class BridgeTests
         Assert.Equal((10, 20, 800, 600, true), (state.GetProperty("x").GetInt32(), state.GetProperty("y").GetInt32(),
             state.GetProperty("width").GetInt32(), state.GetProperty("height").GetInt32(), state.GetProperty("isMaximized").GetBoolean()));
         Assert.Contains(replies, r => r.GetProperty("type").GetString() == "error" && r.GetProperty("requestId").GetString() == "3");
+    }
+
+    [Fact]
+    public void A_setting_the_api_saved_survives_a_dialog_of_the_os_bridge()
+    {
+        var path = OBMENIA.Web.Program.SettingsPath;
+        var before = File.Exists(path) ? File.ReadAllText(path) : null;
+        var shellCopy = new AppSettings();
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, JsonSerializer.Serialize(new UserSettingsWrapper(new AppSettings { LaunchOnStartup = true, Language = "uk" }),
+                UserSettingsJsonContext.Default.UserSettingsWrapper));
+            var (window, _) = Window("""{"type":"openFolder","requestId":"1"}""", "/music");
+            OsBridge.RegisterHandlers(window, shellCopy, null, () => OBMENIA.Web.Program.SaveSettings(shellCopy));
+
+            window.WaitForClose();
+
+            var saved = JsonSerializer.Deserialize(File.ReadAllText(path), UserSettingsJsonContext.Default.UserSettingsWrapper)!.AppSettings;
+            Assert.Equal((true, "uk", "/music"), (saved.LaunchOnStartup, saved.Language, saved.LastUsedDirectory));
+        }
+        finally
+        {
+            if (before is null) File.Delete(path);
+            else File.WriteAllText(path, before);
+        }
     }
 }
