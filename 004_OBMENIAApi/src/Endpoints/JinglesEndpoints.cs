@@ -199,10 +199,14 @@ public static class JinglesEndpoints
         if (jingle is null)
             return TypedResults.NotFound();
 
-        // The length limit is checked before any field is assigned.
+        // The length limit and the target type are checked before any field is assigned.
         if (request.TtsText?.Length > appSettings.TtsMaxChars)
             return TypedResults.BadRequest(
                 $"TTS text exceeds the configured limit ({appSettings.TtsMaxChars} characters).");
+        var updateType = jingle.LastTargetType;
+        if (request.TargetIds is not null && request.TargetType is not null
+            && !Enum.TryParse(request.TargetType, ignoreCase: true, out updateType))
+            return TypedResults.BadRequest($"Invalid target type '{request.TargetType}'. Expected 'Players' or 'Zones'.");
 
         if (!string.IsNullOrWhiteSpace(request.Name))
             jingle.Name = request.Name;
@@ -220,12 +224,7 @@ public static class JinglesEndpoints
         // TargetType is only read when TargetIds is present.
         if (request.TargetIds is not null)
         {
-            if (request.TargetType is not null)
-            {
-                if (!Enum.TryParse<JingleTargetType>(request.TargetType, ignoreCase: true, out var updateType))
-                    return TypedResults.BadRequest($"Invalid target type '{request.TargetType}'. Expected 'Players' or 'Zones'.");
-                jingle.LastTargetType = updateType;
-            }
+            jingle.LastTargetType = updateType;
 
             // The existing collection is refilled in place rather than replaced.
             jingle.LastTargetIds.Clear();

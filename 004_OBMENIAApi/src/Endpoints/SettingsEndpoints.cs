@@ -154,20 +154,22 @@ public static class SettingsEndpoints
         // whole request has been applied and persisted.
         var previousAuthEnabled = settings.AuthEnabled;
         var previousExposed = settings.ExposeToLocalNetwork;
+        // Assignments are queued and applied only once every field has passed its check.
+        var pending = new List<Action>();
 
         if (request.SampleRate.HasValue)
         {
             // Bounds are inclusive, so 8000 and 192000 are both accepted while 7999 is rejected.
             if (request.SampleRate.Value < 8000 || request.SampleRate.Value > 192000)
                 return TypedResults.BadRequest("Sample rate must be between 8000 and 192000 Hz");
-            settings.SampleRate = request.SampleRate.Value;
+            pending.Add(() => settings.SampleRate = request.SampleRate.Value);
         }
 
         if (request.WasapiInputBufferMs.HasValue)
         {
             if (request.WasapiInputBufferMs.Value < 5 || request.WasapiInputBufferMs.Value > 100)
                 return TypedResults.BadRequest("WASAPI input buffer must be between 5 and 100 ms");
-            settings.WasapiInputBufferMs = request.WasapiInputBufferMs.Value;
+            pending.Add(() => settings.WasapiInputBufferMs = request.WasapiInputBufferMs.Value);
         }
 
         // An empty string means "leave unchanged", so the mode cannot be cleared. This match is
@@ -176,26 +178,26 @@ public static class SettingsEndpoints
         {
             if (request.WasapiInputMode != "Shared" && request.WasapiInputMode != "Exclusive")
                 return TypedResults.BadRequest("WASAPI input mode must be 'Shared' or 'Exclusive'");
-            settings.WasapiInputMode = request.WasapiInputMode;
+            pending.Add(() => settings.WasapiInputMode = request.WasapiInputMode);
         }
 
         if (!string.IsNullOrEmpty(request.WasapiOutputMode))
         {
             if (request.WasapiOutputMode != "Shared" && request.WasapiOutputMode != "Exclusive")
                 return TypedResults.BadRequest("WASAPI output mode must be 'Shared' or 'Exclusive'");
-            settings.WasapiOutputMode = request.WasapiOutputMode;
+            pending.Add(() => settings.WasapiOutputMode = request.WasapiOutputMode);
         }
 
         if (request.WasapiOutputBufferMs.HasValue)
         {
             if (request.WasapiOutputBufferMs.Value < 10 || request.WasapiOutputBufferMs.Value > 200)
                 return TypedResults.BadRequest("WASAPI output buffer must be between 10 and 200 ms");
-            settings.WasapiOutputBufferMs = request.WasapiOutputBufferMs.Value;
+            pending.Add(() => settings.WasapiOutputBufferMs = request.WasapiOutputBufferMs.Value);
         }
 
         if (request.EnablePerDeviceOutputMode.HasValue)
         {
-            settings.EnablePerDeviceOutputMode = request.EnablePerDeviceOutputMode.Value;
+            pending.Add(() => settings.EnablePerDeviceOutputMode = request.EnablePerDeviceOutputMode.Value);
         }
 
         if (request.DeviceOutputModeOverrides != null)
@@ -213,39 +215,39 @@ public static class SettingsEndpoints
             // Blank modes pass validation and are dropped here, so sending an empty mode removes
             // that device's override. For example, {"A": "", "B": "DirectSound"} is stored as
             // {"B": "DirectSound"}. An empty dictionary clears all overrides.
-            settings.DeviceOutputModeOverrides = request.DeviceOutputModeOverrides
+            pending.Add(() => settings.DeviceOutputModeOverrides = request.DeviceOutputModeOverrides
                 .Where(kvp => !string.IsNullOrWhiteSpace(kvp.Key) && !string.IsNullOrWhiteSpace(kvp.Value))
-                .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
+                .ToDictionary(kvp => kvp.Key, kvp => kvp.Value));
         }
 
         if (request.ExcludedOutputDevices != null)
         {
             // Blank entries are dropped and duplicates are removed with case-sensitive comparison,
             // so "Speakers" and "speakers" both survive. An empty list clears all exclusions.
-            settings.ExcludedOutputDevices = request.ExcludedOutputDevices
+            pending.Add(() => settings.ExcludedOutputDevices = request.ExcludedOutputDevices
                 .Where(s => !string.IsNullOrWhiteSpace(s))
                 .Distinct()
-                .ToList();
+                .ToList());
         }
 
         if (request.DefaultCrossfadeDuration.HasValue)
         {
             if (request.DefaultCrossfadeDuration.Value < 0 || request.DefaultCrossfadeDuration.Value > 10)
                 return TypedResults.BadRequest("Default crossfade duration must be between 0 and 10 seconds");
-            settings.DefaultCrossfadeDuration = request.DefaultCrossfadeDuration.Value;
+            pending.Add(() => settings.DefaultCrossfadeDuration = request.DefaultCrossfadeDuration.Value);
         }
 
         if (!string.IsNullOrEmpty(request.VolumeScale))
         {
             if (Enum.TryParse<Core.Domain.Enums.VolumeScale>(request.VolumeScale, true, out var volScale))
-                settings.VolumeScale = volScale;
+                pending.Add(() => settings.VolumeScale = volScale);
             else
                 return TypedResults.BadRequest("Invalid volume scale. Must be Linear or Logarithmic");
         }
 
         if (!string.IsNullOrEmpty(request.Language))
         {
-            settings.Language = request.Language;
+            pending.Add(() => settings.Language = request.Language);
         }
 
         if (request.ApiPort.HasValue)
@@ -253,73 +255,73 @@ public static class SettingsEndpoints
             // The range is inclusive, so 1024 is accepted and 1023 is rejected.
             if (request.ApiPort.Value < 1024 || request.ApiPort.Value > 65535)
                 return TypedResults.BadRequest("API port must be between 1024 and 65535");
-            settings.ApiPort = request.ApiPort.Value;
+            pending.Add(() => settings.ApiPort = request.ApiPort.Value);
         }
 
         if (request.UiPort.HasValue)
         {
             if (request.UiPort.Value < 1024 || request.UiPort.Value > 65535)
                 return TypedResults.BadRequest("UI port must be between 1024 and 65535");
-            settings.UiPort = request.UiPort.Value;
+            pending.Add(() => settings.UiPort = request.UiPort.Value);
         }
 
         if (request.RestoreWorkspaceOnStartup.HasValue)
-            settings.RestoreWorkspaceOnStartup = request.RestoreWorkspaceOnStartup.Value;
+            pending.Add(() => settings.RestoreWorkspaceOnStartup = request.RestoreWorkspaceOnStartup.Value);
 
         if (request.StrictZoneChannels.HasValue)
-            settings.StrictZoneChannels = request.StrictZoneChannels.Value;
+            pending.Add(() => settings.StrictZoneChannels = request.StrictZoneChannels.Value);
 
         if (request.AutoRecoverOutputDevices.HasValue)
-            settings.AutoRecoverOutputDevices = request.AutoRecoverOutputDevices.Value;
+            pending.Add(() => settings.AutoRecoverOutputDevices = request.AutoRecoverOutputDevices.Value);
 
         if (request.AutoRestartSoundMachinePlayers.HasValue)
-            settings.AutoRestartSoundMachinePlayers = request.AutoRestartSoundMachinePlayers.Value;
+            pending.Add(() => settings.AutoRestartSoundMachinePlayers = request.AutoRestartSoundMachinePlayers.Value);
 
         if (request.AutoSaveIntervalMinutes.HasValue)
         {
             // Zero is within range and is accepted.
             if (request.AutoSaveIntervalMinutes.Value < 0 || request.AutoSaveIntervalMinutes.Value > 60)
                 return TypedResults.BadRequest("Auto-save interval must be between 0 and 60 minutes");
-            settings.AutoSaveIntervalMinutes = request.AutoSaveIntervalMinutes.Value;
+            pending.Add(() => settings.AutoSaveIntervalMinutes = request.AutoSaveIntervalMinutes.Value);
         }
 
         if (request.SaveWorkspaceOnExit.HasValue)
-            settings.SaveWorkspaceOnExit = request.SaveWorkspaceOnExit.Value;
+            pending.Add(() => settings.SaveWorkspaceOnExit = request.SaveWorkspaceOnExit.Value);
 
         if (request.LaunchOnStartup.HasValue)
-            settings.LaunchOnStartup = request.LaunchOnStartup.Value;
+            pending.Add(() => settings.LaunchOnStartup = request.LaunchOnStartup.Value);
 
         if (!string.IsNullOrEmpty(request.LogLevel))
         {
-            settings.LogLevel = request.LogLevel;
+            pending.Add(() => settings.LogLevel = request.LogLevel);
         }
 
         if (request.MaxLogFileSizeMb.HasValue)
         {
             if (request.MaxLogFileSizeMb.Value < 1 || request.MaxLogFileSizeMb.Value > 100)
                 return TypedResults.BadRequest("Max log file size must be between 1 and 100 MB");
-            settings.MaxLogFileSizeMb = request.MaxLogFileSizeMb.Value;
+            pending.Add(() => settings.MaxLogFileSizeMb = request.MaxLogFileSizeMb.Value);
         }
 
         if (request.NetworkTimeoutMs.HasValue)
         {
             if (request.NetworkTimeoutMs.Value < 1000 || request.NetworkTimeoutMs.Value > 60000)
                 return TypedResults.BadRequest("Network timeout must be between 1000 and 60000 ms");
-            settings.NetworkTimeoutMs = request.NetworkTimeoutMs.Value;
+            pending.Add(() => settings.NetworkTimeoutMs = request.NetworkTimeoutMs.Value);
         }
 
         if (request.NetworkBufferMs.HasValue)
         {
             if (request.NetworkBufferMs.Value < 1000 || request.NetworkBufferMs.Value > 30000)
                 return TypedResults.BadRequest("Network buffer must be between 1000 and 30000 ms");
-            settings.NetworkBufferMs = request.NetworkBufferMs.Value;
+            pending.Add(() => settings.NetworkBufferMs = request.NetworkBufferMs.Value);
         }
 
         if (request.NetworkPreBufferPercent.HasValue)
         {
             if (request.NetworkPreBufferPercent.Value < 0 || request.NetworkPreBufferPercent.Value > 100)
                 return TypedResults.BadRequest("Network pre-buffer percent must be between 0 and 100");
-            settings.NetworkPreBufferPercent = request.NetworkPreBufferPercent.Value;
+            pending.Add(() => settings.NetworkPreBufferPercent = request.NetworkPreBufferPercent.Value);
         }
 
         if (request.NetworkPlaylistMode.HasValue)
@@ -327,7 +329,7 @@ public static class SettingsEndpoints
             // Only 0 and 1 are accepted.
             if (request.NetworkPlaylistMode.Value < 0 || request.NetworkPlaylistMode.Value > 1)
                 return TypedResults.BadRequest("Network playlist mode must be 0 (disabled) or 1 (download first)");
-            settings.NetworkPlaylistMode = request.NetworkPlaylistMode.Value;
+            pending.Add(() => settings.NetworkPlaylistMode = request.NetworkPlaylistMode.Value);
         }
 
         // Friendly instance name (discovery). InstanceId is never editable.
@@ -344,36 +346,36 @@ public static class SettingsEndpoints
             // stored "Lobby" leaves the flag false, so discovery is not refreshed, while "lobby"
             // does count as a change.
             instanceNameChanged = !string.Equals(settings.InstanceName, trimmedName, StringComparison.Ordinal);
-            settings.InstanceName = trimmedName;
+            pending.Add(() => settings.InstanceName = trimmedName);
         }
 
         // Assigned only after the admin check above has passed for this request.
         if (request.AuthEnabled.HasValue)
-            settings.AuthEnabled = request.AuthEnabled.Value;
+            pending.Add(() => settings.AuthEnabled = request.AuthEnabled.Value);
 
         if (request.ExposeToLocalNetwork.HasValue)
-            settings.ExposeToLocalNetwork = request.ExposeToLocalNetwork.Value;
+            pending.Add(() => settings.ExposeToLocalNetwork = request.ExposeToLocalNetwork.Value);
 
         if (request.ShowStreamUrlToggle.HasValue)
-            settings.ShowStreamUrlToggle = request.ShowStreamUrlToggle.Value;
+            pending.Add(() => settings.ShowStreamUrlToggle = request.ShowStreamUrlToggle.Value);
 
         if (request.HideAllStreamUrls.HasValue)
-            settings.HideAllStreamUrls = request.HideAllStreamUrls.Value;
+            pending.Add(() => settings.HideAllStreamUrls = request.HideAllStreamUrls.Value);
 
         if (request.StreamStallSkipEnabled.HasValue)
-            settings.StreamStallSkipEnabled = request.StreamStallSkipEnabled.Value;
+            pending.Add(() => settings.StreamStallSkipEnabled = request.StreamStallSkipEnabled.Value);
 
         if (request.StreamStallSkipSeconds.HasValue)
         {
             if (request.StreamStallSkipSeconds.Value < 1 || request.StreamStallSkipSeconds.Value > 30)
                 return TypedResults.BadRequest("Stream stall skip seconds must be between 1 and 30");
-            settings.StreamStallSkipSeconds = request.StreamStallSkipSeconds.Value;
+            pending.Add(() => settings.StreamStallSkipSeconds = request.StreamStallSkipSeconds.Value);
         }
         if (request.StreamAutoAdvanceTimeoutMs.HasValue)
         {
             if (request.StreamAutoAdvanceTimeoutMs.Value < 2000 || request.StreamAutoAdvanceTimeoutMs.Value > 30000)
                 return TypedResults.BadRequest("Stream auto-advance timeout must be between 2000 and 30000 ms");
-            settings.StreamAutoAdvanceTimeoutMs = request.StreamAutoAdvanceTimeoutMs.Value;
+            pending.Add(() => settings.StreamAutoAdvanceTimeoutMs = request.StreamAutoAdvanceTimeoutMs.Value);
         }
         if (request.StreamHealthRetryIntervalSeconds.HasValue)
         {
@@ -381,18 +383,18 @@ public static class SettingsEndpoints
             if (request.StreamHealthRetryIntervalSeconds.Value != 0 &&
                 (request.StreamHealthRetryIntervalSeconds.Value < 10 || request.StreamHealthRetryIntervalSeconds.Value > 300))
                 return TypedResults.BadRequest("Stream health retry interval must be 0 (disabled) or between 10 and 300 seconds");
-            settings.StreamHealthRetryIntervalSeconds = request.StreamHealthRetryIntervalSeconds.Value;
+            pending.Add(() => settings.StreamHealthRetryIntervalSeconds = request.StreamHealthRetryIntervalSeconds.Value);
         }
         // The list is copied rather than kept as the request's instance. Null leaves favourites
         // unchanged, and an empty list clears them.
         if (request.RadioFavorites != null)
-            settings.RadioFavorites = new List<RadioStation>(request.RadioFavorites);
+            pending.Add(() => settings.RadioFavorites = new List<RadioStation>(request.RadioFavorites));
 
         // Islamic prayer times; clear wins over set.
         if (request.ClearVenueLocation == true)
         {
-            settings.VenueLatitude = null;
-            settings.VenueLongitude = null;
+            pending.Add(() => settings.VenueLatitude = null);
+            pending.Add(() => settings.VenueLongitude = null);
         }
         else
         {
@@ -401,36 +403,39 @@ public static class SettingsEndpoints
                 // Inclusive, so -90 and 90 are valid.
                 if (request.VenueLatitude.Value < -90 || request.VenueLatitude.Value > 90)
                     return TypedResults.BadRequest("Venue latitude must be between -90 and 90");
-                settings.VenueLatitude = request.VenueLatitude.Value;
+                pending.Add(() => settings.VenueLatitude = request.VenueLatitude.Value);
             }
             if (request.VenueLongitude.HasValue)
             {
                 if (request.VenueLongitude.Value < -180 || request.VenueLongitude.Value > 180)
                     return TypedResults.BadRequest("Venue longitude must be between -180 and 180");
-                settings.VenueLongitude = request.VenueLongitude.Value;
+                pending.Add(() => settings.VenueLongitude = request.VenueLongitude.Value);
             }
         }
         if (!string.IsNullOrEmpty(request.PrayerMethod))
         {
             if (Enum.TryParse<OBMENIA.Core.Domain.Enums.PrayerCalculationMethod>(request.PrayerMethod, true, out var pm))
-                settings.PrayerMethod = pm;
+                pending.Add(() => settings.PrayerMethod = pm);
             else
                 return TypedResults.BadRequest("Invalid prayer method '" + request.PrayerMethod + "'. Valid: MWL, ISNA, Egyptian, Karachi, UmmAlQura, Dubai, Tehran, Jafari.");
         }
         if (!string.IsNullOrEmpty(request.AsrMethod))
         {
             if (Enum.TryParse<OBMENIA.Core.Domain.Enums.AsrMethod>(request.AsrMethod, true, out var am))
-                settings.AsrMethod = am;
+                pending.Add(() => settings.AsrMethod = am);
             else
                 return TypedResults.BadRequest("Invalid Asr method '" + request.AsrMethod + "'. Valid: Standard, Hanafi.");
         }
         if (!string.IsNullOrEmpty(request.HighLatitudeRule))
         {
             if (Enum.TryParse<OBMENIA.Core.Domain.Enums.HighLatitudeRule>(request.HighLatitudeRule, true, out var hr))
-                settings.HighLatitudeRule = hr;
+                pending.Add(() => settings.HighLatitudeRule = hr);
             else
                 return TypedResults.BadRequest("Invalid high-latitude rule '" + request.HighLatitudeRule + "'. Valid: None, MidNight, OneSeventh, AngleBased.");
         }
+
+        foreach (var apply in pending)
+            apply();
 
         // Settings are written to disk only when the workspace manager is the concrete
         // WorkspaceManager. With any other IWorkspaceManager the changes stay applied in memory
