@@ -82,7 +82,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
         try
         {
             var oldFiles = Directory.GetFiles(logDirectory, "obmenia-*.log")
-                .OrderByDescending(static f => f)
+                .OrderByDescending(static f => RotationKey(f))
                 .Skip(maxRetainedFiles);
             foreach (var file in oldFiles)
             {
@@ -94,6 +94,16 @@ public sealed class FileLoggerProvider : ILoggerProvider
         {
             // Never let cleanup failure disrupt logging startup.
         }
+    }
+
+    private static (string Stamp, int Index) RotationKey(string filePath)
+    {
+        var name = Path.GetFileNameWithoutExtension(filePath);
+        var stampLength = "obmenia-yyyy-MM-dd_HH-mm-ss".Length;
+        if (name.Length > stampLength + 1 && name[stampLength] == '-'
+            && int.TryParse(name.AsSpan(stampLength + 1), out var index))
+            return (name[..stampLength], index);
+        return (name, 0);
     }
 
     public void Dispose()
