@@ -497,8 +497,9 @@ builder.Services.AddCors(options =>
 {
     options.AddPolicy("AllowWebUI", policy =>
     {
-        // No origin restriction.
-        policy.SetIsOriginAllowed(_ => true)
+        // Only loopback origins; the bundled web UI is served same-origin.
+        policy.SetIsOriginAllowed(origin =>
+                  Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.IsLoopback)
               .AllowAnyHeader()
               .AllowAnyMethod()
               // Expose X-Tts-Synthesis-Hash so browser clients can read it.
