@@ -88,7 +88,8 @@ internal sealed class DeviceRecoveryService : BackgroundService
         if (!_settings.AutoRecoverOutputDevices) return;
         // These kinds are the ones this service publishes itself, so skipping them keeps its own
         // announcements from feeding back as alerts.
-        if (evt.Kind is AudioDeviceAlertKind.CaptureDeviceError or AudioDeviceAlertKind.CaptureDeviceRecovered) return;
+        if (evt.Kind is AudioDeviceAlertKind.CaptureDeviceError or AudioDeviceAlertKind.CaptureDeviceRecovered
+            or AudioDeviceAlertKind.CaptureRateChanged) return;
 
         RecoverableDevice? device;
         try
