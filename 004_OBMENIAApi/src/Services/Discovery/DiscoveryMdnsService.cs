@@ -107,8 +107,9 @@ public sealed class DiscoveryMdnsService(
         // does nothing.
         IMdnsAdvertiser? adv = Interlocked.Exchange(ref _current, null);
         if (adv is null) return;
-        await adv.DeregisterAsync().ConfigureAwait(false);
-        await adv.DisposeAsync().ConfigureAwait(false);
+        try { await adv.DeregisterAsync().ConfigureAwait(false); }
+        catch (Exception ex) { logger.LogWarning(ex, "mDNS deregistration of {Type} failed", ServiceType); }
+        finally { await adv.DisposeAsync().ConfigureAwait(false); }
     }
 
     public override void Dispose()
