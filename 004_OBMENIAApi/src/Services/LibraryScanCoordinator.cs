@@ -164,7 +164,7 @@ public sealed class LibraryScanCoordinator : IDisposable
 
     private IProgress<ScanProgress> BuildProgress(ScanHandle handle)
     {
-        return new Progress<ScanProgress>(report =>
+        return new SyncProgress(report =>
         {
             handle.Latest = report;
             var now = Environment.TickCount64;
@@ -257,5 +257,16 @@ public sealed class LibraryScanCoordinator : IDisposable
         /// </summary>
         public long LastEmitTicks;
         public Task Task { get; set; } = Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Runs the handler on the reporting thread, so every report is applied before the scan
+    /// call returns.
+    /// </summary>
+    private sealed class SyncProgress : IProgress<ScanProgress>
+    {
+        private readonly Action<ScanProgress> handler;
+        public SyncProgress(Action<ScanProgress> handler) => this.handler = handler;
+        public void Report(ScanProgress value) => handler(value);
     }
 }
