@@ -189,11 +189,10 @@ public sealed class PowerManagementService : BackgroundService
                         player.Name, player.State, player.Type);
 
                     // Save any player that is actively running.
-                    bool isPersistentlyRunning = player.State == PlaybackState.Playing
-                                              || player.State == PlaybackState.Paused;
+                    bool isPersistentlyRunning = player.State == PlaybackState.Playing;
 
-                    // Paused counts as running, so a paused player is resumed with PlayAsync after
-                    // wake. Stopped players are not saved.
+                    // Paused does not count as running, so a paused player stays paused after
+                    // wake. Paused and stopped players are not saved.
                     if (isPersistentlyRunning)
                     {
                         var state = new PlayerRecoveryState
@@ -252,7 +251,7 @@ public sealed class PowerManagementService : BackgroundService
                 _logger.LogInformation("[PowerManagement] Retrieved {Count} player states to recover", statesToRecover.Count);
             }
             
-            // An empty set means nothing was Playing or Paused at the last Suspend, or no Suspend
+            // An empty set means nothing was Playing at the last Suspend, or no Suspend
             // was seen.
             if (statesToRecover.Count == 0)
             {
