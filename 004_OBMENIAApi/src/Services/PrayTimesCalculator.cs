@@ -163,10 +163,9 @@ public sealed class PrayTimesCalculator : IPrayerTimeCalculator
     {
         // A NaN time that no rule replaced becomes 00:00 of the local date.
         if (double.IsNaN(hours)) hours = 0;
-        // The time is wrapped into [0, 24) on the same date, so −0.5 becomes 23:30 and 24.25
-        // becomes 00:15.
-        var h = (hours % 24.0 + 24.0) % 24.0;
-        var seconds = h * 3600.0;
+        // The time is counted from 00:00 of the date, so −0.5 becomes 23:30 of the previous day
+        // and 24.25 becomes 00:15 of the next day.
+        var seconds = hours * 3600.0;
         var local = new DateTime(date.Year, date.Month, date.Day, 0, 0, 0, DateTimeKind.Unspecified).AddSeconds(seconds);
         return new DateTimeOffset(local, offset);
     }
