@@ -840,11 +840,9 @@ public sealed class SchedulerService : BackgroundService, IScheduler
                         await _playerManager.StopAsync(playerId, ct);
                         break;
                     case "togglePlay":
-                        // Playing pauses, Stopped receives StopAsync, and any other state plays.
+                        // Playing pauses, and any other state, Stopped included, plays.
                         if (player.State == PlaybackState.Playing)
                             await _playerManager.PauseAsync(playerId, ct);
-                        else if (player.State == PlaybackState.Stopped)
-                            await _playerManager.StopAsync(playerId, ct);
                         else
                             await _playerManager.PlayAsync(playerId, ct);
                         break;
