@@ -24,6 +24,8 @@ public sealed class UserManager : IUserManager
 	private readonly Lock _fileLock = new();
 	private readonly string _usersFilePath;
 	private List<User> _users = [];
+	// Set when the users file exists but could not be read; SaveUsers then leaves the file alone.
+	private bool _usersFileUnreadable;
 	private readonly ConcurrentDictionary<string, AuthSession> _sessions = new();
 
 	/// <summary>
@@ -172,7 +174,7 @@ public sealed class UserManager : IUserManager
 			// Don't allow deleting the last admin (AI accounts still don't count — see UpdateAsync).
 			if (user.Role == UserRole.Admin && !user.IsAiAccount)
 			{
-				var adminCount = _users.Count(u => u.Role == UserRole.Admin && !u.IsAiAccount);
+				var adminCount = _users.Count(u => u.Role == UserRole.Admin && !u.IsAiAccount && (u.IsEnabled || !user.IsEnabled));
 				if (adminCount <= 1)
 				{
 					_logger.LogWarning("Cannot delete the last admin user '{Username}'", user.Username);
@@ -411,14 +413,16 @@ public sealed class UserManager : IUserManager
 		catch (Exception ex)
 		{
 			_logger.LogError(ex, "Failed to load users from {Path}", _usersFilePath);
-			// A failed read leaves the list empty, and the next SaveUsers writes that list over
-			// the file.
+			// The list stays empty, and SaveUsers refuses to write it over the unreadable file.
 			_users = [];
+			_usersFileUnreadable = true;
 		}
 	}
 
 	private void SaveUsers()
 	{
+		if (_usersFileUnreadable)
+			throw new InvalidOperationException($"{_usersFilePath} could not be read, so it is not overwritten");
 		try
 		{
 			var json = JsonSerializer.Serialize(_users, ObmeniaJsonContext.Default.ListUser);
@@ -426,9 +430,9 @@ public sealed class UserManager : IUserManager
 		}
 		catch (Exception ex)
 		{
-			// Errors are logged and swallowed, so the change stays in memory and callers still
-			// report success.
+			// Errors are logged and rethrown, so callers do not report success.
 			_logger.LogError(ex, "Failed to save users to {Path}", _usersFilePath);
+			throw;
 		}
 	}
 
