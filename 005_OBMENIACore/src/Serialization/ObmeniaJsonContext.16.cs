@@ -15,7 +15,7 @@ namespace OBMENIA.Core.Serialization;
 /// под trimming и AOT-компиляцией. Все entity-типы перечислены явно,
 /// поэтому при добавлении нового сложного VO или entity необходимо расширить этот контекст.
 /// </remarks>
-[System.Text.Json.Serialization.JsonSourceGenerationOptions(WriteIndented = true, PropertyNamingPolicy = System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+[System.Text.Json.Serialization.JsonSourceGenerationOptions(WriteIndented = true, IncludeFields = true, PropertyNamingPolicy = System.Text.Json.Serialization.JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
 [System.Text.Json.Serialization.JsonSerializable(typeof(Device))]
 [System.Text.Json.Serialization.JsonSerializable(typeof(InputDevice))]
 [System.Text.Json.Serialization.JsonSerializable(typeof(Zone))]
