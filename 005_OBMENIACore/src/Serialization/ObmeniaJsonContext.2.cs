@@ -139,6 +139,7 @@ namespace OBMENIA.Core.Serialization;
 [JsonSerializable(typeof(System.DateTimeOffset?))]
 [JsonSourceGenerationOptions(
     WriteIndented = true,
+    IncludeFields = true,
     PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
 )]
