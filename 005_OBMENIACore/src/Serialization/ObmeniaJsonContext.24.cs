@@ -14,7 +14,8 @@ using System.Text.Json.Serialization;
 [JsonSourceGenerationOptions(
     WriteIndented = true,
     PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
-    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    IncludeFields = true)]
 [JsonSerializable(typeof(Device))]
 [JsonSerializable(typeof(InputDevice))]
 [JsonSerializable(typeof(Zone))]
