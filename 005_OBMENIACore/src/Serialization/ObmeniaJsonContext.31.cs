@@ -14,7 +14,7 @@ namespace OBMENIA.Core.Serialization;
 /// inspection models. Using this context (instead of the reflection-based default)
 /// lets System.Text.Json serialize these types without runtime reflection.
 /// </summary>
-[JsonSourceGenerationOptions(WriteIndented = true, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSourceGenerationOptions(WriteIndented = true, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, IncludeFields = true)]
 [JsonSerializable(typeof(Device))]
 [JsonSerializable(typeof(InputDevice))]
 [JsonSerializable(typeof(Zone))]
