@@ -166,6 +166,7 @@ namespace OBMENIA.Core.Serialization;
 
 [JsonSourceGenerationOptions(
     WriteIndented = true,
+    IncludeFields = true,
     PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
 public partial class ObmeniaJsonContext : JsonSerializerContext { }
