@@ -12,6 +12,7 @@ namespace OBMENIA.Core.Serialization;
 /// </summary>
 [JsonSourceGenerationOptions(
     WriteIndented = true,
+    IncludeFields = true,
     PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
 // ── Entities ─────────────────────────────────────────────────────────────────
