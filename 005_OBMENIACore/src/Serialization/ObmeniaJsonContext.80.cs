@@ -17,7 +17,8 @@ namespace OBMENIA.Core.Serialization;
 [JsonSourceGenerationOptions(
     WriteIndented = true,
     PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
-    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    IncludeFields = true)]
 [JsonSerializable(typeof(global::OBMENIA.Core.Domain.Entities.Device))]
 [JsonSerializable(typeof(global::OBMENIA.Core.Domain.Entities.InputDevice))]
 [JsonSerializable(typeof(global::OBMENIA.Core.Domain.Entities.Zone))]
