@@ -16,7 +16,8 @@ namespace OBMENIA.Core.Serialization
     /// </summary>
     [JsonSourceGenerationOptions(WriteIndented = true,
         PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        IncludeFields = true)]
     // Entities
     [JsonSerializable(typeof(Device))]
     [JsonSerializable(typeof(InputDevice))]
