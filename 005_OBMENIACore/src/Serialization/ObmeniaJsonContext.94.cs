@@ -146,6 +146,7 @@ namespace OBMENIA.Core.Serialization;
 [JsonSerializable(typeof(DateTimeOffset?))]
 [JsonSourceGenerationOptions(
     WriteIndented = true,
+    IncludeFields = true,
     PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
 public partial class ObmeniaJsonContext : JsonSerializerContext
