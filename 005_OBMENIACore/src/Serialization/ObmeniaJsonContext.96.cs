@@ -10,7 +10,7 @@ using OBMENIA.Core.Abstractions;
 
 namespace OBMENIA.Core.Serialization;
 
-[JsonSourceGenerationOptions(WriteIndented = true, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSourceGenerationOptions(WriteIndented = true, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, IncludeFields = true)]
 [JsonSerializable(typeof(Device))]
 [JsonSerializable(typeof(InputDevice))]
 [JsonSerializable(typeof(Zone))]
