@@ -10,7 +10,8 @@ namespace OBMENIA.Core.Serialization;
 [JsonSourceGenerationOptions(
     WriteIndented = true,
     PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
-    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    IncludeFields = true)]
 [JsonSerializable(typeof(Device))]
 [JsonSerializable(typeof(InputDevice))]
 [JsonSerializable(typeof(Zone))]
