@@ -1,5 +1,6 @@
 using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Core.Domain.ValueObjects;
+using System.Globalization;
 
 namespace OBMENIA.Core.Utils;
 
@@ -49,7 +50,7 @@ public static class PlaylistParser
                 if (parts.Length > 0)
                 {
                     // Non-positive durations such as -1, meaning unknown, leave the duration at 0.
-                    if (double.TryParse(parts[0], out var duration) && duration > 0)
+                    if (double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var duration) && duration > 0)
                     {
                         currentDuration = duration;
                     }
