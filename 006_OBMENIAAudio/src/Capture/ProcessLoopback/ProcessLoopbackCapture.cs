@@ -122,6 +122,20 @@ internal sealed class ProcessLoopbackCapture : IDisposable
                     // afterwards.
                     _audioClient = await handler.CompletionTask.WaitAsync(ct).ConfigureAwait(false);
                 }
+                catch (OperationCanceledException)
+                {
+                    // Activation still uses the parameter block and handler until it completes,
+                    // so it is awaited here and any client it yields is released.
+                    try
+                    {
+                        nint lateClient = await handler.CompletionTask.ConfigureAwait(false);
+                        SafeRelease(ref lateClient);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    throw;
+                }
                 finally
                 {
                     if (activationOp != IntPtr.Zero)
