@@ -1795,6 +1795,21 @@ public sealed class BassAudioEngine : IAudioEngine
     }
 
     /// <summary>
+    /// An offline placeholder whose endpoint is present again is brought back online and reported
+    /// as added. Returns false when no offline placeholder has this id.
+    /// </summary>
+    private bool RestoreOfflineInput(Guid deviceId, bool isEnabled, List<Guid>? addedInputIds)
+    {
+        var offlineInput = _inputDevices.FirstOrDefault(d => d.Id == deviceId && !d.IsEnabled);
+        if (offlineInput == null)
+            return false;
+        offlineInput.IsEnabled = isEnabled;
+        addedInputIds?.Add(offlineInput.Id);
+        logger.LogInformation("WASAPI input device back online: {Name}", offlineInput.Name);
+        return true;
+    }
+
+    /// <summary>
     /// Refreshes input devices incrementally: adds new devices and marks missing devices as offline.
     /// </summary>
     private void RefreshInputDevicesIncremental(DeviceRefreshResult result)
@@ -1968,7 +1983,7 @@ public sealed class BassAudioEngine : IAudioEngine
                 if (info.MixChannels > 1)
                 {
                     var allChannelsInputId = GuidHelper.Create($"{name}|{DeviceType.Wasapi}|Loopback|All");
-                    if (!InputDeviceAlreadyPresent(allChannelsInputId))
+                    if (!RestoreOfflineInput(allChannelsInputId, info.IsEnabled, addedInputIds) && !InputDeviceAlreadyPresent(allChannelsInputId))
                     {
                         int inputDeviceNumber = ++_inputDeviceCounter;
                         var inputDevice = new InputDevice(
@@ -1995,7 +2010,7 @@ public sealed class BassAudioEngine : IAudioEngine
                 for (int ch = 0; ch < info.MixChannels; ch++)
                 {
                     var loopChannelId = GuidHelper.Create($"{name}|{DeviceType.Wasapi}|Loopback|{ch}");
-                    if (!InputDeviceAlreadyPresent(loopChannelId))
+                    if (!RestoreOfflineInput(loopChannelId, info.IsEnabled, addedInputIds) && !InputDeviceAlreadyPresent(loopChannelId))
                     {
                         int inputDeviceNumber = ++_inputDeviceCounter;
                         var inputDevice = new InputDevice(
@@ -2022,7 +2037,7 @@ public sealed class BassAudioEngine : IAudioEngine
 
             // Regular input device
             var inputDeviceId = GuidHelper.Create($"{name}|{DeviceType.Wasapi}");
-            if (!InputDeviceAlreadyPresent(inputDeviceId))
+            if (!RestoreOfflineInput(inputDeviceId, info.IsEnabled, addedInputIds) && !InputDeviceAlreadyPresent(inputDeviceId))
             {
                 int inputDeviceNumber = ++_inputDeviceCounter;
                 var inputDevice = new InputDevice(
