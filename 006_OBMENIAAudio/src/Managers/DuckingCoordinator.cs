@@ -213,14 +213,16 @@ public sealed class DuckingCoordinator
     /// <summary>Called when a player is unregistered - force-drop all references.</summary>
     public void ForgetPlayer(Guid playerId)
     {
+        SplitterDucker? splitter;
+        SourceDucker? source;
         using (_lock.EnterScope())
         {
             _baseGains.Remove(playerId);
             _crossfadingPlayers.Remove(playerId);
             // Only the Microphone splitter entry and the Jingle source entry owned by this player
             // are dropped; other kinds it owns stay registered.
-            _splitterDuckers.Remove(new DuckerKey(DuckerKind.Microphone, playerId));
-            _sourceDuckers.Remove(new DuckerKey(DuckerKind.Jingle, playerId));
+            _splitterDuckers.Remove(new DuckerKey(DuckerKind.Microphone, playerId), out splitter);
+            _sourceDuckers.Remove(new DuckerKey(DuckerKind.Jingle, playerId), out source);
             // Targets are edited in place through the records' HashSets, which stay reachable only
             // through these dictionaries.
             foreach (var (_, ducker) in _splitterDuckers)
@@ -228,6 +230,13 @@ public sealed class DuckingCoordinator
             foreach (var (_, ducker) in _sourceDuckers)
                 ducker.PlayerIds.Remove(playerId);
         }
+
+        if (splitter is not null)
+            foreach (var (targetPlayerId, zoneId) in splitter.Targets)
+                ApplySplitter(targetPlayerId, zoneId, splitter.FadeMs);
+        if (source is not null)
+            foreach (var targetPlayerId in source.PlayerIds)
+                ApplySource(targetPlayerId, source.FadeMs);
     }
 
     // --- splitter target path ---
