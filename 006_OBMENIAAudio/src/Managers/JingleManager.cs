@@ -20,6 +20,8 @@ public sealed class JingleManager : IJingleManager
     private readonly DuckingCoordinator _duckingCoordinator;
     private readonly ILogger<JingleManager> _logger;
     private readonly Lock _lock = new();
+    // Serializes setup of target playback so one target is never set up by two calls at once.
+    private readonly Lock _playLock = new();
     private readonly Dictionary<Guid, Jingle> _jingles = new();
     private AppSettings _settings = new();
     private Func<bool> _isPlaybackLicensed = () => true;
@@ -159,8 +161,11 @@ public sealed class JingleManager : IJingleManager
             foreach (var id in ids) jingle.LastTargetIds.Add(id);
         }
 
-        foreach (var targetId in ids)
-            PlayOnTarget(jingle, targetType, targetId);
+        lock (_playLock)
+        {
+            foreach (var targetId in ids)
+                PlayOnTarget(jingle, targetType, targetId);
+        }
 
         _logger.LogInformation("Playing jingle {Name} on {Count} {TargetType}: [{Targets}]",
             jingle.Name, ids.Count, targetType, string.Join(", ", ids));
