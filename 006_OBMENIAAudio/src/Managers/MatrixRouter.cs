@@ -410,8 +410,8 @@ public sealed class MatrixRouter(ILogger<MatrixRouter> logger, IAudioEngine audi
     {
         lock (_lock)
         {
-            // Only the route set is removed here; any splitter streams stay in _splitterStreams
-            // and keep feeding their zone mixers.
+            // The player's splitter streams are detached and freed along with the route set.
+            FreeSplittersInternal(k => k.PlayerId == playerId);
             if (_playerToZones.Remove(playerId))
             {
                 _logger.LogInformation("Cleared all routes for player {Player}", PlayerLabel(playerId));
@@ -440,7 +440,23 @@ public sealed class MatrixRouter(ILogger<MatrixRouter> logger, IAudioEngine audi
             // Players left with no zones are removed in a second pass, because a dictionary cannot
             // be changed while it is enumerated.
             foreach (var playerId in _playerToZones.Where(kvp => kvp.Value.Count == 0).Select(kvp => kvp.Key).ToList()) _playerToZones.Remove(playerId);
+            FreeSplittersInternal(k => k.ZoneId == zoneId);
             return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>
+    /// Detach from their mixers and free every tracked splitter whose key matches.
+    /// Must be called with _lock held.
+    /// </summary>
+    private void FreeSplittersInternal(Func<(Guid PlayerId, Guid ZoneId), bool> match)
+    {
+        foreach (var key in _splitterStreams.Keys.Where(match).ToList())
+        {
+            var handle = _splitterStreams[key];
+            BassMix.MixerRemoveChannel(handle);
+            Bass.StreamFree(handle);
+            _splitterStreams.Remove(key);
         }
     }
 
@@ -516,10 +532,11 @@ public sealed class MatrixRouter(ILogger<MatrixRouter> logger, IAudioEngine audi
     {
         lock (_lock)
         {
-            // Only the route table is replaced; existing splitter streams are not built or freed
-            // here.
+            // The route table is replaced; splitters of dropped routes are freed, and no new
+            // splitter streams are built here.
             _playerToZones.Clear();
             foreach (var (playerId, zoneIds) in routes) _playerToZones[playerId] = [.. zoneIds];
+            FreeSplittersInternal(k => !(_playerToZones.TryGetValue(k.PlayerId, out var kept) && kept.Contains(k.ZoneId)));
             _logger.LogInformation("Matrix routing updated: {PlayerCount} players configured", routes.Count);
             return Task.CompletedTask;
         }
