@@ -273,11 +273,25 @@ namespace OBMENIA.Audio.Managers
 
                 // Remember current track ID
                 Guid? currentTrackId = null;
-                // CurrentIndex is read as a direct Tracks index here whatever the mode, and
-                // ShuffleOrder is not rebuilt.
-                if (playlist.CurrentIndex >= 0 && playlist.CurrentIndex < playlist.Tracks.Count)
+                // In shuffle mode CurrentIndex is a position in ShuffleOrder, so it is mapped
+                // through ShuffleOrder first; ShuffleOrder is rebuilt after the reorder.
+                if (playlist.CurrentIndex >= 0)
                 {
-                    currentTrackId = playlist.Tracks[playlist.CurrentIndex].Id;
+                    if (playlist.Mode == PlaybackMode.Shuffle && playlist.ShuffleOrder != null)
+                    {
+                        if (playlist.CurrentIndex < playlist.ShuffleOrder.Count)
+                        {
+                            var originalIndex = playlist.ShuffleOrder[playlist.CurrentIndex];
+                            if (originalIndex >= 0 && originalIndex < playlist.Tracks.Count)
+                            {
+                                currentTrackId = playlist.Tracks[originalIndex].Id;
+                            }
+                        }
+                    }
+                    else if (playlist.CurrentIndex < playlist.Tracks.Count)
+                    {
+                        currentTrackId = playlist.Tracks[playlist.CurrentIndex].Id;
+                    }
                 }
 
                 // The new list is built in full before Tracks is cleared, so the lookups read the
@@ -291,6 +305,19 @@ namespace OBMENIA.Audio.Managers
                 {
                     // Matching by Id finds the first track with that Id if Ids repeat.
                     playlist.CurrentIndex = playlist.Tracks.FindIndex(t => t.Id == currentTrackId);
+                }
+
+                if (playlist.Mode == PlaybackMode.Shuffle && playlist.ShuffleOrder != null)
+                {
+                    var rand = new Random();
+                    playlist.ShuffleOrder = Enumerable.Range(0, playlist.Tracks.Count)
+                        .OrderBy(_ => rand.Next())
+                        .ToList();
+
+                    if (currentTrackId.HasValue && playlist.CurrentIndex >= 0)
+                    {
+                        playlist.CurrentIndex = playlist.ShuffleOrder.IndexOf(playlist.CurrentIndex);
+                    }
                 }
 
                 _logger.LogDebug("Reordered tracks in playlist {Id}. New CurrentIndex: {Index}", id, playlist.CurrentIndex);

@@ -311,13 +311,10 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
                 throw new InvalidOperationException("New order must have same count as tracks");
             }
 
-            // The current track is remembered by Id rather than by reference, and it is read as a
-            // plain track position even in Shuffle mode, where ShuffleOrder is not rebuilt here.
-            Guid? currentTrackId = null;
-            if (playlist.CurrentIndex >= 0 && playlist.CurrentIndex < playlist.Tracks.Count)
-            {
-                currentTrackId = playlist.Tracks[playlist.CurrentIndex].Id;
-            }
+            // The current track is remembered by Id rather than by reference. In Shuffle mode
+            // CurrentIndex is a shuffle slot, so it is resolved through ShuffleOrder, which is
+            // rebuilt after the reorder.
+            Guid? currentTrackId = ResolveCurrentTrack(playlist)?.Id;
 
             // Apply order to domain state first
             var reordered = orderList.Select(index => playlist.Tracks[index]).ToList();
@@ -327,6 +324,19 @@ public sealed class SqlitePlaylistManager : IPlaylistManager
             if (currentTrackId != null)
             {
                 playlist.CurrentIndex = playlist.Tracks.FindIndex(t => t.Id == currentTrackId);
+            }
+
+            if (playlist.Mode == PlaybackMode.Shuffle && playlist.ShuffleOrder != null)
+            {
+                var rng = new Random();
+                playlist.ShuffleOrder = Enumerable.Range(0, playlist.Tracks.Count)
+                    .OrderBy(_ => rng.Next())
+                    .ToList();
+
+                if (currentTrackId != null && playlist.CurrentIndex >= 0)
+                {
+                    playlist.CurrentIndex = playlist.ShuffleOrder.IndexOf(playlist.CurrentIndex);
+                }
             }
         }
 

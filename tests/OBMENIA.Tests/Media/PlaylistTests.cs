@@ -34,6 +34,20 @@ public class PlaylistTests
     }
 
     [Fact]
+    public async Task Reordering_a_shuffled_playlist_keeps_the_current_track()
+    {
+        using var bed = new MediaTestBed();
+        var playlist = await bed.Playlists.CreateAsync(new Playlist(Guid.NewGuid(), "Mix") { Mode = PlaybackMode.Shuffle });
+        await bed.Playlists.AddTracksAsync(playlist.Id, new[] { "A", "B", "C" }.Select(t => new Track(Guid.NewGuid(), bed.WriteWav(t + ".wav", 1, 1), t)));
+        playlist.ShuffleOrder = [2, 0, 1];
+        playlist.CurrentIndex = 0;
+
+        await bed.Playlists.ReorderTracksAsync(playlist.Id, [2, 1, 0]);
+
+        Assert.Equal("C", playlist.Tracks[playlist.ShuffleOrder![playlist.CurrentIndex]].Title);
+    }
+
+    [Fact]
     public async Task M3U_import_probes_durations_and_export_writes_it_back_while_reimport_resyncs()
     {
         using var bed = new MediaTestBed();
