@@ -332,7 +332,7 @@ public sealed class WorkspaceManager : IWorkspaceManager
         }
 
         // Version 1.0 workspaces embed their playlists; newer ones reference playlists kept in the database.
-        var usesPlaylistDatabase = workspace.Version != "1.0" || workspace.PlaylistIds is not null;
+        var usesPlaylistDatabase = workspace.Version != "1.0" || workspace.PlaylistIds is { Count: > 0 };
         if (usesPlaylistDatabase)
         {
             var databasePlaylists = await playlistManager.GetAllAsync(true, cancellationToken);
@@ -557,12 +557,12 @@ public sealed class WorkspaceManager : IWorkspaceManager
                             newZoneIds.Add(newZoneId);
                     }
 
+                    // Clear any existing routes, then attach the correct ones.
+                    // Without this, switching workspaces leaves the player routed to zones from BOTH workspaces.
+                    if (inputPlayer.RoutedZoneIds.Count > 0)
+                        await matrixRouter.ClearPlayerRoutesAsync(inputPlayer.Id, cancellationToken);
                     if (newZoneIds.Count > 0)
                     {
-                        // Clear any existing routes, then attach the correct ones.
-                        // Without this, switching workspaces leaves the player routed to zones from BOTH workspaces.
-                        if (inputPlayer.RoutedZoneIds.Count > 0)
-                            await matrixRouter.ClearPlayerRoutesAsync(inputPlayer.Id, cancellationToken);
                         await playerManager.AttachToZonesAsync(inputPlayer.Id, newZoneIds, cancellationToken);
                         logger.LogDebug("Restored {ZoneCount} zone routes for input player '{Name}' ({Id})",
                             newZoneIds.Count, inputPlayer.Name, inputPlayer.Id);
