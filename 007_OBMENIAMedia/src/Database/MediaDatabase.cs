@@ -890,6 +890,8 @@ public sealed class MediaDatabase : IDisposable
         {
             await using var conn = await OpenConnectionAsync(ct);
 
+            await using var tx = await conn.BeginTransactionAsync(ct);
+
             // Delete old track rows
             await using var delCmd = conn.CreateCommand();
             delCmd.CommandText = "DELETE FROM playlist_tracks WHERE playlist_id = @pid";
@@ -899,6 +901,8 @@ public sealed class MediaDatabase : IDisposable
             // Insert current tracks at their new positions
             for (var pos = 0; pos < tracks.Count; pos++)
                 await InsertPlaylistTrackInternalAsync(conn, playlistId, tracks[pos], pos, ct);
+
+            await tx.CommitAsync(ct);
         }
         finally
         {
