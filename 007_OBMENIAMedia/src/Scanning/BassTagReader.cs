@@ -107,8 +107,10 @@ public sealed class BassTagReader
             _ => info.ChannelType.ToString()
         };
 
-        // Determine bit depth from resolution flags
-        file.BitsPerSample = (info.Resolution & Resolution.Float) != 0 ? 32
+        // Determine bit depth from the source's original resolution, else from resolution flags
+        var originalBits = info.OriginalResolution & 0xFFFF;
+        file.BitsPerSample = originalBits > 0 ? originalBits
+            : (info.Resolution & Resolution.Float) != 0 ? 32
             : (info.Resolution & Resolution.Byte) != 0 ? 8
             : 16;
     }
