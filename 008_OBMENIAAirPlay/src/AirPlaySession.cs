@@ -51,6 +51,8 @@ internal sealed class AirPlaySession : IAsyncDisposable
     private readonly Lock _decodeLock = new();
     private bool _claimed;
     private bool _ended;
+    /// <summary>Set by a handler whose reply must be written before the session ends.</summary>
+    private string? _pendingEndReason;
 
     private bool _recording;
     private string? _nonce;
@@ -130,6 +132,11 @@ internal sealed class AirPlaySession : IAsyncDisposable
                 {
                     var response = Handle(request, local, remote);
                     await stream.WriteAsync(response.ToBytes(request.CSeq, _host.ServerVersion), linked.Token).ConfigureAwait(false);
+                    if (_pendingEndReason is not null)
+                    {
+                        await EndAsync(_pendingEndReason).ConfigureAwait(false);
+                        break;
+                    }
 
                     buffer.AsSpan(consumed, filled - consumed).CopyTo(buffer);
                     filled -= consumed;
@@ -192,7 +199,7 @@ internal sealed class AirPlaySession : IAsyncDisposable
             // A request that fails after this session claimed the receiver ends the session, which
             // frees the receiver for another sender.
             if (_claimed)
-                _ = EndAsync("bad request");
+                _pendingEndReason = "bad request";
             return RtspResponse.Status(400, "Bad Request");
         }
     }
@@ -300,7 +307,7 @@ internal sealed class AirPlaySession : IAsyncDisposable
         if (_p1 < 0 || _p2 < 0 || _p3 < 0)
         {
             _logger.LogWarning("AirPlay: no free UDP ports for session from {Remote} — widen AirPlayUdpPortCount", remote);
-            _ = EndAsync("no UDP ports");
+            _pendingEndReason = "no UDP ports";
             return RtspResponse.Status(453, "Not Enough Bandwidth");
         }
 
@@ -385,7 +392,7 @@ internal sealed class AirPlaySession : IAsyncDisposable
 
     private RtspResponse HandleTeardown()
     {
-        _ = EndAsync("teardown");
+        _pendingEndReason = "teardown";
         return RtspResponse.Ok();
     }
 

@@ -86,8 +86,8 @@ public sealed class AirPlayReceiverTests
             Assert.Equal(-15f, await volume.Task.WaitAsync(Wait));
             Assert.Equal(new AirPlayMetadata("Song", "Artist", "Album"), await metadata.Task.WaitAsync(Wait));
 
-            // TEARDOWN ends the session and frees the receiver for the next sender.
-            await sender.WriteAsync(RtspSender.Build("TEARDOWN", null, []));
+            // TEARDOWN is answered, then ends the session and frees the receiver for the next sender.
+            Assert.Equal(200, (await sender.RequestAsync("TEARDOWN")).Status);
             await released.Task.WaitAsync(Wait);
             Assert.Equal(AirPlayReceiverState.Advertising, receiver.State);
         }
