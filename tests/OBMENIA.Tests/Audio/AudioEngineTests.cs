@@ -63,6 +63,22 @@ public sealed class AudioEngineTests
     }
 
     [Fact]
+    public async Task ClearedPlayerRoutes_SilenceThePlayerInTheZone()
+    {
+        await using var rig = await AudioRig.StartAsync();
+        var zone = await rig.AddZoneAsync();
+        var player = await rig.AddPlayerAsync(zone, rig.Playlist(30));
+        await rig.Players.PlayAsync(player.Id);
+        async Task<float> PeakAsync() { await Task.Delay(300); return (await rig.Zones.GetLevelsAsync(zone.Id)).Peak; }
+
+        var routed = await PeakAsync();
+        await rig.Router.ClearPlayerRoutesAsync(player.Id);
+
+        Assert.InRange(routed, 0.4f, 0.6f);
+        Assert.Equal(0f, await PeakAsync());
+    }
+
+    [Fact]
     public async Task LevelMetering_YieldsFramesWithThePlayingSource()
     {
         await using var rig = await AudioRig.StartAsync();

@@ -270,6 +270,30 @@ public sealed class JingleTtsSchedulerJobTests(ApiApp app)
     }
 
     [Fact]
+    public async Task A_toggle_play_task_starts_a_stopped_player()
+    {
+        var players = Get<IPlayerManager>();
+        await using var stage = await Stage.StartAsync(app);
+        await players.StopAsync(stage.Player);
+        var tasks = new List<Guid>();
+        try
+        {
+            var toggle = await CreateTaskAsync(tasks, new
+            {
+                name = "Toggle", triggerType = "Once", startTime = DateTimeOffset.UtcNow.AddHours(1), actionType = "PlayerControl",
+                targetId = stage.Player, actionParameters = JsonSerializer.Serialize(new { command = "togglePlay" }),
+            });
+
+            Assert.Equal(204, (await CallAsync("POST", $"/api/scheduler/tasks/{toggle}/trigger")).Status);
+            Assert.Equal(PlaybackState.Playing, (await players.GetByIdAsync(stage.Player))!.State);
+        }
+        finally
+        {
+            foreach (var id in tasks) await Get<IScheduler>().DeleteTaskAsync(id);
+        }
+    }
+
+    [Fact]
     public async Task A_bad_cron_a_past_once_or_no_venue_never_runs_and_bad_names_and_trigger_types_are_refused()
     {
         var tasks = new List<Guid>();

@@ -147,6 +147,17 @@ public sealed class SystemJobTests(ApiApp app)
     }
 
     [Fact]
+    public async Task An_unreadable_users_file_is_not_overwritten_by_the_next_change()
+    {
+        var path = Path.Combine(app.Home, Unique("users-") + ".json");
+        File.WriteAllText(path, "{ not json");
+        var users = new UserManager(NullLogger<UserManager>.Instance, path);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => users.CreateAsync(Unique("admin-"), "pw1234", UserRole.Admin));
+        Assert.Equal("{ not json", File.ReadAllText(path));
+    }
+
+    [Fact]
     public async Task Workspace_assignments_limit_the_players_an_operator_sees()
     {
         var players = S<IPlayerManager>();
@@ -243,9 +254,12 @@ public sealed class SystemJobTests(ApiApp app)
 
         var rate = await Route("PUT", "/api/settings", new { sampleRate = 7999 });
         var name = await Route("PUT", "/api/settings", new { instanceName = "a.b" });
+        // A valid field before a refused one is not applied either.
+        var port = await Route("PUT", "/api/settings", new { sampleRate = 8000, apiPort = 80 });
 
         Assert.Equal("Sample rate must be between 8000 and 192000 Hz", rate.Body.GetString());
         Assert.Equal("Instance name cannot contain '.'.", name.Body.GetString());
+        Assert.Equal("API port must be between 1024 and 65535", port.Body.GetString());
         Assert.Equal(before, S<AppSettings>().SampleRate);
     }
 
