@@ -785,8 +785,8 @@ public partial class Program
             }
             if (matrixRouter is MatrixRouter mr)
             {
-                var pm3 = playerManager as PlayerManager;
-                mr.SetDuckingCoordinator(duckingCoordinator, pm3 is not null ? pm3.RefreshMicrophoneDucks : null);
+                var concretePlayerManager = playerManager as PlayerManager;
+                mr.SetDuckingCoordinator(duckingCoordinator, concretePlayerManager is not null ? concretePlayerManager.RefreshMicrophoneDucks : null);
             }
             if (zoneManager is ZoneManager zm)
             {

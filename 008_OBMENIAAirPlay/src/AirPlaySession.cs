@@ -117,7 +117,7 @@ internal sealed class AirPlaySession : IAsyncDisposable
                 if (filled == buffer.Length)
                 {
                     if (buffer.Length >= MaxRtspBufferBytes)
-                        throw new FormatException($"RTSP request exceeds {2048} KB");
+                        throw new FormatException($"RTSP request exceeds {MaxRtspBufferBytes / 1024} KB");
                     Array.Resize(ref buffer, Math.Min(buffer.Length * 2, MaxRtspBufferBytes));
                 }
 

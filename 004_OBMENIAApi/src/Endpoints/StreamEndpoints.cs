@@ -226,7 +226,7 @@ public static class StreamEndpoints
                         RoutingChangedEvent e => e.PlayerId == id,
                         _ => false
                     };
-                    return isForPlayer ? ((string EventType, string Payload)?)(evt.EventType, SerializeEvent(evt)) : null;
+                    return isForPlayer ? (evt.EventType, SerializeEvent(evt)) : null;
                 },
                 cancellationToken);
         }

@@ -675,7 +675,7 @@ public static class ZonesEndpoints
             // When there are no free channels, CreateManyAsync is not called and the response
             // lists no zones.
             var created = defs.Count == 0
-                ? (IReadOnlyList<Zone>)Array.Empty<Zone>()
+                ? Array.Empty<Zone>()
                 : await zoneManager.CreateManyAsync(defs);
 
             int channelsPerZone = request.IsStereo ? 2 : 1;

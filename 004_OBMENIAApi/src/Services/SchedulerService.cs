@@ -534,7 +534,7 @@ public sealed class SchedulerService : BackgroundService, IScheduler
         // in the future.
         var result = task.TriggerType switch
         {
-            TriggerType.Once => task.StartTime > now ? task.StartTime : null as DateTimeOffset?,
+            TriggerType.Once => task.StartTime > now ? task.StartTime : null,
             TriggerType.Interval => CalculateIntervalNext(task, earliest),
             TriggerType.Daily => IsStartDateInFuture(task.StartTime, now, tz) ? null : CalculateDailyNext(task, now, tz),
             TriggerType.Weekly => IsStartDateInFuture(task.StartTime, now, tz) ? null : CalculateWeeklyNext(task, now, tz),

@@ -274,9 +274,8 @@ public sealed class JingleManager : IJingleManager
             return;
         }
 
-        // The fade duration is truncated to whole milliseconds. It sets both the duck fade and the
-        // delay before the clip starts.
-        var fadeDurationMs = (int)jingle.FadeDurationMs;
+        // The fade duration sets both the duck fade and the delay before the clip starts.
+        var fadeDurationMs = jingle.FadeDurationMs;
         var duckKey = new DuckerKey(DuckerKind.Jingle, targetId);
 
         if (targetType == JingleTargetType.Players)

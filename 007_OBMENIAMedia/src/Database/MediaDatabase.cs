@@ -766,7 +766,7 @@ public sealed class MediaDatabase : IDisposable
             cmd.Parameters.AddWithValue("@name", name);
             cmd.Parameters.AddWithValue("@mode", mode.ToString());
             cmd.Parameters.AddWithValue("@idx", currentIndex);
-            cmd.Parameters.AddWithValue("@shuffle", shuffleOrder is null ? DBNull.Value : (object)JsonSerializer.Serialize(shuffleOrder, MediaJsonContext.Default.ListInt32));
+            cmd.Parameters.AddWithValue("@shuffle", shuffleOrder is null ? DBNull.Value : JsonSerializer.Serialize(shuffleOrder, MediaJsonContext.Default.ListInt32));
             cmd.Parameters.AddWithValue("@source", sourcePath ?? (object)DBNull.Value);
             cmd.Parameters.AddWithValue("@fav", isFavorite ? 1 : 0);
             cmd.Parameters.AddWithValue("@transient", isTransient ? 1 : 0);
@@ -1098,7 +1098,7 @@ public sealed class MediaDatabase : IDisposable
             cmd.Parameters.AddWithValue("@name", playlist.Name);
             cmd.Parameters.AddWithValue("@mode", playlist.Mode.ToString());
             cmd.Parameters.AddWithValue("@idx", playlist.CurrentIndex);
-            cmd.Parameters.AddWithValue("@shuffle", playlist.ShuffleOrder is null ? DBNull.Value : (object)JsonSerializer.Serialize(playlist.ShuffleOrder, MediaJsonContext.Default.ListInt32));
+            cmd.Parameters.AddWithValue("@shuffle", playlist.ShuffleOrder is null ? DBNull.Value : JsonSerializer.Serialize(playlist.ShuffleOrder, MediaJsonContext.Default.ListInt32));
             cmd.Parameters.AddWithValue("@source", playlist.SourcePath ?? (object)DBNull.Value);
             cmd.Parameters.AddWithValue("@fav", playlist.IsFavorite ? 1 : 0);
             cmd.Parameters.AddWithValue("@transient", playlist.IsTransient ? 1 : 0);

@@ -69,7 +69,7 @@ static class RtpPacket
         var seconds = (ulong)(span.Ticks / TimeSpan.TicksPerSecond);
         // Sub-second ticks scaled to a 2^32 fraction: half a second, 5,000,000 ticks, gives
         // 0x80000000.
-        var fraction = ((ulong)(span.Ticks % TimeSpan.TicksPerSecond) << 32) / (ulong)TimeSpan.TicksPerSecond;
+        var fraction = ((ulong)(span.Ticks % TimeSpan.TicksPerSecond) << 32) / TimeSpan.TicksPerSecond;
         return (seconds << 32) | fraction;
     }
 }

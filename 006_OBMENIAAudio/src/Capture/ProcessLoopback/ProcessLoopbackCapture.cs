@@ -79,7 +79,7 @@ internal sealed class ProcessLoopbackCapture : IDisposable
             "VAD\\Process_Loopback",
             IID_IAudioClient,
             &propVariant,
-            (nint)handler.NativePointer,
+            handler.NativePointer,
             out op);
 
         return (hr, ptrParams, op);
