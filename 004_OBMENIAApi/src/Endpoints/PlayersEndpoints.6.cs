@@ -105,7 +105,7 @@ public static partial class PlayersEndpoints
     }
 
     // ==================================================================
-    // AirPlay receiver identity (Phase 2) — the per-device advertised name and
+    // AirPlay receiver identity — the per-device advertised name and
     // the per-device endpoint password.
     //
     // These must be REST-only, NOT MCP tools: the MCP tools run as the agent
@@ -146,7 +146,7 @@ public static partial class PlayersEndpoints
         return TypedResults.NoContent();
     }
 
-    // Auto-retune follow flag (Phase 2) — the device-page toggle for whether
+    // Auto-retune follow flag — the device-page toggle for whether
     // OBMENIA rides the AirPlay sender's volume. Plain PATCH of the columns (no
     // listener restart — the flag is read live when a sender's volume arrives,
     // same as AirPlayBufferFrames). Same gate as the rename/password mutators.
