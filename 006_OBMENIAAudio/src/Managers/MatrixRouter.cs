@@ -1158,13 +1158,7 @@ public sealed class MatrixRouter(ILogger<MatrixRouter> logger, IAudioEngine audi
 
                 foreach (var playerId in _playerToZones.Where(kvp => kvp.Value.Count == 0).Select(kvp => kvp.Key).ToList()) _playerToZones.Remove(playerId);
 
-                foreach (var key in _splitterStreams.Keys.Where(k => oldZoneIds.Contains(k.ZoneId)).ToList())
-                {
-                    var handle = _splitterStreams[key];
-                    BassMix.MixerRemoveChannel(handle);
-                    Bass.StreamFree(handle);
-                    _splitterStreams.Remove(key);
-                }
+                FreeSplittersInternal(k => oldZoneIds.Contains(k.ZoneId));
 
                 foreach (var zid in oldZoneIds)
                 {
@@ -1218,13 +1212,7 @@ public sealed class MatrixRouter(ILogger<MatrixRouter> logger, IAudioEngine audi
     /// </summary>
     private void FreeZoneMixerInternal(Guid zoneId)
     {
-        foreach (var key in _splitterStreams.Keys.Where(k => k.ZoneId == zoneId).ToList())
-        {
-            var handle = _splitterStreams[key];
-            BassMix.MixerRemoveChannel(handle);
-            Bass.StreamFree(handle);
-            _splitterStreams.Remove(key);
-        }
+        FreeSplittersInternal(k => k.ZoneId == zoneId);
 
         if (_dsZoneBridges.Remove(zoneId, out var bridge))
         {
