@@ -8,6 +8,7 @@ using OBMENIA.Core.Utils;
 
 namespace OBMENIA.Tests.Audio;
 
+[Collection(nameof(AudioRig))]
 public sealed class AudioEngineTests
 {
     [Fact]

@@ -36,6 +36,14 @@ internal sealed class RecordingPublisher : IEventPublisher
 }
 
 /// <summary>
+/// Test classes that open the BASS stand-in's devices. Its WASAPI output and device 0 are
+/// process-wide, and an engine's start or shutdown frees what another engine opened on them, so
+/// these classes run one after another.
+/// </summary>
+[CollectionDefinition(nameof(AudioRig))]
+public sealed class AudioRigCollection;
+
+/// <summary>
 /// The audio services wired as Program.cs wires them, on the BASS stand-in's WASAPI output, with
 /// Media's SQLite playlist manager and WAV files in a temp folder.
 /// </summary>

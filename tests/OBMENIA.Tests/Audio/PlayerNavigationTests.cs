@@ -5,6 +5,7 @@ using OBMENIA.Core.Events;
 namespace OBMENIA.Tests.Audio;
 
 /// <summary>PlayerManager's loading and navigation on the stand-in engine, with real WAV tracks.</summary>
+[Collection(nameof(AudioRig))]
 public sealed class PlayerNavigationTests
 {
     [Fact]

@@ -1,7 +1,9 @@
 using OBMENIA.Core.Abstractions;
+using OBMENIA.Tests.Audio;
 
 namespace OBMENIA.Tests.Media;
 
+[Collection(nameof(AudioRig))]
 public class MediaLibraryTests
 {
     [Fact]

@@ -5,9 +5,11 @@ using OBMENIA.Core.Events;
 using OBMENIA.Media.Managers;
 using OBMENIA.Media.Migration;
 using OBMENIA.Media.Services;
+using OBMENIA.Tests.Audio;
 
 namespace OBMENIA.Tests.Media;
 
+[Collection(nameof(AudioRig))]
 public class PlaylistTests
 {
     [Fact]
