@@ -112,8 +112,10 @@ public static partial class PlayersEndpoints
         if (player == null)
             return Microsoft.AspNetCore.Http.TypedResults.NotFound();
         // A missing player gives 404 before StopAsync is called. Only an existing player is
-        // stopped.
+        // stopped, and its process binding is cleared so the next play does not capture it again.
         await playerManager.StopAsync(id, ct);
+        player.ProcessName = null;
+        player.ProcessPidHint = null;
         return Microsoft.AspNetCore.Http.TypedResults.NoContent();
     }
 

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
+using OBMENIA.Api.Auth;
 using OBMENIA.Api.Contracts;
 using OBMENIA.Api.Services;
 
@@ -67,8 +68,13 @@ public static class UpdateEndpoints
 
     private static async Task<IResult> DownloadAndInstall(
         UpdateState updateState,
+        AuthContext authContext,
         ILogger<Program> logger)
     {
+        // Downloading and launching an installer changes the machine, so only an admin may.
+        if (authContext.RequireAuth()) return TypedResults.Unauthorized();
+        if (authContext.RequireAdmin()) return TypedResults.StatusCode(StatusCodes.Status403Forbidden);
+
         if (!updateState.IsUpdateAvailable || updateState.LatestManifest is null)
         {
             return TypedResults.BadRequest("No update available.");

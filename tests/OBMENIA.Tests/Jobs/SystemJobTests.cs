@@ -370,11 +370,16 @@ public sealed class SystemJobTests(ApiApp app)
     }
 
     [Fact]
-    public async Task Update_versions_compare_numerically_and_download_needs_an_update()
+    public async Task Update_versions_compare_numerically_and_download_needs_an_admin_and_an_update()
     {
         var download = await app.CreateClient().PostAsync("/api/system/update/download", null);
+        S<AppSettings>().AuthEnabled = true;
+        HttpResponseMessage anonymous;
+        try { anonymous = await app.CreateClient().PostAsync("/api/system/update/download", null); }
+        finally { S<AppSettings>().AuthEnabled = false; }
 
         Assert.Equal(HttpStatusCode.BadRequest, download.StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
         Assert.True(UpdateCheckService.IsNewerVersion("1.10.0.0", "1.9.0.0"));
         Assert.False(UpdateCheckService.IsNewerVersion("1.2.5", "1.2.5.0"));
         Assert.False(UpdateCheckService.IsNewerVersion("next", "1.0.0.0"));
@@ -459,7 +464,7 @@ public sealed class SystemJobTests(ApiApp app)
     // --- Audio processes and process capture ---
 
     [Fact]
-    public async Task Process_capture_player_is_reported_unsupported_off_windows()
+    public async Task Process_capture_player_is_reported_unsupported_off_windows_and_detach_clears_its_process()
     {
         var capture = S<IProcessLoopbackCapture>();
         var players = S<IPlayerManager>();
@@ -469,10 +474,13 @@ public sealed class SystemJobTests(ApiApp app)
         try
         {
             var play = await Assert.ThrowsAsync<PlatformNotSupportedException>(() => players.PlayAsync(player.Id));
+            var detach = await Route("DELETE", $"/api/players/{player.Id}/attach-process");
 
             Assert.False(capture.IsSupported);
             Assert.Empty(capture.EnumerateProcesses());
             Assert.Equal("Process loopback requires Windows 10 build 19041 or later.", play.Message);
+            Assert.Equal(204, detach.Status);
+            Assert.Null(player.ProcessName);
         }
         finally
         {
