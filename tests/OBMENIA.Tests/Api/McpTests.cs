@@ -31,20 +31,23 @@ public sealed class McpTests(ApiApp app)
     }
 
     [Fact]
-    public async Task Tools_do_their_work_and_a_viewer_does_not_see_admin_tools()
+    public async Task Tools_do_their_work_a_viewer_does_not_see_admin_tools_and_an_operator_routes_only_in_scope()
     {
         await using var admin = await McpPipe.StartAsync(app.Services, "Admin");
         await using var viewer = await McpPipe.StartAsync(app.Services, "Viewer");
+        await using var unassigned = await McpPipe.StartAsync(app.Services, "Operator");
         var name = "Mcp " + Guid.NewGuid().ToString("N")[..6];
 
         var created = await admin.CallToolAsync("create_player", new { name });
         var player = (await app.Services.GetRequiredService<IPlayerManager>().GetAllAsync()).Single(p => p.Name == name);
         await admin.CallToolAsync("set_player_volume", new { playerId = player.Id.ToString(), mute = "mute" });
+        var outOfScope = await unassigned.CallToolAsync("manage_routing", new { action = "route", playerId = player.Id.ToString(), zoneIds = Guid.NewGuid().ToString() });
         var viewerTools = (await viewer.RequestAsync("tools/list", new { }))!["tools"]!.AsArray()
             .Select(t => t!["name"]!.GetValue<string>()).ToList();
 
         Assert.Contains(player.Id.ToString(), created);
         Assert.True(player.IsMuted);
+        Assert.Equal($"Error: Player '{player.Id}' not found.", outOfScope);
         Assert.Contains("get_system_status", viewerTools);
         Assert.DoesNotContain("create_player", viewerTools);
         Assert.DoesNotContain("set_player_volume", viewerTools);

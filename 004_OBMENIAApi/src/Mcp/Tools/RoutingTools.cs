@@ -1,6 +1,8 @@
 using ModelContextProtocol.Server;
 using System.ComponentModel;
 using Microsoft.AspNetCore.Authorization;
+using ModelContextProtocol.Protocol;
+using OBMENIA.Api.Auth;
 using OBMENIA.Core.Abstractions;
 
 namespace OBMENIA.Api.Mcp.Tools;
@@ -13,8 +15,10 @@ public sealed class RoutingTools
     [Description("Routes or unroutes an audio player to/from output zones. This controls which physical outputs a player sends audio to.")]
     [Authorize(Policy = "McpOperator")]
     public static async Task<string> ManageRouting(
+        RequestContext<CallToolRequestParams> request,
         IPlayerManager playerManager,
         IZoneManager zoneManager,
+        IWorkspaceManager workspaceManager,
         [Description("Action: 'route' to connect a player to zones, or 'unroute' to disconnect.")] string action,
         [Description("The player ID (GUID).")] string playerId,
         [Description("Comma-separated list of zone IDs (GUIDs) to route/unroute.")] string zoneIds)
@@ -24,7 +28,9 @@ public sealed class RoutingTools
             return "Error: Invalid player ID format. Expected a GUID.";
         }
 
-        var player = await playerManager.GetByIdAsync(pid);
+        // Players and zones outside the caller's workspace assignment read as not found.
+        var scope = await ResourceScope.ResolveAsync(request.User, workspaceManager);
+        var player = scope.CanAccessPlayer(pid) ? await playerManager.GetByIdAsync(pid) : null;
         if (player is null)
         {
             return $"Error: Player '{playerId}' not found.";
@@ -50,7 +56,7 @@ public sealed class RoutingTools
         var zoneNames = new List<string>();
         foreach (var zid in zoneIdList)
         {
-            var zone = await zoneManager.GetByIdAsync(zid);
+            var zone = scope.CanAccessZone(zid) ? await zoneManager.GetByIdAsync(zid) : null;
             if (zone is null)
             {
                 return $"Error: Zone '{zid}' not found.";
