@@ -1,4 +1,6 @@
+using OBMENIA.Api.Mcp.Tools;
 using OBMENIA.Core.Abstractions;
+using OBMENIA.Core.Domain.Entities;
 using OBMENIA.Tests.Audio;
 
 namespace OBMENIA.Tests.Media;
@@ -57,6 +59,19 @@ public class MediaLibraryTests
 
         Assert.Empty(await bed.Library.SearchFilesAsync(new LibrarySearchFilter { Query = "ocean" }));
         Assert.Equal(1, await bed.Library.CountFilesAsync(new LibrarySearchFilter()));
+    }
+
+    [Fact]
+    public async Task Library_tool_filters_narrow_a_whole_or_query_and_take_punctuated_values()
+    {
+        using var bed = new MediaTestBed();
+        await bed.Db.UpsertMediaFileAsync(new MediaFile { Path = "/music/quokka.mp3", Title = "Quokka Song", Artist = "AC-DC", Genre = "Rock" });
+
+        var orQuery = await LibraryTools.SearchLibrary(bed.Library, query: "quokka OR wombat", genre: "Jazz");
+        var punctuated = await LibraryTools.SearchLibrary(bed.Library, query: "quokka", artist: "AC-DC");
+
+        Assert.StartsWith("No files found", orQuery);
+        Assert.StartsWith("Found 1 file(s):", punctuated);
     }
 
     [Fact]

@@ -79,7 +79,7 @@ public sealed class LibraryTools
     /// <list type="bullet">
     ///   <item><description><c>Query="me, myself"</c> → <c>me, myself</c> (free text, AND across all tokens)</description></item>
     ///   <item><description><c>artist="pink floyd"</c> → <c>artist:"pink floyd"</c></description></item>
-    ///   <item><description><c>Query="wall" + album="The Wall"</c> → <c>wall AND album:"The Wall"</c></description></item>
+    ///   <item><description><c>Query="wall" + album="The Wall"</c> → <c>(wall) AND album:"The Wall"</c></description></item>
     /// </list>
     /// </para>
     /// </summary>
@@ -95,8 +95,11 @@ public sealed class LibraryTools
         AppendFieldTerm(parts, "album", album);
         AppendFieldTerm(parts, "genre", genre);
 
-        // Parts are joined with AND, so every convenience filter narrows the result. No parts
+        // Parts are joined with AND, so every convenience filter narrows the result. A query
+        // joined with filters is parenthesised, since AND binds tighter than OR in FTS5. No parts
         // gives null, which browses the whole library.
+        if (parts.Count > 1 && !string.IsNullOrWhiteSpace(query))
+            parts[0] = $"({parts[0]})";
         return parts.Count > 0 ? string.Join(" AND ", parts) : null;
     }
 
@@ -106,10 +109,10 @@ public sealed class LibraryTools
             return;
 
         var trimmed = value.Trim();
-        // A value containing whitespace, a quote or an FTS5 operator character becomes a quoted
-        // phrase with embedded quotes doubled, e.g. AC"DC → artist:"AC""DC". A plain word such as
-        // pink stays bare.
-        var formatted = trimmed.IndexOfAny([' ', '\t', '"', '(', ')', ':', '*', '^']) >= 0
+        // A value holding any ASCII character that an FTS5 bareword may not (anything but letters,
+        // digits and '_') becomes a quoted phrase with embedded quotes doubled, e.g. AC"DC →
+        // artist:"AC""DC" and AC-DC → artist:"AC-DC". A plain word such as pink stays bare.
+        var formatted = trimmed.Any(c => c < 128 && !char.IsAsciiLetterOrDigit(c) && c != '_')
             ? "\"" + trimmed.Replace("\"", "\"\"") + "\""
             : trimmed;
         parts.Add($"{field}:{formatted}");
