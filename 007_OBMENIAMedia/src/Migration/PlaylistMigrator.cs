@@ -25,8 +25,8 @@ public sealed class PlaylistMigrator
     /// </summary>
     public async Task<bool> MigrateIfNeededAsync(Workspace workspace, CancellationToken ct = default)
     {
-        // Returns false only for a non-1.0 workspace or an empty list, so the caller knows whether
-        // the workspace changed and needs saving.
+        // Returns false for a non-1.0 workspace, an empty list or a failed playlist, so the caller
+        // knows whether the workspace changed and needs saving.
         if (workspace.Version != "1.0" || workspace.Playlists.Count == 0)
             return false;
 
@@ -47,16 +47,19 @@ public sealed class PlaylistMigrator
                     "Migrated playlist {Name} ({Id}) with {TrackCount} tracks",
                     playlist.Name, playlist.Id, playlist.Tracks.Count);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.LogWarning(ex, "Failed to migrate playlist {Name} ({Id})", playlist.Name, playlist.Id);
             }
         }
 
+        // A failed playlist leaves the workspace at 1.0 with its inline list, so the next start
+        // tries it again; the playlists already stored are then skipped.
+        if (migrated < workspace.Playlists.Count)
+            return false;
+
         // Clear inline playlist data from workspace model after migration
         workspace.PlaylistIds = workspace.Playlists.Select(p => p.Id).ToList();
-        // Failed playlists are still given ids and dropped from the inline list, and the version
-        // moves to 2.0 anyway, so they are never tried again.
         workspace.Playlists = [];
 
         // Mark workspace as v2.0 so playlists are no longer stored inline

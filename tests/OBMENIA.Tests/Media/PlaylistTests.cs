@@ -84,6 +84,12 @@ public class PlaylistTests
         Assert.Empty(workspace.Playlists);
         var stored = await bed.Db.GetPlaylistAsync(inline.Id);
         Assert.Equal(("Old", "X"), (stored!.Name, stored.Tracks.Single().Title));
+
+        // A playlist that fails (no name) keeps the workspace at 1.0 with its inline list; a cancel throws.
+        var failing = new Workspace { Version = "1.0", Playlists = [inline, new Playlist(Guid.NewGuid(), null!)] };
+        Assert.False(await migrator.MigrateIfNeededAsync(failing));
+        Assert.Equal(("1.0", 2), (failing.Version, failing.Playlists.Count));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => migrator.MigrateIfNeededAsync(failing, new CancellationToken(true)));
     }
 
     [Fact]
