@@ -53,8 +53,8 @@ public sealed class PlaylistMigrator
             }
         }
 
-        // A failed playlist leaves the workspace at 1.0 with its inline list, so the next start
-        // tries it again; the playlists already stored are then skipped.
+        // A failed playlist leaves the workspace at 1.0 with its inline list, so it is not lost:
+        // the v1.0 restore recreates it, and a later migration skips the playlists already stored.
         if (migrated < workspace.Playlists.Count)
             return false;
 
